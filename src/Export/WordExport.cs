@@ -1,0 +1,38 @@
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using PridaRen.General;
+using System.Data;
+
+namespace PridaRen.Export;
+
+public static class WordExport
+{
+    public static string Fusion( string fileName, string fileDest, List<DataRow> drs )
+    {
+        if( !File.Exists( fileName ) ) return "ERR:Fichier Inexistant";
+        if( fileDest == null || fileDest == "" )
+            fileDest = General.General.GetTmpFile( fileName[( fileName.LastIndexOf( '\\' ) + 1 )..] ?? "" );
+        File.Copy( fileName, fileDest, true );
+        using var doc = WordprocessingDocument.Open( fileDest, true );
+        var body = doc.MainDocumentPart?.Document?.Body;
+        if( body == null ) return "ERR:Format non valide";
+        // The template body is kept aside and emptied so one copy can be appended per data row.
+        var backup = body.Elements<DocumentFormat.OpenXml.OpenXmlElement>().ToList();
+        body.RemoveAllChildren();
+        foreach( var dr in drs )
+        {
+            foreach( var bodyClone in backup ) body.Append( bodyClone.CloneNode( true ) );
+            // This scans the whole body, so placeholders from earlier rows are already replaced;
+            // only the new copy still holds any.
+            foreach( var text in body.Descendants<Text>() )
+            {
+                var linked = text.Text.GetAcc( "{", "}" ).ToList();
+                foreach( var l in linked )
+                    if( dr.Table.Columns.Contains( l ) ) text.Text = text.Text.Replace( "{" + l + "}", $"{dr[l]}" );
+            }
+        }
+
+        doc.MainDocumentPart?.Document?.Save();
+        return fileDest;
+    }
+}
