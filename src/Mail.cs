@@ -1,5 +1,6 @@
 using System.Data;
 using System.Text.RegularExpressions;
+using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Net.Smtp;
 using MailKit.Search;

@@ -711,7 +711,7 @@ namespace PridaRen
 
         //---------------------------------------------------
         // Lit une colonne d'une table sur le serveur
-        public string GetParameter(string parameter, string defaultValue)
+        public string GetParameter(string parameter, string defaultValue = "")
         {
             string value = (string?)GetDataScalar("SELECT VALEUR FROM SYS_PARAMETRE WHERE SYS_PARAMETRE='" + parameter.Replace("'", "''") + "'") ?? "";
             if (value == "")
@@ -948,6 +948,15 @@ namespace PridaRen
         }
 
         //---------------------------------------------------
+        // global : la question posée pour une accolade a été annulée
+        internal object CompileFunction(List<DataRow> rDatas, string function, bool sendError, ref bool global)
+        {
+            string? f = General.ReplaceAcc(rDatas, function, true, "{", "}", true, false, true);
+            global = f == null;
+            return CompileFunction(f);
+        }
+
+        //---------------------------------------------------
         // Compile une formule : "pas de formule vide"
         // Retour boolean si boolResult = true; else string
         public object CompileFunction(string? function, bool boolResult = false)
@@ -1172,8 +1181,8 @@ namespace PridaRen
                 Replace("RIGHT JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase).
                 Replace("CROSS JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase).
                 Replace("FULL JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase).
-                Replace("JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase).
-                Replace("AS", "", StringComparison.CurrentCultureIgnoreCase);
+                Replace("JOIN", "FROM", StringComparison.CurrentCultureIgnoreCase);
+            sql = Regex.Replace(sql, @"\bAS\b", "", RegexOptions.IgnoreCase);
 
             var table = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

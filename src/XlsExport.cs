@@ -1,3 +1,4 @@
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using System.Collections.Generic;
@@ -126,7 +127,7 @@ namespace PridaRen
                                             // "__" columns, so visible columns land in adjacent
                                             // cells.
                                             string cellReference = GetCellRef(ci + sci - offs, ri + sri + (withColumnHeader ? 1 : 0)); 
-                                            PolyCellFormat pcf = new PolyCellFormat(drw, colName);                                   
+                                            PolyCellFormat pcf = new PolyCellFormat(drw, colName, null);                                   
                                             Cell c = new Cell()
                                             {
                                                 CellReference = cellReference,

@@ -433,21 +433,21 @@ namespace PridaRen.Appli
                                                 // Traitement pivot
                                                 foreach (DataColumn dc in dt.Columns)
                                                 {
-                                                    (int rw, int cl) = XlsExport.GetRowColumnFromCell(cellToStart[0]);
+                                                    (int rw, int cl) = Export.XlsExport.GetRowColumnFromCell(cellToStart[0]);
                                                     DataTable dtpivot = new(dt.TableName);
                                                     dtpivot.Columns.Add(dc.ColumnName, dc.DataType);
                                                     DataRow drr = dtpivot.NewRow();
                                                     drr[dc.ColumnName] = dt.Rows[0][dc.ColumnName];
                                                     dtpivot.Rows.Add(drr);
-                                                    XlsExport.InsertData(fileDest, dtpivot, null, $"{drOng["SHEET"]}", cellToStart[0], cellToStart[0], bIgnoreFormat: !withFormat);
+                                                    Export.XlsExport.InsertData(fileDest, dtpivot, null, $"{drOng["SHEET"]}", cellToStart[0], cellToStart[0], withoutFormat: !withFormat);
                                                     rw = rw + 1;
-                                                    cellToStart[0] = XlsExport.GetCellRef(cl, rw, false);
+                                                    cellToStart[0] = Export.XlsExport.GetCellRef(cl, rw, false);
                                                 }
                                             }
                                             else
                                             {
 
-                                                XlsExport.InsertData(fileDest, dt, null, $"{drOng["SHEET"]}", cellToStart[0], cellToStart[1] == "" ? null : cellToStart[1], bIgnoreFormat: !withFormat);
+                                                Export.XlsExport.InsertData(fileDest, dt, null, $"{drOng["SHEET"]}", cellToStart[0], cellToStart[1] == "" ? null : cellToStart[1], withoutFormat: !withFormat);
                                             }
                                         }
                                     }
@@ -463,7 +463,7 @@ namespace PridaRen.Appli
                         if (doEventMail)
                             SendMailDoEvent(mailTo, subject, body, new string[] { fileDest }, cc, cci, false, false, "Normal", directSend);
                         else
-                            Task.Run(() => {return Mail.SendMail(siC, mailTo, subject, body, new string[] { fileDest }, cc, cci, false, false, "Normal"); });
+                            Task.Run(() => {return Web.Mail.SendMail(siC, mailTo, subject, body, new string[] { fileDest }, cc, cci, false, false, "Normal"); });
                     }
                     else if (!IsTrue($"{dtPrm.Rows[0]["NOT_OPEN"]}")) FollowHyperlink(fileDest);
                 }
@@ -574,7 +574,7 @@ namespace PridaRen.Appli
                             , $"{drp["CCI"]}", IsTrue($"{drp["ACCUSE_RECEPTION_MAIL"]}"), IsTrue($"{drp["ACCUSE_LECTURE_MAIL"]}")
                             , $"{drp["IMPORTANCE_MAIL"]}", IsTrue($"{drp["DIRECTSEND"]}"));
                     else
-                        return Mail.SendMail(siC, $"{drp["EMAIL"]}", $"{drp["SUBJECT"]}", $"{drp["BODY"]}", files, $"{drp["CC"]}"
+                        return Web.Mail.SendMail(siC, $"{drp["EMAIL"]}", $"{drp["SUBJECT"]}", $"{drp["BODY"]}", files, $"{drp["CC"]}"
                             , $"{drp["CCI"]}", IsTrue($"{drp["ACCUSE_RECEPTION_MAIL"]}"), IsTrue($"{drp["ACCUSE_LECTURE_MAIL"]}")
                             , $"{drp["IMPORTANCE_MAIL"]}");
 
@@ -615,7 +615,7 @@ namespace PridaRen.Appli
         /// <param name="attachments"></param>
         private static void QuerySendMail(SmtpImapConnect siC, DataRow dr, string[] attachments)
         {
-            string res = Mail.SendMail(siC, $"{dr["MAIL_AD"]}", $"{dr["MAIL_SUBJECT"]}", $"{dr["MAIL_BODY"]}",
+            string res = Web.Mail.SendMail(siC, $"{dr["MAIL_AD"]}", $"{dr["MAIL_SUBJECT"]}", $"{dr["MAIL_BODY"]}",
                 attachments, $"{dr["MAIL_CC"]}", $"{dr["MAIL_CCI"]}", false, false);
             if (res != "OK")
                 ShowMsg(res);

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using PridaRen.PREF;
 using PridaRen.PolyReport;
 using PridaRen.Web;
 using System.Data;
@@ -227,14 +226,14 @@ namespace PridaRen.Appli {
 				if (Pold.Server == "dbhost.example\\SQL2022" || Pold.Server == "192.168.10.50\\SQL2022") return;
 			}
 			//Déjà téléchargé ?
-			if (Pold.GetParameter("DownloadXmlDataForSequoia", "") == Version) return;
+			if (Pold.GetParameter("DownloadXmlDataForSequoia", "") == General.Version) return;
 			string filename = GetTmpFile("UpdateDataForSequoia.xml");
 			if (File.Exists(filename)) File.Delete(filename);
 			try {
-				await PridaRen.Web.Http.DownloadFile($"https://downloads.example/Sequoia_Datas/UpdateDataForSequoia_{Version.Replace(".", "_")}.xml", filename, "Téléchargmeent Données Update Séquoia", false);
+				await PridaRen.Web.Http.DownloadFile($"https://downloads.example/Sequoia_Datas/UpdateDataForSequoia_{General.Version.Replace(".", "_")}.xml", filename, "Téléchargmeent Données Update Séquoia", false);
 				if (!File.Exists(filename)) return;
 				//Variable connexion à config pour ne pas relancer à chaque ouverture de base de données
-				Pold.SetParameter("DownloadXmlDataForSequoia", Version);
+				Pold.SetParameter("DownloadXmlDataForSequoia", General.Version);
 			}
 			catch { return; }
 			//--------
@@ -534,12 +533,12 @@ namespace PridaRen.Appli {
 				//CREATION SITE
 				const string site = "LANDEVIK_API";
 				string res;
-				if (!IIS.IIS_SiteExists(site)) {
-					res = IIS.IIS_SiteCreate(site, DirAPI, 20032);
+				if (!Web.IIS.IIS_SiteExists(site)) {
+					res = Web.IIS.IIS_SiteCreate(site, DirAPI, 20032);
 					if (res.StartsWith("ERR") && ShowMsg(res + "\r\nCréer manuellement le site sur IIS avant de cliquer sur OK", TypeMessage.OkCancel).Response == MessageResponse.Cancel) return;
 				}
 				ShowMsg("Arrêt du site ...");
-				res = IIS.IIS_SiteStop(site);
+				res = Web.IIS.IIS_SiteStop(site);
 				Thread.Sleep(2000);
 				if (res.StartsWith("ERR")) {
 					ShowMsg(res + "\r\nLe site n'a pas pu s'arrêter correctement", TypeMessage.Ok);
@@ -555,7 +554,7 @@ namespace PridaRen.Appli {
 				File.Delete(filename);
 
 				ShowMsg("Démarrage du site ...");
-				res = IIS.IIS_SiteStart(site);
+				res = Web.IIS.IIS_SiteStart(site);
 				if (res.StartsWith("ERR")) {
 					ShowMsg(res + "\r\nCréer manuellement le site sur IIS", TypeMessage.Ok);
 					return;

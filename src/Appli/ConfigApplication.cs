@@ -716,7 +716,7 @@ namespace PridaRen.Appli
 
             string sSelect = $"{drParam[2]}";
             bool bOk = false;
-            DataTable dt = TablesDefinition.ControlFactureX();
+            DataTable dt = PridaRen.TablesDefinition.ControlFactureX();
             if (sSelect != "")
             {
                 DataTable dtx = General.Pold.GetDataQuery(General.ReplaceAcc(rDatas, sSelect ?? "", ref controlBool));

@@ -91,7 +91,7 @@ namespace PridaRen.Appli
             }
             if (source.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase) && source.Contains('*'))
             {
-                fichiers = Ftp.GetFiles(source, ftpUser, ftpPwd) ?? "";
+                fichiers = Web.Ftp.GetFiles(source, ftpUser, ftpPwd) ?? "";
                 if (fichiers == "") { return; }
             }
 
@@ -112,16 +112,16 @@ namespace PridaRen.Appli
                     string dest = IsDestDir ? destination + "\\" + fichier[(fichier.LastIndexOf('/') + 1)..] : destination;
                     if (overWrite)
                     {
-                        if (Ftp.GetFiles(dest, ftpUser, ftpPwd) != null) { Ftp.DeleteFile(dest, ftpUser, ftpPwd); }
+                        if (Web.Ftp.GetFiles(dest, ftpUser, ftpPwd) != null) { Web.Ftp.DeleteFile(dest, ftpUser, ftpPwd); }
                     }
-                    try { Ftp.UploadFileToFtp(dest, fichier, ftpUser, ftpPwd); }
+                    try { Web.Ftp.UploadFileToFtp(dest, fichier, ftpUser, ftpPwd); }
                     catch (Exception e)
                     {
                         if (alert) { General.ShowMsg($"Copie du fichier {fichier} vers {dest} \n{e.Message}"); }
                     }
                     if (deleteAfterCopy)
                     {
-                        Ftp.DeleteFile(fichier, ftpUser, ftpPwd);
+                        Web.Ftp.DeleteFile(fichier, ftpUser, ftpPwd);
                     }
                 }
                 else

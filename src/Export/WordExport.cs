@@ -1,6 +1,6 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using PridaRen.General;
+using static PridaRen.General;
 using System.Data;
 
 namespace PridaRen.Export;
@@ -11,7 +11,7 @@ public static class WordExport
     {
         if( !File.Exists( fileName ) ) return "ERR:Fichier Inexistant";
         if( fileDest == null || fileDest == "" )
-            fileDest = General.General.GetTmpFile( fileName[( fileName.LastIndexOf( '\\' ) + 1 )..] ?? "" );
+            fileDest = General.GetTmpFile( fileName[( fileName.LastIndexOf( '\\' ) + 1 )..] ?? "" );
         File.Copy( fileName, fileDest, true );
         using var doc = WordprocessingDocument.Open( fileDest, true );
         var body = doc.MainDocumentPart?.Document?.Body;

@@ -1,4 +1,4 @@
-using PridaRen.General;
+using static PridaRen.General;
 using System.Data;
 
 namespace PridaRen.Planning;
