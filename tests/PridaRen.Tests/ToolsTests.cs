@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PridaRen.Tests;
 
-// Jobs that need no server: RTF text (J19), Word export (J21), column model (J28), SQL helpers (J30), planning lanes (J31)
+// Jobs that need no server: RTF text (J19), Word export (J21), column model (J28), SQL helpers (J30), planning lanes (J31), IIS sites (J25)
 public class ToolsTests
 {
     private const string Rtf = @"{\rtf1\ansi{\fonttbl{\f0 Arial;}{\f1 Times New Roman;}}{\colortbl;\red255\green0\blue0;}\pard\f0 Bonjour \b le\b0  monde\par Ligne 2\par}";
@@ -103,5 +103,19 @@ public class ToolsTests
         Planning.PolyPlanning.TestSurcharge(tasks, res, false);
         Assert.Equal(2, res.Rows.Count);
         Assert.All(tasks.Rows.Cast<DataRow>(), r => Assert.Equal("R1", r["__RESSOURCE"]));
+    }
+
+    [Fact]
+    public void IIS_sites_are_created_stopped_and_started_on_the_stand_in()
+    {
+        Environment.SetEnvironmentVariable("IIS_STANDIN_FILE", Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.json"));
+        Assert.False(Web.IIS.IIS_SiteExists("API"));
+        Assert.Equal("ERR:Site inexistant", Web.IIS.IIS_SiteStop("API"));
+        Assert.Equal("OK", Web.IIS.IIS_SiteCreate("API", "/tmp", 20032));
+        Assert.StartsWith("ERR", PridaRen.IIS.IIS_SiteCreate("API", "/tmp", 20032));
+        Assert.True(PridaRen.IIS.IIS_SiteExists("API"));
+        Assert.StartsWith("ERR", Web.IIS.IIS_SiteStart("API"));
+        Assert.Equal("OK", PridaRen.IIS.IIS_SiteStop("API"));
+        Assert.Equal("OK", Web.IIS.IIS_SiteStart("API"));
     }
 }
