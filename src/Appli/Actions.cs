@@ -439,7 +439,7 @@ namespace PridaRen.Appli
                                                     DataRow drr = dtpivot.NewRow();
                                                     drr[dc.ColumnName] = dt.Rows[0][dc.ColumnName];
                                                     dtpivot.Rows.Add(drr);
-                                                    Export.XlsExport.InsertData(fileDest, dtpivot, null, $"{drOng["SHEET"]}", cellToStart[0], cellToStart[0], withoutFormat: !withFormat);
+                                                    Export.XlsExport.InsertData(fileDest, dtpivot, null, $"{drOng["SHEET"]}", cellToStart[0], cellToStart[0], false, withoutFormat: !withFormat);
                                                     rw = rw + 1;
                                                     cellToStart[0] = Export.XlsExport.GetCellRef(cl, rw, false);
                                                 }
@@ -447,7 +447,7 @@ namespace PridaRen.Appli
                                             else
                                             {
 
-                                                Export.XlsExport.InsertData(fileDest, dt, null, $"{drOng["SHEET"]}", cellToStart[0], cellToStart[1] == "" ? null : cellToStart[1], withoutFormat: !withFormat);
+                                                Export.XlsExport.InsertData(fileDest, dt, null, $"{drOng["SHEET"]}", cellToStart[0], cellToStart[1] == "" ? null : cellToStart[1], false, withoutFormat: !withFormat);
                                             }
                                         }
                                     }
@@ -556,7 +556,7 @@ namespace PridaRen.Appli
             switch (($"{drp["TYPE"]}").ToLower())
             {
                 case "imprimer":
-                    Task.Run(() => { PDF.PrintPdf(result, "", $"{drp["IMP"]}"); });
+                    Task.Run(() => { PDF.PrintPdf(result, "", $"{drp["IMP"]}", false); });
                     break;
                 case "envoi par mail":
                     files = new string[] { $"{drp["PDFNAME"]}" };

@@ -104,7 +104,7 @@ namespace PridaRen.PolyReport
             try
             {
                 General.ShowMsg("Exécution de la requête principale de votre état. Veuillez patienter...", General.TypeMessage.Normal);
-                PrMain.Init(this, Pold, id, filter);
+                PrMain.Init(this, Pold, id, filter, null, null);
                 if (PrMain.Datas.Rows.Count > 0)
                 {
                     xp = Doc.GetLeftMargin();
@@ -1269,7 +1269,7 @@ namespace PridaRen.PolyReport
                 jk.H = LimitY - (jk.Type == "r" ? jk.Y : 0);
         }
 
-        private Info AddInfo(string type, XmlElement elt, object obj, float x, float y, float w, float h, int plan, float rotation, string endsection = "",
+        private Info AddInfo(string type, XmlElement elt, object obj, float x, float y, float w = 0, float h = 0, int plan = 0, float rotation = 0, string endsection = "",
                              bool hasPageInfo = false, DeviceRgb? BackGroundColor = null)
         {
             Info info = new(type, elt, obj, PageNumber, x, y, w, h, BottomPage, BottomPage, false, plan, rotation, endsection, hasPageInfo, BackGroundColor, OnRepeatGroupOnEachPage, CalcDrawingObjects);
