@@ -663,7 +663,7 @@ namespace PridaRen.Appli {
 				dest += "\\Tv.Exe";
 				bool doit = false;
 				if (File.Exists(dest)) {
-					HttpResponseMessage r = await PridaRen.Web.Api.GetAsync(source);
+					HttpResponseMessage r = await PridaRen.Web.Api.GetAsync(source, "");
 					if (r.IsSuccessStatusCode) {
 						if (r.Content.Headers.ContentLength > 0 && r.Content.Headers.ContentLength != new FileInfo(dest).Length) {
 							doit = true;

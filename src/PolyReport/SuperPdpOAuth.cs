@@ -17,8 +17,8 @@ public class SuperPdpOAuth
     // Connexion en OAuth pour SuperPdp
     private const string ClientId = "YOUR_CLIENT_ID";
     private const string RedirectUri = "http://localhost:5000/callback";
-    private const string AuthEndpoint = "https://api.superpdp.tech/oauth2/authorize";
-    private const string TokenEndpoint = "https://api.superpdp.tech/oauth2/token";
+    public static string AuthEndpoint = "https://api.superpdp.tech/oauth2/authorize";
+    public static string TokenEndpoint = "https://api.superpdp.tech/oauth2/token";
     private const string GrantType = "authorization_code";
 
     private string _authorizationCode = default!;
@@ -268,6 +268,7 @@ public class SuperPdpOAuth
             return null;
 
         SuperPdpTokenResponse? tokenResponse = JsonSerializer.Deserialize<SuperPdpTokenResponse>(response.Content.ReadAsStringAsync().Result);
+        tokenResponse?.CalculateExpiration();
 
         return tokenResponse;
     }
@@ -308,12 +309,13 @@ public class SuperPdpOAuth
             return null;
 
         var tokenResponse = JsonSerializer.Deserialize<SuperPdpTokenResponse>(response.Content.ReadAsStringAsync().Result);
+        tokenResponse?.CalculateExpiration();
 
         return tokenResponse;
     }
     #endregion
-    public string UriValidation = "https://api.superpdp.tech/v1.beta/validation_reports";
-    public string UriInvoices = "https://api.superpdp.tech/v1.beta/invoices";
+    public static string UriValidation = "https://api.superpdp.tech/v1.beta/validation_reports";
+    public static string UriInvoices = "https://api.superpdp.tech/v1.beta/invoices";
     private readonly JsonSerializerOptions JSonSerializerOptions = new()
     {
         WriteIndented = true, // pretty print
