@@ -290,7 +290,7 @@ namespace PridaRen
 
         public static object GetSQLType(DataRow dr, DataColumn dc)
         {
-            return dr[dc] ?? DBNull.Value;
+            return dr[dc.ColumnName] ?? DBNull.Value;
         }
 
         // Retourne l'opérateur suivi du littéral SQL : ='x', =12, IS NULL
