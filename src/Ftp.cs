@@ -26,22 +26,20 @@ public static class Ftp
             var c = GetNewFtpClient(ftp, user, password);
             c.Connect();
 
-            foreach (FtpListItem x in c.GetListing(ftp[(ftp.IndexOf('/') + 1)..] + "/"))
+            foreach (FtpListItem x in c.GetListing(ftp[(ftp.IndexOf('/') + 1)..(ftp.LastIndexOf('/') + 1)]))
             {
                 // An extension of "*" matches every entry. Any other value matches names ending
                 // with it, ignoring case.
                 if (x.Name.EndsWith(extention, StringComparison.OrdinalIgnoreCase) || extention == "*")
                 {
-                    // Each line is the host and directory of the input, plus the text after the
-                    // last space in the entry name.
-                    tmp = tmp + ftp.Substring(0, ftp.LastIndexOf('/')) + "/" + x.Name[(x.Name.LastIndexOf(' ') + 1)..] + Environment.NewLine;
+                    // Each line is the host and directory of the input, plus the entry name.
+                    tmp = tmp + ftp.Substring(0, ftp.LastIndexOf('/')) + "/" + x.Name + Environment.NewLine;
                 }
             }
             c.Disconnect();
 
-            // Removes the trailing newline. This assumes a two-character Environment.NewLine, as
-            // on Windows.
-            if (tmp.Length > 0) tmp = tmp[..^2];
+            // Removes the trailing newline.
+            if (tmp.Length > 0) tmp = tmp[..^Environment.NewLine.Length];
             return tmp;
         }
         catch
@@ -116,7 +114,7 @@ public static class Ftp
             using var ftp = new FtpClient(new Uri(ftpUrl).Host, new NetworkCredential(username, password));
             ftp.Connect();
             using FileStream fileStream = File.OpenRead(filePath);
-            string remotePath = new Uri(ftpUrl).AbsolutePath;
+            string remotePath = Uri.UnescapeDataString(new Uri(ftpUrl).AbsolutePath);
             var status = ftp.UploadStream(fileStream, remotePath, FtpRemoteExists.Overwrite);
             Console.WriteLine($"Upload File Complete, status {status}");
             ftp.Disconnect();

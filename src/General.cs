@@ -513,7 +513,7 @@ namespace PridaRen
         {
             MimeMessage message = new() { Subject = subject };
             foreach (var (list, value) in new[] { (message.To, mailTo), (message.Cc, cc), (message.Bcc, cci) })
-                foreach (string a in (value ?? "").Split(';', ',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (string a in (value ?? "").Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     list.Add(MailboxAddress.Parse(a));
             if (Enum.TryParse(importance, true, out MessageImportance imp))
                 message.Importance = imp;

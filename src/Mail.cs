@@ -50,7 +50,7 @@ public static class Mail
                             Content = new MimeContent(File.OpenRead(attachment)),
                             ContentDisposition = new ContentDisposition("attachment"),
                             ContentTransferEncoding = ContentEncoding.Base64,
-                            FileName = attachment[(attachment.LastIndexOf('\\') + 1) ..]
+                            FileName = Path.GetFileName(attachment)
                         };
 
                         // now create the multipart/mixed container to hold the message text and the attachment

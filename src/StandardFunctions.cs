@@ -109,7 +109,7 @@ public class StandardFunctions
 
 				DataTable? dt = pold.GetDataQuery("SELECT * FROM SYS_LISTE WHERE SYS_LISTE = '" + sProcedure + "'", "",
 					false, false, false, null, 30000, false, false);
-				if (dt == null) continue;
+				if (dt == null || dt.Rows.Count == 0) continue;
 
 				text += "INSERT SYS_LISTE(";
 				foreach (DataColumn dc in dt.Columns)
@@ -145,8 +145,6 @@ public class StandardFunctions
 				}
 
 				// Strips the trailing "\r\nUNION ALL\r\n" (13 characters) left after the last row.
-				// With no rows it would instead cut into the column list, so the query is expected
-				// to return at least one row.
 				text = text.Substring(0, text.Length - 13) + "\r\nGO\r\n";
 			}
 
@@ -170,13 +168,12 @@ public class StandardFunctions
 			string fileName = $"{dr[0]}";
 			if (!File.Exists(fileName))
 			{
-				// When the file is missing, the part after the last '\' is taken as a mask; only a
-				// mask that begins with '*' is expanded within its folder.
-				string fileMask = fileName.Substring(fileName.LastIndexOf('\\') + 1,
-					fileName.Length - (fileName.LastIndexOf('\\') + 1));
+				// When the file is missing, its file name part is taken as a mask; only a mask that
+				// begins with '*' is expanded within its folder.
+				string fileMask = Path.GetFileName(fileName);
 				if (fileMask.StartsWith('*'))
 				{
-					string directory = fileName.Substring(0, fileName.LastIndexOf('\\'));
+					string directory = Path.GetDirectoryName(fileName) ?? "";
 					if (Directory.Exists(directory))
 					{
 						string[] files = Directory.GetFiles(directory, fileMask);
@@ -424,7 +421,7 @@ public class StandardFunctions
 		}
 
 		// Uses fixed CRLF row and tab field separators, whatever the separator argument holds.
-		General.Pold.CreateTableFromDatas(tableName, "", "\r\n", "\t");
+		General.Pold.CreateTableFromDatas(tableName, contenu, "\r\n", "\t");
 	}
 
 	public static void JsonToTable(string fileNameOrContent, string tableName)
@@ -439,12 +436,12 @@ public class StandardFunctions
 		}
 
 		string content;
-		// As with XML, content that starts with '{' is inline, otherwise the value is a
+		// As with XML, content that starts with '[' or '{' is inline, otherwise the value is a
 		// ';'-separated list of paths. Every file recreates the same table, so only the last one
 		// remains.
-		foreach (string fichier in fileNameOrContent.Split(fileNameOrContent.StartsWith('{') ? "Ð" : ";"))
+		foreach (string fichier in fileNameOrContent.Split(fileNameOrContent.StartsWith('{') || fileNameOrContent.StartsWith('[') ? "Ð" : ";"))
 		{
-			if (fichier.StartsWith('{'))
+			if (fichier.StartsWith('{') || fichier.StartsWith('['))
 				content = fileNameOrContent;
 			else
 			{

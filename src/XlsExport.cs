@@ -132,7 +132,7 @@ namespace PridaRen
                                             {
                                                 CellReference = cellReference,
                                                 DataType = GetXlsDataType(dt.Columns[ci]),
-                                                CellValue = new CellValue(pcf.Value),
+                                                CellValue = drw[ci] switch { DBNull => null, bool b => new CellValue(b ? "1" : "0"), DateTime d => new CellValue(d), decimal m => new CellValue(m), double d => new CellValue(d), int i => new CellValue(i), _ => new CellValue(Export.XlsExport.SanitizeXmlString(pcf.Value)) },
                                                 StyleIndex = (UInt32)(cidc.TryGetValue(cellReference, out UInt32 v) ? v : 0)
                                             };
 
@@ -227,7 +227,7 @@ namespace PridaRen
                                                         fc.Tint = pcf.BackColorThemeTint ?? 0;
                                                     }
                                                     else if (pcf.BackColorIndexed != null) fc.Indexed = pcf.BackColorIndexed;
-                                                    else fc.Rgb = "FFFFFF";
+                                                    else fc.Rgb = "FFFFFFFF";
                                                     fill.PatternFill.Append(fc);
                                                 }
                                                 // Fill, font and format are appended in this order,
@@ -235,10 +235,11 @@ namespace PridaRen
                                                 // elements added just now.
                                                 sts.Fills.Append(fill);
 
-                                                Font font = new Font(
-                                                    new FontName() { Val = pcf.FontName },
-                                                    new FontSize() { Val = pcf.FontSize }
-                                                );
+                                                Font font = new Font()
+                                                {
+                                                    FontName = new FontName() { Val = pcf.FontName },
+                                                    FontSize = new FontSize() { Val = pcf.FontSize }
+                                                };
 
                                                 DocumentFormat.OpenXml.Spreadsheet.Color fontColor = new DocumentFormat.OpenXml.Spreadsheet.Color();
                                                 if (pcf.ForeColor != null) fontColor.Rgb = pcf.ForeColor;
@@ -248,12 +249,12 @@ namespace PridaRen
                                                     fontColor.Tint = pcf.ForeColorThemeTint ?? 0;
                                                 }
                                                 else if (pcf.ForeColorIndexed != null) fontColor.Indexed = pcf.ForeColorIndexed;
-                                                else fontColor.Rgb = "000000";
-                                                font.Append(fontColor);
+                                                else fontColor.Rgb = "FF000000";
+                                                font.Color = fontColor;
 
-                                                if (pcf.FontBold) font.Append(new Bold());
-                                                if (pcf.FontItalic) font.Append(new Italic());
-                                                if (pcf.FontUnderline) font.Append(new Underline());
+                                                if (pcf.FontBold) font.Bold = new Bold();
+                                                if (pcf.FontItalic) font.Italic = new Italic();
+                                                if (pcf.FontUnderline) font.Underline = new Underline();
                                                 sts.Fonts.Append(font);
 
                                                 sts.CellFormats.Append(new CellFormat()
@@ -277,10 +278,9 @@ namespace PridaRen
                                                 sts.Save();
                                             }
                                             c.StyleIndex = ndict;
-                                            // Cells are appended to the row's end, so a row that
-                                            // already holds cells to the right gets the new ones
-                                            // after them.
-                                            r.Append(c);
+                                            // Cells go before the first cell to their right, so
+                                            // the row stays in column order.
+                                            r.InsertBefore(c, r.Elements<Cell>().FirstOrDefault(x => x.CellReference != null && GetRowColumnFromCell($"{x.CellReference}").Item2 > ci + sci - offs));
                                         }
                                         else offs++;
                                     }
@@ -349,16 +349,16 @@ namespace PridaRen
                     sts = new Stylesheet(
                         new Fonts(
                             new Font(
-                                new FontName() { Val = "Arial" },
                                 new FontSize() { Val = 11 },
-                                new DocumentFormat.OpenXml.Spreadsheet.Color() { Rgb = "000000" }
+                                new DocumentFormat.OpenXml.Spreadsheet.Color() { Rgb = "FF000000" },
+                                new FontName() { Val = "Arial" }
                             )
                         ),
                         new Fills(
                             new Fill(
                                 new PatternFill() {
                                     PatternType = PatternValues.Solid,
-                                    ForegroundColor  = new ForegroundColor() { Rgb = "FFFFFF" }
+                                    ForegroundColor  = new ForegroundColor() { Rgb = "FFFFFFFF" }
                                 }
                             )
                         ),
@@ -373,9 +373,6 @@ namespace PridaRen
                                 ApplyFont = true,
                                 ApplyFill = true
                             }
-                        ),
-                        new NumberingFormats(
-                            new NumberingFormat()
                         )
                     );
                     wbp.WorkbookStylesPart.Stylesheet = sts;
@@ -430,8 +427,7 @@ namespace PridaRen
             return (rowIndex, columnIndex);
         }
         /// <summary>
-        /// A new row is appended at the end, so rows are only in order when they are created in
-        /// ascending order.
+        /// A new row goes before the first row below it, so rows stay in order.
         /// </summary>
         private static Row GetOrCreateRow(SheetData shd, int rowIndex)
         {
@@ -439,7 +435,7 @@ namespace PridaRen
             if (r == null)
             {
                 r = new Row() { RowIndex = (UInt32)rowIndex };
-                shd.Append(r);
+                shd.InsertBefore(r, shd.Elements<Row>().FirstOrDefault(rw => rw.RowIndex != null && rw.RowIndex > (UInt32)rowIndex));
             }
             return r;
         }
@@ -452,7 +448,7 @@ namespace PridaRen
             if (c == null)
             {
                 c = new Cell() { CellReference = cellRef };
-                row.Append(c);
+                row.InsertBefore(c, row.Elements<Cell>().FirstOrDefault(x => x.CellReference != null && GetRowColumnFromCell($"{x.CellReference}").Item2 > columnIndex));
             }
             return c;
         }

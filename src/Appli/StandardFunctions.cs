@@ -81,13 +81,11 @@ namespace PridaRen.Appli
             { destination = destination.Replace("mes documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringComparison.CurrentCultureIgnoreCase); }
             if (destination.StartsWith("my documents", StringComparison.CurrentCultureIgnoreCase)) 
             { destination = destination.Replace("my documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringComparison.CurrentCultureIgnoreCase); }
-            if (destination.LastIndexOf('\\') == -1 && !destination.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase))
-            { destination = Environment.CurrentDirectory + '\\' + destination; }
-
-            if (destination.LastIndexOf('\\') > 0)
+            if (!destination.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase))
             {
-                if (source.Contains('*') && !destination.EndsWith('\\')) { destination += '\\'; }
-                General.TestDirectory(destination[..destination.LastIndexOf('\\')]);
+                destination = Path.Combine(Environment.CurrentDirectory, destination);
+                if (source.Contains('*') && !Path.EndsInDirectorySeparator(destination)) { destination += Path.DirectorySeparatorChar; }
+                General.TestDirectory(Path.GetDirectoryName(destination)!);
             }
             if (source.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase) && source.Contains('*'))
             {
@@ -99,34 +97,50 @@ namespace PridaRen.Appli
             {
                 string fichier = ligne;
                 if (global) return;
-                if (fichier.StartsWith("ftp.", StringComparison.CurrentCultureIgnoreCase)) { fichier = "ftp://" + fichier; }
+                if (fichier.StartsWith("ftp.", StringComparison.CurrentCultureIgnoreCase) || fichiers != source) { fichier = "ftp://" + fichier; }
                 if (fichier.StartsWith("mes documents", StringComparison.CurrentCultureIgnoreCase))
                 { fichier = fichier.Replace("mes documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringComparison.CurrentCultureIgnoreCase); }
                 if (fichier.StartsWith("my documents", StringComparison.CurrentCultureIgnoreCase))
                 { fichier = fichier.Replace("my documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringComparison.CurrentCultureIgnoreCase); }
-                if (!fichier.Contains('\\') && !fichier.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase))
-                { fichier = Environment.CurrentDirectory + '\\' + fichier; }
+                if (!fichier.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase))
+                { fichier = Path.Combine(Environment.CurrentDirectory, fichier); }
 
-                if (fichier.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase))
+                if (destination.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    string dest = IsDestDir ? destination + "\\" + fichier[(fichier.LastIndexOf('/') + 1)..] : destination;
+                    string dest = destination;
                     if (overWrite)
                     {
                         if (Web.Ftp.GetFiles(dest, ftpUser, ftpPwd) != null) { Web.Ftp.DeleteFile(dest, ftpUser, ftpPwd); }
                     }
-                    try { Web.Ftp.UploadFileToFtp(dest, fichier, ftpUser, ftpPwd); }
+                    try
+                    {
+                        Web.Ftp.UploadFileToFtp(dest, fichier, ftpUser, ftpPwd);
+                        if (deleteAfterCopy) { File.Delete(fichier); }
+                    }
                     catch (Exception e)
                     {
                         if (alert) { General.ShowMsg($"Copie du fichier {fichier} vers {dest} \n{e.Message}"); }
                     }
-                    if (deleteAfterCopy)
+                }
+                else if (fichier.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    string dest = IsDestDir ? Path.Combine(destination, fichier[(fichier.LastIndexOf('/') + 1)..]) : destination;
+                    string ftp = Web.Ftp.GetValidFtpName(fichier);
+                    try
                     {
-                        Web.Ftp.DeleteFile(fichier, ftpUser, ftpPwd);
+                        using var ftpClient = Web.Ftp.GetNewFtpClient(ftp, ftpUser, ftpPwd);
+                        ftpClient.Connect();
+                        if (ftpClient.DownloadFile(dest, ftp[(ftp.IndexOf('/') + 1)..], overWrite ? FluentFTP.FtpLocalExists.Overwrite : FluentFTP.FtpLocalExists.Skip) == FluentFTP.FtpStatus.Success && deleteAfterCopy)
+                        { ftpClient.DeleteFile(ftp[(ftp.IndexOf('/') + 1)..]); }
+                    }
+                    catch (Exception e)
+                    {
+                        if (alert) { General.ShowMsg($"Copie du fichier {fichier} vers {dest} \n{e.Message}"); }
                     }
                 }
                 else
                 {
-                    string dest = IsDestDir ? destination + "\\" + fichier[(fichier.LastIndexOf('\\') + 1)..] : destination;
+                    string dest = IsDestDir ? Path.Combine(destination, Path.GetFileName(fichier)) : destination;
                     try
                     {
                         File.Copy(fichier, dest, overWrite);
@@ -186,7 +200,7 @@ namespace PridaRen.Appli
                         resul += "INSERT SYS_LISTE_ET(SYS_LISTE_ET) \r\nSELECT '" + sql + "'";
                         resul += "\r\nGO\r\n";
                         var dt = pold.GetDataQuery("SELECT * FROM SYS_LISTE WHERE SYS_LISTE = '" + sql + "'");
-                        if (dt != null)
+                        if (dt != null && dt.Rows.Count > 0)
                         {
                             resul += "INSERT SYS_LISTE(";
                             foreach (DataColumn col in dt.Columns) { resul += QuoteIdentifier(col.ColumnName) + ","; }
@@ -206,9 +220,9 @@ namespace PridaRen.Appli
                                 }
                                 resul = resul[..^2] + "\r\nUNION ALL\r\n";
                             }
+                            resul = resul[..^13] + "\r\nGO\r\n";
                         }
                     }
-                    resul = resul[..^13] + "\r\nGO\r\n";
                 }
                 return resul;
             }
@@ -228,10 +242,10 @@ namespace PridaRen.Appli
                 string fileName = $"{dr[0]}";
                 if (!File.Exists(fileName))
                 {
-                    string file = fileName[(fileName.LastIndexOf('\\') + 1)..];
+                    string file = Path.GetFileName(fileName);
                     if (file.StartsWith('*'))
                     {
-                        string dir = fileName[..fileName.LastIndexOf('\\')];
+                        string dir = Path.GetDirectoryName(fileName) ?? "";
                         if (Directory.Exists(dir))
                         {
                             foreach (string f in Directory.GetFiles(dir, file))
@@ -407,7 +421,7 @@ namespace PridaRen.Appli
                 { General.Pold.ExecuteQuery("DROP TABLE " + tableName); }
                 else { return; }
             }
-            General.Pold.CreateTableFromDatas(tableName, "", "\r\n", "\t");
+            General.Pold.CreateTableFromDatas(tableName, content, "\r\n", "\t");
         }
 
         /// <summary>
@@ -426,7 +440,7 @@ namespace PridaRen.Appli
             cl.AutoIncrementSeed = 1;
 
             // Charger le contenu JSON
-            foreach (var fichier in fileNameOrContent.Split(fileNameOrContent.StartsWith('{') ? "Ð" : ";"))
+            foreach (var fichier in fileNameOrContent.Split(fileNameOrContent.StartsWith('{') || fileNameOrContent.StartsWith('[') ? "Ð" : ";"))
             {
                 string content;
                 if (fichier.StartsWith('{') || fichier.StartsWith('[')) { content = fileNameOrContent; }

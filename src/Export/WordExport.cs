@@ -11,13 +11,15 @@ public static class WordExport
     {
         if( !File.Exists( fileName ) ) return "ERR:Fichier Inexistant";
         if( fileDest == null || fileDest == "" )
-            fileDest = General.GetTmpFile( fileName[( fileName.LastIndexOf( '\\' ) + 1 )..] ?? "" );
+            fileDest = General.GetTmpFile( Path.GetFileName( fileName ) );
         File.Copy( fileName, fileDest, true );
         using var doc = WordprocessingDocument.Open( fileDest, true );
         var body = doc.MainDocumentPart?.Document?.Body;
         if( body == null ) return "ERR:Format non valide";
-        // The template body is kept aside and emptied so one copy can be appended per data row.
-        var backup = body.Elements<DocumentFormat.OpenXml.OpenXmlElement>().ToList();
+        // The template body is kept aside and emptied so one copy can be appended per data row;
+        // the section properties, which must stay last and single, are put back once at the end.
+        var sectPr = body.GetFirstChild<SectionProperties>();
+        var backup = body.Elements<DocumentFormat.OpenXml.OpenXmlElement>().Where( e => e != sectPr ).ToList();
         body.RemoveAllChildren();
         foreach( var dr in drs )
         {
@@ -31,6 +33,7 @@ public static class WordExport
                     if( dr.Table.Columns.Contains( l ) ) text.Text = text.Text.Replace( "{" + l + "}", $"{dr[l]}" );
             }
         }
+        if( sectPr != null ) body.Append( sectPr );
 
         doc.MainDocumentPart?.Document?.Save();
         return fileDest;

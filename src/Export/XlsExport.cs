@@ -112,19 +112,9 @@ public static class XlsExport
             xpFonts.AddRange(fonts.Cast<Font>().Select(fo => $"{fo.FontName?.Val};{fo.FontSize?.Val};{fo.Color?.Rgb};{fo.Bold != null};{fo.Italic != null};{fo.Underline != null}"));
 
             List<string> xpNumberingFormat = [];
-            // The position in this list is used as NumberFormatId for new formats, so it must stay
-            // in step with numberingFormats.
+            // The position in this list is the position in numberingFormats, whose element gives
+            // the NumberFormatId, so it must stay in step with numberingFormats.
             foreach (NumberingFormat formatId in numberingFormats!.Cast<NumberingFormat>()) xpNumberingFormat.Add((string)formatId.FormatCode!);
-            if (xpNumberingFormat.Count == 0)
-            {
-                // An empty numbering list gets "General" with id 0 so that index 0 matches the
-                // built-in general format.
-                numberingFormats.Append(new NumberingFormat[]
-                {
-                    new() { NumberFormatId = 0, FormatCode = "General" }
-                });
-                xpNumberingFormat.Add("General");
-            }
 
             List<string> xpCellFormat = [];
             // Existing cell formats are keyed differently from those created below (which add wrap
@@ -171,7 +161,7 @@ public static class XlsExport
 
                         long indexFillHeader = fills.ChildElements.Count - 1;
 
-                        Font fontHeader = new(new FontName { Val = "Calibri" }, new FontSize { Val = 11 }, new Bold(), new Color() { Rgb = "FFFFFFFF" });  // Pour le texte
+                        Font fontHeader = new(new Bold(), new FontSize { Val = 11 }, new Color() { Rgb = "FFFFFFFF" }, new FontName { Val = "Calibri" });  // Pour le texte
                         fonts.Append(fontHeader);
                         xpFonts.Add("Calibri;11;FFFFFFFF;true;false;false");
 
@@ -193,7 +183,7 @@ public static class XlsExport
                         {
                             // Titles are HTML-encoded because the row is assembled as raw XML
                             // text.
-                            sbFile.Append($"<x:c r=\"{GetCellRef(colIndex, rowIndex)}\" s=\"{indexFormat}\" t=\"str\"><x:v>{WebUtility.HtmlEncode(pc.Title)}</x:v></x:c>");
+                            sbFile.Append($"<x:c r=\"{GetCellRef(colIndex, rowIndex)}\" s=\"{(withoutFormat ? 0 : indexFormat)}\" t=\"str\"><x:v>{WebUtility.HtmlEncode(pc.Title)}</x:v></x:c>");
                             // Columns past endColumn are dropped, both here and for data cells.
                             if (++colIndex > endColumn) break;
                         }
@@ -311,7 +301,7 @@ public static class XlsExport
 
                                 sbFile.Append($"<x:c r=\"{celRef}\" t=\"{dataType}\"");
 
-                                if (dataType == "b") value = value.ToLower();
+                                if (dataType == "b" && value != "") value = dr[field] is true ? "1" : "0";          // 1 ou 0, comme Excel l'écrit (LibreOffice lit "true" comme 0)
 
                                 PolyFont font = pc.Font(dr);
                                 HexBinaryValue backColorCel = pc.BackColor(dr)!;            // Format de la couleur de fond
@@ -328,8 +318,9 @@ public static class XlsExport
                                     format = XlsFormat(format);
 
                                     // valueFor holds the text as displayed, and is only used for
-                                    // the width estimate. The stored value stays raw.
+                                    // the width estimate. The stored value is written with a dot, whatever the culture.
                                     if (value != "") valueFor = Convert.ToDouble(value).ToString(format);                // Affichage avec les séparateurs de millier
+                                    if (value != "") value = Convert.ToDouble(value).ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 }
 
                                 // si on a une date
@@ -383,7 +374,7 @@ public static class XlsExport
                                         // stored value is rewritten below as ISO text for type
                                         // "d".
                                         valueFor = Convert.ToDateTime(value).ToString(format);
-                                        value = Convert.ToDateTime(value).ToString("yyyy-MM-ddTHH:mm:ssZ");              // Format pour l'interpretation de la valeur
+                                        value = Convert.ToDateTime(value).ToString("yyyy-MM-ddTHH:mm:ss.fff");              // Format pour l'interpretation de la valeur
                                     }
                                 }
 
@@ -428,11 +419,11 @@ public static class XlsExport
 
                                         if (addColorAt == -1)
                                         {
-                                            Font f = new(new FontName() { Val = font.Name }, new FontSize() { Val = font.Size });
-                                            if (foreColorCel != null) f.Append(new Color() { Rgb = foreColorCel });       // Couleur du font
-                                            if (font.Bold) f.Append(new Bold());
-                                            if (font.Italic) f.Append(new Italic());
-                                            if (font.Underline) f.Append(new Underline());
+                                            Font f = new() { FontName = new FontName() { Val = font.Name }, FontSize = new FontSize() { Val = font.Size } };
+                                            if (foreColorCel != null) f.Color = new Color() { Rgb = foreColorCel };       // Couleur du font
+                                            if (font.Bold) f.Bold = new Bold();
+                                            if (font.Italic) f.Italic = new Italic();
+                                            if (font.Underline) f.Underline = new Underline();
 
                                             fonts.Append(f);
                                             fontId = (uint)(fonts.ChildElements.Count - 1);
@@ -460,10 +451,9 @@ public static class XlsExport
 
                                             if (addFormatAt == -1)                         // Si on n'a pas déjà eu ce format on le rajoute aux styles
                                             {
-                                                // The new id is the current list count. With
-                                                // "General" alone at 0, the first added format gets
-                                                // id 1.
-                                                numberingFormatId = (uint)numberingFormats.ChildElements.Count;
+                                                // Custom ids start at 164, after the built-in
+                                                // formats.
+                                                numberingFormatId = Math.Max(163u, numberingFormats.Elements<NumberingFormat>().Max(n => n.NumberFormatId?.Value) ?? 0) + 1;
                                                 NumberingFormat numberingFormat = new()
                                                 {
                                                     NumberFormatId = numberingFormatId,
@@ -473,7 +463,7 @@ public static class XlsExport
 
                                                 xpNumberingFormat.Add(format);
                                             }
-                                            else numberingFormatId = (uint)addFormatAt;
+                                            else numberingFormatId = ((NumberingFormat)numberingFormats.ChildElements[addFormatAt]).NumberFormatId!;
                                         }
                                     }
                                     else if (rowCelOriOrNull != null && rowCelOriOrNull.StyleIndex != null) numberingFormatId = ((CellFormat)cellFormats.ChildElements[(int)rowCelOriOrNull.StyleIndex.Value])?.FormatId ?? 0;
@@ -579,14 +569,14 @@ public static class XlsExport
                     {
                         Columns newColumns = new();
                         // Each measured column gets 3 extra width units. A Columns element is
-                        // inserted first in the worksheet.
+                        // inserted just before the sheet data, where the schema wants it.
                         foreach (var (key, value) in maxColumnWith) newColumns.Append(new Column { Min = (UInt32)key, Max = (UInt32)key, Width = value + 3, BestFit = true });
-                        if (newColumns.ChildElements.Count > 0) ws.Worksheet.InsertAt(newColumns, 0);
+                        if (newColumns.ChildElements.Count > 0) ws.Worksheet.InsertBefore(newColumns, sheetData);
                     }
 
                     //
                     // 4) on insert les ligne restantes
-                    for (int i = startRow + dt.Rows.Count; i <= endRow; i++)
+                    for (int i = rowIndex; i <= endRow; i++)
                     {
                         rowOriOrNull = sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex != null && r.RowIndex == i);           // Recherche s'il exite un enregistrement dans la feuille
                         if (rowOriOrNull != null)
@@ -680,11 +670,13 @@ public static class XlsExport
         if (worksheet == null) return;
 
         PageMargins pageMargins = new() { Left = 0.7, Right = 0.7, Top = 0.75, Bottom = 0.75, Header = 0.3, Footer = 0.3 };
-        worksheet.Append(pageMargins);
+        if (worksheet.GetFirstChild<PageMargins>() is PageMargins oldMargins) worksheet.ReplaceChild(pageMargins, oldMargins);
+        else worksheet.Append(pageMargins);
 
         // FitToHeight 0 means any number of pages tall, while staying one page wide.
         PageSetup pageSetup = new() { Orientation = OrientationValues.Landscape, FitToWidth = 1, FitToHeight = 0, PaperSize = 9 };     // A4
-        worksheet.Append(pageSetup);
+        worksheet.GetFirstChild<PageSetup>()?.Remove();
+        worksheet.InsertAfter(pageSetup, pageMargins);
 
         Workbook? workbook = spreadsheetDocument.WorkbookPart.Workbook;
         if (workbook == null) return;
@@ -782,7 +774,7 @@ public static class XlsExport
     /// format, so that index 0 exists in each list.
     /// </summary>
     private static Stylesheet CreateStylesheet() => new(
-        new Fonts(new Font(new FontSize() { Val = 11 }, new Color { Rgb = "000000" }, new FontName { Val = "Calibri" })),
+        new Fonts(new Font(new FontSize() { Val = 11 }, new Color { Rgb = "FF000000" }, new FontName { Val = "Calibri" })),
         new Fills(new Fill(new PatternFill { PatternType = PatternValues.None}), new Fill(new PatternFill { PatternType = PatternValues.None })),
         new Borders(new Border()),
         new CellFormats(new CellFormat())

@@ -17,12 +17,12 @@ namespace PridaRen.Web
 				string files = "";
 				var ftpClient = GetNewFtpClient(ftp, user, password);
 				ftpClient.Connect();
-				foreach (FtpListItem item in ftpClient.GetListing(ftp.Substring(ftp.IndexOf('/') + 1) + "/"))
+				foreach (FtpListItem item in ftpClient.GetListing(ftp[(ftp.IndexOf('/') + 1)..(ftp.LastIndexOf('/') + 1)]))
 				{
 					// "*" matches every entry; otherwise the name suffix is compared
 					// case-insensitively.
 					if (item.Name.EndsWith(fileExtension, StringComparison.OrdinalIgnoreCase) || fileExtension == "*")
-						files += (ftp.Substring(0, ftp.LastIndexOf('/')) + "/" + item.Name.Substring(item.Name.LastIndexOf(' ') + 1) + "\r\n");
+						files += (ftp.Substring(0, ftp.LastIndexOf('/')) + "/" + item.Name + "\r\n");
 				}
 				ftpClient.Disconnect();
 				// Drops the trailing "\r\n"; empty string means nothing matched.
@@ -76,7 +76,7 @@ namespace PridaRen.Web
 				// Ouvrir le fichier à uploader
 				using var fileStream = File.OpenRead(filePath);
 				// Obtenir le chemin distant sur le serveur FTP
-				var remotePath = new Uri(ftpUrl).AbsolutePath;
+				var remotePath = Uri.UnescapeDataString(new Uri(ftpUrl).AbsolutePath);
 
 				// Uploader le fichier
 				var status = ftpClient.UploadStream(fileStream, remotePath, FtpRemoteExists.Overwrite, true);

@@ -164,7 +164,7 @@ namespace PridaRen.Web
 				using (var fileStream = File.OpenRead(filePath))
 				{
 					// Obtenir le chemin distant sur le serveur FTP
-					var remotePath = new Uri(ftpUrl).AbsolutePath;
+					var remotePath = Uri.UnescapeDataString(new Uri(ftpUrl).AbsolutePath);
 
 					// Uploader le fichier
 					ftpClient.UploadStream(fileStream, remotePath, FtpRemoteExists.Overwrite, true);

@@ -94,9 +94,7 @@ namespace PridaRen.Web
                             };
                             attachment.ContentDisposition = new ContentDisposition(ContentDisposition.Attachment);
                             attachment.ContentTransferEncoding = ContentEncoding.Base64;
-                            // The name is taken after the last backslash, so a path written with
-                            // '/' keeps its directories in the attachment name.
-                            attachment.FileName = att[(att.LastIndexOf('\\') + 1)..];
+                            attachment.FileName = Path.GetFileName(att);
                             // Each attachment wraps the previous body in a new multipart/mixed, so
                             // n attachments give n nested levels instead of one flat list.
                             message.Body = new Multipart("mixed") { message.Body, attachment };
