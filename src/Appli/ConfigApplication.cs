@@ -759,7 +759,7 @@ namespace PridaRen.Appli
                             {
                                 DataRow dr2 = dtf.Rows[0];
                                 if (!IsValidVatNumber($"{dr2["NO_TVA_SOCIETE"]}").Item1)
-                                    Updatedt(dt, $"{sbegin}{ntvasoc}{"Ð"}{dr2["NO_TVA_INTRA_SOCIETE"]}{sInfoEntreprise}");
+                                    Updatedt(dt, $"{sbegin}{ntvasoc}{"Ð"}{dr2["NO_TVA_SOCIETE"]}{sInfoEntreprise}");
                                 if (!IsValidVatNumber($"{dr2["NO_TVA_INTRA"]}").Item1)
                                     Updatedt(dt, $"{sbegin}{ntvatiers}{"Ð"}{dr2["NO_TVA_INTRA"]}{sInfoEntreprise}");
                                 if (!IsValidSiret($"{dr2["NO_SIRET_SOCIETE"]}"))
