@@ -53,6 +53,8 @@ public static class CompanyInfoProvider
 
 	// Client HTTP réutilisable (créé une seule fois pour éviter l'épuisement de sockets)
 	private static readonly HttpClient s_httpClient = new HttpClient();
+	// Adresse de l'API Sirene, réglable (les essais la pointent sur 127.0.0.1)
+	public static string SireneUrl = "https://entreprise.data.gouv.fr/api/sirene/v3";
 
     /// <summary>
     /// Retrieves detailed company information from the public French Sirene API using the VAT number.
@@ -70,7 +72,7 @@ public static class CompanyInfoProvider
 		if (siren == null)
 			return null;
 
-		var url = $"https://entreprise.data.gouv.fr/api/sirene/v3/unites_legales/{siren}";
+		var url = $"{SireneUrl}/unites_legales/{siren}";
 
 		try
 		{

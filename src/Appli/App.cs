@@ -220,6 +220,8 @@ namespace PridaRen.Appli {
 			}
 		}
 
+		// Serveur de téléchargement (données, bases, services, API, TeamViewer), réglable
+		public static string DownloadUrl = "https://downloads.example";
 		public static async void DownloadXmlDataForSequoia() {
 			//Sauf pour les SQPX
 			if (Pold.Database == "SQPX_BASE") {
@@ -230,7 +232,7 @@ namespace PridaRen.Appli {
 			string filename = GetTmpFile("UpdateDataForSequoia.xml");
 			if (File.Exists(filename)) File.Delete(filename);
 			try {
-				await PridaRen.Web.Http.DownloadFile($"https://downloads.example/Sequoia_Datas/UpdateDataForSequoia_{General.Version.Replace(".", "_")}.xml", filename, "Téléchargmeent Données Update Séquoia", false);
+				await PridaRen.Web.Http.DownloadFile($"{DownloadUrl}/Sequoia_Datas/UpdateDataForSequoia_{General.Version.Replace(".", "_")}.xml", filename, "Téléchargmeent Données Update Séquoia", false);
 				if (!File.Exists(filename)) return;
 				//Variable connexion à config pour ne pas relancer à chaque ouverture de base de données
 				Pold.SetParameter("DownloadXmlDataForSequoia", General.Version);
@@ -400,7 +402,7 @@ namespace PridaRen.Appli {
 				delFile = true;
 				restoreFileName = DiretoryInstall + "\\Bases\\SQPX.bak";
 				//RESTAURATION ONLINE
-				await PridaRen.Web.Http.DownloadFile("https://downloads.example/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données");
+				await PridaRen.Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données");
 			}
 			string restorePath = DiretoryInstall + "\\Bases\\" + dataBase + ".";
 			pold.ExecuteQuery(@$"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' WITH  FILE = 1,  MOVE N'SEQUOIA_PX' TO N'{restorePath.Replace("'", "''")}mdf', MOVE N'SEQUOIA_PX_log' TO N'{restorePath.Replace("'", "''")}ldf', REPLACE, NOUNLOAD",
@@ -475,7 +477,7 @@ namespace PridaRen.Appli {
 					//Téléchargement du fichier
 					string zipFile = dirApi + "\\LANDEVIKServices.zip";
 					if (File.Exists(zipFile)) File.Delete(zipFile);
-					await PridaRen.Web.Http.DownloadFile("https://downloads.example/LANDEVIK//LANDEVIKServices.zip", zipFile, "Chargement fichier service");
+					await PridaRen.Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//LANDEVIKServices.zip", zipFile, "Chargement fichier service");
 					if (!File.Exists(zipFile)) { ShowMsg("Le fichier LANDEVIKServices.exe n'a pas été téléchargé.", TypeMessage.Alert); return; }
 					try {
 						ZipFile.ExtractToDirectory(zipFile, dirApi, true);
@@ -549,7 +551,7 @@ namespace PridaRen.Appli {
 				foreach (var item in Directory.GetDirectories(DirAPI)) { Directory.Delete(item, true); }
 
 				filename = DirAPI + "\\api.zip";
-				await PridaRen.Web.Http.DownloadFile("https://downloads.example/LANDEVIK//LANDEVIKApi.zip", filename, "Téléchargement API");
+				await PridaRen.Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//LANDEVIKApi.zip", filename, "Téléchargement API");
 				ZipFile.ExtractToDirectory(filename, DirAPI, true);
 				File.Delete(filename);
 
@@ -657,7 +659,7 @@ namespace PridaRen.Appli {
 			catch { }
 
 			try {
-				const string source = @"https://downloads.example/CRRuntime/TV.exe";
+				string source = DownloadUrl + "/CRRuntime/TV.exe";
 				string dest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sequoia");
 				TestDirectory(dest);
 				dest += "\\Tv.Exe";
@@ -879,13 +881,13 @@ namespace PridaRen.Appli {
 
 				using var client = new HttpClient();
 				using var content = new StringContent(soapBody, Encoding.UTF8, "text/xml");
-				var resp = await client.PostAsync("https://ec.europa.eu/taxation_customs/vies/services/checkVatService", content).ConfigureAwait(false);
+				var resp = await client.PostAsync(CompanyInfoProvider.ViesUrl + "/services/checkVatService", content).ConfigureAwait(false);
 				resp.EnsureSuccessStatusCode();
 				var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-				if (body.Contains("<valid>true", StringComparison.InvariantCultureIgnoreCase))
+				if (body.Contains("valid>true<", StringComparison.InvariantCultureIgnoreCase))
 					return (true, true, cc, normalized);
-				if (body.Contains("<valid>false", StringComparison.InvariantCultureIgnoreCase))
+				if (body.Contains("valid>false<", StringComparison.InvariantCultureIgnoreCase))
 					return (true, false, cc, normalized);
 
 				return (true, null, cc, normalized);

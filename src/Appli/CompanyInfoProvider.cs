@@ -17,6 +17,9 @@ public static partial class CompanyInfoProvider
     /// use its default timeout, not a per-call one.
     /// </summary>
     private static readonly HttpClient s_httpClient = new HttpClient();
+    /// <summary>Adresses de VIES (REST et SOAP) et de l'API Sirene : réglables (les essais les pointent sur 127.0.0.1).</summary>
+    public static string ViesUrl = "https://ec.europa.eu/taxation_customs/vies";
+    public static string SireneUrl = "https://entreprise.data.gouv.fr/api/sirene/v3";
 
     #region VAT Validation
 
@@ -33,7 +36,7 @@ public static partial class CompanyInfoProvider
             var countryCode = cleanVAT[..2];
             var sirenPart = cleanVAT[2..];
 
-            var url = $"https://ec.europa.eu/taxation_customs/vies/rest-api/ms/{countryCode}/vat/{sirenPart}";
+            var url = $"{ViesUrl}/rest-api/ms/{countryCode}/vat/{sirenPart}";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
@@ -45,9 +48,9 @@ public static partial class CompanyInfoProvider
             using var jsonDoc = JsonDocument.Parse(content);
             var root = jsonDoc.RootElement;
 
-            // GetBoolean throws if "valid" is not a JSON boolean, which the catch below turns into
+            // GetBoolean throws if "isValid" is not a JSON boolean, which the catch below turns into
             // null.
-            if (!root.TryGetProperty("valid", out var validProp) || !validProp.GetBoolean())
+            if (!root.TryGetProperty("isValid", out var validProp) || !validProp.GetBoolean())
                 return null;
 
             string? name = root.TryGetProperty("name", out var nameProp) ? nameProp.GetString() : null;
@@ -90,7 +93,7 @@ public static partial class CompanyInfoProvider
             var countryCode = cleanVAT[..2];
             var sirenPart = cleanVAT[2..];
 
-            var soapUrl = "https://ec.europa.eu/taxation_customs/vies/services/checkVatService";
+            var soapUrl = ViesUrl + "/services/checkVatService";
 
             string soap = $@"<?xml version=""1.0"" encoding=""UTF-8""?>
 <soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" 
@@ -197,7 +200,7 @@ public static partial class CompanyInfoProvider
         if (siren == null)
             return null;
 
-        var url = $"https://entreprise.data.gouv.fr/api/sirene/v3/unites_legales/{siren}";
+        var url = $"{SireneUrl}/unites_legales/{siren}";
 
         try
         {
@@ -251,7 +254,7 @@ public static partial class CompanyInfoProvider
             </soapenv:Body>
         </soapenv:Envelope>";
 
-            var url = "https://ec.europa.eu/taxation_customs/vies/services/checkVatService";
+            var url = ViesUrl + "/services/checkVatService";
 
             // This call uses its own client with a 10-second limit rather than the shared one.
             using var client = new HttpClient();

@@ -155,17 +155,19 @@ namespace PridaRen.Appli
         }
 
 
+        // Serveur de téléchargement (données, bases, services, API), réglable
+        public static string DownloadUrl = "https://updates.example";
         public static async void DownloadXmlDataForSequoia()
         {
             if (General.Pold.Database == "SQPX_BASE" && (General.Pold.Server == @"dbserver.example\SQL2022" || General.Pold.Server == @"192.168.10.50\SQL2022"))
                 return;
             if (General.Pold.GetParameter("DownloadXmlDataForSequoia", "") == General.Version)
                 return;
-            string filename = @".\Temp\UpdateDataForSequoia.xml";
+            string filename = General.GetTmpFile("UpdateDataForSequoia.xml");
             if (File.Exists(filename)) File.Delete(filename);
             try
             {
-                await Web.Http.DownloadFile("https://updates.example/Sequoia_Datas/UpdateDataForSequoia_" + General.Version.Replace(".", "_") + ".xml",
+                await Web.Http.DownloadFile(DownloadUrl + "/Sequoia_Datas/UpdateDataForSequoia_" + General.Version.Replace(".", "_") + ".xml",
                     filename, "Téléchargmeent Données Update Séquoia", false);
                 if (File.Exists(filename))
                     General.Pold.SetParameter("DownloadXmlDataForSequoia", General.Version);
@@ -348,7 +350,7 @@ namespace PridaRen.Appli
             {
                 bDelFile = true;
                 restoreFileName = DiretoryInstall + @"\Bases\SQPX.bak";
-                await PridaRen.Web.Http.DownloadFile("https://updates.example/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données", true);
+                await PridaRen.Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données", true);
             }
             string fileDb = DiretoryInstall + @"\Bases\" + dataBase + ".";
             pold.ExecuteQuery(@$"RESTORE DATABASE [{dataBase?.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName?.Replace("'", "''")}' WITH  FILE = 1,  " +
@@ -422,7 +424,7 @@ namespace PridaRen.Appli
                     if (File.Exists(zipFile))
                         File.Delete(zipFile);
 
-                    await Web.Http.DownloadFile("https://updates.example/LANDEVIK//LANDEVIKServices.zip", zipFile, "Chargement fichier service", true);
+                    await Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//LANDEVIKServices.zip", zipFile, "Chargement fichier service", true);
                     if (!File.Exists(zipFile))
                     {
                         General.MessageView("Le fichier LANDEVIKServices.exe n'a pas été téléchargé.", "InstallService", type: General.TypeMessage.Alert);
@@ -508,7 +510,7 @@ namespace PridaRen.Appli
                 foreach (string dir in Directory.GetDirectories(DirAPI)) Directory.Delete(dir, true);
 
                 dest = DirAPI + "\\api.zip";
-                await Web.Http.DownloadFile("https://updates.example/LANDEVIK//LANDEVIKApi.zip", dest, "Téléchargement API", true);
+                await Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//LANDEVIKApi.zip", dest, "Téléchargement API", true);
                 System.IO.Compression.ZipFile.ExtractToDirectory(dest, DirAPI, true);
                 File.Delete(dest);
                 General.MessageView("Démarrage du site ...");
@@ -875,14 +877,14 @@ namespace PridaRen.Appli
                 using var client = new HttpClient();
                 using var content = new StringContent(soap, Encoding.UTF8, "text/xml");
                 // Endpoint VIES pour checkVat
-                var resp = await client.PostAsync("https://ec.europa.eu/taxation_customs/vies/services/checkVatService", content).ConfigureAwait(false);
+                var resp = await client.PostAsync(CompanyInfoProvider.ViesUrl + "/services/checkVatService", content).ConfigureAwait(false);
                 resp.EnsureSuccessStatusCode();
                 string respStr = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                // Recherche l'élément <valid> true/false dans la réponse SOAP
-                if (respStr.Contains("<valid>true", StringComparison.InvariantCultureIgnoreCase))
+                // Recherche l'élément valid (préfixé ou non) true/false dans la réponse SOAP
+                if (respStr.Contains("valid>true<", StringComparison.InvariantCultureIgnoreCase))
                     return (true, true, syntaxCheck.CountryCode, syntaxCheck.Normalized);
-                if (respStr.Contains("<valid>false", StringComparison.InvariantCultureIgnoreCase))
+                if (respStr.Contains("valid>false<", StringComparison.InvariantCultureIgnoreCase))
                     return (true, false, syntaxCheck.CountryCode, syntaxCheck.Normalized);
 
                 // Si on n'a pas trouvé la balise valid mais la requête est réussie, renvoyer null (inconnu)

@@ -29,6 +29,8 @@ public class MistralService
 {
     private readonly HttpClient _httpClient;
     private readonly string _apiKey;
+    // Adresse du service de chat, réglable (les essais la pointent sur 127.0.0.1)
+    public static string BaseUrl = "https://api.mistral.ai/v1/";
 
     public MistralService( HttpClient httpClient, string apiKey )
     {
@@ -37,7 +39,7 @@ public class MistralService
 
         // The client is configured here, so one HttpClient should not be passed to two instances,
         // or the header is added twice.
-        _httpClient.BaseAddress = new Uri( "https://api.mistral.ai/v1/" );
+        _httpClient.BaseAddress = new Uri( BaseUrl );
         _httpClient.DefaultRequestHeaders.Add( "Authorization", "Bearer " + _apiKey );
     }
 
