@@ -180,7 +180,7 @@ namespace PridaRen
                 {
                     object v = dr[name];
                     if (v == DBNull.Value)
-                        value = notNullValue ? "" : "NULL";
+                        value = notNullValue ? "" : "ȝNULLȝ";
                     else if (format != "" && v is IFormattable f)
                         value = f.ToString(format, Fr);
                     else
@@ -203,7 +203,7 @@ namespace PridaRen
                     continue;
                 if (doublecot)
                     value = value.Replace("'", "''");
-                filled |= value != "";
+                filled |= value != "" && value != "ȝNULLȝ";
                 text = text.Replace(ct1 + acc + ct2, value);
             }
             return text;

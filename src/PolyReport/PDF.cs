@@ -155,9 +155,10 @@ public static class PDF
                         lastdoc.RemovePage(1);
                     }
                     // When insertAt reaches the page count, nothing is left after the insertion
-                    // point, and that empty copy is not merged.
+                    // point, and that empty copy is neither written nor merged.
                     afterempty = lastdoc.GetNumberOfPages() == 0;
-                    lastdoc.Close();
+                    if (!afterempty)
+                        lastdoc.Close();
                     // pareil attention pour fusionner on peut pas avoir de fichier ouvert (le cas du this pdf) donc on a copier le pdf avant dans tmpfileafter
                 }
                 else

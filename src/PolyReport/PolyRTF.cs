@@ -60,8 +60,8 @@ namespace PridaRen.PolyReport
                     continue;
                 }
                 
-                // Picture data is left out of the plain text.
-                if (elt.Config.StartsWith(@"\pict"))
+                // Picture data and link targets are left out of the plain text.
+                if (elt.Config.StartsWith(@"\pict") || elt.Config == "hyperlink")
                     continue;
 
                 s.Append(elt.Text);
@@ -278,9 +278,9 @@ namespace PridaRen.PolyReport
                 if (o.Text.StartsWith("HYPERLINK "))
                 {
                     o.Config = "hyperlink";
-                    // Removes the 10-character "HYPERLINK " prefix and the final character of the
-                    // text.
-                    o.Text = o.Text[10..(o.Text.Length - 1)];
+                    // Removes the 10-character "HYPERLINK " prefix with the opening quote, and the
+                    // closing quote.
+                    o.Text = o.Text[11..(o.Text.Length - 1)];
                 }
 
                 o.Text = GetvalidRTfLine(o.Text.Replace(RtfSepSpecialCar, "ж"));

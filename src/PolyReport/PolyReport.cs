@@ -64,13 +64,13 @@ namespace PridaRen.PolyReport
             Pold.Warning += Pold_Warning;
             if ((filename ?? "") == "")
                 filename = General.GetTmpFile($"{Guid.NewGuid()}.pdf");
-            if (!filename.Contains('\\'))
+            if (Path.GetFileName(filename) == filename)
                 filename = General.GetTmpFile(filename);
             if (!filename.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
                 filename += ".pdf";
-            General.TestDirectory(filename[..filename.LastIndexOf('\\')]);
+            General.TestDirectory(Path.GetDirectoryName(filename)!);
             Filename = filename;
-            General.TestDirectory("..\\Temp");
+            General.TestDirectory(Path.Combine("..", "Temp"));
             try
             {
                 this.PDF = global::PridaRen.PolyReport.PDF.GetNewPDF(filename, false, "Nouveau Document", "Velbetor Informatique", "", "", "");
@@ -79,10 +79,7 @@ namespace PridaRen.PolyReport
             catch (Exception ex)
             {
                 General.ShowMsg(ex.Message, General.TypeMessage.Normal);
-                if (Filename.LastIndexOf('\\') > 0)
-                    Filename = General.GetTmpFile(Filename[(Filename.Replace(".pdf", "", StringComparison.CurrentCultureIgnoreCase).LastIndexOf('\\') + 1)..] + ".pdf");
-                else
-                    Filename = General.GetTmpFile(Filename + ".pdf");
+                Filename = General.GetTmpFile(Path.GetFileName(Filename));
                 if (!General.IsValidFileName(Filename))
                     Filename = General.GetTmpFile($"{Guid.NewGuid()}.pdf");
                 this.PDF = new PdfDocument(new PdfWriter(Filename));
@@ -181,9 +178,9 @@ namespace PridaRen.PolyReport
                     {
                         if (mergeFile.Contains('*'))
                         {
-                            var f = mergeFile[..mergeFile.LastIndexOf('\\')];
+                            var f = Path.GetDirectoryName(mergeFile) ?? "";
                             if (Directory.Exists(f))
-                                foreach (var fic in Directory.GetFiles(f, mergeFile[(mergeFile.LastIndexOf('\\') + 1)..]))
+                                foreach (var fic in Directory.GetFiles(f, Path.GetFileName(mergeFile)))
                                     mergeFiles.Add(fic);
                         }
                         else if (File.Exists(mergeFile))
@@ -269,7 +266,7 @@ namespace PridaRen.PolyReport
                 if (Pinf.Count <= (pageNumber - 1)  || Pinf.Count == 0 || Pinf[pageNumber - 1].Scp > 0 || Pinf[pageNumber - 1].oddPage)
                     return false;
             }
-            if (!Pinf[PageNumber - 1].IsEmpty)
+            if (!Pinf[pageNumber - 1].IsEmpty)
                 return false;
             if (!Infos.Any(o => o.Page == pageNumber && !o.Type.StartsWith('z') && !o.RepeatGroupOnEachPage))
             {
@@ -612,7 +609,7 @@ namespace PridaRen.PolyReport
                 if (pr.DrPrint.Table.Columns.Contains("LANGUE"))
                 {
                     var leng = $"{pr.DrPrint["LANGUE"]}";
-                    if (leng != "" || leng != "française" || leng != "français")
+                    if (leng != "" && leng != "française" && leng != "français")
                         t = General.GetTraduction(t, leng);
                 }
                 var arrt = t.Split("\n");
@@ -772,15 +769,18 @@ namespace PridaRen.PolyReport
                         }
                         continue;
                     }
-                    if (paraRTF != null)
+                    if (paraRTF != null && e.Config == "par")
                     {
                         rtfAddIndent = Math.Max(rtfAddIndent, 0);
                         rhp = GetHeight(paraRTF, w - rtfAddIndent - borderLeft - borderRight);
                         AddInfo("p", elt, paraRTF, x + rtfAddIndent + borderLeft, y + borderTop, w - rtfAddIndent - borderLeft - borderRight, rhp, plan, rotation, "", hasPageInfo);
                         y += rhp + 2f;
                     }
-                    paraRTF = GetNewParagraph(null, w, pd);
-                    rtfAddIndent = 0;
+                    if (paraRTF == null || e.Config == "par")
+                    {
+                        paraRTF = GetNewParagraph(null, w, pd);
+                        rtfAddIndent = 0;
+                    }
                     if (font.Count > 0 && e.IsPard)
                         font[^1].Align = TextAlignment.LEFT;
                     string[] carRtf = e.Config.Split("\\");
@@ -830,11 +830,13 @@ namespace PridaRen.PolyReport
                     {
                         hasPageInfo = hasPageInfo | e.Text.Contains("{pagenumber}", StringComparison.InvariantCultureIgnoreCase) || e.Text.Contains("{totalpagecount}", StringComparison.InvariantCultureIgnoreCase);
                         if (hyper != "")
+                        {
                             paraRTF?.Add(new Link(GetValidText(e.Text), PdfAction.CreateURI(hyper)));
+                            hyper = "";
+                        }
                         else
                         {
                             var text = new Text(GetValidText(e.Text));
-                            hyper = "";
                             text.SetFontColor(new DeviceRgb(int.Parse(font[^1].Color[0]), int.Parse(font[^1].Color[1]), int.Parse(font[^1].Color[2])));
                             if (font[^1].BackColor[0] != "0" || font[^1].BackColor[1] != "0" || font[^1].BackColor[2] != "0")
                                 text.SetBackgroundColor(new DeviceRgb(int.Parse(font[^1].BackColor[0]), int.Parse(font[^1].BackColor[1]), int.Parse(font[^1].BackColor[2])));
@@ -977,13 +979,13 @@ namespace PridaRen.PolyReport
                 {
                     bool first = true;
                     int numberPage;
-                    if (fname.Contains('\\'))
+                    if (fname.Contains(Path.DirectorySeparatorChar))
                     {
-                        var f = fname[..fname.LastIndexOf('\\')];
+                        var f = Path.GetDirectoryName(fname) ?? "";
                         var infileexist = File.Exists(fname);
                         if (Directory.Exists(f))
                         {
-                            foreach (var fic in Directory.GetFiles(f, fname[(fname.LastIndexOf('\\') + 1)..]))
+                            foreach (var fic in Directory.GetFiles(f, Path.GetFileName(fname)))
                             {
                                 if (fic.EndsWith("pdf", StringComparison.CurrentCultureIgnoreCase))
                                 {
@@ -1051,7 +1053,7 @@ namespace PridaRen.PolyReport
         {
             if (b != null)
             {
-                if (elt.GetAttribute("backColor") != "")
+                if (elt.GetAttribute("backcolor") != "")
                     SetTransparentImage(b);
                 PdfImageXObject? img = null;
                 foreach (PolyReportImage r1 in ImgDatas)
@@ -1080,7 +1082,7 @@ namespace PridaRen.PolyReport
                     h = ih;
                 }
                 AddInfo("i", elt, img, x, y, fix ? w : img.GetWidth(), fix ? h : img.GetHeight(), plan, rotation);
-                if (elt.GetAttribute("border_left") != "" || elt.GetAttribute("border-top") != "" || elt.GetAttribute("border_right") != "" || elt.GetAttribute("border-bottom") != "")
+                if (elt.GetAttribute("border-left") != "" || elt.GetAttribute("border-top") != "" || elt.GetAttribute("border-right") != "" || elt.GetAttribute("border-bottom") != "")
                     AddInfo("r", elt, img, x, y, w, h, plan, rotation);
                 return h;
             }
@@ -1142,13 +1144,13 @@ namespace PridaRen.PolyReport
 
         private float CalcDrawing(XmlElement elt, UnitReport pr, float xd, float yd, float wd, float hd)
         {
-            PolyReportVar.BottomOrigin = true;
             var sqlCmd = ReplaceAccReport(elt.InnerXml, "", elt, pr, true, true, true);
             if (sqlCmd == null)
                 return 0;
             var dt = Pold.GetDataQuery(sqlCmd);
             if (dt == null)
                 return 0;
+            PolyReportVar.BottomOrigin = true;
             CalcDrawingObjects = true;
             bool hasPlan = dt.Columns.Contains("PLAN");
             bool hasBG = dt.Columns.Contains("BORDURE_GAUCHE");
@@ -1644,7 +1646,7 @@ namespace PridaRen.PolyReport
             }
             foreach (Info? r in Infos.Where(o => o.HasPageInfo == true))
             {
-                foreach (iText.Layout.Element.Text tx in ((Paragraph)r.Obj).GetChildren())
+                foreach (iText.Layout.Element.Text tx in ((Paragraph)r.Obj).GetChildren().OfType<iText.Layout.Element.Text>())
                 {
                     try
                     {
@@ -2379,7 +2381,7 @@ namespace PridaRen.PolyReport
             }
             catch
             { }
-            return res ?? Fonts[DefaultFont ?? ""];
+            return res ?? Fonts[DefaultFont.ToLower()];
         }
 
         private float GetMagicSizeFont(string text, float width, float height, float minFonSize, float maxFontSize,

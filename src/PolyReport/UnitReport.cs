@@ -103,13 +103,13 @@ internal class UnitReport
         Datas = pold.GetDataQuery(sql, "", true, false, false, null, 30_000, false, false) ?? new DataTable();
         if (Parent == null)
         {
-            Elt = (XmlElement)XmlDoc.SelectSingleNode(
+            var ps = (XmlElement)XmlDoc.SelectSingleNode(
                   "polyreport/params/printersetting/page");
-            if (Elt != null)
+            if (ps != null)
             {
-                prs.Width = General.GetFloatAtt(Elt, "width") * 2.8346457f;
+                prs.Width = General.GetFloatAtt(ps, "width") * 2.8346457f;
                 Width = prs.Width;
-                prs.Height = General.GetFloatAtt(Elt, "height") * 2.8346457f;
+                prs.Height = General.GetFloatAtt(ps, "height") * 2.8346457f;
                 prs.PDF.SetDefaultPageSize(new iText.Kernel.Geom.PageSize(prs.Width, prs.Height));
             }
             else
@@ -119,14 +119,14 @@ internal class UnitReport
                 prs.Height = 841.8898f;
                 prs.PDF.SetDefaultPageSize(iText.Kernel.Geom.PageSize.A4);
             }
-            Elt = (XmlElement)XmlDoc.SelectSingleNode(
+            ps = (XmlElement)XmlDoc.SelectSingleNode(
                 "polyreport/params/printersetting/marge");
-            if (Elt != null)
+            if (ps != null)
             {
-                prs.Doc.SetLeftMargin(General.GetFloatAtt(Elt, "left") * 2.8346457f);
-                prs.Doc.SetTopMargin(General.GetFloatAtt(Elt, "top") * 2.8346457f);
-                prs.Doc.SetRightMargin(General.GetFloatAtt(Elt, "right") * 2.8346457f);
-                prs.Doc.SetBottomMargin(General.GetFloatAtt(Elt, "bottom") * 2.8346457f);
+                prs.Doc.SetLeftMargin(General.GetFloatAtt(ps, "left") * 2.8346457f);
+                prs.Doc.SetTopMargin(General.GetFloatAtt(ps, "top") * 2.8346457f);
+                prs.Doc.SetRightMargin(General.GetFloatAtt(ps, "right") * 2.8346457f);
+                prs.Doc.SetBottomMargin(General.GetFloatAtt(ps, "bottom") * 2.8346457f);
             }
         }
 

@@ -52,7 +52,8 @@ namespace iText.IO.Image
         {
             using var img = SixLabors.ImageSharp.Image.Load<Rgba32>(bytes);
             using var ms = new MemoryStream();
-            img.SaveAsPng(ms);
+            // 8-bit RGBA whatever the source was (the encoder would keep e.g. 1-bit grey, which PDFsharp cannot read)
+            img.SaveAsPng(ms, new SixLabors.ImageSharp.Formats.Png.PngEncoder { ColorType = SixLabors.ImageSharp.Formats.Png.PngColorType.RgbWithAlpha, BitDepth = SixLabors.ImageSharp.Formats.Png.PngBitDepth.Bit8 });
             return ms.ToArray();
         }
     }

@@ -23,7 +23,7 @@ public class GeneralTests
         Assert.Equal("A1 Clou d''acier 12.5 1", General.ReplaceAcc(rows, "{ARTICLE} {DESIGNATION} {PRIX} {ACTIF}"));
         Assert.Equal("Clou d'acier / Dupont", General.ReplaceAcc(rows, "{DESIGNATION} / {TIERS.DESIGNATION}", false));
         Assert.Equal("04/03/2025 12,50", General.ReplaceAcc(rows, "{DATE;dd/MM/yyyy} {PRIX;0.00}"));
-        Assert.Equal("x=NULL", General.ReplaceAcc(rows, "x={VIDE}", true, "{", "}", false));
+        Assert.Equal("x=ȝNULLȝ", General.ReplaceAcc(rows, "x={VIDE}", true, "{", "}", false));
     }
 
     [Fact]
