@@ -107,7 +107,7 @@ namespace PridaRen
             Server = cnx.DataSource.ToUpper();
             Database = cnx.Database.ToUpper();
             cnx.Close();
-            WinCnx = ConnectionString.Contains("integratedsecurity=sspi") | ConnectionString.Contains("trusted_connection=true;");
+            WinCnx = new SqlConnectionStringBuilder(ConnectionString).IntegratedSecurity;
             SetUserAndGroup(30000);
             if (Database.StartsWith("SQPX_"))
                 TestKey();
@@ -229,6 +229,7 @@ namespace PridaRen
                                         + $"' WHERE ID = '{dr["ID"]}'");
                                     dr["TYPE"] = "Corbeille";
                                     dr["REF_INTERNE"] = $"_{dr["REF_INTERNE"]}";
+                                    dr.AcceptChanges();
                                     OnWarning("Votre document a été mis dans la corbeille, menu Historique.", "", false);
                                     return SaveResponse.Ok;
                                 }
@@ -760,7 +761,7 @@ namespace PridaRen
                 {
                     dc.ReadOnly = false;
                     lcField = lcField[9..];
-                    FillPolyDataCumul(dt, lcField[(lcField.StartsWith("cumul_") ? 6 : 7)..], lcField, !lcField.StartsWith("cumul_"));
+                    FillPolyDataCumul(dt, lcField[(lcField.StartsWith("cumul_") ? 6 : 7)..], dc.ColumnName, !lcField.StartsWith("cumul_"));
                     dc.ReadOnly = true;
                 }
             }
@@ -776,12 +777,12 @@ namespace PridaRen
             {
                 try
                 {
-                    decimal cumul = (decimal)(dt.Rows[0][field] ?? 0);
+                    decimal cumul = Convert.ToDecimal(General.Isnull(dt.Rows[0][field], 0));
                     if (zOrder)
                     {
                         for (int row = dt.Rows.Count - 1; row >= 0; row--)
                         {
-                            cumul += (decimal)(dt.Rows[row][originField, DataRowVersion.Original] ?? 0);
+                            cumul += Convert.ToDecimal(General.Isnull(dt.Rows[row][originField, DataRowVersion.Original], 0));
                             dt.Rows[row][field] = cumul;
                         }
                     }
@@ -789,7 +790,7 @@ namespace PridaRen
                     {
                         for (int row = 0; row < dt.Rows.Count; row++)
                         {
-                            cumul += (decimal)(dt.Rows[row][originField, DataRowVersion.Original] ?? 0);
+                            cumul += Convert.ToDecimal(General.Isnull(dt.Rows[row][originField, DataRowVersion.Original], 0));
                             dt.Rows[row][field] = cumul;
                         }
                     }
@@ -1138,8 +1139,10 @@ namespace PridaRen
         //---------------------------------------------------
         public string GetContentObject(string name)
         {
-            return (string?)GetDataScalar(@"SELECT c.text FROM sysobjects o INNER JOIN syscomments c on o.id = c.id WHERE o.name = '" 
-                + name.Replace("'", "''") + @"' ORDER BY colid")  ?? "";
+            // le texte d'un objet long est en plusieurs lignes de syscomments
+            DataTable? dt = GetDataQuery(@"SELECT c.text FROM sysobjects o INNER JOIN syscomments c on o.id = c.id WHERE o.name = '" 
+                + name.Replace("'", "''") + @"' ORDER BY colid");
+            return string.Concat(dt?.Rows.Cast<DataRow>().Select(dr => $"{dr[0]}") ?? []);
         }
 
         //---------------------------------------------------

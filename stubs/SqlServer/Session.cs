@@ -368,8 +368,10 @@ public sealed partial class Session : IDisposable
         if (forXml != null)
         {
             string xml = ForXml.Build(cols, rows, forXml);
+            // As SQL Server: without TYPE, the XML comes in rows of at most 2033 characters
+            int chunk = forXml.Options.Any(o => o.OptionKind == XmlForClauseOptions.Type) ? Math.Max(xml.Length, 1) : 2033;
             SendResult(new List<OutCol> { new() { Name = "XML_F52E2B61-18A1-11d1-B105-00805F49916B", Type = SqlType.NVarCharMax } },
-                xml.Length == 0 ? new List<object[]>() : new List<object[]> { new object[] { xml } }, w, inProc);
+                xml.Chunk(chunk).Select(c => new object[] { new string(c) }).ToList(), w, inProc);
             return;
         }
         SendResult(cols, rows, w, inProc);
