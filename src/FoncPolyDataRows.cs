@@ -58,7 +58,8 @@ namespace PridaRen
         /// <summary>
         /// Re-queries this set, refreshes every child except the one that made the call, then
         /// refreshes the parent. Passing ExceptChild stops the parent from calling back down into
-        /// the child that is already refreshing.
+        /// the child that is already refreshing; a child refreshed by its parent gets itself as
+        /// ExceptChild and does not call the parent back.
         /// </summary>
         public void RefreshDatarow(DataRow? dr, PolyDataRows? ExceptChild = null)
         {
@@ -76,9 +77,8 @@ namespace PridaRen
                             string[] links = link.Split('¶');
                             try
                             {
-                                // Assumes Where is either empty or begins with WHERE; an empty
-                                // Where produces " AND ..." straight after the alias R.
-                                w += $" AND {links[1]} = '{Parent.CurrentDr[links[0]].ToString()?.Replace("'", "''")}'";
+                                // Where is either empty or begins with WHERE
+                                w += $" {(w == "" ? "WHERE" : "AND")} {links[1]} = '{Parent.CurrentDr[links[0]].ToString()?.Replace("'", "''")}'";
                             }
                             catch (Exception ex)
                             {
@@ -89,15 +89,15 @@ namespace PridaRen
                 }
 
                 if (dr != null)
-                    w += (w != "" ? " AND " : "") + General.Pold.GetPrimaryWhere(dr);
+                    w += (w != "" ? " AND " : "") + General.Pold.GetPrimaryWhere(dr, w != "");
 
-                Dt = General.Pold.GetDataQuery($"SELECT * FROM ({SQL}) R {w} {orderBy}", "", true, false, false, Dt, 30000, false, false);
+                Dt = General.Pold.GetDataQuery($"SELECT * FROM ({SQL}) R {w} {orderBy}", DtMain.TableName, true, false, false, Dt, 30000, false, false);
                 foreach (var c in Childs.Where(o => !ReferenceEquals(o, ExceptChild)))
                 {
                     c.Dt?.Clear();
-                    c.RefreshDatarow(null);
+                    c.RefreshDatarow(null, c);
                 }
-                Parent?.RefreshDatarow(Parent.CurrentDr, this);
+                if (!ReferenceEquals(ExceptChild, this)) Parent?.RefreshDatarow(Parent.CurrentDr, this);
             }
         }
 

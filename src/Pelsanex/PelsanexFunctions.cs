@@ -544,7 +544,7 @@ namespace PridaRen.Pelsanex
 			{
 				int count = selectedDatarows.Count;
 				selectedDatarows = selectedDatarows.Where(dr => !IsTrue($"{dr["__SOLDE"]}")).ToList();
-				soldeDontRemove = count > selectedDatarows.Count;
+				soldeDontRemove |= count > selectedDatarows.Count;
 			}
 
 			if (maxDelete > 0) selectedDatarows = selectedDatarows.Take(maxDelete).ToList();
@@ -1064,7 +1064,7 @@ namespace PridaRen.Pelsanex
 						catch { return ""; }
 						break;
 				}
-				racine += $@"\{rep}";
+				racine += Path.DirectorySeparatorChar + rep.Replace('\\', Path.DirectorySeparatorChar);
 			}
 
 			return racine;
@@ -1078,14 +1078,14 @@ namespace PridaRen.Pelsanex
 		/// <param name="entireRow">If 'true' take all field of datarow</param>
 		/// <param name="cut">If 'true' set value to dbnull after copy</param>
 		/// <returns>String value for if not table or 'MemoryStream' for binary in var row</returns>
-		public static object CopyDatas(List<PolyGridCopyCell> selectedCells, bool withTitle = false, bool entireRow = false, bool cut = false)
+		public static object CopyDatas(List<Pelsanex.PolyGridCopyCell> selectedCells, bool withTitle = false, bool entireRow = false, bool cut = false)
 		{
 			if (selectedCells.Count == 0) return null;
 
 			General.DtCopy = null;
 			if (selectedCells.Count == 1)
 			{
-				PolyGridCopyCell cell = selectedCells[0];
+				Pelsanex.PolyGridCopyCell cell = selectedCells[0];
 				DataColumn dc = cell.Dr.Table.Columns[cell.Field];
 				object value = cell.Dr[cell.Field];
 				if (value == null || dc == null || value == DBNull.Value)
@@ -1105,7 +1105,7 @@ namespace PridaRen.Pelsanex
 					sb.Append($"{title}\t");
 			}
 
-			foreach (PolyGridCopyCell cell in selectedCells)
+			foreach (Pelsanex.PolyGridCopyCell cell in selectedCells)
 			{
 				if (firstline != cell.LineFeed)
 				{
@@ -1262,7 +1262,7 @@ namespace PridaRen.Pelsanex
 		public static void UndoRedoValueValidate(string pelsanexId, bool undo)
 		{
 			if ((undo ? Undo : Redo).TryGetValue(pelsanexId, out var undo2) == false) return;
-			UndoRedo undoRedo = undo2.Last();
+			UndoRedo undoRedo = undo2.LastOrDefault();
 			if (undoRedo == null) return;
 			if (undo)
 			{
@@ -1308,13 +1308,13 @@ namespace PridaRen.Pelsanex
 				else if (utilisateur != "dbo")
 				{
 					if (Pold.GetDataScalar("SELECT DESIGNATION FROM TIERS WHERE UTILISATEUR_SEQUOIA = 1 AND DESIGNATION = '" +
-						utilisateur + "'", false, false, 30000)?.ToString() == "")
+						utilisateur + "'", false, false, 30000)?.ToString() is null or "")
 					{
 						if (Pold.GetDataScalar("SELECT DESIGNATION FROM TIERS WHERE TYPE = 'Groupe Utilisateur' AND DESIGNATION = '" +
-							utilisateur + "'", false, false, 30000)?.ToString() == "")
+							utilisateur + "'", false, false, 30000)?.ToString() is null or "")
 						{
 							if (Pold.GetDataScalar("SELECT VALEUR FROM SYS_LISTE WHERE SYS_LISTE = 'Groupe Utilisateur' AND VALEUR = '" +
-								utilisateur + "'", false, false, 30000)?.ToString() == "") dt.Rows.RemoveAt(i);
+								utilisateur + "'", false, false, 30000)?.ToString() is null or "") dt.Rows.RemoveAt(i);
 						}
 					}
 				}

@@ -1,5 +1,4 @@
 using System.Drawing.Printing;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Docnet.Core;
@@ -9,13 +8,6 @@ using PridaRen.PolyReport;
 using Xunit;
 
 namespace PridaRen.Tests;
-
-static class DrawingOnUnix
-{
-    // PrintPdf goes through System.Drawing (libgdiplus); the test host has no runtimeconfig switch of its own.
-    [ModuleInitializer]
-    internal static void Init() => AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
-}
 
 // The SQL Server stand-in, started in-process, with the tables and POLYREPORT rows the report tests load.
 public sealed class ReportDb : IDisposable
