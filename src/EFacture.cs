@@ -37,7 +37,8 @@ namespace PridaRen
                 DataRow e = dte.Rows[0];
                 string xmlFile = General.GetTmpFile(Path.Combine(Guid.NewGuid().ToString(), "factur-x.xml"));
                 General.TestDirectory(Path.GetDirectoryName(xmlFile) ?? "");
-                GetXmlFactureX(e, dta.Rows[0], Query("SELECT * FROM Factur_X_Ligne WHERE ID = @ID ORDER BY NUMERO", ("@ID", docId))).Save(xmlFile);
+                GetXmlFactureX(e, dta.Rows[0], Query("SELECT * FROM Factur_X_Ligne WHERE ID = @ID ORDER BY NUMERO", ("@ID", docId)),
+                    Query("SELECT * FROM Factur_X_TVA WHERE ID = @ID ORDER BY TAUX_TVA", ("@ID", docId))).Save(xmlFile);
                 if (!PDF.MergePDFsAndAttachFiles(pdfFile, true, $"Facture {e["REF_INTERNE"]}", $"{dta.Rows[0]["DESIGNATION_SOCIETE"]}", $"Facture {e["REF_INTERNE"]}", "Factur-X", "", null, [xmlFile], -1))
                     return "ERR:Création du Factur-X impossible";
                 string? token = await GetToken($"{e["SOCIETE"]}");
@@ -60,21 +61,21 @@ namespace PridaRen
             }
         }
 
-        // XML Cross Industry Invoice (EN 16931) à partir de l'entête, des adresses et des lignes
-        private static XDocument GetXmlFactureX(DataRow e, DataRow a, DataTable lines)
+        // XML Cross Industry Invoice (EN 16931) à partir de l'entête, des adresses, des lignes et du détail de la TVA par taux
+        private static XDocument GetXmlFactureX(DataRow e, DataRow a, DataTable lines, DataTable tva)
         {
             string Amount(object o) => Convert.ToDecimal(General.Isnull(o, 0m)).ToString("0.00", CultureInfo.InvariantCulture);
             string devise = $"{General.Isnull(e["DEVISE"], "EUR")}";
             XElement Party(string name, string sfx, string siret, string tva) => new(Ram + name,
                 new XElement(Ram + "Name", a["DESIGNATION" + sfx]),
-                new XElement(Ram + "SpecifiedLegalOrganization", new XElement(Ram + "ID", new XAttribute("schemeID", "0002"), $"{a[siret]}".Length >= 9 ? $"{a[siret]}"[..9] : a[siret])),
+                $"{a[siret]}" == "" ? null : new XElement(Ram + "SpecifiedLegalOrganization", new XElement(Ram + "ID", new XAttribute("schemeID", "0002"), $"{a[siret]}".Length >= 9 ? $"{a[siret]}"[..9] : a[siret])),
                 new XElement(Ram + "PostalTradeAddress", new XElement(Ram + "PostcodeCode", a["CP" + sfx]), new XElement(Ram + "LineOne", a["ADRESSE" + sfx]),
                     new XElement(Ram + "CityName", a["VILLE" + sfx]), new XElement(Ram + "CountryID", a["PAYS" + sfx])),
-                new XElement(Ram + "SpecifiedTaxRegistration", new XElement(Ram + "ID", new XAttribute("schemeID", "VA"), a[tva])));
+                $"{a[tva]}" == "" ? null : new XElement(Ram + "SpecifiedTaxRegistration", new XElement(Ram + "ID", new XAttribute("schemeID", "VA"), a[tva])));
             return new XDocument(new XElement(Rsm + "CrossIndustryInvoice",
                 new XAttribute(XNamespace.Xmlns + "rsm", Rsm), new XAttribute(XNamespace.Xmlns + "ram", Ram), new XAttribute(XNamespace.Xmlns + "udt", Udt),
                 new XElement(Rsm + "ExchangedDocumentContext", new XElement(Ram + "GuidelineSpecifiedDocumentContextParameter", new XElement(Ram + "ID", "urn:cen.eu:en16931:2017"))),
-                new XElement(Rsm + "ExchangedDocument", new XElement(Ram + "ID", e["REF_INTERNE"]), new XElement(Ram + "TypeCode", "380"),
+                new XElement(Rsm + "ExchangedDocument", new XElement(Ram + "ID", e["REF_INTERNE"]), new XElement(Ram + "TypeCode", e["TYPE_CODE"]),
                     new XElement(Ram + "IssueDateTime", new XElement(Udt + "DateTimeString", new XAttribute("format", "102"), $"{e["DATE_PIECE"]:yyyyMMdd}"))),
                 new XElement(Rsm + "SupplyChainTradeTransaction",
                     lines.Rows.Cast<DataRow>().Select(l => new XElement(Ram + "IncludedSupplyChainTradeLineItem",
@@ -83,11 +84,16 @@ namespace PridaRen
                         new XElement(Ram + "SpecifiedLineTradeAgreement", new XElement(Ram + "NetPriceProductTradePrice", new XElement(Ram + "ChargeAmount", Amount(l["PRIX_UNITAIRE"])))),
                         new XElement(Ram + "SpecifiedLineTradeDelivery", new XElement(Ram + "BilledQuantity", new XAttribute("unitCode", "C62"), Convert.ToDecimal(General.Isnull(l["QUANTITE"], 0m)).ToString(CultureInfo.InvariantCulture))),
                         new XElement(Ram + "SpecifiedLineTradeSettlement",
-                            new XElement(Ram + "ApplicableTradeTax", new XElement(Ram + "TypeCode", "VAT"), new XElement(Ram + "CategoryCode", "S"), new XElement(Ram + "RateApplicablePercent", Amount(l["TAUX_TVA"]))),
+                            new XElement(Ram + "ApplicableTradeTax", new XElement(Ram + "TypeCode", "VAT"), new XElement(Ram + "CategoryCode", l["CATEGORIE_TVA"]), new XElement(Ram + "RateApplicablePercent", Amount(l["TAUX_TVA"]))),
                             new XElement(Ram + "SpecifiedTradeSettlementLineMonetarySummation", new XElement(Ram + "LineTotalAmount", Amount(l["MONTANT_HT"])))))),
                     new XElement(Ram + "ApplicableHeaderTradeAgreement", Party("SellerTradeParty", "_SOCIETE", "NO_SIRET_SOCIETE", "NO_TVA_SOCIETE"), Party("BuyerTradeParty", "", "NO_SIRET", "NO_TVA_INTRA")),
                     new XElement(Ram + "ApplicableHeaderTradeDelivery"),
                     new XElement(Ram + "ApplicableHeaderTradeSettlement", new XElement(Ram + "InvoiceCurrencyCode", devise),
+                        tva.Rows.Cast<DataRow>().Select(t => new XElement(Ram + "ApplicableTradeTax", new XElement(Ram + "CalculatedAmount", Amount(t["MONTANT_TVA"])),
+                            new XElement(Ram + "TypeCode", "VAT"), new XElement(Ram + "BasisAmount", Amount(t["BASE_HT"])), new XElement(Ram + "CategoryCode", t["CATEGORIE_TVA"]),
+                            new XElement(Ram + "RateApplicablePercent", Amount(t["TAUX_TVA"])))),
+                        e["DATE_ECHEANCE"] is DateTime ech ? new XElement(Ram + "SpecifiedTradePaymentTerms", new XElement(Ram + "DueDateDateTime",
+                            new XElement(Udt + "DateTimeString", new XAttribute("format", "102"), $"{ech:yyyyMMdd}"))) : null,
                         new XElement(Ram + "SpecifiedTradeSettlementHeaderMonetarySummation",
                             new XElement(Ram + "LineTotalAmount", Amount(e["MONTANT_HT"])),
                             new XElement(Ram + "TaxBasisTotalAmount", Amount(e["MONTANT_HT"])),
@@ -102,7 +108,7 @@ namespace PridaRen
         {
             XDocument doc = XDocument.Parse(xml);
             string V(XName n) => doc.Descendants(n).FirstOrDefault()?.Value ?? "";
-            string info = $"Facture {V(Ram + "ID")} du {V(Udt + "DateTimeString")}\r\nVendeur : {doc.Descendants(Ram + "SellerTradeParty").Elements(Ram + "Name").FirstOrDefault()?.Value}"
+            string info = $"Facture {doc.Descendants(Rsm + "ExchangedDocument").Elements(Ram + "ID").FirstOrDefault()?.Value} du {V(Udt + "DateTimeString")}\r\nVendeur : {doc.Descendants(Ram + "SellerTradeParty").Elements(Ram + "Name").FirstOrDefault()?.Value}"
                 + $"\r\nAcheteur : {doc.Descendants(Ram + "BuyerTradeParty").Elements(Ram + "Name").FirstOrDefault()?.Value}\r\nTotal TTC : {V(Ram + "GrandTotalAmount")} {V(Ram + "InvoiceCurrencyCode")}";
             General.ShowMsg(info, General.TypeMessage.Ok);
             return info;
@@ -130,7 +136,7 @@ namespace PridaRen
                 if (r.StartsWith("ERR"))
                     Execute("UPDATE ET_GLOBAL SET PA_ERREUR = @E WHERE ID = @ID", ("@E", r), ("@ID", id));
                 else
-                    Execute("UPDATE ET_GLOBAL SET PA_ID = @P, PA_STATUT = 'Déposée', PA_ERREUR = NULL WHERE ID = @ID", ("@P", r), ("@ID", id));
+                    Execute("UPDATE ET_GLOBAL SET PA_ID = @P, PA_STATUT = 'Déposée', PA_DEPOT = GETDATE(), PA_ERREUR = NULL WHERE ID = @ID", ("@P", r), ("@ID", id));
                 result += r + "\r\n";
             }
             return result.TrimEnd();
@@ -178,7 +184,7 @@ namespace PridaRen
                 return "ERR:Société non inscrite sur la plateforme";
             string filter = type switch { "B2C" => " AND ISNULL(A.NO_SIRET, '') = ''", "Export" => " AND ISNULL(A.PAYS, 'FR') <> 'FR'", _ => "" };
             DataTable dt = Query("SELECT E.REF_INTERNE, E.DATE_PIECE, E.MONTANT_HT, E.MONTANT_TVA FROM Factur_X_Entete E INNER JOIN Facture_X_Ligne_Adresse_Fact A ON A.ID = E.ID "
-                + "WHERE E.SOCIETE = @S AND E.DATE_PIECE >= @D1 AND E.DATE_PIECE <= @D2" + filter, ("@S", societe), ("@D1", from), ("@D2", to));
+                + "WHERE E.TYPE = 'Facture Client' AND E.SOCIETE = @S AND E.DATE_PIECE >= @D1 AND E.DATE_PIECE <= @D2" + filter, ("@S", societe), ("@D1", from), ("@D2", to));
             var body = new JsonObject
             {
                 ["type"] = type,

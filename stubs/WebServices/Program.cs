@@ -25,6 +25,7 @@ namespace WebServices
             ApiMode.Map(app);
             Downloads.Map(app, app.Configuration["downloads"]);
             Rest.Map(app, app.Configuration["clients"]);
+            Platform.Map(app, register, app.Configuration["clients"]);
             return app;
         }
 

@@ -70,14 +70,8 @@ namespace iText.Kernel.Pdf
         internal readonly string Value;
         public PdfName(string value) => Value = value;
         public string GetValue() => Value;
-        // PDF names escape delimiters and non-regular characters as #xx.
-        internal string Escaped()
-        {
-            var sb = new System.Text.StringBuilder("/");
-            foreach (var by in System.Text.Encoding.UTF8.GetBytes(Value))
-                sb.Append(by < 33 || by > 126 || "#/()<>[]{}%".Contains((char)by) ? "#" + by.ToString("X2") : ((char)by).ToString());
-            return sb.ToString();
-        }
+        // PDFsharp writes delimiters and non-regular characters of a name as #xx itself.
+        internal string Escaped() => "/" + Value;
         internal override Sharp.PdfItem ToSharp(Sharp.PdfDocument doc) => new Sharp.PdfName(Escaped());
         public override string ToString() => Value;
     }
