@@ -279,7 +279,10 @@ namespace PridaRen
             using HttpResponseMessage resp = await Web.Api.GetAsync(url, token);
             string body = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)
-                throw new HttpRequestException($"ERR:{(int)resp.StatusCode} {body}");
+            {
+                General.ShowMsg($"ERR:{(int)resp.StatusCode} {body}", General.TypeMessage.Error);
+                return [];
+            }
             return JsonNode.Parse(body)?["data"]?.AsArray() ?? [];
         }
 

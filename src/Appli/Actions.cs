@@ -41,7 +41,9 @@ namespace PridaRen.Appli
                                     Query(siC, dr);
                                     break;
                                 case "polyreport":
-                                    PolyReport(siC, dr, ReplaceDatas);
+                                    DataTable dtr = TablesDefinition.GetPolyReportParams();
+                                    LoadDatatableWithStringValue(dtr, $"{dr["PARAMETERS"]}");
+                                    if (dtr.Rows.Count == 1) PolyReport(siC, dtr.Rows[0], ReplaceDatas);
                                     break;
                                 case "fusion excel":
                                     XlsFusion(siC, Pold, dr, ReplaceDatas);
@@ -80,7 +82,7 @@ namespace PridaRen.Appli
         /// <param name="rDatas"></param>
         private static async void ApiGet(DataRow dr, List<DataRow> rDatas)
         {
-            var prm = $"{dr[2]}".Split("¶");
+            var prm = $"{dr[2]}¶¶¶¶¶".Split("¶");
             string url = $"{Pold.CompileFunction(rDatas, prm[0], false, false, false)}";
             if (url == "")
             {
@@ -129,7 +131,7 @@ namespace PridaRen.Appli
         /// <param name="rDatas"></param>
         private static async void ApiPost(DataRow dr, List<DataRow> rDatas)
         {
-            var prm = $"{dr[2]}".Split("¶");
+            var prm = $"{dr[2]}¶¶¶¶¶".Split("¶");
             string url = $"{Pold.CompileFunction(rDatas, prm[0], false, false, false)}";
             if (url == "")
             {
@@ -172,7 +174,7 @@ namespace PridaRen.Appli
                         // Je prépare l'envoi de tous les fichiers qui corespondent
                         try
                         {
-                            foreach (string fileSend in Directory.EnumerateFiles(file.Substring(0, file.LastIndexOf('\\')), file.Substring(file.LastIndexOf('\\') + 1)))
+                            foreach (string fileSend in Directory.EnumerateFiles(Path.GetDirectoryName(file)!, Path.GetFileName(file)))
                             {
                                 HttpResponseMessage resultaat = await Api.PostFileAsync(url, token, fileSend);
                                 if (!resultaat.IsSuccessStatusCode)
@@ -329,7 +331,7 @@ namespace PridaRen.Appli
                     if (cols > 10) drParam["FUSION"] = rv[10];
                     drParam["FILTER"] = filterParam.Replace("{dispatch}", $"{rv[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase);
                     if (pdfname == "") pdfname = GetTmpFile($"{Guid.NewGuid()}.pdf");
-                    if (!pdfname.Contains("\\"))
+                    if (Path.GetFileName(pdfname) == pdfname)
                         pdfname = GetTmpFile(pdfname ?? "");
                     if (!pdfname.EndsWith(".pdf", StringComparison.InvariantCultureIgnoreCase)) pdfname = pdfname + ".pdf";
 
@@ -337,6 +339,7 @@ namespace PridaRen.Appli
                     r = r + LoadPolyReport(siC, drParam) + "\r";
                     nbrEnr++;
                 }
+                General.StopMessage = false;
                 ShowMsg("Traitement Terminé");
             }
             else
@@ -389,12 +392,12 @@ namespace PridaRen.Appli
                         fileDest = ReplaceAcc(rDatas, fileDest);
                         if (!fileDest.Contains('\\'))
                             fileDest = Path.GetFullPath(fileDest);
-                        var dir = fileDest[..fileDest.LastIndexOf('\\')];
-                        fileDest = fileDest[(fileDest.LastIndexOf('\\') + 1)..];
+                        var dir = Path.GetDirectoryName(fileDest)!;
+                        fileDest = Path.GetFileName(fileDest);
                         fileDest = fileDest.Replace("\\", " ").Replace("/", " ").Replace(":", " ").Replace("*", " ").Replace("?", " ").Replace("\"", " ").Replace("<", " ").Replace(">", " ").Replace("|", " ");
-                        fileDest = dir + "\\" + fileDest;
+                        fileDest = Path.Combine(dir, fileDest);
                     }
-                    TestDirectory(fileDest[..fileDest.LastIndexOf('\\')]);
+                    TestDirectory(Path.GetDirectoryName(fileDest)!);
                     try
                     {
                         File.Copy(fileName, fileDest, true);
@@ -531,8 +534,8 @@ namespace PridaRen.Appli
             else
             {
                 filename = filename[..2] +
-                    filename[2..].Replace("/", "-").Replace("\"", "-").Replace(":", "-").Replace("*", "-").Replace("?", "-").Replace("<", "-").Replace(">", "-").Replace("|", "-");
-                if (!filename.Contains('\\'))
+                    filename[2..].Replace("/", Path.DirectorySeparatorChar == '/' ? "/" : "-").Replace("\"", "-").Replace(":", "-").Replace("*", "-").Replace("?", "-").Replace("<", "-").Replace(">", "-").Replace("|", "-");
+                if (Path.GetFileName(filename) == filename)
                     filename = GetTmpFile(filename);
                 if (!filename.ToLower().EndsWith(".pdf"))
                     filename = filename + ".pdf";
@@ -587,7 +590,9 @@ namespace PridaRen.Appli
                 if (destPath.StartsWith("ftp://", StringComparison.InvariantCultureIgnoreCase) || destPath.StartsWith("sftp://", StringComparison.InvariantCultureIgnoreCase))
                 {
                     var infoFtp = destPath.Split(';');
-                    UploadFileToFtp(infoFtp[0], result, infoFtp[1], infoFtp[2]);
+                    Uri uri = new(infoFtp[0]);
+                    if (uri.Scheme == "sftp") Sftp.UploadFile(uri.Host, infoFtp[1], infoFtp[2], uri.Port > 0 ? uri.Port : 22, result, Uri.UnescapeDataString(uri.AbsolutePath));
+                    else UploadFileToFtp(infoFtp[0], result, infoFtp[1], infoFtp[2]);
                 }
                 else
                 {
@@ -600,7 +605,7 @@ namespace PridaRen.Appli
                         destPath = destPath.Replace("\\", " ").Replace("/", " ").Replace(":", " ").Replace("*", " ").Replace("?", " ").Replace("\"", " ").Replace("<", " ").Replace(">", " ").Replace("|", " ");
                         destPath = dir + "\\" + destPath;
                     }
-                    TestDirectory(destPath[..destPath.LastIndexOf('\\')]);
+                    TestDirectory(Path.GetDirectoryName(destPath)!);
                     try { File.Copy(result, destPath, true); } catch (Exception ex) { ShowMsg("Erreur de copie de fichier\r" + ex.Message); }
                 }
             }

@@ -37,12 +37,12 @@ namespace PridaRen.Appli {
 			set { configurateurAutoOpen = value; }
 		}
 		public static void InitParameters() {
+			Update_DataBase();
 			ControlTvaSiren = (Pold.GetParameter("Controle TVA - Siret", "true") ?? "").Equals("true", StringComparison.CurrentCultureIgnoreCase);
 			IdBesoinIsInt = $"{Pold.GetDataScalar("SELECT DATA_TYPE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'BESOIN' AND COLUMN_NAME = 'ID'")}".Equals("int", StringComparison.CurrentCultureIgnoreCase);
 			ConfigurateurAutoOpen = (Pold.GetParameter("Configurateur:Ouverture Auto", "False") ?? "").Equals("true", StringComparison.CurrentCultureIgnoreCase);
 			JournalEvtLien = $"{Pold.GetDataScalar("SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'SYS_JOURNAL_EVT' AND COLUMN_NAME = 'LIEN'")}" == "1";
 			ApiUrl = Pold.GetParameter("API Adresse", "");
-			Update_DataBase();
 			General.LoadTraduction("", "");
 			TestDirectory(Path.GetFullPath("temp"));
 			Task.Run(() => { Pold.ExecuteQuery("EXEC AutoStart"); DownloadXmlDataForSequoia(); });
@@ -510,6 +510,8 @@ namespace PridaRen.Appli {
 				ShowMsg(ex.Message, TypeMessage.Error);
 			}
 		}
+		// Téléchargement du runtime ASP.NET, réglable
+		public static string AspNetUrl = "https://dotnet.microsoft.com/fr-fr/download/dotnet/thank-you";
 		public static async Task InstallAPI(string ConnectionString) {
 			ShowMsg("Installation de l'API");
 			if (!CheckAdminPrivileges()) return;
@@ -524,11 +526,11 @@ namespace PridaRen.Appli {
 				string filename = GetTmpFile("aspnet.exe");
 				if (File.Exists(filename)) File.Delete(filename);
 				if (!IsAspNetCoreRuntimeInstalled("9.0.0")) {
-					string url = "https://dotnet.microsoft.com/fr-fr/download/dotnet/thank-you/runtime-aspnetcore-9.0.0-windows-x64-installer";
+					string url = AspNetUrl + "/runtime-aspnetcore-9.0.0-windows-x64-installer";
 					await PridaRen.Web.Http.DownloadFile(url, filename, "Téléchargement ASP.NET");
 					if (ShowMsg("Appuyer sur Ok une fois avoir installé ASP.NET\r\nEn cas de problème, vous pouvez télécharger à l'adresse suivante : \r\n" + url, TypeMessage.OkCancel).Response == MessageResponse.Cancel) return;
 					filename = GetTmpFile("bundles.exe");
-					url = "https://dotnet.microsoft.com/fr-fr/download/dotnet/thank-you/runtime-aspnetcore-9.0.0-windows-hosting-bundle-installer";
+					url = AspNetUrl + "/runtime-aspnetcore-9.0.0-windows-hosting-bundle-installer";
 					await PridaRen.Web.Http.DownloadFile(url, filename, "Téléchargement AspNetCore pour IIS");
 					if (ShowMsg("Appuyer sur Ok une fois avoir installé Hosting Bundles\r\nEn cas de problème, vous pouvez télécharger à l'adresse suivante : \r\n" + url, TypeMessage.OkCancel).Response == MessageResponse.Cancel) return;
 				}

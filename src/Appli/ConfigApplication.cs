@@ -95,7 +95,7 @@ namespace PridaRen.Appli
             string userName = General.Pold.Username?.Replace("'", "''");
             if (userName == "") return;
             string sql = "SELECT UTILISATEUR FROM POLYCONFIG3 WHERE UTILISATEUR = '" + userName + "' AND PARAMETRE = 'General'";
-            if (General.Pold.GetDataScalar(sql) == DBNull.Value)
+            if (General.Pold.GetDataScalar(sql) == null)
                 sql = $"INSERT POLYCONFIG3(UTILISATEUR, PARAMETRE, XML) SELECT '{userName}','General','{config.InnerXml.Replace("'", "''")}'";
             else
                 sql = $"UPDATE POLYCONFIG3 SET XML = '{config.InnerXml.Replace("'", "''")}' WHERE UTILISATEUR = '{userName}' AND PARAMETRE = 'General'";
@@ -465,6 +465,8 @@ namespace PridaRen.Appli
                 General.MessageView(error.Message, type: General.TypeMessage.Error);
             }
         }
+        // Téléchargement du runtime ASP.NET, réglable
+        public static string AspNetUrl = "https://dotnet.microsoft.com/fr-fr/download/dotnet/thank-you";
         public static async Task InstallAPI(string ConnectionString)
         {
             General.MessageView("Installation de l'API");
@@ -482,12 +484,12 @@ namespace PridaRen.Appli
                 if (File.Exists(dest)) File.Delete(dest);
                 if (!IsAspNetCoreRuntimeInstalled("9.0.0"))
                 {
-                    url = "https://dotnet.microsoft.com/fr-fr/download/dotnet/thank-you/runtime-aspnetcore-9.0.0-windows-x64-installer";
+                    url = AspNetUrl + "/runtime-aspnetcore-9.0.0-windows-x64-installer";
                     await Web.Http.DownloadFile(url, dest, "Téléchargement ASP.NET", true);
                     if (General.MessageView("Appuyer sur Ok une fois avoir installé ASP.NET\r\nEn cas de problème, vous pouvez télécharger à l'adresse suivante : \r\n" + url, "Installation API", type: General.TypeMessage.OkCancel) == General.MessageResponse.Cancel)
                         return;
                     dest = "temp\\bundles.exe";
-                    url = "https://dotnet.microsoft.com/fr-fr/download/dotnet/thank-you/runtime-aspnetcore-9.0.0-windows-hosting-bundle-installer";
+                    url = AspNetUrl + "/runtime-aspnetcore-9.0.0-windows-hosting-bundle-installer";
                     await Web.Http.DownloadFile(url, dest, "Téléchargement AspNetCore pour IIS", true);
                     if (General.MessageView("Appuyer sur Ok une fois avoir installé Hosting Bundles\r\nEn cas de problème, vous pouvez télécharger à l'adresse suivante : \r\n" + url, "Installation API", type: General.TypeMessage.OkCancel) == General.MessageResponse.Cancel)
                         return;
