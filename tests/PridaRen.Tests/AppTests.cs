@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PridaRen.Tests;
 
-// Start-up and settings (J4, J7), definitions (J8), translation (J10), user rules (J11), invoice checks (J13), installation (J15)
+// Start-up and settings (J4, J7), definitions (J8), translation (J10), user rules (J11), company identifiers (J12), invoice checks (J13), installation (J15)
 // and the action engine (J16) through Appli.App, Appli.ConfigApplication and Appli.Actions, on the SQL Server stand-in and the
 // web stand-in of WebTests (downloads, REST).
 [Collection("db")]
@@ -160,6 +160,25 @@ public class AppTests : IClassFixture<WebTests.Services>, IDisposable
         Assert.Equal(2, ConfigApplication.ControlFacturesX([], Param("REF_INTERNE = '{dispatch}'", "SELECT REF_INTERNE FROM ET_GLOBAL"))!.Rows.Count);
         pold.SetParameter("Contrôle FactureX", "false");
         Assert.Null(ConfigApplication.ControlFacturesX([], Param("1 = 1")));
+    }
+
+    [Fact]
+    public void Company_identifiers_are_checked_and_completed_on_the_tiers()
+    {
+        Assert.Equal((true, "FR", "FR40303265045"), App.IsValidVatNumber("fr 40-303 265 045"));
+        Assert.False(App.IsValidVatNumber("FR12").ok);
+        Assert.Equal(("EL", true), (ConfigApplication.IsValidVatNumber("GR123456789").CountryCode, ConfigApplication.IsValidVatNumber("GR123456789").IsValid));
+        Assert.True(App.IsValidSiret("732 829 320 00074"));
+        Assert.False(App.IsValidSiret("732 829 321 00074"));
+        Assert.False(ConfigApplication.IsValidSiretFormat("7328293200007"));
+        Assert.Equal("732829320", ConfigApplication.GetSirenFromSiret("732.829.320.00074"));
+        Assert.Equal("FR44732829320", Appli.CompanyInfoProvider.CalculateFrenchVAT("732829320"));
+        PolyData pold = Base();
+        pold.ExecuteQuery("INSERT TIERS(TIERS, DESIGNATION) VALUES ('CLI', 'Client')");
+        DataRow dr = new DataTable { Columns = { "TIERS", "PAYEUR" }, Rows = { { "CLI", "" } } }.Rows[0];
+        Assert.True(App.UpdatePolymorphDepotPlateform(dr, "732 829 320 00074", "NO_SIRET"));
+        Assert.Equal("73282932000074;732829320;FR44732829320", $"{Scalar("SELECT CONCAT_WS(';', NO_SIRET, NO_SIREN, NO_TVA_INTRACOMMUNAUTAIRE) FROM TIERS WHERE TIERS = 'CLI'")}");
+        Assert.False(ConfigApplication.UpdatePolymorphDepotPlateform(dr, "732 829 321 00074", "NO_SIRET"));
     }
 
     [Fact]

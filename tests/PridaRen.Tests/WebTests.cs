@@ -79,8 +79,9 @@ public class WebTests : IClassFixture<WebTests.Services>
         Assert.True(full!.IsVATValidated);
         Assert.Equal("FR40303265045", full.VATNumber);
         Assert.False((await Provider.GetFullCompanyInfoFromSiren("732829320"))!.IsVATValidated);
-        var (syntax, _, country, normalized) = await ConfigApplication.ValidateVatNumberAsync("fr40303265045", true);
-        Assert.Equal((true, "FR", "FR40303265045"), (syntax, country, normalized));
+        var (syntax, exists, country, normalized) = await ConfigApplication.ValidateVatNumberAsync("fr40303265045", true);
+        Assert.Equal((true, true, "FR", "FR40303265045"), (syntax, exists, country, normalized));
+        Assert.Equal(false, (await App.ValidateVatNumberAsync("DE999999999", true)).Item2);
     }
 
     [Fact]
