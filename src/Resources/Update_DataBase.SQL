@@ -352,7 +352,7 @@ GO
 
 -- Seller (the TIERS named by SOCIETE) and buyer (PAYEUR, else TIERS) of a document; PAYS and
 -- PAYS_SOCIETE are ISO 3166 codes (TIERS.CODE_PAYS, else FR), TIERS.PAYS being the country name.
--- Factur_x_PX.SQL and Factur_x_PR.SQL make this view again with the buyer e-mail of their product.
+-- This is the PX form; Factur_x_PR.SQL makes this view again with the buyer e-mail of PR (ET_GLOBAL.EMAIL_AD1).
 CREATE VIEW Facture_X_Ligne_Adresse_Fact
 AS
 SELECT E.ID,
