@@ -363,13 +363,16 @@ public static class PDF
                 pDoc.PrinterSettings = pDoc.PrinterSettings.DefaultPageSettings.PrinterSettings;
                 e.PageSettings = pDoc.PrinterSettings.DefaultPageSettings;
             };
+            // L'image d'une page est libérée ici une fois la page sortie, et non par le finaliseur pendant l'impression
+            Bitmap? pageImage = null;
             pDoc.PrintPage += (s, e) =>
             {
                 General.ShowMsg($"Impression page {currentPage + 1}/{totpages}");
                 // lp holds 1-based page numbers, while the renderer counts from 0. Each printed
                 // page is removed from the front of lp.
                 MemoryStream img = GetPDFTOImage(filename, lp[0] - 1);
-                e.Graphics?.DrawImage(new Bitmap(img),
+                pageImage?.Dispose();
+                e.Graphics?.DrawImage(pageImage = new Bitmap(img),
                     new System.Drawing.Rectangle(-(int)e.PageSettings.HardMarginX, -(int)e.PageSettings.HardMarginY, e.PageBounds.Width, e.PageBounds.Height));
                 lp.RemoveAt(0);
                 currentPage++;
@@ -377,6 +380,7 @@ public static class PDF
             };
             pDoc.EndPrint += (s, e) =>
             {
+                pageImage?.Dispose();
                 General.ShowMsg("Impression terminée.");
             };
             pDoc.Print();

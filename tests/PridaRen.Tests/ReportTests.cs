@@ -114,6 +114,7 @@ public sealed class ReportDb : IDisposable
 
 // J17 report engine, J18 PDF tools and printing, J19 RTF, and the layout rules reports rest on.
 // Printing needs the CUPS-PDF queue of `.ci/printer.sh` (run it first, as root).
+[Collection("db")] // System.Drawing (libgdiplus) and Docnet are not safe to call from two tests at once
 public class ReportTests(ReportDb db) : IClassFixture<ReportDb>
 {
     record Word(string Text, int Page, double L, double T, double R, double B);
