@@ -210,17 +210,6 @@ public sealed class Server : IDisposable
         }
     }
 
-    public bool DropDatabase(string name)
-    {
-        lock (gate)
-        {
-            if (!databases.Remove(name, out Database d)) return false;
-            SqliteConnection.ClearAllPools();
-            foreach (string f in new[] { d.Path, d.Path + "-wal", d.Path + "-shm" }) try { File.Delete(f); } catch { }
-            return true;
-        }
-    }
-
     SqliteConnection Master() => GetDatabase("master", true, "sa").Open();
 
     /// <summary>Null when the login and password are right, else the reason.</summary>
@@ -262,13 +251,6 @@ public sealed class Server : IDisposable
         if (password != null) Exec(c, "UPDATE __logins SET password = $p WHERE name = $n", ("$n", name), ("$p", password));
         if (defaultDb != null) Exec(c, "UPDATE __logins SET default_db = $p WHERE name = $n", ("$n", name), ("$p", defaultDb));
         if (enabled != null) Exec(c, "UPDATE __logins SET disabled = $p WHERE name = $n", ("$n", name), ("$p", enabled.Value ? 0 : 1));
-    }
-
-    public void DropLogin(string name)
-    {
-        using SqliteConnection c = Master();
-        if (Exec(c, "DELETE FROM __logins WHERE name = $n AND name <> 'sa'", ("$n", name)) == 0)
-            throw new SqlError(15151, $"Cannot drop the login '{name}', because it does not exist or you do not have permission.");
     }
 
     public string DefaultDatabase(string login) => Logins().Find(l => l.name.Equals(login, StringComparison.OrdinalIgnoreCase)).defaultDb ?? "master";

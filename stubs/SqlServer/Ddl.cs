@@ -1,5 +1,5 @@
 // Stand-in for SQL Server (written for this project's tests, not Microsoft's code).
-// Ddl: CREATE/ALTER/DROP of tables, views, indexes and procedures, EXEC of procedures, and logins, users and roles.
+// Ddl: CREATE/ALTER/DROP of tables, views and procedures, EXEC of procedures, and logins, users and roles.
 using System.Globalization;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
@@ -222,27 +222,16 @@ END");
         }
     }
 
-    void CreateIndex(CreateIndexStatement ci)
-    {
-        TableDef t = UserTable(ci.OnName);
-        List<string> cols = ci.Columns.Select(c => c.Column.MultiPartIdentifier.Identifiers[^1].Value).ToList();
-        Sql($"CREATE {(ci.Unique ? "UNIQUE " : "")}INDEX IF NOT EXISTS {Translator.Q(t.Name + "." + ci.Name.Value)} ON {Translator.Q(t.Name)} ({string.Join(", ", cols.Select(Translator.Q))})");
-        if (ci.Unique) { t.Uniques.Add(ci.Name.Value + "|" + string.Join(",", cols)); Db.SaveTable(conn, t); }
-    }
-
-    void CreateView(ViewStatementBody v, Frame f, bool replace)
+    void CreateView(ViewStatementBody v, Frame f)
     {
         string name = v.SchemaObjectName.BaseIdentifier.Value;
-        TableDef old = Db.Table(name);
-        if (!replace && (old != null || Db.Proc(name) != null)) throw new SqlError(2714, $"There is already an object named '{name}' in the database.");
-        if (replace && old == null) throw new SqlError(208, $"Invalid object name '{name}'.");
+        if (Db.Table(name) != null || Db.Proc(name) != null) throw new SqlError(2714, $"There is already an object named '{name}' in the database.");
         Translator tr = new(this, f);
         string sql = tr.Select(v.SelectStatement, out List<OutCol> cols);
         if (tr.SysViews.Count > 0 || tr.Params.Count > 0) throw new SqlError(4512, "Cannot schema bind view: the SQL Server stand-in keeps views over user tables only.");
         for (int i = 0; i < v.Columns.Count && i < cols.Count; i++) cols[i].Name = v.Columns[i].Value;
-        if (old != null) { Sql($"DROP VIEW IF EXISTS {Translator.Q(name)}"); }
         Sql($"CREATE VIEW {Translator.Q(name)}({string.Join(", ", cols.Select(c => Translator.Q(c.Name)))}) AS {sql}");
-        TableDef t = new() { Name = name, Kind = "V", ObjectId = old?.ObjectId ?? Db.NewObjectId(), Definition = Text(v) };
+        TableDef t = new() { Name = name, Kind = "V", ObjectId = Db.NewObjectId(), Definition = Text(v) };
         foreach (OutCol c in cols) t.Columns.Add(new ColumnDef { Name = c.Name, TypeText = (c.Type ?? SqlType.NVarChar4000).ToString(), Nullable = c.Nullable });
         Db.SaveTable(conn, t);
     }
@@ -382,7 +371,7 @@ END");
         }
         if (spec.Variable != null) f.Get(spec.Variable.Name).Value = (long)status;
         w.ReturnStatus(status);
-        w.Done(TdsWriter.DoneProcToken, (ushort)(TdsWriter.DoneMore | (tranCount > 0 ? TdsWriter.DoneInXact : 0)), 0, 0);
+        w.Done(TdsWriter.DoneProcToken, TdsWriter.DoneMore, 0, 0);
     }
 
     static List<(string, SqlType)> ParseParamDecl(string decl)

@@ -20,16 +20,6 @@ public sealed partial class Session
                 else if (s.ElseStatement != null) Exec(s.ElseStatement, f, w, inProc);
                 return;
             case BeginEndBlockStatement b: RunList(b.StatementList.Statements, f, w, inProc); return;
-            case WhileStatement s:
-                while (Test(s.Predicate, f))
-                {
-                    if (cancelled) throw new SqlError(3617, "Query was cancelled by the client.", 0);
-                    try { Exec(s.Statement, f, w, inProc); }
-                    catch (LoopSignal l) { if (l.Break) break; }
-                }
-                return;
-            case BreakStatement: throw new LoopSignal { Break = true };
-            case ContinueStatement: throw new LoopSignal();
             case ReturnStatement r:
                 throw new ReturnSignal { Value = r.Expression == null ? 0 : Convert.ToInt32(Eval(r.Expression, f, out _) ?? 0L, CultureInfo.InvariantCulture) };
             case DeclareVariableStatement d:
@@ -51,24 +41,6 @@ public sealed partial class Session
                     v.Value = Functions.ConvertTo(v.Type.ToString(), raw, -1, src?.ToString()) ?? DBNull.Value;
                     return;
                 }
-            case PrintStatement p:
-                w.Message(false, 0, 1, 0, Convert.ToString(Eval(p.Expression, f, out _), CultureInfo.InvariantCulture) ?? "");
-                return;
-            case RaiseErrorStatement re:
-                {
-                    string msg = Convert.ToString(Eval(re.FirstParameter, f, out _), CultureInfo.InvariantCulture) ?? "";
-                    int sev = Convert.ToInt32(Eval(re.SecondParameter, f, out _), CultureInfo.InvariantCulture);
-                    if (sev < 11) { w.Message(false, 50000, 1, (byte)sev, msg); return; }
-                    throw new SqlError(50000, msg, (byte)Math.Min(sev, 18)) { StatementOnly = true };
-                }
-            case ThrowStatement th:
-                if (th.ErrorNumber == null) throw lastCaught ?? new SqlError(10704, "To rethrow an error, a THROW statement must be used inside a CATCH block.");
-                throw new SqlError(Convert.ToInt32(Eval(th.ErrorNumber, f, out _), CultureInfo.InvariantCulture), Convert.ToString(Eval(th.Message, f, out _), CultureInfo.InvariantCulture));
-            case TryCatchStatement tc:
-                try { tryDepth++; RunList(tc.TryStatements.Statements, f, w, inProc); }
-                catch (SqlError e) { tryDepth--; lastCaught = e; lastError = e.Number; RunList(tc.CatchStatements.Statements, f, w, inProc); return; }
-                tryDepth--;
-                return;
             case ExecuteStatement ex: Execute(ex, f, w, inProc); return;
             case WaitForStatement wf:
                 {
@@ -87,38 +59,12 @@ public sealed partial class Session
                 if (ps.Options.HasFlag(SetOptions.FmtOnly)) fmtOnly = ps.IsOn;
                 if (ps.Options.HasFlag(SetOptions.NoBrowsetable)) browse = ps.IsOn;
                 return;
-            case SetIdentityInsertStatement si:
-                identityInsert = si.IsOn ? si.Table.BaseIdentifier.Value : null;
-                return;
             case SetTransactionIsolationLevelStatement or SetCommandStatement or SetStatisticsStatement or SetRowCountStatement or SetErrorLevelStatement or SetTextSizeStatement:
                 return;
-            case BeginTransactionStatement:
-                if (tranCount++ == 0) Sql("BEGIN");
-                return;
-            case CommitTransactionStatement:
-                if (tranCount == 0) throw new SqlError(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-                if (--tranCount == 0) Sql("COMMIT");
-                return;
-            case RollbackTransactionStatement:
-                if (tranCount == 0) throw new SqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-                tranCount = 0; Sql("ROLLBACK");
-                return;
-            case SaveTransactionStatement: return;
-            case UseStatement u:
-                {
-                    Use(u.DatabaseName.Value, false);
-                    w.EnvChange(1, Db.Name, "");
-                    w.Message(false, 5701, 2, 0, $"Changed database context to '{Db.Name}'.");
-                    return;
-                }
             case CreateDatabaseStatement cd:
                 if (server.Databases.Exists(d => d.Name.Equals(cd.DatabaseName.Value, StringComparison.OrdinalIgnoreCase)))
                     throw new SqlError(1801, $"Database '{cd.DatabaseName.Value}' already exists. Choose a different database name.");
                 server.GetDatabase(cd.DatabaseName.Value, true, Login);
-                return;
-            case DropDatabaseStatement dd:
-                foreach (Identifier id in dd.Databases)
-                    if (!server.DropDatabase(id.Value) && !dd.IsIfExists) throw new SqlError(3701, $"Cannot drop the database '{id.Value}', because it does not exist or you do not have permission.");
                 return;
             case AlterDatabaseStatement:
                 return; // SET SINGLE_USER, ENABLE_BROKER...: nothing to do on a file; the broker stays off.
@@ -127,15 +73,10 @@ public sealed partial class Session
             case CreateLoginStatement cl: CreateLogin(cl); return;
             case AlterLoginOptionsStatement al: AlterLogin(al); return;
             case AlterLoginEnableDisableStatement ae: server.AlterLogin(ae.Name.Value, null, null, ae.IsEnable); return;
-            case DropLoginStatement dl: server.DropLogin(dl.Name.Value); return;
             case CreateUserStatement cu: CreateUser(cu); return;
             case DropUserStatement du:
                 if (Db.Principals.TryGetValue(du.Name.Value, out Principal pu) && pu.Type == "S") { lock (Db.Lock) Db.Principals.Remove(pu.Name); Db.Delete(conn, "U", pu.Name); }
                 else if (!du.IsIfExists) throw new SqlError(15151, $"Cannot drop the user '{du.Name.Value}', because it does not exist or you do not have permission.");
-                return;
-            case CreateRoleStatement cr:
-                if (Db.Principals.ContainsKey(cr.Name.Value)) throw new SqlError(15023, $"User, group, or role '{cr.Name.Value}' already exists in the current database.");
-                Db.SavePrincipal(conn, new Principal { Name = cr.Name.Value, Type = "R", Id = 16400 + Db.Principals.Count });
                 return;
             case AlterRoleStatement ar:
                 if (ar.Action is AddMemberAlterRoleAction add) RoleMember(ar.Name.Value, add.Member.Value, true);
@@ -146,26 +87,7 @@ public sealed partial class Session
             case AlterTableDropTableElementStatement ad: AlterDrop(ad); return;
             case AlterTableAlterColumnStatement ac: AlterColumn(ac); return;
             case DropTableStatement dt: DropTable(dt); return;
-            case TruncateTableStatement tt:
-                {
-                    TableDef t = Db.Table(tt.TableName.BaseIdentifier.Value) ?? throw new SqlError(4701, $"Cannot find the object \"{tt.TableName.BaseIdentifier.Value}\" because it does not exist or you do not have permissions.");
-                    Sql($"DELETE FROM {Translator.Q(t.Name)}");
-                    Sql("UPDATE __ident SET cur = NULL WHERE tbl = @t", new() { ["@t"] = t.Name });
-                    return;
-                }
-            case CreateIndexStatement ci: CreateIndex(ci); return;
-            case DropIndexStatement di:
-                foreach (DropIndexClauseBase c in di.DropIndexClauses)
-                    if (c is DropIndexClause dc)
-                    {
-                        Sql($"DROP INDEX IF EXISTS {Translator.Q(dc.Object.BaseIdentifier.Value + "." + dc.Index.Value)}");
-                        TableDef t = Db.Table(dc.Object.BaseIdentifier.Value);
-                        if (t != null && t.Uniques.Remove(dc.Index.Value)) Db.SaveTable(conn, t);
-                    }
-                return;
-            case CreateViewStatement cv: CreateView(cv, f, false); return;
-            case AlterViewStatement av: CreateView(av, f, true); return;
-            case CreateOrAlterViewStatement cav: CreateView(cav, f, Db.Table(cav.SchemaObjectName.BaseIdentifier.Value) != null); return;
+            case CreateViewStatement cv: CreateView(cv, f); return;
             case DropViewStatement dv:
                 foreach (SchemaObjectName n in dv.Objects)
                 {
@@ -186,7 +108,6 @@ public sealed partial class Session
         }
         throw new SqlError(102, $"Incorrect syntax near '{st.ScriptTokenStream?[st.FirstTokenIndex].Text}'. (The SQL Server stand-in does not support {st.GetType().Name}.)");
     }
-    SqlError lastCaught;
 
     // ---------------------------------------------------------------- SELECT
 
@@ -289,7 +210,7 @@ public sealed partial class Session
             : t.Columns.Where(c => !c.Identity && c.Computed == null).ToList();
         foreach (ColumnDef c in cols)
         {
-            if (c.Identity && !t.Name.Equals(identityInsert, StringComparison.OrdinalIgnoreCase))
+            if (c.Identity)
                 throw new SqlError(544, $"Cannot insert explicit value for identity column in table '{t.Name}' when IDENTITY_INSERT is set to OFF.") { StatementOnly = true };
             if (c.Computed != null) throw new SqlError(271, $"The column \"{c.Name}\" cannot be modified because it is either a computed column or is the result of a UNION operator.");
         }

@@ -38,7 +38,6 @@ static class Functions
     {
         F(c, s, "tsql_add", a => Add(a[0], a[1]));
         F(c, s, "tsql_len", a => Null(a[0]) ? null : (object)(long)S(a[0]).TrimEnd(' ').Length);
-        F(c, s, "tsql_datalength", a => Null(a[0]) ? null : (object)(long)(a[0] is byte[] b ? b.Length : a[0] is string t ? t.Length * 2 : 8));
         F(c, s, "tsql_left", a => Null(a[0]) || Null(a[1]) ? null : Left(S(a[0]), L(a[1])));
         F(c, s, "tsql_right", a => Null(a[0]) || Null(a[1]) ? null : Right(S(a[0]), L(a[1])));
         F(c, s, "tsql_substring", a => Null(a[0]) ? null : Substring(S(a[0]), L(a[1]), L(a[2])));
@@ -56,37 +55,18 @@ static class Functions
         }, false);
         F(c, s, "tsql_newid", a => Guid.NewGuid().ToString().ToUpperInvariant(), false);
         F(c, s, "tsql_dateadd", a => Null(a[1]) || Null(a[2]) ? null : DateAdd(S(a[0]), L(a[1]), SqlType.ToDateTime(a[2]), S(a[2])));
-        F(c, s, "tsql_datediff", a => Null(a[1]) || Null(a[2]) ? null : (object)DateDiff(S(a[0]), SqlType.ToDateTime(a[1]), SqlType.ToDateTime(a[2])));
         F(c, s, "tsql_datepart", a => Null(a[1]) ? null : (object)DatePart(S(a[0]), SqlType.ToDateTime(a[1])));
-        F(c, s, "tsql_datename", a => Null(a[1]) ? null : DateName(S(a[0]), SqlType.ToDateTime(a[1])));
-        F(c, s, "tsql_eomonth", a => { if (Null(a[0])) return null; DateTime d = SqlType.ToDateTime(a[0]); d = new DateTime(d.Year, d.Month, 1).AddMonths(1 + (a.Length > 1 && !Null(a[1]) ? (int)L(a[1]) : 0)).AddDays(-1); return d.ToString("yyyy-MM-dd", Inv); });
         F(c, s, "tsql_convert", a => ConvertTo(S(a[0]), a[1], a.Length > 2 && !Null(a[2]) ? (int)L(a[2]) : -1, a.Length > 3 ? S(a[3]) : null));
         F(c, s, "tsql_floor", a => Null(a[0]) ? null : a[0] is long ? a[0] : Math.Floor(D(a[0])));
-        F(c, s, "tsql_ceiling", a => Null(a[0]) ? null : a[0] is long ? a[0] : Math.Ceiling(D(a[0])));
         F(c, s, "tsql_round", a => Null(a[0]) ? null : Round(a[0], a.Length > 1 ? (int)L(a[1]) : 0, a.Length > 2 && !Null(a[2]) && L(a[2]) != 0));
-        F(c, s, "tsql_power", a => Null(a[0]) || Null(a[1]) ? null : a[0] is long && a[1] is long ? (object)(long)Math.Pow(D(a[0]), D(a[1])) : Math.Pow(D(a[0]), D(a[1])));
-        F(c, s, "tsql_sqrt", a => Null(a[0]) ? null : Math.Sqrt(D(a[0])));
-        F(c, s, "tsql_sign", a => Null(a[0]) ? null : (object)(long)Math.Sign(D(a[0])));
-        F(c, s, "tsql_space", a => Null(a[0]) ? null : new string(' ', (int)Math.Max(0, L(a[0]))));
-        F(c, s, "tsql_replicate", a => Null(a[0]) || Null(a[1]) ? null : string.Concat(Enumerable.Repeat(S(a[0]), (int)Math.Max(0, L(a[1])))));
-        F(c, s, "tsql_reverse", a => Null(a[0]) ? null : new string(S(a[0]).Reverse().ToArray()));
-        F(c, s, "tsql_stuff", a => Null(a[0]) ? null : Stuff(S(a[0]), (int)L(a[1]), (int)L(a[2]), S(a[3]) ?? ""));
-        F(c, s, "tsql_str", a => Null(a[0]) ? null : Str(D(a[0]), a.Length > 1 ? (int)L(a[1]) : 10, a.Length > 2 ? (int)L(a[2]) : 0));
         F(c, s, "tsql_isnumeric", a => (object)(long)(Null(a[0]) ? 0 : a[0] is long or double ? 1 : double.TryParse(S(a[0]).Trim(), NumberStyles.Float | NumberStyles.AllowThousands | NumberStyles.AllowCurrencySymbol, Inv, out _) ? 1 : 0));
-        F(c, s, "tsql_isdate", a => (object)(long)(!Null(a[0]) && a[0] is string t && SqlType.TryParseDate(t, out _) ? 1 : 0));
-        F(c, s, "tsql_char", a => Null(a[0]) ? null : ((char)L(a[0])).ToString());
-        F(c, s, "tsql_ascii", a => Null(a[0]) || S(a[0]) == "" ? null : (object)(long)S(a[0])[0]);
         F(c, s, "tsql_quotename", a => Null(a[0]) ? null : "[" + S(a[0]).Replace("]", "]]") + "]");
-        F(c, s, "tsql_format", a => Null(a[0]) ? null : Format(a[0], S(a[1]), a.Length > 2 ? S(a[2]) : null));
         F(c, s, "tsql_xml_query", a => Null(a[0]) ? null : XmlQuery(S(a[0]), S(a[1])));
         F(c, s, "tsql_xml_value", a => Null(a[0]) ? null : XmlValue(S(a[0]), S(a[1])));
-        F(c, s, "tsql_xml_exist", a => Null(a[0]) ? null : (object)(long)(XmlNodes(S(a[0]), S(a[1])).Count > 0 ? 1 : 0));
         F(c, s, "tsql_xmlescape", a => Null(a[0]) ? null : System.Security.SecurityElement.Escape(S(a[0])));
         F(c, s, "tsql_checklen", a => Null(a[0]) || S(a[0]).Length <= L(a[1]) ? a[0] : throw new SqlError(2628, $"String or binary data would be truncated in column '{S(a[2])}'. Truncated value: '{S(a[0])[..(int)L(a[1])]}'.") { StatementOnly = true });
         F(c, s, "tsql_user", a => s.UserName, false);
         F(c, s, "tsql_suser", a => s.Login, false);
-        F(c, s, "tsql_dbname", a => s.DatabaseName, false);
-        F(c, s, "tsql_host", a => Environment.MachineName, false);
     }
 
     // ---------------------------------------------------------------- helpers
@@ -121,19 +101,6 @@ static class Functions
         long end = start + len; // exclusive, 1-based
         long from = Math.Max(start, 1), to = Math.Min(end, s.Length + 1);
         return to <= from ? "" : s.Substring((int)from - 1, (int)(to - from));
-    }
-
-    static string Stuff(string s, int start, int len, string with)
-    {
-        if (start < 1 || start > s.Length) return null;
-        len = Math.Min(len, s.Length - start + 1);
-        return s[..(start - 1)] + with + s[(start - 1 + len)..];
-    }
-
-    static string Str(double v, int len, int dec)
-    {
-        string r = Math.Round(v, dec, MidpointRounding.AwayFromZero).ToString("F" + dec, Inv);
-        return r.Length > len ? new string('*', len) : r.PadLeft(len);
     }
 
     static object Round(object v, int n, bool truncate)
@@ -171,21 +138,6 @@ static class Functions
         return original != null && original.Length == 10 ? r.ToString("yyyy-MM-dd", Inv) : Date(r);
     }
 
-    static long DateDiff(string part, DateTime a, DateTime b) => Part(part) switch
-    {
-        "year" => b.Year - a.Year,
-        "quarter" => (b.Year - a.Year) * 4 + (b.Month - 1) / 3 - (a.Month - 1) / 3,
-        "month" => (b.Year - a.Year) * 12 + b.Month - a.Month,
-        "day" or "dayofyear" or "weekday" => (long)(b.Date - a.Date).TotalDays,
-        "week" => ((long)(b.Date.AddDays(-(int)b.DayOfWeek) - a.Date.AddDays(-(int)a.DayOfWeek)).TotalDays) / 7,
-        "hour" => (long)(Trunc(b, TimeSpan.TicksPerHour) - Trunc(a, TimeSpan.TicksPerHour)) / TimeSpan.TicksPerHour,
-        "minute" => (long)(Trunc(b, TimeSpan.TicksPerMinute) - Trunc(a, TimeSpan.TicksPerMinute)) / TimeSpan.TicksPerMinute,
-        "second" => (long)(Trunc(b, TimeSpan.TicksPerSecond) - Trunc(a, TimeSpan.TicksPerSecond)) / TimeSpan.TicksPerSecond,
-        "millisecond" => (long)(b - a).TotalMilliseconds,
-        _ => (b - a).Ticks / 10,
-    };
-    static long Trunc(DateTime d, long unit) => d.Ticks / unit * unit;
-
     static long DatePart(string part, DateTime d) => Part(part) switch
     {
         "year" => d.Year, "quarter" => (d.Month - 1) / 3 + 1, "month" => d.Month, "dayofyear" => d.DayOfYear, "day" => d.Day,
@@ -193,23 +145,6 @@ static class Functions
         "hour" => d.Hour, "minute" => d.Minute, "second" => d.Second, "millisecond" => d.Millisecond,
         "iso_week" => ISOWeek.GetWeekOfYear(d), _ => d.Ticks % TimeSpan.TicksPerSecond / 10,
     };
-
-    static string DateName(string part, DateTime d) => Part(part) switch
-    {
-        "month" => d.ToString("MMMM", Inv), "weekday" => d.ToString("dddd", Inv), var p => DatePart(p, d).ToString(Inv),
-    };
-
-    static string Format(object v, string fmt, string culture)
-    {
-        CultureInfo ci = culture == null ? Inv : CultureInfo.GetCultureInfo(culture);
-        return v switch
-        {
-            long l => l.ToString(fmt, ci),
-            double d => d.ToString(fmt, ci),
-            string s when SqlType.TryParseDate(s, out DateTime dt) => dt.ToString(fmt, ci),
-            _ => S(v),
-        };
-    }
 
     // ---------------------------------------------------------------- CAST / CONVERT
 

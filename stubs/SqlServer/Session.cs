@@ -26,7 +26,6 @@ public sealed class Frame
 }
 
 sealed class ReturnSignal : Exception { public int Value; }
-sealed class LoopSignal : Exception { public bool Break; }
 
 public sealed partial class Session : IDisposable
 {
@@ -36,22 +35,18 @@ public sealed partial class Session : IDisposable
     public string UserName { get; private set; }
     public string DatabaseName => Db.Name;
     readonly string loginDatabase;
-    readonly int spid;
     SqliteConnection conn;
     bool noCount, fmtOnly, browse;
-    string identityInsert;
-    int tranCount;
     public object ScopeIdentity = DBNull.Value;
     long rowCount;
-    int lastError;
     volatile bool cancelled;
     readonly Dictionary<string, TableDef> temp = new(StringComparer.OrdinalIgnoreCase);
     string script = "";
     static readonly Dictionary<string, CreateProcedureStatement> ProcCache = new();
 
-    public Session(Server server, string login, string database, int spid)
+    public Session(Server server, string login, string database)
     {
-        this.server = server; Login = login; this.spid = spid;
+        this.server = server; Login = login;
         if (string.IsNullOrEmpty(database)) database = server.DefaultDatabase(login);
         loginDatabase = database;
         Use(database, true);
@@ -76,8 +71,7 @@ public sealed partial class Session : IDisposable
 
     public void Reset()
     {
-        if (tranCount > 0) { try { Sql("ROLLBACK"); } catch { } tranCount = 0; }
-        noCount = fmtOnly = browse = false; identityInsert = null;
+        noCount = fmtOnly = browse = false;
         foreach (string t in temp.Keys.ToList()) try { Sql($"DROP TABLE IF EXISTS temp.{Translator.Q(t)}"); } catch { }
         temp.Clear();
         if (!Db.Name.Equals(loginDatabase, StringComparison.OrdinalIgnoreCase)) Use(loginDatabase, false);
@@ -92,27 +86,12 @@ public sealed partial class Session : IDisposable
         return Db.Table(name)?.ObjectId ?? Db.Proc(name)?.ObjectId;
     }
 
-    public (object, SqlType) GlobalVariable(string name) => name.ToUpperInvariant() switch
-    {
-        "@@IDENTITY" => (ScopeIdentity, SqlType.Numeric38),
-        "@@ROWCOUNT" => (rowCount, SqlType.Int),
-        "@@ERROR" => ((long)lastError, SqlType.Int),
-        "@@TRANCOUNT" => ((long)tranCount, SqlType.Int),
-        "@@SPID" => ((long)spid, new SqlType(TypeKind.SmallInt)),
-        "@@VERSION" => ("Microsoft SQL Server 2022 (RTM) - 16.0.4000 (stand-in over SQLite for tests)", SqlType.NVarChar4000),
-        "@@SERVERNAME" => (Environment.MachineName, SqlType.SysName),
-        "@@LANGUAGE" => ("us_english", SqlType.SysName),
-        "@@DATEFIRST" => (7L, new SqlType(TypeKind.TinyInt)),
-        "@@FETCH_STATUS" => (-1L, SqlType.Int),
-        _ => throw new SqlError(195, $"'{name}' is not a recognized built-in function name."),
-    };
-
     // ---------------------------------------------------------------- entry points
 
     public void ExecuteBatch(string sql, TdsWriter w)
     {
         Run(sql, new Frame(), w, false);
-        w.Done(TdsWriter.DoneToken, (ushort)(tranCount > 0 ? TdsWriter.DoneInXact : 0), 0, 0);
+        w.Done(TdsWriter.DoneToken, 0, 0, 0);
     }
 
     public void ExecuteRpc(RpcRequest rpc, TdsWriter w)
@@ -138,34 +117,11 @@ public sealed partial class Session : IDisposable
             }
         }
         w.ReturnStatus(status);
-        w.Done(TdsWriter.DoneProcToken, (ushort)(tranCount > 0 ? TdsWriter.DoneInXact : 0), 0, 0);
-    }
-
-    public void TransactionRequest(int request, TdsWriter w)
-    {
-        byte[] descriptor = BitConverter.GetBytes((long)spid);
-        switch (request)
-        {
-            case 5: if (tranCount++ == 0) Sql("BEGIN"); w.Raw(EnvTran(8, descriptor, true)); break;
-            case 7: if (tranCount > 0) { tranCount = 0; Sql("COMMIT"); } w.Raw(EnvTran(9, descriptor, false)); break;
-            case 8: if (tranCount > 0) { tranCount = 0; Sql("ROLLBACK"); } w.Raw(EnvTran(10, descriptor, false)); break;
-            case 9: break;
-            default: w.Message(true, 3971, 1, 16, "The server failed to resume the transaction."); break;
-        }
-        w.Done(TdsWriter.DoneToken, 0, 0, 0);
-    }
-
-    static byte[] EnvTran(byte type, byte[] d, bool isNew)
-    {
-        List<byte> b = new() { 0xE3, 0, 0, type };
-        if (isNew) { b.Add(8); b.AddRange(d); b.Add(0); } else { b.Add(0); b.Add(8); b.AddRange(d); }
-        int len = b.Count - 3; b[1] = (byte)len; b[2] = (byte)(len >> 8);
-        return b.ToArray();
+        w.Done(TdsWriter.DoneProcToken, 0, 0, 0);
     }
 
     void Fail(TdsWriter w, SqlError e, bool inProc)
     {
-        lastError = e.Number;
         w.Message(true, e.Number, e.State, e.Class, e.Message, "", 1);
         w.Done(inProc ? TdsWriter.DoneInProcToken : TdsWriter.DoneToken, (ushort)(TdsWriter.DoneError | TdsWriter.DoneMore), 0, 0);
     }
@@ -189,7 +145,6 @@ public sealed partial class Session : IDisposable
                 RunList(batch.Statements, f, w, inProc);
         }
         catch (ReturnSignal) { }
-        catch (LoopSignal) { }
         catch (SqlError e) { Fail(w, e, inProc); }
         finally { script = savedScript; }
     }
@@ -202,22 +157,19 @@ public sealed partial class Session : IDisposable
             try
             {
                 Exec(st, f, w, inProc);
-                lastError = 0;
             }
             catch (SqlError e) when (e.StatementOnly)
             {
-                if (tryDepth > 0) throw;
                 Fail(w, e, inProc);
             }
         }
     }
-    int tryDepth;
 
     string Text(TSqlFragment f) => script.Substring(f.StartOffset, f.FragmentLength);
 
     void Done(TdsWriter w, bool inProc, ushort cmd, long count, bool withCount = true)
     {
-        ushort status = (ushort)(TdsWriter.DoneMore | (withCount && !noCount ? TdsWriter.DoneCount : 0) | (tranCount > 0 ? TdsWriter.DoneInXact : 0));
+        ushort status = (ushort)(TdsWriter.DoneMore | (withCount && !noCount ? TdsWriter.DoneCount : 0));
         w.Done(inProc ? TdsWriter.DoneInProcToken : TdsWriter.DoneToken, status, cmd, count);
     }
 

@@ -13,27 +13,14 @@ static class SystemViews
     static readonly Dictionary<string, string> Specs = new(StringComparer.OrdinalIgnoreCase)
     {
         ["sys.databases"] = "name sysname, database_id int, create_date datetime, state_desc nvarchar(60), is_broker_enabled bit, compatibility_level tinyint, collation_name sysname, user_access_desc nvarchar(60)",
-        ["sys.sysdatabases"] = "name sysname, dbid smallint, crdate datetime",
-        ["sys.tables"] = "name sysname, object_id int, schema_id int, type char(2), type_desc nvarchar(60), create_date datetime, modify_date datetime",
-        ["sys.views"] = "name sysname, object_id int, schema_id int, type char(2), type_desc nvarchar(60), create_date datetime, modify_date datetime",
-        ["sys.objects"] = "name sysname, object_id int, schema_id int, parent_object_id int, type char(2), type_desc nvarchar(60), create_date datetime, modify_date datetime",
         ["sys.procedures"] = "name sysname, object_id int, schema_id int, type char(2), type_desc nvarchar(60), create_date datetime, modify_date datetime",
         ["sys.parameters"] = "object_id int, name sysname, parameter_id int, system_type_id tinyint, user_type_id int, max_length smallint, precision tinyint, scale tinyint, is_output bit",
-        ["sys.columns"] = "object_id int, name sysname, column_id int, system_type_id tinyint, user_type_id int, max_length smallint, precision tinyint, scale tinyint, is_nullable bit, is_identity bit, is_computed bit",
-        ["sys.types"] = "name sysname, system_type_id tinyint, user_type_id int, max_length smallint, precision tinyint, scale tinyint",
-        ["sys.schemas"] = "name sysname, schema_id int, principal_id int",
-        ["sys.database_principals"] = "name sysname, principal_id int, type char(1), type_desc nvarchar(60), default_schema_name sysname, create_date datetime, is_fixed_role bit",
-        ["sys.database_role_members"] = "role_principal_id int, member_principal_id int",
-        ["sys.server_principals"] = "name sysname, principal_id int, type char(1), type_desc nvarchar(60), is_disabled bit, default_database_name sysname, create_date datetime",
-        ["sys.sql_logins"] = "name sysname, principal_id int, type char(1), type_desc nvarchar(60), is_disabled bit, default_database_name sysname, create_date datetime",
         ["sys.syslogins"] = "name sysname, loginname sysname, dbname sysname, createdate datetime",
         ["sys.sysusers"] = "uid smallint, name sysname, issqlrole int, issqluser int, islogin int, hasdbaccess int",
         ["sys.sysobjects"] = "name sysname, id int, xtype char(2), type char(2), uid smallint, parent_obj int, crdate datetime",
         ["sys.syscomments"] = "id int, number smallint, colid smallint, text nvarchar(4000)",
-        ["sys.sql_modules"] = "object_id int, definition nvarchar(max)",
         ["information_schema.tables"] = "TABLE_CATALOG nvarchar(128), TABLE_SCHEMA nvarchar(128), TABLE_NAME sysname, TABLE_TYPE varchar(10)",
         ["information_schema.columns"] = "TABLE_CATALOG nvarchar(128), TABLE_SCHEMA nvarchar(128), TABLE_NAME sysname, COLUMN_NAME sysname, ORDINAL_POSITION int, COLUMN_DEFAULT nvarchar(4000), IS_NULLABLE varchar(3), DATA_TYPE nvarchar(128), CHARACTER_MAXIMUM_LENGTH int, NUMERIC_PRECISION tinyint, NUMERIC_SCALE int, DATETIME_PRECISION smallint, COLLATION_NAME sysname",
-        ["information_schema.routines"] = "ROUTINE_CATALOG nvarchar(128), ROUTINE_SCHEMA nvarchar(128), ROUTINE_NAME sysname, ROUTINE_TYPE nvarchar(20), ROUTINE_DEFINITION nvarchar(4000), CREATED datetime, LAST_ALTERED datetime",
     };
     static readonly Dictionary<string, TableDef> Defs = new(StringComparer.OrdinalIgnoreCase);
 
@@ -91,17 +78,6 @@ static class SystemViews
             case "sys.databases":
                 foreach (Database d in server.Databases) yield return new object[] { d.Name, d.Id, D(d.Created), "ONLINE", 0, 160, "SQL_Latin1_General_CP1_CI_AS", "MULTI_USER" };
                 break;
-            case "sys.sysdatabases":
-                foreach (Database d in server.Databases) yield return new object[] { d.Name, d.Id, D(d.Created) };
-                break;
-            case "sys.tables": case "sys.views":
-                foreach (TableDef t in tables.Where(t => t.Kind == (view.EndsWith("views", StringComparison.OrdinalIgnoreCase) ? "V" : "U")))
-                    yield return new object[] { t.Name, t.ObjectId, 1, t.Kind, t.Kind == "U" ? "USER_TABLE" : "VIEW", D(t.Created), D(t.Created) };
-                break;
-            case "sys.objects":
-                foreach (TableDef t in tables) yield return new object[] { t.Name, t.ObjectId, 1, 0, t.Kind, t.Kind == "U" ? "USER_TABLE" : "VIEW", D(t.Created), D(t.Created) };
-                foreach (ProcDef p in procs) yield return new object[] { p.Name, p.ObjectId, 1, 0, "P", "SQL_STORED_PROCEDURE", D(p.Created), D(p.Modified) };
-                break;
             case "sys.procedures":
                 foreach (ProcDef p in procs) yield return new object[] { p.Name, p.ObjectId, 1, "P", "SQL_STORED_PROCEDURE", D(p.Created), D(p.Modified) };
                 break;
@@ -115,43 +91,6 @@ static class SystemViews
                         yield return new object[] { p.ObjectId, name, ++i, TypeIds[type.Kind], TypeIds[type.Kind], MaxLength(type), type.Precision, type.Scale, output ? 1 : 0 };
                 }
                 break;
-            case "sys.columns":
-                foreach (TableDef t in tables)
-                {
-                    int i = 0;
-                    foreach (ColumnDef c in t.Columns)
-                    {
-                        SqlType ty = c.Type();
-                        yield return new object[] { t.ObjectId, c.Name, ++i, TypeIds[ty.Kind], TypeIds[ty.Kind], MaxLength(ty), ty.Precision, ty.Scale, c.Nullable ? 1 : 0, c.Identity ? 1 : 0, c.Computed != null ? 1 : 0 };
-                    }
-                }
-                break;
-            case "sys.types":
-                foreach (var (k, id) in TypeIds) { SqlType t = SqlType.Parse(k.ToString()); yield return new object[] { t.Name, id, id, MaxLength(t), t.Precision, t.Scale }; }
-                break;
-            case "sys.schemas":
-                yield return new object[] { "dbo", 1, 1 };
-                yield return new object[] { "sys", 4, 4 };
-                yield return new object[] { "INFORMATION_SCHEMA", 3, 3 };
-                break;
-            case "sys.database_principals":
-                foreach (Principal p in principals)
-                    yield return new object[] { p.Name, p.Id, p.Type, p.Type == "R" ? "DATABASE_ROLE" : "SQL_USER", p.Type == "S" ? "dbo" : null, D(db.Created), p.Type == "R" && p.Name.StartsWith("db_") ? 1 : 0 };
-                break;
-            case "sys.database_role_members":
-                foreach (Principal r in principals.Where(p => p.Type == "R"))
-                    foreach (string m in r.Members)
-                        if (db.Principals.TryGetValue(m, out Principal mp)) yield return new object[] { r.Id, mp.Id };
-                break;
-            case "sys.server_principals": case "sys.sql_logins":
-                {
-                    int id = 1;
-                    foreach (var (name, defaultDb, created) in server.Logins())
-                        yield return new object[] { name, name == "sa" ? 1 : 256 + id++, "S", "SQL_LOGIN", 0, defaultDb, D(created) };
-                    if (view.EndsWith("principals", StringComparison.OrdinalIgnoreCase))
-                        foreach (string role in new[] { "sysadmin", "public" }) yield return new object[] { role, role == "public" ? 2 : 3, "R", "SERVER_ROLE", 0, null, D(server.Started) };
-                    break;
-                }
             case "sys.syslogins":
                 foreach (var (name, defaultDb, created) in server.Logins()) yield return new object[] { name, name, defaultDb, D(created) };
                 break;
@@ -167,10 +106,6 @@ static class SystemViews
                 foreach (var (id, def) in procs.Select(p => (p.ObjectId, p.Definition)).Concat(tables.Where(t => t.Kind == "V").Select(t => (t.ObjectId, t.Definition))))
                     for (int i = 0, colid = 1; i < def.Length; i += 4000, colid++)
                         yield return new object[] { id, 0, colid, def.Substring(i, Math.Min(4000, def.Length - i)) };
-                break;
-            case "sys.sql_modules":
-                foreach (ProcDef p in procs) yield return new object[] { p.ObjectId, p.Definition };
-                foreach (TableDef t in tables.Where(t => t.Kind == "V")) yield return new object[] { t.ObjectId, t.Definition };
                 break;
             case "information_schema.tables":
                 foreach (TableDef t in tables) yield return new object[] { db.Name, "dbo", t.Name, t.Kind == "U" ? "BASE TABLE" : "VIEW" };
@@ -191,9 +126,6 @@ static class SystemViews
                         };
                     }
                 }
-                break;
-            case "information_schema.routines":
-                foreach (ProcDef p in procs) yield return new object[] { db.Name, "dbo", p.Name, "PROCEDURE", p.Definition.Length > 4000 ? p.Definition[..4000] : p.Definition, D(p.Created), D(p.Modified) };
                 break;
         }
     }

@@ -64,7 +64,7 @@ public sealed class TdsServer : IDisposable
 /// <summary>One client connection: packets in, messages dispatched, responses out.</summary>
 sealed class TdsConnection
 {
-    const byte PktBatch = 1, PktRpc = 3, PktResponse = 4, PktAttention = 6, PktTransaction = 14, PktLogin7 = 16, PktPrelogin = 18;
+    const byte PktBatch = 1, PktRpc = 3, PktResponse = 4, PktAttention = 6, PktLogin7 = 16, PktPrelogin = 18;
 
     readonly TdsServer server;
     readonly TcpClient client;
@@ -97,7 +97,7 @@ sealed class TdsConnection
                         session?.ClearCancel();
                         w.Done(TdsWriter.DoneToken, TdsWriter.DoneAttn, 0, 0);
                         break;
-                    case PktBatch or PktRpc or PktTransaction:
+                    case PktBatch or PktRpc:
                         if (session == null) return;
                         if ((status & 0x18) != 0) { session.Reset(); w.EnvResetAck(); }
                         if (session.Cancelled) break; // an attention is queued for this request
@@ -122,24 +122,18 @@ sealed class TdsConnection
 
     void Dispatch(byte type, byte[] data, TdsWriter w)
     {
-        int pos = 0;
-        if (type != PktTransaction || data.Length >= 4) pos = SkipAllHeaders(data);
+        int pos = SkipAllHeaders(data);
         if (type == PktBatch)
         {
             string sql = Encoding.Unicode.GetString(data, pos, data.Length - pos);
             if (server.Log) Console.Error.WriteLine($"[{spid}] BATCH {sql}");
             session.ExecuteBatch(sql, w);
         }
-        else if (type == PktRpc)
+        else
         {
             RpcRequest rpc = RpcReader.Read(data, pos);
             if (server.Log) Console.Error.WriteLine($"[{spid}] RPC {rpc.ProcName} {string.Join(", ", rpc.Parameters.Select(p => p.Name + "=" + p.Value))}");
             session.ExecuteRpc(rpc, w);
-        }
-        else
-        {
-            int request = BitConverter.ToUInt16(data, pos);
-            session.TransactionRequest(request, w);
         }
     }
 
@@ -256,7 +250,7 @@ sealed class TdsConnection
         }
         try
         {
-            session = new Session(server.Engine, user, database, spid);
+            session = new Session(server.Engine, user, database);
         }
         catch (SqlError e)
         {

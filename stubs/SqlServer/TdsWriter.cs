@@ -21,7 +21,7 @@ public sealed class ResultColumn
 public sealed class TdsWriter
 {
     public const byte DoneToken = 0xFD, DoneProcToken = 0xFE, DoneInProcToken = 0xFF;
-    public const ushort DoneMore = 0x1, DoneError = 0x2, DoneInXact = 0x4, DoneCount = 0x10, DoneAttn = 0x20;
+    public const ushort DoneMore = 0x1, DoneError = 0x2, DoneCount = 0x10, DoneAttn = 0x20;
     public const ushort CmdSelect = 0xC1, CmdInsert = 0xC3, CmdDelete = 0xC4, CmdUpdate = 0xC5, CmdOther = 0;
     /// <summary>Latin1_General_CI_AS-like collation: LCID 0x0409, case-insensitive, sort id 52.</summary>
     public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };

@@ -427,11 +427,6 @@ sealed class Translator
                     Variable v = frame.Get(vr.Name);
                     return new E(Param(v.Value), v.Type);
                 }
-            case GlobalVariableExpression g:
-                {
-                    var (val, type) = s.GlobalVariable(g.Name);
-                    return new E(Param(val), type);
-                }
             case ParenthesisExpression p: { E e = Expr(p.Expression, sc); return new E("(" + e.Sql + ")", e.Type, e.Origin); }
             case UnaryExpression u:
                 {
@@ -608,11 +603,8 @@ sealed class Translator
     static readonly Dictionary<string, string> Simple = new(StringComparer.OrdinalIgnoreCase)
     {
         ["UPPER"] = "tsql_upper", ["LOWER"] = "tsql_lower", ["LTRIM"] = "ltrim", ["RTRIM"] = "rtrim", ["TRIM"] = "trim",
-        ["REPLACE"] = "tsql_replace", ["SUBSTRING"] = "tsql_substring", ["REVERSE"] = "tsql_reverse", ["STUFF"] = "tsql_stuff",
-        ["REPLICATE"] = "tsql_replicate", ["SPACE"] = "tsql_space", ["CONCAT"] = "tsql_concat", ["CONCAT_WS"] = "tsql_concat_ws",
-        ["STR"] = "tsql_str", ["FORMAT"] = "tsql_format", ["QUOTENAME"] = "tsql_quotename", ["CHAR"] = "tsql_char", ["NCHAR"] = "tsql_char",
-        ["ABS"] = "abs", ["FLOOR"] = "tsql_floor", ["CEILING"] = "tsql_ceiling", ["ROUND"] = "tsql_round", ["POWER"] = "tsql_power",
-        ["SQRT"] = "tsql_sqrt", ["SIGN"] = "tsql_sign", ["ISNULL"] = "ifnull",
+        ["REPLACE"] = "tsql_replace", ["SUBSTRING"] = "tsql_substring", ["CONCAT"] = "tsql_concat", ["CONCAT_WS"] = "tsql_concat_ws",
+        ["QUOTENAME"] = "tsql_quotename", ["ABS"] = "abs", ["FLOOR"] = "tsql_floor", ["ROUND"] = "tsql_round", ["ISNULL"] = "ifnull",
     };
 
     E Function(FunctionCall fc, NameScope sc)
@@ -622,7 +614,6 @@ sealed class Translator
         List<E> args() => fc.Parameters.Select(p => Expr(p, sc)).ToList();
         string over = fc.OverClause == null ? "" : Over(fc.OverClause, sc);
         string distinct = fc.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "";
-        string Part(int i) => fc.Parameters[i] is ColumnReferenceExpression c ? Lit(c.MultiPartIdentifier.Identifiers[^1].Value) : Expr(fc.Parameters[i], sc).Sql;
         switch (name)
         {
             case "COUNT":
@@ -658,15 +649,9 @@ sealed class Translator
             case "SYSDATETIME": case "SYSDATETIMEOFFSET": return new E("tsql_getdate('datetime2')", new SqlType(TypeKind.DateTime2));
             case "NEWID": case "NEWSEQUENTIALID": return new E("tsql_newid()", SqlType.Guid);
             case "LEN": return new E($"tsql_len({args()[0].Sql})", SqlType.Int);
-            case "DATALENGTH": return new E($"tsql_datalength({args()[0].Sql})", SqlType.Int);
             case "CHARINDEX": return new E($"tsql_charindex({string.Join(", ", args().Select(a => a.Sql))})", SqlType.Int);
-            case "ASCII": case "UNICODE": return new E($"tsql_ascii({args()[0].Sql})", SqlType.Int);
             case "ISNUMERIC": return new E($"tsql_isnumeric({args()[0].Sql})", SqlType.Int);
-            case "ISDATE": return new E($"tsql_isdate({args()[0].Sql})", SqlType.Int);
             case "USER_NAME": case "CURRENT_USER": return new E("tsql_user()", SqlType.SysName);
-            case "SUSER_SNAME": case "SUSER_NAME": case "ORIGINAL_LOGIN": return new E("tsql_suser()", SqlType.SysName);
-            case "DB_NAME": return new E("tsql_dbname()", SqlType.SysName);
-            case "HOST_NAME": return new E("tsql_host()", SqlType.SysName);
             case "APP_NAME": return new E(Lit("SqlClient"), SqlType.SysName);
             case "DB_ID": return new E(s.Db.Id.ToString(CultureInfo.InvariantCulture), SqlType.Int);
             case "SCOPE_IDENTITY": return new E(Param(s.ScopeIdentity), SqlType.Numeric38);
@@ -693,12 +678,7 @@ sealed class Translator
                 }
             case "IS_SRVROLEMEMBER":
                 return new E(s.Login.Equals("sa", StringComparison.OrdinalIgnoreCase) ? "1" : "0", SqlType.Int);
-            case "DATEADD": { E d = Expr(fc.Parameters[2], sc); return new E($"tsql_dateadd({Part(0)}, {Expr(fc.Parameters[1], sc).Sql}, {d.Sql})", d.Type != null && d.Type.IsDateLike ? d.Type : SqlType.DateTime); }
-            case "DATEDIFF": case "DATEDIFF_BIG": return new E($"tsql_datediff({Part(0)}, {Expr(fc.Parameters[1], sc).Sql}, {Expr(fc.Parameters[2], sc).Sql})", name == "DATEDIFF" ? SqlType.Int : SqlType.BigInt);
-            case "DATEPART": return new E($"tsql_datepart({Part(0)}, {Expr(fc.Parameters[1], sc).Sql})", SqlType.Int);
-            case "DATENAME": return new E($"tsql_datename({Part(0)}, {Expr(fc.Parameters[1], sc).Sql})", SqlType.NVarChar4000);
             case "YEAR": case "MONTH": case "DAY": return new E($"tsql_datepart('{name.ToLowerInvariant()}', {Expr(fc.Parameters[0], sc).Sql})", SqlType.Int);
-            case "EOMONTH": return new E($"tsql_eomonth({string.Join(", ", args().Select(a => a.Sql))})", new SqlType(TypeKind.Date));
             case "LEFT": case "RIGHT": { var a = args(); return new E($"tsql_{name.ToLowerInvariant()}({a[0].Sql}, {a[1].Sql})", StringOf(a[0].Type)); }
         }
         if (Simple.TryGetValue(name, out string fn))
@@ -707,10 +687,8 @@ sealed class Translator
             SqlType t = name switch
             {
                 "ISNULL" => a[0].Type ?? a[1].Type,
-                "ABS" or "FLOOR" or "CEILING" or "ROUND" or "POWER" => a[0].Type,
-                "SQRT" => SqlType.Float,
-                "SIGN" => SqlType.Int,
-                "CONCAT" or "CONCAT_WS" or "STR" or "FORMAT" or "REPLICATE" or "SPACE" or "CHAR" or "NCHAR" or "QUOTENAME" => SqlType.NVarChar4000,
+                "ABS" or "FLOOR" or "ROUND" => a[0].Type,
+                "CONCAT" or "CONCAT_WS" or "QUOTENAME" => SqlType.NVarChar4000,
                 _ => StringOf(a[0].Type),
             };
             string sql = $"{fn}({string.Join(", ", a.Select(e => e.Sql))})";
@@ -742,7 +720,6 @@ sealed class Translator
         switch (fc.FunctionName.Value.ToLowerInvariant())
         {
             case "query": return new E($"tsql_xml_query({target.Sql}, {a[0].Sql})", SqlType.Xml);
-            case "exist": return new E($"tsql_xml_exist({target.Sql}, {a[0].Sql})", SqlType.Bit);
             case "value":
                 {
                     SqlType t = SqlType.Parse(Constant(fc.Parameters[1]) ?? "nvarchar(max)") ?? SqlType.NVarCharMax;

@@ -3,7 +3,7 @@
 // /pa/oauth2/token (authorization_code checked against the code_verifier, refresh_token rotated), for the clients given at start
 // (--clients id:secret); each sign-in opens an account. With its bearer token, under /pa/v1.beta: validation_reports (the PDF
 // checked for real: PDF/A-3 XMP and output intent, embedded factur-x.xml, CII invoice fields and EN 16931 totals), invoices
-// (upload checked the same way; list ?direction=out|in; {id}/download gives the XML), invoice_events, e_reportings,
+// (upload checked the same way; list ?direction=in; {id}/download gives the XML), invoice_events, e_reportings,
 // companies/{siren} (the --companies register), directory_entries (POST, GET, DELETE {identifier}). An invoice goes "in" to
 // the accounts whose directory holds its buyer's SIREN.
 using System.Globalization;
@@ -144,10 +144,9 @@ namespace WebServices
             app.MapGet("/pa/v1.beta/invoices", (HttpRequest r) =>
             {
                 if (Auth(r) is not Account a) return Unauthorized();
-                string direction = r.Query["direction"].ToString() is "" ? "out" : r.Query["direction"].ToString();
-                if (direction is not ("in" or "out")) return Error(400, "invalid_request", "direction is in or out");
+                if (r.Query["direction"].ToString() != "in") return Error(400, "invalid_request", "direction is in");
                 lock (gate)
-                    return Results.Json(new { data = invoices.Where(i => direction == "out" ? i.Sender == a : Receives(a, i)).Select(i => Summary(i, direction)).ToList() });
+                    return Results.Json(new { data = invoices.Where(i => Receives(a, i)).Select(i => Summary(i, "in")).ToList() });
             });
 
             app.MapGet("/pa/v1.beta/invoices/{id:int}/download", (int id, HttpRequest r) =>

@@ -15,7 +15,7 @@ namespace WebServices
                 return Results.Json(new
                 {
                     unite_legale = new { siren = c.Siren, denomination = c.Name, nom = (string?)null },
-                    etablissements = new[] { new { siret = c.Siren + "00010", siege = true, adresse } }
+                    etablissements = new[] { new { siege = true, adresse } }
                 });
             });
         }

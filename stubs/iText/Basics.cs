@@ -65,8 +65,6 @@ namespace iText.Kernel.Pdf
     {
         public static readonly PdfName ModDate = new("ModDate");
         public static readonly PdfName Data = new("Data");
-        public static readonly PdfName Source = new("Source");
-        public static readonly PdfName Alternative = new("Alternative");
         internal readonly string Value;
         public PdfName(string value) => Value = value;
         public string GetValue() => Value;
@@ -89,7 +87,6 @@ namespace iText.Kernel.Pdf
     {
         internal readonly double Value;
         public PdfNumber(double value) => Value = value;
-        public float FloatValue() => (float)Value;
         internal override Sharp.PdfItem ToSharp(Sharp.PdfDocument doc) =>
             Value == Math.Floor(Value) && Math.Abs(Value) < int.MaxValue ? new Sharp.PdfInteger((int)Value) : new Sharp.PdfReal(Value);
     }

@@ -176,7 +176,6 @@ namespace iText.Kernel.Pdf.Canvas
         }
 
         public PdfCanvas Stroke() => Paint(true, false);
-        public PdfCanvas ClosePathStroke() { ClosePath(); return Paint(true, false); }
         public PdfCanvas Fill() => Paint(false, true);
         public PdfCanvas FillStroke() => Paint(true, true);
         public PdfCanvas ClosePathFillStroke() { ClosePath(); return Paint(true, true); }

@@ -90,7 +90,6 @@ namespace iText.Kernel.Pdf
         public PdfCatalog GetCatalog() => _catalog;
         public PdfDocumentInfo GetDocumentInfo() => _info;
         public void SetXmpMetadata(XMPMeta xmpMeta) => _xmp = xmpMeta;
-        public bool IsClosed() => _closed;
 
         public void AddFileAttachment(string key, iText.Kernel.Pdf.Filespec.PdfFileSpec fs) =>
             _attachments.Add((key, fs.Dict));
@@ -290,7 +289,7 @@ namespace iText.Kernel.Pdf
 
     public class PdfAConformance
     {
-        public static readonly PdfAConformance PDF_A_3A = new("3", "A"), PDF_A_3B = new("3", "B"), PDF_A_3U = new("3", "U");
+        public static readonly PdfAConformance PDF_A_3B = new("3", "B");
         internal readonly string Part, Level;
         private PdfAConformance(string part, string level) { Part = part; Level = level; }
     }

@@ -9,7 +9,7 @@ namespace iText.Kernel.XMP.Options
 {
     public class PropertyOptions
     {
-        public const int ARRAY = 0x200, ARRAY_ORDERED = 0x400, ARRAY_ALTERNATE = 0x800, ARRAY_ALT_TEXT = 0x1000;
+        public const int ARRAY_ORDERED = 0x400;
         internal readonly int Options;
         public PropertyOptions() { }
         public PropertyOptions(int options) => Options = options;
@@ -110,14 +110,9 @@ namespace iText.Kernel.XMP
         {
             var i = IndexOf(schemaNS, arrayName);
             if (i >= 0 && _props[i].value is ArrayValue a) { a.Items.Add(itemValue ?? ""); return; }
-            var o = arrayOptions.Options;
-            var kind = (o & (PropertyOptions.ARRAY_ALTERNATE | PropertyOptions.ARRAY_ALT_TEXT)) != 0 ? "Alt"
-                : (o & PropertyOptions.ARRAY_ORDERED) != 0 ? "Seq" : "Bag";
+            var kind = (arrayOptions.Options & PropertyOptions.ARRAY_ORDERED) != 0 ? "Seq" : "Bag";
             Set(schemaNS, arrayName, new ArrayValue(kind, [itemValue ?? ""]));
         }
-
-        public string? GetPropertyString(string schemaNS, string propName) =>
-            IndexOf(schemaNS, propName) is var i and >= 0 && _props[i].value is Simple s ? s.Text : null;
 
         private bool Has(string ns, string name) => IndexOf(ns, name) >= 0;
 
