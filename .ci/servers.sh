@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the real mail and transfer servers that the Mail/FTP/SFTP tests use (issue 7).
+# Starts the real mail and transfer servers that the Mail/FTP/SFTP tests use.
 # Run as root, on 127.0.0.1 only; safe to run twice (a server already listening is left alone).
 #
 #   IMAP   dovecot-imapd      127.0.0.1:143 (STARTTLS) and 127.0.0.1:993 (implicit TLS)
