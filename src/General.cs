@@ -43,7 +43,7 @@ namespace PridaRen
         }
 
         //---------------------------------------------------
-        // Pas de fenêtre : le message est écrit sur la console, une question prend sa réponse par défaut
+        // Pas de fenêtre : le message est écrit sur la console, une question lit sa réponse sur une ligne de la console (vide ou fin : réponse par défaut)
         public static MessageResult ShowMsg(string message, TypeMessage type = TypeMessage.Normal, string? defaultValue = null, string tableTitle = "", int percent = 0, string source = "", bool modal = false)
         {
             MessageResult r = new() { Result = defaultValue ?? "" };
@@ -51,6 +51,8 @@ namespace PridaRen
                 r.Response = MessageResponse.Yes;
             if (!(StopMessage && type == TypeMessage.Normal) && message != "")
                 Console.WriteLine($"[{type}]{(tableTitle == "" ? "" : " " + tableTitle + " :")} {message}{(percent > 0 ? $" ({percent}%)" : "")}");
+            if (type == TypeMessage.Question && Console.ReadLine() is string line && line != "")
+                r.Result = line;
             return r;
         }
 

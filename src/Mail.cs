@@ -27,17 +27,17 @@ public static class Mail
             message.Body = text;
 
             if (mailto != "")
-                foreach (var to in mailto.Split(';'))
+                foreach (var to in mailto.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                     if (IsValidEmail(to))
                         message.To.Add(new MailboxAddress("", to));
 
             if (cc != "")
-                foreach (var tocc in cc.Split(';'))
+                foreach (var tocc in cc.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                     if (IsValidEmail(tocc))
                         message.Cc.Add(new MailboxAddress("", tocc));
 
             if (cci != "")
-                foreach (var toccI in cci.Split(';'))
+                foreach (var toccI in cci.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                     if (IsValidEmail(toccI))
                         message.Bcc.Add(new MailboxAddress("", toccI));
 

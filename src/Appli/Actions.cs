@@ -82,7 +82,7 @@ namespace PridaRen.Appli
         /// <param name="rDatas"></param>
         private static async void ApiGet(DataRow dr, List<DataRow> rDatas)
         {
-            var prm = $"{dr[2]}¶¶¶¶¶".Split("¶");
+            var prm = $"{dr[2]}".Split("¶");
             string url = $"{Pold.CompileFunction(rDatas, prm[0], false, false, false)}";
             if (url == "")
             {
@@ -131,7 +131,7 @@ namespace PridaRen.Appli
         /// <param name="rDatas"></param>
         private static async void ApiPost(DataRow dr, List<DataRow> rDatas)
         {
-            var prm = $"{dr[2]}¶¶¶¶¶".Split("¶");
+            var prm = $"{dr[2]}".Split("¶");
             string url = $"{Pold.CompileFunction(rDatas, prm[0], false, false, false)}";
             if (url == "")
             {

@@ -275,7 +275,6 @@ namespace PridaRen.Appli
                     });
                     if (p != null)
                     {
-                        p.Start();
                         p.WaitForExit();
                     }
                 }

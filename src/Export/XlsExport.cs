@@ -654,13 +654,12 @@ public static class XlsExport
         // again.
         DefinedNames definedNames = spreadsheetDocument.WorkbookPart.Workbook?.DefinedNames ?? new DefinedNames();
 
-        // A sheet name with spaces would need quotes in this reference. Here it is used as given.
-        DefinedName definedName = new() { Name = "_xlnm.Print_Area", Text = $"{sheetName}!{printArea}" };
+        DefinedName definedName = new() { Name = "_xlnm.Print_Area", Text = $"'{sheetName.Replace("'", "''")}'!{printArea}" };
         definedNames.AppendChild(definedName);
 
         if (printTitleRow != "")
         {
-            definedName = new DefinedName() { Name = "_xlnm.Print_Titles", Text = $"{sheetName}!{printTitleRow}" };
+            definedName = new DefinedName() { Name = "_xlnm.Print_Titles", Text = $"'{sheetName.Replace("'", "''")}'!{printTitleRow}" };
             definedNames.AppendChild(definedName);
         }
 

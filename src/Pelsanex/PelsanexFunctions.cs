@@ -993,7 +993,7 @@ namespace PridaRen.Pelsanex
 						{
 							try
 							{
-								string path = ReplaceAcc(rDatas, ss, false, "{", "}", true, false, false).Replace("\n", "").Replace("\r", "");
+								string path = ReplaceAcc(rDatas, ss, false, "{", "}", true, false, false).Replace("\n", "").Replace("\r", "").Replace('\\', Path.DirectorySeparatorChar);
 								string subrep = Path.Combine(rep, path);
 								if (!Directory.Exists(subrep))
 									Directory.CreateDirectory(subrep);
@@ -1158,7 +1158,7 @@ namespace PridaRen.Pelsanex
 				bool tableMainFlag = dt.ExtendedProperties.Contains("TableMain");
 				foreach (DataRow dr in General.DtCopy.Rows)
 				{
-					ShowMsg($"Données en cours de collage ({index}/{count})", TypeMessage.Normal, percent: index / count);
+					ShowMsg($"Données en cours de collage ({index}/{count})", TypeMessage.Normal, percent: index * 100 / count);
 					index++;
 					if (dt.TableName == "TableStructure") dr["__ReadOnly__All"] = false;
 					DataRow ndr = PelsanexFunctions.GetNewDataRow(dt, elt, dr, parentDr, links, rDatas);

@@ -38,13 +38,13 @@ public static class PolyQuery
         List<string> func = ["SUM", "COUNT", "AVG", "MAX", "MIN", "STRING_AGG"];
         var firstPart = query[..startGroupBy];
         var lastPart = query[startGroupBy..];
-        query = firstPart[firstPart.LastIndexOf("SELECT", StringComparison.Ordinal)..];
-        if (!func.Any(i => query.Contains(i, StringComparison.CurrentCultureIgnoreCase)))
+        var select = firstPart[firstPart.LastIndexOf("SELECT", StringComparison.Ordinal)..];
+        if (!func.Any(i => select.Contains(i, StringComparison.CurrentCultureIgnoreCase)))
         {
             return Tuple.Create(query, startGroupBy);
         }
 
-        var colList = query.Split(new[] { "SELECT", "FROM" }, StringSplitOptions.None)[1]
+        var colList = select.Split(new[] { "SELECT", "FROM" }, StringSplitOptions.None)[1]
             .Trim().Split(',');
         var cols = colList.Select(c => c.Trim().Split(" ")[0].Trim())
             .ToList().Where(col => !func.Any(n =>

@@ -2381,7 +2381,7 @@ namespace PridaRen.PolyReport
             }
             catch
             { }
-            return res ?? Fonts[DefaultFont.ToLower()];
+            return res ?? Fonts[(DefaultFont ?? "").ToLower()];
         }
 
         private float GetMagicSizeFont(string text, float width, float height, float minFonSize, float maxFontSize,

@@ -56,9 +56,8 @@ namespace PridaRen.Web
 
                 if (mailto != "")
                 {
-                    // Addresses are separated by ';'. Entries that fail IsValidEmail, including
-                    // ones with surrounding spaces, are dropped without notice.
-                    foreach (string ma in mailto.Split(';'))
+                    // Addresses are separated by ';'. Entries that fail IsValidEmail are dropped without notice.
+                    foreach (string ma in mailto.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                     {
                         if (IsValidEmail(ma))
                             message.To.Add(new MailboxAddress("", ma));
@@ -66,7 +65,7 @@ namespace PridaRen.Web
                 }
                 if (cc != "")
                 {
-                    foreach (string mc in cc.Split(';'))
+                    foreach (string mc in cc.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                     {
                         if (IsValidEmail(mc))
                             message.Cc.Add(new MailboxAddress("", mc));
@@ -74,7 +73,7 @@ namespace PridaRen.Web
                 }
                 if (cci != "")
                 {
-                    foreach (string ma in cci.Split(';'))
+                    foreach (string ma in cci.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                     {
                         if (IsValidEmail(ma))
                             message.Bcc.Add(new MailboxAddress("", ma));

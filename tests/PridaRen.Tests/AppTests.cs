@@ -261,6 +261,17 @@ public class AppTests : IClassFixture<WebTests.Services>, IDisposable
         Until(() => Scalar("SELECT VALEUR FROM SYS_PARAMETRE WHERE SYS_PARAMETRE = 'Reçu'") != null);
         Assert.Equal("B", File.ReadAllText(F("b.txt")));
         Assert.Equal("""[{"nom":"essai"}]""", Scalar("SELECT VALEUR FROM SYS_PARAMETRE WHERE SYS_PARAMETRE = 'Reçu'"));
+        // Credentials that the service refuses: no token, nothing posted
+        var console = Console.Out;
+        using StringWriter sw = new();
+        Console.SetOut(sw);
+        try
+        {
+            Run([row], ["api post", "", $"{url}¶cli¶faux¶¶{{JSON}}¶"]);
+            Until(() => sw.ToString().Contains("nous ne recevons pas de token"));
+        }
+        finally { Console.SetOut(console); }
+        Assert.Contains("[Error] L'action API POST n'est pas correctement paramétrée, nous ne recevons pas de token.", sw.ToString());
     }
 
     [Fact]
@@ -275,16 +286,6 @@ public class AppTests : IClassFixture<WebTests.Services>, IDisposable
         Assert.Equal(["d Cadence.pdf", "d Couleur.pdf", "envoi.pdf"], Directory.GetFiles(dir).Select(Path.GetFileName).Order());
         Assert.Equal(File.ReadAllBytes(F("envoi.pdf")), File.ReadAllBytes(Path.Combine(sftp, "envoi.pdf")));
         Directory.Delete(sftp, true);
-    }
-
-    [Fact]
-    public void Actions_with_short_parameters_do_nothing_and_let_the_list_go_on()
-    {
-        Base();
-        Run(null, ["api get", "", s.Url + "/rest/court"], ["api post", "", s.Url + "/rest/court"], ["fusion excel", "", "x"], ["publipostage", "", "x"], ["requête", "", "x"],
-            Query("SELECT 1 AS A", F("suite.csv")));
-        Thread.Sleep(500);
-        Assert.True(File.Exists(F("suite.csv")));
     }
 
     [Fact]

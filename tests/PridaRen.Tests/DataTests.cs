@@ -1,6 +1,6 @@
 using System.Data;
 using System.Diagnostics;
-using System.Reflection;
+using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Data.SqlClient;
 using Xunit;
@@ -228,11 +228,9 @@ public class DataTests(DbFixture db)
 
         pold.ExecuteQuery("INSERT TIERS (TIERS, DESIGNATION, UTILISATEUR_SEQUOIA) VALUES ('T1', 'l''un', 1)");
         var rows = new List<DataRow> { pold.GetDataQuery("SELECT * FROM TIERS", "TIERS")!.Rows[0] };
-        MethodInfo compile = typeof(PolyData).GetMethod("CompileFunction", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(List<DataRow>), typeof(string), typeof(bool), typeof(bool), typeof(bool)])!;
-        Assert.Equal("l'un/T1", compile.Invoke(pold, [rows, "IIF({UTILISATEUR_SEQUOIA} = 1, '{DESIGNATION}/' + '{TIERS}', 'non')", false, false, false]));
-        Assert.Equal(true, compile.Invoke(pold, [rows, "(SELECT COUNT(*) FROM TIERS WHERE TIERS = '{TIERS}') = 1", true, false, false]));
-        object?[] args = [rows, "SELECT '{TIERS}' + '{ABSENT}'", false, false];
-        Assert.Equal("T1", typeof(PolyData).GetMethod("CompileFunction", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(List<DataRow>), typeof(string), typeof(bool), typeof(bool).MakeByRefType()])!.Invoke(pold, args));
-        Assert.Equal(false, args[3]);
+        // A GED root written as a formula on the record's fields
+        XmlDocument ged = new();
+        ged.LoadXml("<pelsanex><head><gedpath>IIF({UTILISATEUR_SEQUOIA} = 1, '/ged/{DESIGNATION}/' + '{TIERS}', 'non')</gedpath></head></pelsanex>");
+        Assert.Equal("/ged/l'un/T1", Pelsanex.PelsanexFunctions.GetPathGED(ged, false, rows));
     }
 }

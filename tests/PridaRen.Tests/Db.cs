@@ -27,5 +27,13 @@ public sealed class DbFixture : IDisposable
     public void Dispose() => Server.Dispose();
 }
 
-[CollectionDefinition("db")]
+// Tests that answer questions set their own console input: this collection runs alone
+[CollectionDefinition("db", DisableParallelization = true)]
 public class DbCollection : ICollectionFixture<DbFixture> { }
+
+// No test waits for input: a question reads an empty console and keeps its default answer
+static class EmptyConsoleInput
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Set() => Console.SetIn(TextReader.Null);
+}

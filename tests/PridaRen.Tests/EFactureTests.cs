@@ -72,8 +72,22 @@ public class EFactureTests : IClassFixture<EFactureTests.Platform>
         return id;
     }
 
-    private Task<SuperPdpTokenResponse?> SignIn(string societe) =>
-        new SuperPdpOAuth().GetOAuthSuperPdpAsync(societe, "s3cret", true).WaitAsync(TimeSpan.FromSeconds(60));
+    // A command of Action_SystemFunctions as the menu runs it, its questions answered by the lines typed
+    private static void Command(string name, params string[] typed)
+    {
+        DataTable cmd = new();
+        cmd.Columns.Add("PARAMETERS");
+        Console.SetIn(new StringReader(string.Join("\n", typed)));
+        try { App.Action_SystemFunctions(cmd.Rows.Add(name)); }
+        finally { Console.SetIn(TextReader.Null); }
+    }
+
+    // PA_Inscription with the company typed; the token stored once the platform has given it
+    private async Task<SuperPdpTokenResponse> SignIn(string societe)
+    {
+        Command("PA_Inscription", societe);
+        return JsonSerializer.Deserialize<SuperPdpTokenResponse>($"{await Until($"SELECT VALEUR FROM SYS_PARAMETRE WHERE SYS_PARAMETRE = 'PA_Token_{societe}'", v => $"{v}" != "")}")!;
+    }
 
     private async Task<string> Report() =>
         await new PolyReport.PolyReport(pold.ConnectionString, Path.Combine(p.Dir, $"{Guid.NewGuid():N}.pdf"), "").Load("Facture Client", "", null);
@@ -81,21 +95,23 @@ public class EFactureTests : IClassFixture<EFactureTests.Platform>
     private object[] Row(string sql) => pold.GetDataQuery(sql).Rows[0].ItemArray!;
 
     // What the platform holds for a company, read with its stored token
-    private async Task<string> Received(string societe, string what)
+    private async Task<object?> Received(string societe, string what)
     {
         using HttpClient h = new();
         h.DefaultRequestHeaders.Authorization = new("Bearer", JsonSerializer.Deserialize<SuperPdpTokenResponse>(pold.GetParameter("PA_Token_" + societe))!.access_token);
         return await h.GetStringAsync(SuperPdpOAuth.UriInvoices.Replace("invoices", what));
     }
 
-    // Fire-and-forget commands of Action_SystemFunctions: waits for what they write
-    private async Task<object> Until(string sql, Func<object, bool> done)
+    // The commands run on without being awaited: waits for what they write
+    private async Task<object> Until(Func<Task<object?>> read, Func<object, bool> done)
     {
         object v = DBNull.Value;
-        for (int i = 0; i < 100 && !done(v = pold.GetDataScalar(sql) ?? DBNull.Value); i++)
+        for (int i = 0; i < 300 && !done(v = await read() ?? DBNull.Value); i++)
             await Task.Delay(100);
         return v;
     }
+
+    private Task<object> Until(string sql, Func<object, bool> done) => Until(() => Task.FromResult(pold.GetDataScalar(sql)), done);
 
     [Fact]
     public async Task Invoice_report_becomes_a_FacturX_the_platform_validates()
@@ -115,54 +131,44 @@ public class EFactureTests : IClassFixture<EFactureTests.Platform>
     }
 
     [Fact]
-    public async Task Sign_in_stores_the_token_and_each_call_refreshes_it()
-    {
-        Invoice();
-        SuperPdpTokenResponse t = (await SignIn("SOC"))!;
-        var stored = JsonSerializer.Deserialize<SuperPdpTokenResponse>(pold.GetParameter("PA_Token_SOC", ""))!;
-        Assert.Equal(t.access_token, stored.access_token);
-        Assert.Equal(3600, (stored.ExpiresAt - stored.TokenCreatedAt).TotalSeconds);
-        Assert.False(stored.IsExpired);
-        SuperPdpTokenResponse t2 = (await new SuperPdpOAuth().GetOAuthSuperPdpAsync("SOC", "s3cret", false))!;
-        Assert.NotEqual(t.access_token, t2.access_token);
-        Assert.Equal(t2.refresh_token, JsonSerializer.Deserialize<SuperPdpTokenResponse>(pold.GetParameter("PA_Token_SOC", ""))!.refresh_token);
-    }
-
-    [Fact]
     public async Task Platform_commands_deposit_deliver_and_follow_the_invoice()
     {
         string id = Invoice();
-        await SignIn("SOC");
+        SuperPdpTokenResponse t = await SignIn("SOC");
+        Assert.Equal(3600, (t.ExpiresAt - t.TokenCreatedAt).TotalSeconds);
+        Assert.False(t.IsExpired);
         await SignIn("CLI");
         await Report();
-        Assert.Equal("1", await EFacture.UploadInvoices($"'{id}'"));
-        object[] r = Row($"SELECT PA_ID, PA_STATUT, PA_DEPOT FROM ET_GLOBAL WHERE ID = '{id}'");
-        Assert.Equal(new object[] { "1", "Déposée" }, r[..2]);
-        Assert.IsType<DateTime>(r[2]);
-        Assert.Equal("404833048_FACT", await EFacture.CreateNewEntryInPPF("CLI", "404833048_FACT"));
+        Command("PA_UploadInvoices", id);
+        Assert.Equal("Déposée", await Until($"SELECT PA_STATUT FROM ET_GLOBAL WHERE ID = '{id}'", v => v is string));
+        object[] r = Row($"SELECT PA_ID, PA_DEPOT FROM ET_GLOBAL WHERE ID = '{id}'");
+        Assert.Equal("1", r[0]);
+        Assert.IsType<DateTime>(r[1]);
+        // Each call to the platform refreshes the stored token
+        Assert.NotEqual(t.access_token, JsonSerializer.Deserialize<SuperPdpTokenResponse>(pold.GetParameter("PA_Token_SOC"))!.access_token);
+        Command("PA_CreateNewEntryInPPF", "CLI", "FACT");
+        Assert.Contains("\"identifier\":\"404833048_FACT\"", $"{await Until(() => Received("CLI", "directory_entries"), v => $"{v}".Contains("FACT"))}");
 
-        DataTable cmd = new();
-        cmd.Columns.Add("PARAMETERS");
-        App.Action_SystemFunctions(cmd.Rows.Add("PA_DownloadInvoices"));
+        Command("PA_DownloadInvoices");
         string xml = $"{await Until("SELECT XML FROM ET_GLOBAL WHERE TYPE = 'Facture Fournisseur' AND SOCIETE = 'CLI' AND PA_ID = '1'", v => v is string)}";
         Assert.StartsWith("Facture FA0001 du 20260302\r\nVendeur : SOCIETE ESSAI\r\nAcheteur : CLIENT SA\r\nTotal TTC : 63.12 EUR", EFacture.GetXmlInfo(File.ReadAllText(xml)));
-        App.Action_SystemFunctions(cmd.Rows.Add("PA_SynchronizeEvents"));
+        Command("PA_SynchronizeEvents");
         Assert.Equal("203", await Until($"SELECT PA_STATUT FROM ET_GLOBAL WHERE ID = '{id}'", v => $"{v}" == "203"));
 
         // E-reporting: the company's own sales only (what CLI received is no B2C sale of CLI)
-        Assert.Equal("1", await EFacture.UploadEReporting("SOC", "Payments", new DateTime(2026, 3, 1), new DateTime(2026, 3, 31)));
-        Assert.Equal("1", await EFacture.UploadEReporting("CLI", "B2C", DateTime.Today.AddYears(-1), DateTime.Today.AddDays(1)));
+        Command("PA_UploadEReportingPayments", "2026-03-01;2026-03-31", "SOC");
+        Command("PA_UploadEReportingB2c", $"{DateTime.Today.AddYears(-1):yyyy-MM-dd};{DateTime.Today.AddDays(1):yyyy-MM-dd}", "CLI");
+        Assert.Contains("\"transactions_count\":1", $"{await Until(() => Received("SOC", "e_reportings"), v => $"{v}".Contains("transactions_count"))}");
+        Assert.Contains("\"transactions_count\":0", $"{await Until(() => Received("CLI", "e_reportings"), v => $"{v}".Contains("transactions_count"))}");
         Assert.Contains("SOC : Payments 2026-03-01 - 2026-03-31 Déposé", await EFacture.DownloadEReporting());
-        Assert.Contains("\"transactions_count\":1", await Received("SOC", "e_reportings"));
-        Assert.Contains("\"transactions_count\":0", await Received("CLI", "e_reportings"));
 
         DataTable tiers = pold.GetDataQuery("SELECT * FROM TIERS WHERE 1 = 0", "TIERS")!;
         DataRow dr = tiers.Rows.Add("NEW");
         Assert.True(await App.UpdatePelsanexTiers(dr, "404 833 048 00022", "NO_SIRET"));
         Assert.Equal(new object[] { "CLIENT SA", "3 AVENUE FOCH", "69006", "LYON" }, new[] { dr["DESIGNATION"], dr["ADRESSE"], dr["CP"], dr["VILLE"] });
 
-        Assert.Equal(1, await EFacture.DeleteEntryFromPPF("CLI"));
-        Assert.Equal(0, await EFacture.DeleteEntryFromPPF("CLI"));
+        Command("PA_DeleteEntryFromPPF", "CLI");
+        Assert.Equal("{\"data\":[]}", await Until(() => Received("CLI", "directory_entries"), v => !$"{v}".Contains("FACT")));
     }
 
     [Fact]
@@ -184,8 +190,8 @@ public class EFactureTests : IClassFixture<EFactureTests.Platform>
         doc.Add(new iText.Layout.Element.Paragraph("FA0001"));
         doc.Close();
         pold.ExecuteQuery($"UPDATE ET_GLOBAL SET PA_FICHIER = '{plain}' WHERE ID = '{id}'");
-        Assert.StartsWith("ERR:422 ", await EFacture.UploadInvoices(id));
-        Assert.Contains("no embedded file named factur-x.xml", $"{Row($"SELECT PA_ERREUR FROM ET_GLOBAL WHERE ID = '{id}'")[0]}");
+        Command("PA_UploadInvoices", id);
+        Assert.Matches("^ERR:422 .*no embedded file named factur-x.xml", $"{await Until($"SELECT PA_ERREUR FROM ET_GLOBAL WHERE ID = '{id}'", v => $"{v}".Contains("422"))}");
     }
 
     [Fact]
@@ -195,8 +201,8 @@ public class EFactureTests : IClassFixture<EFactureTests.Platform>
         // Not signed in: the Factur-X is made without validation, the deposit and the directory look-up are refused
         string file = await Report();
         Assert.Equal(file, $"{Row($"SELECT PA_FICHIER FROM ET_GLOBAL WHERE ID = '{id}'")[0]}");
-        Assert.Equal("ERR:Société non inscrite sur la plateforme", await EFacture.UploadInvoices(id));
-        Assert.Equal("ERR:Société non inscrite sur la plateforme", $"{Row($"SELECT PA_ERREUR FROM ET_GLOBAL WHERE ID = '{id}'")[0]}");
+        Command("PA_UploadInvoices", id);
+        Assert.Equal("ERR:Société non inscrite sur la plateforme", await Until($"SELECT PA_ERREUR FROM ET_GLOBAL WHERE ID = '{id}'", v => v is string));
         DataRow dr = pold.GetDataQuery("SELECT * FROM TIERS WHERE 1 = 0", "TIERS")!.Rows.Add("NEW");
         Assert.True(await App.UpdatePelsanexTiers(dr, "40483304800022", "NO_SIRET"));
         Assert.Equal(("404833048", DBNull.Value), (dr["NO_SIREN"], dr["DESIGNATION"]));

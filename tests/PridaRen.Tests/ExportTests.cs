@@ -56,19 +56,19 @@ public class ExportTests
     {
         string file = Tmp(".xlsx");
         foreach (var (text, cell) in new[] { ("Titre", "A1"), ("gauche", "A6"), ("Pied", "A9") })
-            Export.XlsExport.InsertData(file, One(text), null, "Sheet1", cell, null, false);
+            Export.XlsExport.InsertData(file, One(text), null, "Stock 2025", cell, null, false);
         using (var tpl = SpreadsheetDocument.Open(file, true))
         {
             var ws = tpl.WorkbookPart!.WorksheetParts.First().Worksheet!;
             ws.InsertAt(new SheetViews(new SheetView { WorkbookViewId = 0 }), 0);
             ws.Append(new PageMargins { Left = 1, Right = 1, Top = 1, Bottom = 1, Header = 0.5, Footer = 0.5 });
         }
-        Export.XlsExport.AdjustPrint(file, "Sheet1", "$A$1:$F$9", "$3:$3");
+        Export.XlsExport.AdjustPrint(file, "Stock 2025", "$A$1:$F$9", "$3:$3");
         InFrench(() =>
         {
-            Export.XlsExport.InsertData(file, Data(), null, "Sheet1", "B3", null, true, false, true);       // titres en 3, données de 4 à 6
-            Export.XlsExport.InsertData(file, Data(), null, "Sheet1", "B7", "C8", false, wrapText: false);
-            Export.XlsExport.InsertData(file, One("brut"), null, "Sheet1", "F1", null, false, withoutFormat: true);
+            Export.XlsExport.InsertData(file, Data(), null, "Stock 2025", "B3", null, true, false, true);       // titres en 3, données de 4 à 6
+            Export.XlsExport.InsertData(file, Data(), null, "Stock 2025", "B7", "C8", false, wrapText: false);
+            Export.XlsExport.InsertData(file, One("brut"), null, "Stock 2025", "F1", null, false, withoutFormat: true);
         });
         using var doc = SpreadsheetDocument.Open(file, false);
         Assert.Empty(Errors(doc));
@@ -82,6 +82,7 @@ public class ExportTests
         Assert.All(styles.NumberingFormats!.Elements<NumberingFormat>(), f => Assert.True(f.NumberFormatId! >= 164));
         uint FormatOf(string r) => styles.CellFormats!.Elements<CellFormat>().ElementAt((int)cells[r].StyleIndex!.Value).NumberFormatId!;
         Assert.Equal(FormatOf("C4"), FormatOf("C8"));
+        Assert.Equal(["'Stock 2025'!$A$1:$F$9", "'Stock 2025'!$3:$3"], doc.WorkbookPart.Workbook!.DefinedNames!.Elements<DefinedName>().Select(d => d.Text));
         Assert.Equal(0.7, Assert.Single(doc.WorkbookPart.WorksheetParts.First().Worksheet!.Elements<PageMargins>()).Left!.Value);
     }
 
@@ -116,6 +117,7 @@ public class ExportTests
         Assert.Equal("A<1> : 12.5 ; B2 : 3 ; C3 : 7 ; ", body.InnerText);
         Assert.Single(body.Elements<W.SectionProperties>());
         Assert.IsType<W.SectionProperties>(body.LastChild);
+        Assert.StartsWith("ERR", Export.WordExport.Fusion(tpl + ".absent", dest, []));
     }
 
     [Fact]

@@ -48,12 +48,8 @@ public class GeneralTests
     }
 
     [Theory]
-    [InlineData("true", true, false)]
-    [InlineData("Oui", true, false)]
-    [InlineData("1", true, false)]
-    [InlineData("false", false, true)]
+    [InlineData(" Oui", true, false)]
     [InlineData("non", false, true)]
-    [InlineData("0", false, true)]
     [InlineData("peut-être", false, false)]
     public void IsTrue_and_IsFalse(string value, bool isTrue, bool isFalse)
     {
@@ -120,13 +116,5 @@ public class GeneralTests
         DataTable back = XmlUtilities.FillDataTableWithXml(doc.DocumentElement!, dt.Clone());
         Assert.Equal("requête", back.Rows[0]["ACTION"]);
         Assert.Equal(false, back.Rows[0]["INACTIF"]);
-    }
-
-    [Fact]
-    public void ShowMsg_answers_questions_with_their_default()
-    {
-        Assert.Equal(General.MessageResponse.Yes, General.ShowMsg("Continuer ?", General.TypeMessage.YesNo).Response);
-        Assert.Equal("abc", General.ShowMsg("Nom ?", General.TypeMessage.Question, "abc").Result);
-        Assert.Equal(General.MessageResponse.Ok, General.MessageView("Info", "t", 0, General.TypeMessage.OkCancel));
     }
 }

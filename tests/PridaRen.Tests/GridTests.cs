@@ -205,7 +205,9 @@ public class GridTests(DbFixture db) : IDisposable
         pold.ExecuteQuery($"INSERT ET_GLOBAL (ID, TYPE, REF_INTERNE) VALUES ('{et2}', 'Devis', 'D2')");
         DataTable dte = pold.GetDataQuery($"SELECT * FROM ET_GLOBAL WHERE ID = '{et2}'", "ET_GLOBAL")!;
         DataTable dt2 = pold.GetDataQuery($"SELECT * FROM LG_GLOBALE WHERE ID_ET = '{et2}'", "LG_GLOBALE")!;
-        Assert.True(PelsanexFunctions.PasteDatasFromDtCopy(dt2, null, dte.Rows[0], "ID¶ID_ET", [dte.Rows[0]]));
+        bool pasted = false;
+        Assert.Contains("(2/2) (100%)", Messages(() => pasted = PelsanexFunctions.PasteDatasFromDtCopy(dt2, null, dte.Rows[0], "ID¶ID_ET", [dte.Rows[0]])));
+        Assert.True(pasted);
         Assert.Null(General.DtCopy);
         Assert.Equal(",A2Deux\tmots", string.Join(",", Rows(pold.GetDataQuery($"SELECT ARTICLE, DESIGNATION FROM LG_GLOBALE WHERE ID_ET = '{et2}' AND LIGNE IS NULL ORDER BY ARTICLE")!).Select(r => $"{r[0]}{r[1]}")));
         Assert.Equal(4, pold.GetDataScalar("SELECT COUNT(DISTINCT ID) FROM LG_GLOBALE"));
@@ -309,14 +311,14 @@ public class GridTests(DbFixture db) : IDisposable
     {
         var pold = Schema(1);
         string root = Path.Combine(Path.GetTempPath(), "ged" + Guid.NewGuid().ToString("N")[..8]);
-        XmlDocument xd = Xml("<pelsanex><head><tablemain>TIERS</tablemain><ged>Devis\nFactures {DESIGNATION}</ged></head></pelsanex>");
+        XmlDocument xd = Xml("<pelsanex><head><tablemain>TIERS</tablemain><ged>Courriers\\Entrants\nFactures {DESIGNATION}</ged></head></pelsanex>");
         pold.ExecuteQuery("INSERT TIERS (TIERS, DESIGNATION) VALUES ('T1', 'Client 1')");
         DataTable dt = pold.GetDataQuery("SELECT * FROM TIERS", "TIERS")!;
         Assert.Equal("", PelsanexFunctions.GetPathGED(xd, false, [dt.Rows[0]]));  // no GED folder set
         pold.SetParameter("Répertoire GED", root);
         Assert.Equal(Path.Combine(root, "TIERS", "T1"), PelsanexFunctions.GetPathGedAndCreateDirectory(xd, true, [dt.Rows[0]]));
         Assert.True(Directory.Exists(Path.Combine(root, "TIERS", "T1", "Factures Client 1")));
-        Assert.True(Directory.Exists(Path.Combine(root, "TIERS", "T1", "Devis")));
+        Assert.True(Directory.Exists(Path.Combine(root, "TIERS", "T1", "Courriers", "Entrants")));
         DataTable lg = pold.GetDataQuery("SELECT * FROM LG_GLOBALE", "LG_GLOBALE")!;
         Assert.Equal(Path.Combine(root, "LG_GLOBALE", "D1-1"), PelsanexFunctions.GetPathGED(Xml(Grid), true, [lg.Rows[0]]));
         Assert.Equal("", PelsanexFunctions.GetPathGED(xd, true, [PelsanexFunctions.GetNewDataRow(dt, null, null, null, null, null)]));
@@ -327,8 +329,8 @@ public class GridTests(DbFixture db) : IDisposable
     public void PolyColumn_and_PolyCellFormat_read_row_columns_of_a_query()
     {
         var pold = Schema(2);
-        DataTable dt = pold.GetDataQuery("SELECT *, IIF(LIGNE = 1, 'Courier;9;italic', '') __font__all, IIF(LIGNE = 1, 'n0', '') __format__QUANTITE, IIF(LIGNE = 1, 1, 0) __readonly__all, IIF(LIGNE = 2, 'true', 'false') INACTIF, IIF(LIGNE = 2, 'true', 'false') SOLDE FROM LG_GLOBALE ORDER BY LIGNE", "LG_GLOBALE")!;
-        XmlElement elt = Xml("<column field=\"{QUANTITE}\" format=\"n2\" font-family=\"Verdana\" font-size=\"10\" font-weight=\"bold\" forecolor=\"Blue\" required=\"true\"><list sql=\"SELECT UNITE FROM LG_GLOBALE\" map=\"UNITE¶UNITE\" /></column>").DocumentElement!;
+        DataTable dt = pold.GetDataQuery("SELECT *, IIF(LIGNE = 1, 'Courier;9;italic', '') __font__all, IIF(LIGNE = 1, 'n0', '') __format__QUANTITE, IIF(LIGNE = 1, 1, 0) __readonly__all, IIF(LIGNE = 2, 'true', 'false') INACTIF, IIF(LIGNE = 2, 'true', 'false') SOLDE, IIF(LIGNE = 1, '#00FF00', '') __backcolor__QUANTITE FROM LG_GLOBALE ORDER BY LIGNE", "LG_GLOBALE")!;
+        XmlElement elt = Xml("<column field=\"{QUANTITE}\" format=\"n2\" font-family=\"Verdana\" font-size=\"10\" font-weight=\"bold\" forecolor=\"Blue\" backcolor=\"red\" required=\"true\"><list sql=\"SELECT UNITE FROM LG_GLOBALE\" map=\"UNITE¶UNITE\" /></column>").DocumentElement!;
         var pc = new PolyColumn(elt, dt);
         DataRow r1 = dt.Rows[0], r2 = dt.Rows[1];
         Assert.True(pc.IsNumeric);
@@ -341,13 +343,14 @@ public class GridTests(DbFixture db) : IDisposable
         Assert.Equal(("Verdana", 10d, true), (pc.Font(r2).Name, pc.Font(r2).Size, pc.Font(r2).Bold));
         Assert.Equal((true, false), (pc.ReadOnly(r1), pc.ReadOnly(r2)));
         Assert.Equal(("FF0000FF", General.ForeColorInactif.Value), (pc.ForeColor(r1)?.Value, pc.ForeColor(r2)?.Value));
+        Assert.Equal(("FF00FF00", "FFFF0000"), (pc.BackColor(r1)?.Value, pc.BackColor(r2)?.Value));
         Assert.Equal(General.BackColorReadOnly.Value, new PolyColumn("ARTICLE", dt).BackColor(r2)?.Value);
         Assert.Null(new PolyColumn("ARTICLE", dt).BackColor(r1));
         var cf = new PolyCellFormat(r1, "QUANTITE", elt);
-        Assert.Equal(("Courier", 9d, true, "n0", "1,0000"), (cf.FontName, cf.FontSize, cf.FontItalic, cf.Format, cf.Value));
+        Assert.Equal(("Courier", 9d, true, "n0", "1,0000", "FF00FF00"), (cf.FontName, cf.FontSize, cf.FontItalic, cf.Format, cf.Value, cf.BackColor?.Value));
         elt.SetAttribute("font", "1");
         cf = new PolyCellFormat(r2, "QUANTITE", elt);
-        Assert.Equal(("Verdana", 10d, true, "n2", "FF0000FF"), (cf.FontName, cf.FontSize, cf.FontBold, cf.Format, cf.ForeColor?.Value));
+        Assert.Equal(("Verdana", 10d, true, "n2", "FF0000FF", "FFFF0000"), (cf.FontName, cf.FontSize, cf.FontBold, cf.Format, cf.ForeColor?.Value, cf.BackColor?.Value));
     }
 
     [Fact]

@@ -90,4 +90,30 @@ public class ImportTests(DbFixture db)
             Assert.EndsWith("CREATE PROCEDURE PS_VIDE AS SELECT 2 AS DEUX\r\nGO\r\nINSERT SYS_LISTE_ET(SYS_LISTE_ET) \r\nSELECT 'PS_VIDE'\r\nGO\r\n", script);
         }
     }
+
+    // Windows' print command, played by a script first on PATH that notes each file it is given
+    [Fact]
+    public void PrintDocFromSQLString_prints_each_file_once()
+    {
+        var pold = db.Connect();
+        string dir = Directory.CreateTempSubdirectory("pridaren-print").FullName, log = Path.Combine(dir, "print.log"), path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        File.WriteAllText(Path.Combine(dir, "print"), $"#!/bin/sh\necho \"$1\" >> '{log}'\n");
+        File.SetUnixFileMode(Path.Combine(dir, "print"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+        File.WriteAllText(Path.Combine(dir, "b.txt"), "b");
+        Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+        try
+        {
+            foreach (var print in new Action<PolyData, string>[] { StandardFunctions.PrintDocFromSQLString, Appli.StandardFunctions.PrintDocFromSQLString })
+            {
+                File.Delete(log);
+                print(pold, $"SELECT '{dir}/a.txt' UNION ALL SELECT '{dir}/*.txt'");
+                for (int i = 0; i < 50 && (!File.Exists(log) || File.ReadAllLines(log).Length < 3); i++)
+                    Thread.Sleep(100);
+                Thread.Sleep(500);
+                Assert.Equal([$"{dir}/a.txt", $"{dir}/a.txt", $"{dir}/b.txt"], File.ReadAllLines(log).Order());
+            }
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }

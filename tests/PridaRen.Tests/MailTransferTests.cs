@@ -38,8 +38,8 @@ public class MailTransferTests
     };
 
     static string Send(bool web, SmtpImapConnect siC, string subject, string[]? files = null) => web
-        ? Web.Mail.SendMail(siC, "dest@pridaren.test;pas-une-adresse", subject, "Bonjour\nligne 2", files, "copie@pridaren.test", "cachee@pridaren.test", true, true, "Haute")
-        : Mail.SendMail(siC, "dest@pridaren.test;pas-une-adresse", subject, "Bonjour\nligne 2", files, "copie@pridaren.test", "cachee@pridaren.test", true, true, "Haute");
+        ? Web.Mail.SendMail(siC, "dest@pridaren.test; autre@pridaren.test;pas-une-adresse", subject, "Bonjour\nligne 2", files, "copie@pridaren.test", "cachee@pridaren.test", true, true, "Haute")
+        : Mail.SendMail(siC, "dest@pridaren.test; autre@pridaren.test;pas-une-adresse", subject, "Bonjour\nligne 2", files, "copie@pridaren.test", "cachee@pridaren.test", true, true, "Haute");
 
     static MimeMessage Received(string subject)
     {
@@ -63,7 +63,7 @@ public class MailTransferTests
         Assert.Equal("OK", Send(web, Connect(), subject, files));
 
         MimeMessage m = Received(subject);
-        Assert.Equal(["dest@pridaren.test"], m.To.Mailboxes.Select(a => a.Address));
+        Assert.Equal(["dest@pridaren.test", "autre@pridaren.test"], m.To.Mailboxes.Select(a => a.Address));
         Assert.Equal(["copie@pridaren.test"], m.Cc.Mailboxes.Select(a => a.Address));
         Assert.Contains("cachee@pridaren.test", m.Headers["X-Envelope-To"]);
         Assert.Equal(MessageImportance.High, m.Importance);

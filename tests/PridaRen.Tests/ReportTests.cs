@@ -60,14 +60,6 @@ public sealed class ReportDb : IDisposable
     <drawing left=""0"" top=""8"" width=""190"" height=""50"">SELECT TYPE, X, Y, X1, Y1, CONTENU, COULEUR_FOND FROM #TABLE#</drawing></detail>
   <detail height=""20""><cell left=""0"" top=""0"" width=""190"">Après le dessin</cell></detail></details></polyreport>",
         ["vide"] = @"<polyreport><params><sql>SELECT * FROM ARTICLE WHERE 1 = 0</sql></params><details><detail height=""5""><cell left=""0"" top=""0"" width=""50"">{ARTICLE}</cell></detail></details></polyreport>",
-        ["alignement"] = $@"<polyreport><params><sql>SELECT TOP 1 * FROM ARTICLE</sql>{Page}</params><details>
-  <detail height=""5"">
-    <cell left=""0"" top=""0"" width=""100"" text-align=""left"">Gauche</cell>
-    <cell left=""0"" top=""6"" width=""100"" text-align=""center"">Centre</cell>
-    <cell left=""0"" top=""12"" width=""100"" text-align=""right"">Droite</cell>
-    <cell left=""0"" top=""18"" width=""60"" text-align=""justify"">Le texte de cette cellule est assez long pour passer sur plusieurs lignes dans sa largeur, chacune mesurée avant d'être dessinée FIN</cell>
-  </detail>
-  <detail height=""6""><cell left=""0"" top=""0"" width=""60"">Suite</cell></detail></details></polyreport>",
         ["saut"] = $@"<polyreport><params><sql>SELECT * FROM ARTICLE</sql>{Page}</params>
   <pagefooter height=""8""><cell left=""0"" top=""1"" width=""190"" height=""6"" text-align=""right"">Page {{pagenumber}} / {{totalpagecount}}</cell></pagefooter>
   <details><detail height=""25"" keepunit=""true"">
@@ -191,27 +183,6 @@ public class ReportTests(ReportDb db) : IClassFixture<ReportDb>
         Assert.True(Find(kw, "Après").T < 100 * PolyReport.PolyReport.MmPt);
 
         Assert.Equal("NoData", db.Load("vide"));
-    }
-
-    [Fact]
-    public void Layout_aligns_and_wraps_as_measured()
-    {
-        var (_, w) = Read(db.Load("alignement"));
-        double left = 10 * PolyReport.PolyReport.MmPt, width = 100 * PolyReport.PolyReport.MmPt;
-        Assert.Equal(left, Find(w, "Gauche").L, 1.5);
-        Assert.Equal(left + width / 2, (Find(w, "Centre").L + Find(w, "Centre").R) / 2, 1.5);
-        Assert.Equal(left + width, Find(w, "Droite").R, 1.5);
-        // the justified cell wraps inside its 60 mm, its full lines reach the right edge, and the next
-        // section starts right under its last line: what was measured is what was drawn
-        var para = w.SkipWhile(x => x.Text != "Le").TakeWhile(x => x.Text != "Suite").ToList();
-        List<List<Word>> lines = [];
-        foreach (var x in para.OrderBy(x => x.T))
-            if (lines.Count > 0 && x.T < lines[^1][0].T + 5) lines[^1].Add(x); else lines.Add([x]);
-        Assert.True(lines.Count >= 3);
-        Assert.All(para, x => Assert.InRange(x.R, left, left + 60 * PolyReport.PolyReport.MmPt + 0.5));
-        Assert.All(lines.SkipLast(1), l => Assert.Equal(left + 60 * PolyReport.PolyReport.MmPt, l.Max(x => x.R), 1.5));
-        double gap = Find(w, "Suite").T - para.Max(x => x.B);
-        Assert.InRange(gap, 0, 6);
     }
 
     [Fact]

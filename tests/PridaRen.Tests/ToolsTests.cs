@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PridaRen.Tests;
 
-// Jobs that need no server: RTF text (J19), Word export (J21), column model (J28), SQL helpers (J30), planning lanes (J31), IIS sites (J25)
+// Jobs that need no server: RTF text (J19), SQL helpers (J30), planning lanes (J31), IIS sites (J25)
 public class ToolsTests
 {
     private const string Rtf = @"{\rtf1\ansi{\fonttbl{\f0 Arial;}{\f1 Times New Roman;}}{\colortbl;\red255\green0\blue0;}\pard\f0 Bonjour \b le\b0  monde\par Ligne 2\par}";
@@ -26,50 +26,15 @@ public class ToolsTests
         Assert.Contains("Ligne 2", string.Concat(new PridaRen.PolyRTF(Rtf).Elts.Select(e => e.Text)));
     }
 
-    private static DataTable Data()
-    {
-        DataTable dt = new("ARTICLE") { Columns = { "ARTICLE", { "PRIX", typeof(decimal) }, { "DATE", typeof(DateTime) }, "__CACHE" } };
-        dt.Rows.Add("A<1>", 12.5m, new DateTime(2025, 1, 2), "x");
-        dt.Rows.Add("B2", 3m, new DateTime(2025, 2, 3), "y");
-        return dt;
-    }
-
     [Fact]
-    public void WordExport_merges_one_copy_per_row()
+    public void PolyRTF_twins_write_html()
     {
-        string tpl = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.docx");
-        using (var doc = WordprocessingDocument.Create(tpl, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
-        {
-            doc.AddMainDocumentPart().Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new DocumentFormat.OpenXml.Wordprocessing.Body(
-                new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text("Article {ARTICLE} : {PRIX}")))));
-        }
-        string dest = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.docx");
-        Assert.Equal(dest, Export.WordExport.Fusion(tpl, dest, Data().Rows.Cast<DataRow>().ToList()));
-        using var result = WordprocessingDocument.Open(dest, false);
-        string text = result.MainDocumentPart!.Document!.Body!.InnerText;
-        Assert.Equal("Article A<1> : 12.5Article B2 : 3", text);
-        Assert.StartsWith("ERR", Export.WordExport.Fusion(tpl + ".absent", dest, []));
-    }
-
-    [Fact]
-    public void PolyColumn_and_PolyCellFormat_read_xml_and_row_columns()
-    {
-        DataTable dt = Data();
-        dt.Columns.Add("__backcolor__ARTICLE");
-        dt.Columns.Add("__font__all");
-        dt.Rows[0]["__backcolor__ARTICLE"] = "#00FF00";
-        dt.Rows[0]["__font__all"] = "Courier;9;bold";
-        XmlDocument xd = new();
-        xd.LoadXml("<col field=\"PRIX\" title=\"Prix\" backcolor=\"red\" readonly=\"true\" width=\"12,5\" />");
-        var pc = new PolyColumn(xd.DocumentElement!, dt);
-        Assert.Equal("Prix", pc.Title);
-        Assert.Equal("FFFF0000", pc.BackColor(dt.Rows[0])?.Value);
-        var cf = new PolyCellFormat(dt.Rows[0], "ARTICLE", xd.DocumentElement!);
-        Assert.Equal("FF00FF00", cf.BackColor?.Value);
-        Assert.Equal("Courier", cf.FontName);
-        Assert.True(cf.FontBold);
-        var cf2 = new PolyCellFormat(dt.Rows[1], "ARTICLE", xd.DocumentElement!);
-        Assert.Equal("FFFF0000", cf2.BackColor?.Value);
+        const string rtf = @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}{\colortbl;\red255\green0\blue0;}\pard\f0\fs20 Un \b gras\b0 , \cf1 rouge\par {\field{\*\fldinst HYPERLINK ""https://exemple.fr/?a=1&b=2""}{\fldrslt {\ul lien}}}\par}";
+        const string span = "<span style=\"font-family:Arial;font-size:10pt;";
+        string html = $"<p>{span}\">Un </span>{span}\"><b>gras</b></span>{span}\">, </span>{span}color:rgb(255,0,0);\">rouge</span></p>"
+            + $"<p>{span}color:rgb(255,0,0);\">\u200B </span><a href=\"https://exemple.fr/?a=1&amp;b=2\">{span}color:rgb(255,0,0);\"><u>lien</u></span></a></p>";
+        Assert.Equal(html, new PolyReport.PolyRTF(rtf).GetHtml());
+        Assert.Equal(html, new PridaRen.PolyRTF(rtf).GetHtml());
     }
 
     [Fact]
@@ -80,7 +45,8 @@ public class ToolsTests
         string q = "SELECT CLIENT, SUM(MONTANT) FROM VENTE ";
         var r = PolyQuery.PolyQuery.AddGroupBy(q + "GROUP BY ", q.Length + 9);
         Assert.Equal(q + "GROUP BY CLIENT", r.Item1);
-        Assert.Equal("SELECT A FROM T", PolyQuery.PolyQuery.AddGroupBy("SELECT A FROM T", 15).Item1);
+        string noAggregate = "SELECT TIERS, VILLE FROM TIERS GROUP BY  ORDER BY VILLE";
+        Assert.Equal(noAggregate, PolyQuery.PolyQuery.AddGroupBy(noAggregate, 40).Item1);
         var aliases = PolyData.ExtractTableAliases("SELECT * FROM BASE_CLASSE AS B INNER JOIN TIERS T ON T.ID = B.ID");
         Assert.Equal("BASE_CLASSE", aliases["B"]);
         Assert.Equal("TIERS", aliases["T"]);

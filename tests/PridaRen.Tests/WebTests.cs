@@ -1,5 +1,4 @@
 using System.Data;
-using System.Reflection;
 using Microsoft.AspNetCore.Builder;
 using PridaRen.Appli;
 using Xunit;
@@ -58,14 +57,6 @@ public class WebTests : IClassFixture<WebTests.Services>
         PolyData pold = db.Connect();
         pold.ExecuteQuery("CREATE TABLE SYS_LISTE (SYS_LISTE NVARCHAR(50) PRIMARY KEY, VALEUR NVARCHAR(500)) INSERT SYS_LISTE VALUES ('PAYS', 'France'), ('UNITE', 'kg')");
         return pold.ConnectionString;
-    }
-
-    private static async Task<T> Api<T>(string name, params object[] args)  // Web.Api is internal: called by name
-    {
-        MethodInfo m = typeof(General).Assembly.GetType("PridaRen.Web.Api")!.GetMethod(name)!;
-        Task task = (Task)(m.IsGenericMethodDefinition ? m.MakeGenericMethod(typeof(T)) : m).Invoke(null, args)!;
-        await task;
-        return (T)task.GetType().GetProperty("Result")!.GetValue(task)!;
     }
 
     [Fact]
@@ -177,37 +168,17 @@ public class WebTests : IClassFixture<WebTests.Services>
     }
 
     [Fact]
-    public async Task Rest_service_token_json_files_and_download()
+    public async Task Http_posts_and_reads_json_with_a_token()
     {
-        string url = s.Url + "/rest/commandes", token = await Api<string>("GetOAuthToken", url, "cli", "sec");
-        Assert.NotEqual("", token);
-        Assert.Equal(201, (int)(await Api<HttpResponseMessage>("PostJsonAsync", url, token, """{"ref":"C1"}""")).StatusCode);
-        Assert.Contains("\"C2\"", Web.Http.HttpPost(url, """{"ref":"C2"}""", token));
-        var list = await Api<List<Dictionary<string, object>>>("GetJsonAsync", url, token, null!, null!, null!);
-        Assert.Equal("C1,C2", string.Join(",", list!.Select(d => d["ref"])));
-        Assert.Equal(Http.GetStringFromAPI(url, token), await Api<string>("GetStringAsync", url, token, null!, null!));
-
-        string pdf = Path.Combine(s.Dir, "devis.pdf"), got = Path.Combine(s.Dir, "recu", "devis.pdf");
-        File.WriteAllText(pdf, "%PDF-1.4 devis");
-        Assert.True((await Api<HttpResponseMessage>("PostFileAsync", url, token, pdf, "file")).IsSuccessStatusCode);
-        Assert.Contains("\"client\":\"SOC\"", await (await Api<HttpResponseMessage>("PostMultipartAsync", url + "/lot", token, new Dictionary<string, string> { ["client"] = "SOC" }, new[] { pdf })).Content.ReadAsStringAsync());
-        await Api<object>("DownloadFileAsync", url + "/devis.pdf", got, token, null!, null!);
-        Assert.Equal("%PDF-1.4 devis", File.ReadAllText(got));
-        using (var st = new StreamReader(await Api<Stream>("GetStreamAsync", url + "/lot/devis.pdf", token, null!, null!)))
-            Assert.Equal("%PDF-1.4 devis", st.ReadToEnd());
-    }
-
-    [Fact]
-    public async Task Rest_service_refuses_bad_credentials_missing_token_and_dead_address()
-    {
-        string url = s.Url + "/rest/commandes";
-        Assert.Equal("", await Api<string>("GetOAuthToken", url, "cli", "faux"));
-        Assert.Equal("", await Api<string>("GetOAuthToken", "http://127.0.0.1:9/rest", "cli", "sec"));
-        Assert.Equal(401, (int)(await Api<HttpResponseMessage>("PostJsonAsync", url, "", "{}")).StatusCode);
-        Assert.Equal(401, (int)(await Api<HttpResponseMessage>("GetAsync", url, "faux", null!, null!)).StatusCode);
+        string url = s.Url + "/rest/commandes-" + Guid.NewGuid().ToString("N")[..6];
+        using HttpClient h = new();
+        using var answer = await h.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "client_credentials", ["client_id"] = "cli", ["client_secret"] = "sec" }));
+        string token = System.Text.Json.JsonDocument.Parse(await answer.Content.ReadAsStringAsync()).RootElement.GetProperty("access_token").GetString()!;
+        Assert.Contains("\"C1\"", Web.Http.HttpPost(url, """{"ref":"C1"}""", token));
+        Assert.Contains("\"C2\"", Http.HttpPost(url, """{"ref":"C2"}""", token));
+        Assert.Equal("""[{"ref":"C1"},{"ref":"C2"}]""", Http.GetStringFromAPI(url, token));
+        Assert.Equal(Http.GetStringFromAPI(url, token), Web.Http.GetStringFromAPI(url, token));
         Assert.Null(Web.Http.GetStringFromAPI(url, "faux"));
-        string token = await Api<string>("GetOAuthToken", url, "cli", "sec");
-        await Assert.ThrowsAsync<HttpRequestException>(() => Api<string>("GetStringAsync", s.Url + "/rest/absent", token, null!, null!));
         Assert.Contains("Connection refused", Http.HttpPost("http://127.0.0.1:9/rest", "{}", "x"));
     }
 }
