@@ -333,8 +333,7 @@ namespace PridaRen
                 return d.AddDays(int.Parse(value)).ToDateTime(TimeOnly.MinValue);
             if (Regex.IsMatch(value, @"^\d+$"))
             {
-                string[] formats = value.Length switch { 1 or 2 => ["%d", "dd"], 4 => ["ddMM"], 6 => ["ddMMyy"], 8 => ["ddMMyyyy"], _ => [] };
-                if (formats.Length == 0)
+                if (value.Length is not (1 or 2 or 4 or 6 or 8))
                     return null;
                 if (value.Length <= 2)
                     return int.TryParse(value, out int day) && day >= 1 && day <= DateTime.DaysInMonth(d.Year, d.Month) ? new DateTime(d.Year, d.Month, day) : null;

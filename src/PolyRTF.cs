@@ -36,9 +36,9 @@ namespace PridaRen
         public string GetHtml()
         {
             string html = "";
-            // Mise en forme en cours (gras, italique, souligné, couleur, taille, police) : un groupe { } la rétablit en se fermant
-            var fmt = (b: false, i: false, u: false, color: "", size: "", font: "");
-            Stack<(bool b, bool i, bool u, string color, string size, string font)> groups = new();
+            // Mise en forme en cours : un groupe { } la rétablit en se fermant
+            RtfFormat fmt = new();
+            Stack<RtfFormat> groups = new();
             string link = "";
             bool inPar = false;
             foreach (RtfElement rtfElement in Elts)
@@ -65,30 +65,13 @@ namespace PridaRen
                         {
                             if (item != "")
                             {
-                                string word = item.TrimEnd("-0123456789".ToCharArray());
-                                bool on = !int.TryParse(item[word.Length..], out int n) || n != 0;
-                                switch (word)
-                                {
-                                    case "b": fmt.b = on; break;
-                                    case "i": fmt.i = on; break;
-                                    case "ul": fmt.u = on; break;
-                                    case "ulnone": fmt.u = false; break;
-                                    case "cf": fmt.color = n >= 0 && n < Colors.Count ? Colors[n] : ""; break;
-                                    case "fs": fmt.size = (n / 2m).ToString(System.Globalization.CultureInfo.InvariantCulture); break;
-                                    case "f": fmt.font = n >= 0 && n < Fonts.Count ? Fonts[n] : ""; break;
-                                }
+                                fmt.Apply(item, Fonts, Colors);
                             }
                         }
-                        string text = System.Net.WebUtility.HtmlEncode(rtfElement.Text.Replace("\n", ""));
+                        string text = rtfElement.Text.Replace("\n", "");
                         if (text == "") break;
-                        if (fmt.b) text = $"<b>{text}</b>";
-                        if (fmt.i) text = $"<i>{text}</i>";
-                        if (fmt.u) text = $"<u>{text}</u>";
-                        string style = (fmt.font != "" ? $"font-family:{fmt.font};" : "") + (fmt.size != "" ? $"font-size:{fmt.size}pt;" : "") + (fmt.color != "" ? $"color:rgb({fmt.color});" : "");
-                        if (style != "") text = $"<span style=\"{style}\">{text}</span>";
-                        if (link != "") text = $"<a href=\"{System.Net.WebUtility.HtmlEncode(link)}\">{text}</a>";
+                        html += (inPar ? "" : "<p>") + fmt.Html(text, link);
                         link = "";
-                        html += (inPar ? "" : "<p>") + text;
                         inPar = true;
                         break;
                 }

@@ -33,9 +33,9 @@ namespace PridaRen.PolyReport
         public string GetHtml()
         {
             var strResult = "";
-            // Mise en forme en cours (gras, italique, souligné, couleur, taille, police) : un groupe { } la rétablit en se fermant
-            var fmt = (b: false, i: false, u: false, color: "", size: "", font: "");
-            var groups = new Stack<(bool b, bool i, bool u, string color, string size, string font)>();
+            // Mise en forme en cours : un groupe { } la rétablit en se fermant
+            var fmt = new RtfFormat();
+            var groups = new Stack<RtfFormat>();
             var link = "";
             var inPar = false;
             foreach (var elt in Elts)
@@ -54,29 +54,11 @@ namespace PridaRen.PolyReport
                 foreach (var cnf in elt.Config.Split(@"\"))
                 {
                     if (cnf == "") continue;
-                    var word = cnf.TrimEnd("-0123456789".ToCharArray());
-                    var on = !int.TryParse(cnf[word.Length..], out var n) || n != 0;
-                    switch (word)
-                    {
-                        case "b": fmt.b = on; break;
-                        case "i": fmt.i = on; break;
-                        case "ul": fmt.u = on; break;
-                        case "ulnone": fmt.u = false; break;
-                        case "cf": fmt.color = n >= 0 && n < Colors.Count ? Colors[n] : ""; break;
-                        case "fs": fmt.size = (n / 2m).ToString(System.Globalization.CultureInfo.InvariantCulture); break;
-                        case "f": fmt.font = n >= 0 && n < Fonts.Count ? Fonts[n] : ""; break;
-                    }
+                    fmt.Apply(cnf, Fonts, Colors);
                 }
                 if (elt.Text.Replace("\n", "") is not { Length: > 0 } text) continue;
-                var html = System.Net.WebUtility.HtmlEncode(text);
-                if (fmt.b) html = $"<b>{html}</b>";
-                if (fmt.i) html = $"<i>{html}</i>";
-                if (fmt.u) html = $"<u>{html}</u>";
-                var style = (fmt.font != "" ? $"font-family:{fmt.font};" : "") + (fmt.size != "" ? $"font-size:{fmt.size}pt;" : "") + (fmt.color != "" ? $"color:rgb({fmt.color});" : "");
-                if (style != "") html = $"<span style=\"{style}\">{html}</span>";
-                if (link != "") html = $"<a href=\"{System.Net.WebUtility.HtmlEncode(link)}\">{html}</a>";
+                strResult += (inPar ? "" : "<p>") + fmt.Html(text, link);
                 link = "";
-                strResult += (inPar ? "" : "<p>") + html;
                 inPar = true;
             }
             if (inPar) strResult += "</p>";
