@@ -654,12 +654,13 @@ public static class XlsExport
         // again.
         DefinedNames definedNames = spreadsheetDocument.WorkbookPart.Workbook?.DefinedNames ?? new DefinedNames();
 
-        DefinedName definedName = new() { Name = "_xlnm.Print_Area", Text = $"'{sheetName.Replace("'", "''")}'!{printArea}" };
+        string sheetRef = $"'{sheetName.Replace("'", "''")}'!";
+        DefinedName definedName = new() { Name = "_xlnm.Print_Area", Text = sheetRef + printArea };
         definedNames.AppendChild(definedName);
 
         if (printTitleRow != "")
         {
-            definedName = new DefinedName() { Name = "_xlnm.Print_Titles", Text = $"'{sheetName.Replace("'", "''")}'!{printTitleRow}" };
+            definedName = new DefinedName() { Name = "_xlnm.Print_Titles", Text = sheetRef + printTitleRow };
             definedNames.AppendChild(definedName);
         }
 
