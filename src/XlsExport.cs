@@ -261,6 +261,7 @@ namespace PridaRen
                                                 {
                                                     FillId = (uint)sts.Fills.ChildElements.Count - 1,
                                                     FontId = (uint)sts.Fonts.ChildElements.Count - 1,
+                                                    NumberFormatId = 0,                 // format "Standard", lu par FindExistingCellFormat
                                                     Alignment = new DocumentFormat.OpenXml.Spreadsheet.Alignment()
                                                     {
                                                         WrapText = true,
@@ -312,15 +313,16 @@ namespace PridaRen
                         Fill fl = (Fill)sts.Fills.ElementAt((int)cf.FillId.Value);
                         Font fnt = (Font)sts.Fonts.ElementAt((int)cf.FontId.Value);
                         // Only RGB colours are compared; a theme or indexed colour gives a null
-                        // Rgb on both sides and matches any other non-RGB colour.
-                        if (fl.PatternFill?.ForegroundColor?.Rgb == pc.BackColor && fnt.Color?.Rgb == pc.ForeColor)
+                        // Rgb on both sides and matches any other non-RGB colour. With no colour
+                        // at all, the format made below holds white on black.
+                        if (fl.PatternFill?.ForegroundColor?.Rgb?.Value == (pc.BackColor?.Value ?? ((pc.BackColorTheme ?? pc.BackColorIndexed) == null ? "FFFFFFFF" : null)) &&
+                            fnt.Color?.Rgb?.Value == (pc.ForeColor?.Value ?? ((pc.ForeColorTheme ?? pc.ForeColorIndexed) == null ? "FF000000" : null)))
                         {
-                            // The comparison works on the string forms of OpenXml values and the
-                            // bool/enum properties of pcf, so it only matches where both render
-                            // the same text.
-                            if ($"{fnt.FontName}" == pc.FontName && $"{fnt.FontSize?.Val}" == $"{pc.FontSize}" &&
-                                $"{fnt.Bold?.Val}" == $"{pc.FontBold}" && $"{fnt.Italic?.Val}" == $"{pc.FontItalic}" && 
-                                $"{fnt.Underline?.Val}" == $"{pc.FontUnderline}" &&
+                            // Bold, italic and underline are set by the presence of their element,
+                            // as they are written below.
+                            if (fnt.FontName?.Val?.Value == pc.FontName && fnt.FontSize?.Val?.Value == pc.FontSize &&
+                                (fnt.Bold != null) == pc.FontBold && (fnt.Italic != null) == pc.FontItalic &&
+                                (fnt.Underline != null) == pc.FontUnderline &&
                                 $"{cf.Alignment?.Horizontal}" == pc.HorizontalAlign && $"{cf.Alignment?.Vertical}" == pc.VerticalAlign)
                             {                                 
                                 return ri;

@@ -254,13 +254,13 @@ public static class XlsExport
                                 string field = pc.Field;
 
                                 // A Display written as "{name}" reads the value from the column
-                                // "name" instead of Field. This only happens when Field itself
-                                // exists in the table.
+                                // "name" instead of Field. This only happens when the column
+                                // "name" exists in the table.
                                 if (pc.Display.StartsWith('{') && pc.Display.EndsWith('}'))  // C'est une formule sur chaine de caractère ou datatable
                                 {
                                     string formula = pc.Display;
                                     string fieldReplace = formula[1..^1];
-                                    if (dr.Table.Columns.Contains(field)) field = fieldReplace;
+                                    if (dr.Table.Columns.Contains(fieldReplace)) field = fieldReplace;
                                 }
 
                                 // Characters not allowed in XML are removed before the text goes
@@ -551,6 +551,7 @@ public static class XlsExport
 
                                 if (++colIndex > endColumn) break;
                             }
+                            else if (++colIndex > endColumn) break;             // La colonne sans champ garde sa place, comme son titre
                         }
                         // Template cells right of the range are kept after the new cells.
                         if (rowOriOrNull != null) InsertCell(rowOriOrNull, endColumn + 1, 99999, sbFile);                  // Insertion des cellules après la plage
@@ -671,12 +672,13 @@ public static class XlsExport
 
         PageMargins pageMargins = new() { Left = 0.7, Right = 0.7, Top = 0.75, Bottom = 0.75, Header = 0.3, Footer = 0.3 };
         if (worksheet.GetFirstChild<PageMargins>() is PageMargins oldMargins) worksheet.ReplaceChild(pageMargins, oldMargins);
-        else worksheet.Append(pageMargins);
+        else worksheet.AddChild(pageMargins);                   // à sa place dans la feuille, avant l'entête/pied de page et les dessins
 
         // FitToHeight 0 means any number of pages tall, while staying one page wide.
         PageSetup pageSetup = new() { Orientation = OrientationValues.Landscape, FitToWidth = 1, FitToHeight = 0, PaperSize = 9 };     // A4
         worksheet.GetFirstChild<PageSetup>()?.Remove();
         worksheet.InsertAfter(pageSetup, pageMargins);
+        (worksheet.SheetProperties ??= new SheetProperties()).PageSetupProperties = new PageSetupProperties { FitToPage = true };      // sans cela FitToWidth est ignoré
 
         Workbook? workbook = spreadsheetDocument.WorkbookPart.Workbook;
         if (workbook == null) return;

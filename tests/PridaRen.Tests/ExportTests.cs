@@ -40,8 +40,11 @@ public class ExportTests
     {
         string file = Tmp(".xlsx");
         InFrench(() => Export.XlsExport.InsertData(file, Data(), null, "Feuil1", "B2", null, true, true, true));
+        using (var sheet = SpreadsheetDocument.Open(file, true)) sheet.WorkbookPart!.WorksheetParts.First().Worksheet!.Append(new HeaderFooter(new OddFooter("&P")));
+        Export.XlsExport.AdjustPrint(file, "Feuil1", "$B$2:$D$5", "");
         using var doc = SpreadsheetDocument.Open(file, false);
         Assert.Empty(Errors(doc));
+        Assert.True(doc.WorkbookPart!.WorksheetParts.First().Worksheet!.SheetProperties!.PageSetupProperties!.FitToPage!.Value);   // une page de large
         var cells = Cells(doc);
         Assert.Equal("ARTICLE", cells["B2"].InnerText);
         Assert.DoesNotContain(cells.Values, c => c.InnerText.Contains('x'));
@@ -49,6 +52,18 @@ public class ExportTests
         Assert.Equal("C4", Export.XlsExport.GetCellRef(3, 4));
         Assert.Equal("$AB$12", Export.XlsExport.GetCellRef(28, 12, true));
         Assert.Equal("ab", Export.XlsExport.SanitizeXmlString("a\u0001b"));
+    }
+
+    [Fact]
+    public void XlsExport_writes_each_column_under_its_title()
+    {
+        string file = Tmp(".xlsx");
+        DataTable dt = Data();
+        List<Pelsanex.PolyColumn> pcs = [new("ARTICLE", dt) { Display = "{LIBELLE}" }, new("PRIX", dt) { Field = null, Title = "Vide" }, new("PRIX", dt)];
+        Export.XlsExport.InsertData(file, dt, pcs, "Feuil1", "A1", null, true);
+        using var doc = SpreadsheetDocument.Open(file, false);
+        var cells = Cells(doc);
+        Assert.Equal(["ARTICLE", "Vide", "PRIX", "A<1>", "12.5"], new[] { "A1", "B1", "C1", "A2", "C2" }.Select(r => cells[r].InnerText));
     }
 
     [Fact]
@@ -99,6 +114,8 @@ public class ExportTests
         Assert.Equal([2u, 3, 4, 5, 9], sheet.Descendants<Row>().Select(r => r.RowIndex!.Value));
         Assert.Equal(["B3", "C3", "D3", "F3"], sheet.Descendants<Row>().ElementAt(1).Elements<Cell>().Select(c => c.CellReference!.Value));
         Assert.Equal(["A<1>", "12.5", "2025-01-02T00:00:00.000", "droite"], sheet.Descendants<Row>().ElementAt(1).Elements<Cell>().Select(c => c.InnerText));
+        Assert.Single(sheet.Descendants<Cell>().Where(c => c.StyleIndex != null).Select(c => c.StyleIndex!.Value).Distinct());             // un seul format pour des cellules de même style
+        Assert.Equal(2, doc.WorkbookPart.WorkbookStylesPart!.Stylesheet!.CellFormats!.Count());
     }
 
     [Fact]
