@@ -694,8 +694,8 @@ namespace PridaRen
                             if (dtA?.Rows.Count > 0)
                             {
                                 DataRow drA = dtA.Rows[0];
-                                if (!IsValidVatNumber($"{drA["NO_TVA_INTRA_SOCIETE"]}").Success)
-                                    Updatedt(dt, $"{doc}{ntvasoc}{Decompose.Sep}{drA["NO_TVA_INTRA_SOCIETE"]}{row}");
+                                if (!IsValidVatNumber($"{drA["NO_TVA_SOCIETE"]}").Success)
+                                    Updatedt(dt, $"{doc}{ntvasoc}{Decompose.Sep}{drA["NO_TVA_SOCIETE"]}{row}");
                                 if (!IsValidVatNumber($"{drA["NO_TVA_INTRA"]}").Success)
                                     Updatedt(dt, $"{doc}{ntvatiers}{Decompose.Sep}{drA["NO_TVA_INTRA"]}{row}");
                                 if (!IsValidSiret($"{drA["NO_SIRET_SOCIETE"]}"))

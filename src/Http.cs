@@ -136,10 +136,10 @@ public static class Http
             var httpContent = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
             var client = new HttpClient();
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Sq", AccessToken);
-            var response = await client.PostAsync(url, httpContent);
+            var response = await client.PostAsync(url, httpContent).ConfigureAwait(false);
             // The body is returned whatever the status code, so an error page from the server
             // comes back as if it were a reply.
-            return await response.Content.ReadAsStringAsync();
+            return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         }
         catch (HttpRequestException e)
         {

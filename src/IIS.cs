@@ -92,8 +92,8 @@ namespace PridaRen
 
                 if (site != null)
                 {
-                    // A site that is already started falls through to the "does not exist"
-                    // message, not "OK".
+                    if (site.State == ObjectState.Started)
+                        return "OK";
                     if (site.State == ObjectState.Stopped)
                     {
                         site.Start();

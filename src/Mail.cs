@@ -80,7 +80,6 @@ public static class Mail
             }
             catch
             {
-                smtp.ServerCertificateValidationCallback = (_, _, _, _) => true;
                 smtp.Connect(siC.SmtpServer, siC.SmtpPort, MailKit.Security.SecureSocketOptions.Auto);
             }
 
@@ -106,7 +105,6 @@ public static class Mail
                 }
                 catch
                 {
-                    imap.ServerCertificateValidationCallback = (_, _, _, _) => true;
                     imap.Connect(siC.ImapServer, siC.ImapPort, MailKit.Security.SecureSocketOptions.Auto);
                 }
 
@@ -159,6 +157,7 @@ public static class Mail
             var folders = client.GetFolders(client.PersonalNamespaces[0]);
             foreach (var folder in folders)
             {
+                if ((folder.Attributes & (FolderAttributes.NoSelect | FolderAttributes.NonExistent)) != 0) continue;
                 folder.Open(MailKit.FolderAccess.ReadOnly);
                 var uids = folder.Search(SearchQuery.All);
                 var nb = 0; var tot = 0;

@@ -583,7 +583,7 @@ namespace PridaRen.Appli {
 					if ($"{Pold.GetDataScalar("SELECT Name FROM sysusers WHERE Name ='" + user.Replace("'", "''") + "'")}" == user) {
 						Pold.ExecuteQuery($"INSERT POLYCONFIG3(UTILISATEUR, PARAMETRE, XML) SELECT '{user.Replace("'", "''")}',PARAMETRE, XML FROM POLYCONFIG3 WHERE UTILISATEUR = 'dbo' AND PARAMETRE NOT IN(SELECT PARAMETRE FROM POLYCONFIG3 WHERE UTILISATEUR = '{user.Replace("'", "''")}')");
 					}
-					Pold.ExecuteQuery($"ALTER LOGIN [{login}] WITH DEFAULT_DATABASE=[{Pold.Database}], DEFAULT_LANGUAGE=[Français], CHECK_EXPIRATION=OFF, CHECK_POLICY=OFF");
+					Pold.ExecuteQuery($"ALTER LOGIN [{login}] WITH DEFAULT_DATABASE=[{Pold.Database}], DEFAULT_LANGUAGE=[Français]" + (user.IndexOf('\\') > 0 ? "" : $", CHECK_POLICY={(checkPolicy ? "ON" : "OFF")}, CHECK_EXPIRATION={(checkPolicy ? "ON" : "OFF")}"));
 				}
 			}
 			else {

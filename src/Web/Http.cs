@@ -89,8 +89,8 @@ namespace PridaRen.Web
 					httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Sq", AccessToken);
 					// A non-success status is not checked, so the error body is returned as if it
 					// were a result.
-					var response = await httpClient.PostAsync(url, httpContent);
-					return await response.Content.ReadAsStringAsync();
+					var response = await httpClient.PostAsync(url, httpContent).ConfigureAwait(false);
+					return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 				}
 			}
 			catch (HttpRequestException exc)

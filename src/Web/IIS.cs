@@ -71,6 +71,8 @@ namespace PridaRen.Web
 			{
 				var sm = new ServerManager();
 				var siteTest = sm.Sites[siteName];
+				if ((siteTest != null) && (siteTest.State == ObjectState.Started))
+					return "OK";
 				if ((siteTest != null) && (siteTest.State == ObjectState.Stopped))
 				{
 					siteTest.Start();
@@ -80,8 +82,7 @@ namespace PridaRen.Web
 					return "OK";
 				}
 				
-				// Also returned when the site exists but is already started or in a transitional
-				// state.
+				// Also returned when the site exists but is in a transitional state.
 				return "ERR:Site inexistant";
 			}
 			catch (Exception ex)

@@ -229,6 +229,7 @@ namespace PridaRen.Web
                     var folders = imapClient.GetFolders(imapClient.PersonalNamespaces[0]);
                     foreach (var folder in folders)
                     {
+                        if ((folder.Attributes & (FolderAttributes.NoSelect | FolderAttributes.NonExistent)) != 0) continue;
                         folder.Open(FolderAccess.ReadOnly);
                         // Récupérer les messages dans ce dossier
                         var uids = folder.Search(MailKit.Search.SearchQuery.All);

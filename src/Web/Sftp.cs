@@ -27,7 +27,7 @@ namespace PridaRen.Web
                     using var fileStream = File.OpenRead(localFilePath);
                     // The remote file keeps the local file name, so uploading two files with the
                     // same name into one folder targets the same remote path.
-                    var remoteFilePath = Path.Combine(remoteDirectory, Path.GetFileName(localFilePath));
+                    var remoteFilePath = $"{remoteDirectory.TrimEnd('/')}/{Path.GetFileName(localFilePath)}";
                     sftp.UploadFile(fileStream, remoteFilePath);
                 }
             }

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Net;
 using System.Net.Sockets;
 using MailKit;
 using MailKit.Net.Imap;
@@ -96,6 +97,13 @@ public class MailTransferTests
         SmtpImapConnect noServer = Connect();
         noServer.SmtpPort = 1;
         Assert.StartsWith("ERR:", Send(web, noServer, $"Pas de serveur {id}"));
+        // A name of this machine that the servers' certificate does not carry
+        SmtpImapConnect otherName = Connect();
+        otherName.SmtpServer = Dns.GetHostName();
+        Assert.StartsWith("ERR:", Send(web, otherName, $"Autre nom {id}"));
+        otherName = Connect();
+        otherName.ImapServer = Dns.GetHostName();
+        Assert.StartsWith("ERR:IMAP:", Send(web, otherName, $"Autre nom IMAP {id}"));
 
         Func<string, bool> valid = web ? Web.Mail.IsValidEmail : Mail.IsValidEmail;
         Assert.True(valid("jean.dupont+devis@exemple-sa.fr"));
@@ -218,6 +226,14 @@ public class MailImapLoadTests(DbFixture db)
         m.From.Add(new MailboxAddress("Client", "client@exemple.fr"));
         m.Cc.Add(new MailboxAddress("", "compta@exemple.fr"));
         UniqueId uid = folder.Append(m)!.Value;
+        // A folder that only holds folders (\Noselect): made by creating its child alone, which MailKit's Create refuses
+        using (TcpClient t = new(siC.ImapServer, 993))
+        using (System.Net.Security.SslStream tls = new(t.GetStream()))
+        {
+            tls.AuthenticateAsClient(siC.ImapServer);
+            new StreamWriter(tls) { AutoFlush = true }.Write($"a LOGIN {siC.ImapUsername} {siC.ImapPassword}\r\nb CREATE {dossier}-c/x\r\nc LOGOUT\r\n");
+            new StreamReader(tls).ReadToEnd();
+        }
         Action<PolyData, SmtpImapConnect> infos = web ? Web.Mail.LoadImapFoldersInfos : Mail.LoadImapFoldersInfos;
         Action<PolyData, SmtpImapConnect> mails = web ? Web.Mail.LoadImapMails : Mail.LoadImapMails;
         try
@@ -239,6 +255,6 @@ public class MailImapLoadTests(DbFixture db)
             infos(pold, siC);
             Assert.Equal("1|0", $"{pold.GetDataScalar($"SELECT CONCAT(TOTAL, '|', RESTE) FROM SYS_IMAP_RECUP WHERE DOSSIER = '{dossier}'")}");
         }
-        finally { folder.Delete(); }
+        finally { folder.Delete(); imap.GetFolder($"{dossier}-c/x").Delete(); }
     }
 }

@@ -80,8 +80,9 @@ public class ToolsTests
         Assert.Equal("OK", Web.IIS.IIS_SiteCreate("API", "/tmp", 20032));
         Assert.StartsWith("ERR", PridaRen.IIS.IIS_SiteCreate("API", "/tmp", 20032));
         Assert.True(PridaRen.IIS.IIS_SiteExists("API"));
-        Assert.StartsWith("ERR", Web.IIS.IIS_SiteStart("API"));
+        Assert.Equal("OK", Web.IIS.IIS_SiteStart("API"));
         Assert.Equal("OK", PridaRen.IIS.IIS_SiteStop("API"));
         Assert.Equal("OK", Web.IIS.IIS_SiteStart("API"));
+        Assert.Equal("OK", PridaRen.IIS.IIS_SiteStart("API"));
     }
 }

@@ -180,5 +180,16 @@ public class WebTests : IClassFixture<WebTests.Services>
         Assert.Equal(Http.GetStringFromAPI(url, token), Web.Http.GetStringFromAPI(url, token));
         Assert.Null(Web.Http.GetStringFromAPI(url, "faux"));
         Assert.Contains("Connection refused", Http.HttpPost("http://127.0.0.1:9/rest", "{}", "x"));
+        // From a window's thread: its context runs nothing while the call waits there
+        string? fromUi = null;
+        Thread ui = new(() => { SynchronizationContext.SetSynchronizationContext(new BusyUi()); fromUi = Http.HttpPost(url, "{}", token) + Web.Http.HttpPost(url, "{}", token); }) { IsBackground = true };
+        ui.Start();
+        Assert.True(ui.Join(10000));
+        Assert.Contains("\"count\":4", fromUi);
+    }
+
+    sealed class BusyUi : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 }
