@@ -288,12 +288,17 @@ namespace PridaRen
                 await Http.DownloadFile("https://sequoia.bercelinformatique.example/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données", true);
             }
             string fileDb = DiretoryInstall + "\\Bases\\" + dataBase + ".";
-            _ = pold.ExecuteQuery($"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' " +
+            int restored = pold.ExecuteQuery($"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' " +
                 $"WITH  FILE = 1,  MOVE N'SEQUOIA_PX' TO N'{fileDb.Replace("'", "''")}mdf', " +
                 $"MOVE N'SEQUOIA_PX_log' TO N'{fileDb.Replace("'", "''")}ldf', " +
                 "REPLACE, NOUNLOAD", true);
             if (delFile)
                 File.Delete(restoreFileName);
+            if (restored == -2)
+            {
+                _ = General.MessageView("La restauration de la base de données a échoué : " + pold.LastError, nameof(InstallBase), 0, General.TypeMessage.Error);
+                return;
+            }
             pold = new PolyData(server, dataBase, "sa", password);
             _ = pold.SetParameter("Répertoire GED", DiretoryInstall + "\\Ged");
             _ = pold.SetParameter("Répertoire API", DiretoryInstall + "\\Api");

@@ -405,9 +405,10 @@ namespace PridaRen.Appli {
 				await PridaRen.Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données");
 			}
 			string restorePath = DiretoryInstall + "\\Bases\\" + dataBase + ".";
-			pold.ExecuteQuery(@$"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' WITH  FILE = 1,  MOVE N'SEQUOIA_PX' TO N'{restorePath.Replace("'", "''")}mdf', MOVE N'SEQUOIA_PX_log' TO N'{restorePath.Replace("'", "''")}ldf', REPLACE, NOUNLOAD",
+			int restored = pold.ExecuteQuery(@$"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' WITH  FILE = 1,  MOVE N'SEQUOIA_PX' TO N'{restorePath.Replace("'", "''")}mdf', MOVE N'SEQUOIA_PX_log' TO N'{restorePath.Replace("'", "''")}ldf', REPLACE, NOUNLOAD",
 				true);
 			if (delFile) File.Delete(restoreFileName);
+			if (restored == -2) { ShowMsg("La restauration de la base de données a échoué : " + pold.LastError, TypeMessage.Error); return; }
 			//Création table
 			pold = new PolyData(server, dataBase, "sa", password, false);
 			pold.SetParameter("Répertoire GED", DiretoryInstall + "\\Ged");

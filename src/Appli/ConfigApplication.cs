@@ -353,11 +353,16 @@ namespace PridaRen.Appli
                 await PridaRen.Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données", true);
             }
             string fileDb = DiretoryInstall + @"\Bases\" + dataBase + ".";
-            pold.ExecuteQuery(@$"RESTORE DATABASE [{dataBase?.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName?.Replace("'", "''")}' WITH  FILE = 1,  " +
+            int restored = pold.ExecuteQuery(@$"RESTORE DATABASE [{dataBase?.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName?.Replace("'", "''")}' WITH  FILE = 1,  " +
                 $"MOVE N'SEQUOIA_PX' TO N'{fileDb.Replace("'", "''")}mdf', " +
                 $"MOVE N'SEQUOIA_PX_log' TO N'{fileDb.Replace("'", "''")}ldf', REPLACE,  NOUNLOAD", true);
             if (bDelFile)
                 File.Delete(restoreFileName);
+            if (restored == -2)
+            {
+                General.MessageView("La restauration de la base de données a échoué : " + pold.LastError, "InstallBase", type: General.TypeMessage.Error);
+                return;
+            }
             pold = new PolyData(server, dataBase, "sa", password);
             pold.SetParameter("Répertoire GED", DiretoryInstall + @"\Ged");
             pold.SetParameter("Répertoire API", DiretoryInstall + @"\Api");

@@ -201,6 +201,24 @@ public class AppTests : IClassFixture<WebTests.Services>, IDisposable
     }
 
     [Fact]
+    public void Base_install_that_cannot_restore_does_not_say_it_is_installed()
+    {
+        // The server refuses the Windows sign-in of the installer here, so the restore fails
+        var console = Console.Out;
+        using StringWriter sw = new();
+        Console.SetOut(sw);
+        try
+        {
+            App.InstallBase(F("install"), F("absente.bak"), db.Host, "BASE_ESSAI", DbFixture.Password);
+            ConfigApplication.InstallBase(F("install"), F("absente.bak"), db.Host, "BASE_ESSAI", DbFixture.Password);
+            Until(() => System.Text.RegularExpressions.Regex.Count(sw.ToString(), "installée avec succès|restauration de la base") == 2);
+        }
+        finally { Console.SetOut(console); }
+        Assert.DoesNotContain("installée avec succès", sw.ToString());
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Count(sw.ToString(), "La restauration de la base de données a échoué : "));
+    }
+
+    [Fact]
     public void Actions_write_a_query_to_CSV_and_XML_and_a_report_to_PDF_with_its_copy()
     {
         Base();
