@@ -288,12 +288,17 @@ namespace PridaRen
                 await Http.DownloadFile("https://sequoia.bercelinformatique.example/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données", true);
             }
             string fileDb = DiretoryInstall + "\\Bases\\" + dataBase + ".";
-            _ = pold.ExecuteQuery($"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' " +
+            int restored = pold.ExecuteQuery($"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' " +
                 $"WITH  FILE = 1,  MOVE N'SEQUOIA_PX' TO N'{fileDb.Replace("'", "''")}mdf', " +
                 $"MOVE N'SEQUOIA_PX_log' TO N'{fileDb.Replace("'", "''")}ldf', " +
                 "REPLACE, NOUNLOAD", true);
             if (delFile)
                 File.Delete(restoreFileName);
+            if (restored == -2)
+            {
+                _ = General.MessageView("La restauration de la base de données a échoué : " + pold.LastError, nameof(InstallBase), 0, General.TypeMessage.Error);
+                return;
+            }
             pold = new PolyData(server, dataBase, "sa", password);
             _ = pold.SetParameter("Répertoire GED", DiretoryInstall + "\\Ged");
             _ = pold.SetParameter("Répertoire API", DiretoryInstall + "\\Api");
@@ -694,8 +699,8 @@ namespace PridaRen
                             if (dtA?.Rows.Count > 0)
                             {
                                 DataRow drA = dtA.Rows[0];
-                                if (!IsValidVatNumber($"{drA["NO_TVA_INTRA_SOCIETE"]}").Success)
-                                    Updatedt(dt, $"{doc}{ntvasoc}{Decompose.Sep}{drA["NO_TVA_INTRA_SOCIETE"]}{row}");
+                                if (!IsValidVatNumber($"{drA["NO_TVA_SOCIETE"]}").Success)
+                                    Updatedt(dt, $"{doc}{ntvasoc}{Decompose.Sep}{drA["NO_TVA_SOCIETE"]}{row}");
                                 if (!IsValidVatNumber($"{drA["NO_TVA_INTRA"]}").Success)
                                     Updatedt(dt, $"{doc}{ntvatiers}{Decompose.Sep}{drA["NO_TVA_INTRA"]}{row}");
                                 if (!IsValidSiret($"{drA["NO_SIRET_SOCIETE"]}"))

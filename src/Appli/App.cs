@@ -405,9 +405,10 @@ namespace PridaRen.Appli {
 				await PridaRen.Web.Http.DownloadFile(DownloadUrl + "/LANDEVIK//SQPX.bak", restoreFileName, "Téléchargement base de données");
 			}
 			string restorePath = DiretoryInstall + "\\Bases\\" + dataBase + ".";
-			pold.ExecuteQuery(@$"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' WITH  FILE = 1,  MOVE N'SEQUOIA_PX' TO N'{restorePath.Replace("'", "''")}mdf', MOVE N'SEQUOIA_PX_log' TO N'{restorePath.Replace("'", "''")}ldf', REPLACE, NOUNLOAD",
+			int restored = pold.ExecuteQuery(@$"RESTORE DATABASE [{dataBase.Replace("]", "]]")}] FILE = N'SEQUOIA_PX' FROM  DISK = N'{restoreFileName.Replace("'", "''")}' WITH  FILE = 1,  MOVE N'SEQUOIA_PX' TO N'{restorePath.Replace("'", "''")}mdf', MOVE N'SEQUOIA_PX_log' TO N'{restorePath.Replace("'", "''")}ldf', REPLACE, NOUNLOAD",
 				true);
 			if (delFile) File.Delete(restoreFileName);
+			if (restored == -2) { ShowMsg("La restauration de la base de données a échoué : " + pold.LastError, TypeMessage.Error); return; }
 			//Création table
 			pold = new PolyData(server, dataBase, "sa", password, false);
 			pold.SetParameter("Répertoire GED", DiretoryInstall + "\\Ged");
@@ -583,7 +584,7 @@ namespace PridaRen.Appli {
 					if ($"{Pold.GetDataScalar("SELECT Name FROM sysusers WHERE Name ='" + user.Replace("'", "''") + "'")}" == user) {
 						Pold.ExecuteQuery($"INSERT POLYCONFIG3(UTILISATEUR, PARAMETRE, XML) SELECT '{user.Replace("'", "''")}',PARAMETRE, XML FROM POLYCONFIG3 WHERE UTILISATEUR = 'dbo' AND PARAMETRE NOT IN(SELECT PARAMETRE FROM POLYCONFIG3 WHERE UTILISATEUR = '{user.Replace("'", "''")}')");
 					}
-					Pold.ExecuteQuery($"ALTER LOGIN [{login}] WITH DEFAULT_DATABASE=[{Pold.Database}], DEFAULT_LANGUAGE=[Français], CHECK_EXPIRATION=OFF, CHECK_POLICY=OFF");
+					Pold.ExecuteQuery($"ALTER LOGIN [{login}] WITH DEFAULT_DATABASE=[{Pold.Database}], DEFAULT_LANGUAGE=[Français]" + (user.IndexOf('\\') > 0 ? "" : $", CHECK_POLICY={(checkPolicy ? "ON" : "OFF")}, CHECK_EXPIRATION={(checkPolicy ? "ON" : "OFF")}"));
 				}
 			}
 			else {
