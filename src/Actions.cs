@@ -157,6 +157,7 @@ namespace PridaRen
             // placeholder. Column 2 is an optional dispatch query that gives one report per row it
             // returns.
             string filterChild = $"{drParam[1]}";
+            string pdfChild = $"{drParam["PDFNAME"]}";
             if ($"{drParam[2]}" != "")
             {
                 bool aAcc = false;
@@ -179,11 +180,11 @@ namespace PridaRen
                         // value falls back to the configured name. Column 8 is also written to
                         // COPY_PDF below.
                         if (r.Table.Columns.Count >= 9)
-                            drParam["PDFNAME"] = $"{r[8]}" == "" ? GetFileNamePolyReport($"{drParam["PDFNAME"]}") : GetFileNamePolyReport($"{r[8]}");
+                            drParam["PDFNAME"] = $"{r[8]}" == "" ? GetFileNamePolyReport(pdfChild) : GetFileNamePolyReport($"{r[8]}");
                         else
                         {
                             bool aacc = false;
-                            drParam["PDFNAME"] = GetFileNamePolyReport(Pold.CompileFunction(General.ReplaceAcc((List<DataRow>)RDatas, (string)$"{drParam["PDFNAME"]}", ref aacc))?.ToString() ?? "");
+                            drParam["PDFNAME"] = GetFileNamePolyReport(Pold.CompileFunction(General.ReplaceAcc((List<DataRow>)RDatas, pdfChild, ref aacc))?.ToString() ?? "");
                         }
                     }
                     // StopMessage is lifted only while the progress message is shown, then set
@@ -202,9 +203,9 @@ namespace PridaRen
                     // The dispatch value from column 0 is put into the filter as an SQL literal,
                     // so each apostrophe is doubled. For example O'Neil becomes O''Neil.
                     drParam["FILTER"] = filterChild.Replace("{dispatch}", $"{r[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase);
-                    // An empty PDF name gets a unique temp name, so reports in the same run do not
-                    // overwrite each other.
-                    if ($"{drParam["PDFNAME"]}" == "") drParam["PDFNAME"] = $"temp\\{Guid.NewGuid()}";
+                    // An empty PDF name, which GetFileNamePolyReport made the fixed Document.pdf,
+                    // gets a unique temp name, so reports in the same run do not overwrite each other.
+                    if ($"{drParam["PDFNAME"]}" == GetFileNamePolyReport("")) drParam["PDFNAME"] = GetFileNamePolyReport($"{Guid.NewGuid()}");
                     // Results from each report are joined with "\r", one line per row.
                     rep += LoadPolyReport(siC,drParam) + "\r";
                     y++;
@@ -335,6 +336,7 @@ namespace PridaRen
                                         // columns, the values land in B2, B3 and B4.
                                         if ($"{row["PIVOT"]}" == "True")
                                         {
+                                            if (dt.Rows.Count == 0) continue;
                                             foreach (DataColumn col in dt.Columns)
                                             {
                                                 (int rowIndex, int columnIndex) = XlsExport.GetRowColumnFromCell(C[0]);
@@ -452,7 +454,7 @@ namespace PridaRen
                 // The first two characters are kept as they are, so a drive prefix such as "C:"
                 // keeps its colon. Only the rest has / " : * ? < > | turned into "-"; backslashes
                 // stay so the folder part is kept.
-                filename = filename[..2] + filename[2..].Replace("/", "-")
+                filename = filename[..Math.Min(2, filename.Length)] + filename[Math.Min(2, filename.Length)..].Replace("/", "-")
                     .Replace("\"", "-")
                     .Replace(":", "-")
                     .Replace("*", "-")
@@ -505,7 +507,7 @@ namespace PridaRen
                             General.IsTrue($"{drp["ACCUSE_LECTURE_MAIL"]}"), $"{drp["IMPORTANCE_MAIL"]}",
                             General.IsTrue($"{drp["DIRECTSEND"]}"));
                     else
-                        return Mail.SendMail(siC,
+                        Mail.SendMail(siC,
                             $"{drp["EMAIL"]}", $"{drp["SUBJECT"]}", $"{drp["BODY"]}",
                             attachments, $"{drp["CC"]}", $"{drp["CCI"]}",
                             General.IsTrue($"{drp["ACCUSE_RECEPTION_MAIL"]}"),
@@ -650,7 +652,7 @@ namespace PridaRen
                                     // have an ID column have their row deleted once the file
                                     // exists.
                                     if (dt.TableName == "IMAGE")  
-                                        Pold.ExecuteQuery($"UPDATE IMAGE SET IMAGE = NULL, DOCUMENT_LIE = '{nomFinal.Replace("'", "''")}' WHERE ID = '{id}'");
+                                        Pold.ExecuteQuery($"UPDATE IMAGE SET IMAGE = NULL, DOCUMENT_LIE = '{(nomFinal + ext).Replace("'", "''")}' WHERE ID = '{id}'");
                                     else if (dt.Columns.Contains("ID"))
                                         Pold.ExecuteQuery($"DELETE IMAGE WHERE ID = '{id}'");
                                 }

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using Newtonsoft.Json;
 // ReSharper disable UseStringInterpolationWhenPossible
 
@@ -133,7 +134,7 @@ public class StandardFunctions
 							text += c == "True" ? "1" : "0";
 						else
 						{
-							text += $"{dr[dc.ColumnName]}";
+							text += Convert.ToString(dr[dc.ColumnName], CultureInfo.InvariantCulture);
 						}
 
 						text += ", ";
@@ -208,7 +209,7 @@ public class StandardFunctions
 					CreateNoWindow = true,
 					UseShellExecute = true,
 					FileName = "print",
-					Arguments = fileName
+					ArgumentList = { fileName }
 				});
 				if (p != null)
 				{
@@ -245,7 +246,7 @@ public class StandardFunctions
 		foreach (string fichier in fileNameOrContent.Split(fileNameOrContent.StartsWith('<') ? "Ð" : ";"))
 		{
 			if (fichier.StartsWith('<'))
-				content = fileNameOrContent;
+				content = fichier;
 			else
 			{
 				if (File.Exists(fichier) == false)
@@ -420,8 +421,8 @@ public class StandardFunctions
 			else return;
 		}
 
-		// Uses fixed CRLF row and tab field separators, whatever the separator argument holds.
-		General.Pold.CreateTableFromDatas(tableName, contenu, "\r\n", "\t");
+		// Rows are split on the separator argument, fields on tabs.
+		General.Pold.CreateTableFromDatas(tableName, contenu, separator, "\t");
 	}
 
 	public static void JsonToTable(string fileNameOrContent, string tableName)
@@ -442,7 +443,7 @@ public class StandardFunctions
 		foreach (string fichier in fileNameOrContent.Split(fileNameOrContent.StartsWith('{') || fileNameOrContent.StartsWith('[') ? "Ð" : ";"))
 		{
 			if (fichier.StartsWith('{') || fichier.StartsWith('['))
-				content = fileNameOrContent;
+				content = fichier;
 			else
 			{
 				if (File.Exists(fichier) == false)

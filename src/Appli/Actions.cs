@@ -82,44 +82,51 @@ namespace PridaRen.Appli
         /// <param name="rDatas"></param>
         private static async void ApiGet(DataRow dr, List<DataRow> rDatas)
         {
-            var prm = $"{dr[2]}".Split("¶");
-            string url = $"{Pold.CompileFunction(rDatas, prm[0], false, false, false)}";
-            if (url == "")
+            try
             {
-                ShowMsg("L'action API GET n'est pas correctement paramétrée, il n'y a pas d'URL spécifiée.", TypeMessage.Error);
-                return;
-            }
-            string userMail = $"{Pold.CompileFunction(rDatas, prm[1], false, false, false)}";
-            string userPass = $"{Pold.CompileFunction(rDatas, prm[2], false, false, false)}";
-            string token = $"{Pold.CompileFunction(rDatas, prm[3], false, false, false)}";
-            string proc = $"{Pold.CompileFunction(rDatas, prm[4], false, false, false)}";
-            string file = $"{Pold.CompileFunction(rDatas, prm[5], false, false, false)}";
+                var prm = $"{dr[2]}".Split("¶");
+                string url = $"{Pold.CompileFunction(rDatas, prm[0], false, false, false)}";
+                if (url == "")
+                {
+                    ShowMsg("L'action API GET n'est pas correctement paramétrée, il n'y a pas d'URL spécifiée.", TypeMessage.Error);
+                    return;
+                }
+                string userMail = $"{Pold.CompileFunction(rDatas, prm[1], false, false, false)}";
+                string userPass = $"{Pold.CompileFunction(rDatas, prm[2], false, false, false)}";
+                string token = $"{Pold.CompileFunction(rDatas, prm[3], false, false, false)}";
+                string proc = $"{Pold.CompileFunction(rDatas, prm[4], false, false, false)}";
+                string file = $"{Pold.CompileFunction(rDatas, prm[5], false, false, false)}";
 
-            if (userMail!="" && userPass!="")
-            {
-                // Contacter notre API pour obtenir le token
-                token = await Api.GetOAuthToken(url, userMail, userPass);
-            }
-            if (proc != "")
-            {
-                // Contacter notre API pour obtenir un Json
-                HttpResponseMessage resultaat = await Api.GetAsync(url, token);
-                if (!resultaat.IsSuccessStatusCode)
+                if (userMail!="" && userPass!="")
                 {
-                    ShowMsg($"Erreur de récupération de contnu depuis API GET\r\n" +
-                        $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                    // Contacter notre API pour obtenir le token
+                    token = await Api.GetOAuthToken(url, userMail, userPass);
                 }
-                else
+                if (proc != "")
                 {
-                    string jsonResult = await resultaat.Content.ReadAsStringAsync();
-                    string msg = $"{Pold.GetDataScalar($"EXEC {proc} '{jsonResult.Replace("'", "''")}'")}";
-                    if (msg != "")
-                        ShowMsg(msg, TypeMessage.Ok);
+                    // Contacter notre API pour obtenir un Json
+                    HttpResponseMessage resultaat = await Api.GetAsync(url, token);
+                    if (!resultaat.IsSuccessStatusCode)
+                    {
+                        ShowMsg($"Erreur de récupération de contnu depuis API GET\r\n" +
+                            $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                    }
+                    else
+                    {
+                        string jsonResult = await resultaat.Content.ReadAsStringAsync();
+                        string msg = $"{Pold.GetDataScalar($"EXEC {proc} '{jsonResult.Replace("'", "''")}'")}";
+                        if (msg != "")
+                            ShowMsg(msg, TypeMessage.Ok);
+                    }
+                }
+                if (file != "")
+                {
+                    await Api.DownloadFileAsync(url, file, token);
                 }
             }
-            if (file != "")
+            catch (Exception ex)
             {
-                await Api.DownloadFileAsync(url, file, token);
+                ShowMsg(ex.Message, TypeMessage.Error);
             }
         }
 
@@ -131,82 +138,87 @@ namespace PridaRen.Appli
         /// <param name="rDatas"></param>
         private static async void ApiPost(DataRow dr, List<DataRow> rDatas)
         {
-            var prm = $"{dr[2]}".Split("¶");
-            string url = $"{Pold.CompileFunction(rDatas, prm[0], false, false, false)}";
-            if (url == "")
+            try
             {
-                ShowMsg("L'action API POST n'est pas correctement paramétrée, il n'y a pas d'URL spécifiée.", TypeMessage.Error);
-                return;
-            }
-            string userMail = $"{Pold.CompileFunction(rDatas, prm[1], false, false, false)}";
-            string userPass = $"{Pold.CompileFunction(rDatas, prm[2], false, false, false)}";
-            string token = $"{Pold.CompileFunction(rDatas, prm[3], false, false, false)}";
-            string content = $"{Pold.CompileFunction(rDatas, prm[4], false, false, false)}";
-            string contentFile = $"{Pold.CompileFunction(rDatas, prm[5], false, false, false)}";
-
-            if (userMail!="" && userPass!="")
-            {
-                // Contacter notre API pour obtenir le token
-                token = await Api.GetOAuthToken(url, userMail, userPass);
-            }
-            if (token == "") 
-            {
-                ShowMsg("L'action API POST n'est pas correctement paramétrée, nous ne recevons pas de token.", TypeMessage.Error);
-                return;
-            }
-            if (content != "")
-            {
-                // Contacter notre API pour envoi du jons
-                HttpResponseMessage resultaat = await Api.PostJsonAsync(url, token, content);
-                if (!resultaat.IsSuccessStatusCode)
+                var prm = $"{dr[2]}".Split("¶");
+                string url = $"{Pold.CompileFunction(rDatas, prm[0], false, false, false)}";
+                if (url == "")
                 {
-                    ShowMsg($"Erreur d'envoi de contnu vers API POST\r\n" +
-                        $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                    ShowMsg("L'action API POST n'est pas correctement paramétrée, il n'y a pas d'URL spécifiée.", TypeMessage.Error);
+                    return;
                 }
-            }
-            if (contentFile != "")
-            {
-                // Contacter notre API pour envoi du fichier en Multipart/form-data
-                foreach (string file in contentFile.Split("¥"))
+                string userMail = $"{Pold.CompileFunction(rDatas, prm[1], false, false, false)}";
+                string userPass = $"{Pold.CompileFunction(rDatas, prm[2], false, false, false)}";
+                string token = $"{Pold.CompileFunction(rDatas, prm[3], false, false, false)}";
+                string content = $"{Pold.CompileFunction(rDatas, prm[4], false, false, false)}";
+                string contentFile = $"{Pold.CompileFunction(rDatas, prm[5], false, false, false)}";
+
+                if (userMail!="" && userPass!="")
                 {
-                    if (file.Contains("*."))
+                    // Contacter notre API pour obtenir le token
+                    token = await Api.GetOAuthToken(url, userMail, userPass);
+                }
+                if (token == "") 
+                {
+                    ShowMsg("L'action API POST n'est pas correctement paramétrée, nous ne recevons pas de token.", TypeMessage.Error);
+                    return;
+                }
+                if (content != "")
+                {
+                    // Contacter notre API pour envoi du jons
+                    HttpResponseMessage resultaat = await Api.PostJsonAsync(url, token, content);
+                    if (!resultaat.IsSuccessStatusCode)
                     {
-                        // Je prépare l'envoi de tous les fichiers qui corespondent
-                        try
+                        ShowMsg($"Erreur d'envoi de contnu vers API POST\r\n" +
+                            $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                    }
+                }
+                if (contentFile != "")
+                {
+                    // Contacter notre API pour envoi du fichier en Multipart/form-data
+                    foreach (string file in contentFile.Split("¥"))
+                    {
+                        if (file.Contains("*."))
                         {
-                            foreach (string fileSend in Directory.EnumerateFiles(Path.GetDirectoryName(file)!, Path.GetFileName(file)))
+                            // Je prépare l'envoi de tous les fichiers qui corespondent
+                            try
                             {
-                                HttpResponseMessage resultaat = await Api.PostFileAsync(url, token, fileSend);
+                                foreach (string fileSend in Directory.EnumerateFiles(Path.GetDirectoryName(file)!, Path.GetFileName(file)))
+                                {
+                                    HttpResponseMessage resultaat = await Api.PostFileAsync(url, token, fileSend);
+                                    if (!resultaat.IsSuccessStatusCode)
+                                    {
+                                        ShowMsg($"Erreur d'envoi de fichier vers API POST\r\n" +
+                                            $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                                        return;
+                                    }
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                ShowMsg("Erreur de préparation de fichier vers API POST\r" + ex.Message, TypeMessage.Error);
+                            }
+                        }
+                        else
+                        {
+                            if (File.Exists(file))
+                            {
+                                HttpResponseMessage resultaat = await Api.PostFileAsync(url, token, file);
                                 if (!resultaat.IsSuccessStatusCode)
                                 {
-                                    ShowMsg($"Erreur d'envoi de fichier vers API POST\r\n" +
+                                    ShowMsg($"Erreur d'envoi de fichier vers API POST\r" +
                                         $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
-                                    return;
                                 }
                             }
                         }
-                        catch (Exception ex)
-                        {
-                            ShowMsg("Erreur de préparation de fichier vers API POST\r" + ex.Message, TypeMessage.Error);
-                        }
                     }
-                    else
-                    {
-                        if (File.Exists(file))
-                        {
-                            HttpResponseMessage resultaat = await Api.PostFileAsync(url, token, file);
-                            if (!resultaat.IsSuccessStatusCode)
-                            {
-                                ShowMsg($"Erreur d'envoi de fichier vers API POST\r" +
-                                    $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
-                            }
-                        }
-                    }
+
                 }
-
             }
-
-
+            catch (Exception ex)
+            {
+                ShowMsg(ex.Message, TypeMessage.Error);
+            }
         }
 
 
@@ -291,6 +303,7 @@ namespace PridaRen.Appli
 
             string r = "";
             string filterParam = $"{drParam[1]}";
+            string pdfParam = $"{drParam["PDFNAME"]}";
             if ($"{drParam[2]}" != "")
             {
                 bool inError = false;
@@ -309,11 +322,11 @@ namespace PridaRen.Appli
                     {
                         drParam["EMAIL"] = rv[1];
                         if (rv.Table.Columns.Count >= 9)
-                            drParam["PDFNAME"] = $"{rv[8]}" == "" ? GetFileNamePolyReport($"{drParam["PDFNAME"]}") : GetFileNamePolyReport($"{rv[8]}");
+                            drParam["PDFNAME"] = $"{rv[8]}" == "" ? GetFileNamePolyReport(pdfParam) : GetFileNamePolyReport($"{rv[8]}");
                         else
                         {
                             bool ie = false;
-                            drParam["PDFNAME"] = GetFileNamePolyReport(Pold.CompileFunction(ReplaceAcc(RDatas, $"{drParam["PDFNAME"]}", ref ie), false).ToString() ?? "");
+                            drParam["PDFNAME"] = GetFileNamePolyReport(Pold.CompileFunction(ReplaceAcc(RDatas, pdfParam, ref ie), false).ToString() ?? "");
                         }
                     }
                     General.StopMessage = false;
@@ -330,7 +343,7 @@ namespace PridaRen.Appli
                     if (cols > 9) drParam["ATTACH"] = rv[9]; // Autres fichiersà joindre
                     if (cols > 10) drParam["FUSION"] = rv[10];
                     drParam["FILTER"] = filterParam.Replace("{dispatch}", $"{rv[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase);
-                    if (pdfname == "") pdfname = GetTmpFile($"{Guid.NewGuid()}.pdf");
+                    if (pdfname == "" || pdfname == GetFileNamePolyReport("")) pdfname = GetTmpFile($"{Guid.NewGuid()}.pdf");
                     if (Path.GetFileName(pdfname) == pdfname)
                         pdfname = GetTmpFile(pdfname ?? "");
                     if (!pdfname.EndsWith(".pdf", StringComparison.InvariantCultureIgnoreCase)) pdfname = pdfname + ".pdf";
@@ -434,6 +447,7 @@ namespace PridaRen.Appli
                                             if ($"{drOng["PIVOT"]}" == "True")
                                             {
                                                 // Traitement pivot
+                                                if (dt.Rows.Count == 0) continue;
                                                 foreach (DataColumn dc in dt.Columns)
                                                 {
                                                     (int rw, int cl) = Export.XlsExport.GetRowColumnFromCell(cellToStart[0]);
@@ -533,8 +547,8 @@ namespace PridaRen.Appli
                 return GetTmpFile(@"Document.pdf");
             else
             {
-                filename = filename[..2] +
-                    filename[2..].Replace("/", Path.DirectorySeparatorChar == '/' ? "/" : "-").Replace("\"", "-").Replace(":", "-").Replace("*", "-").Replace("?", "-").Replace("<", "-").Replace(">", "-").Replace("|", "-");
+                filename = filename[..Math.Min(2, filename.Length)] +
+                    filename[Math.Min(2, filename.Length)..].Replace("/", Path.DirectorySeparatorChar == '/' ? "/" : "-").Replace("\"", "-").Replace(":", "-").Replace("*", "-").Replace("?", "-").Replace("<", "-").Replace(">", "-").Replace("|", "-");
                 if (Path.GetFileName(filename) == filename)
                     filename = GetTmpFile(filename);
                 if (!filename.ToLower().EndsWith(".pdf"))
@@ -577,7 +591,7 @@ namespace PridaRen.Appli
                             , $"{drp["CCI"]}", IsTrue($"{drp["ACCUSE_RECEPTION_MAIL"]}"), IsTrue($"{drp["ACCUSE_LECTURE_MAIL"]}")
                             , $"{drp["IMPORTANCE_MAIL"]}", IsTrue($"{drp["DIRECTSEND"]}"));
                     else
-                        return Web.Mail.SendMail(siC, $"{drp["EMAIL"]}", $"{drp["SUBJECT"]}", $"{drp["BODY"]}", files, $"{drp["CC"]}"
+                        Web.Mail.SendMail(siC, $"{drp["EMAIL"]}", $"{drp["SUBJECT"]}", $"{drp["BODY"]}", files, $"{drp["CC"]}"
                             , $"{drp["CCI"]}", IsTrue($"{drp["ACCUSE_RECEPTION_MAIL"]}"), IsTrue($"{drp["ACCUSE_LECTURE_MAIL"]}")
                             , $"{drp["IMPORTANCE_MAIL"]}");
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -74,9 +75,8 @@ namespace PridaRen.Appli
             bool IsDestDir;
 
             fichiers = source;
-            IsDestDir = Directory.Exists(destination);
 
-            if (destination.EndsWith(@"\*.*")) { destination = destination[..^4]; }
+            if (Path.GetFileName(destination) == "*.*") { destination = destination[..^4]; }
             if (destination.StartsWith("mes documents", StringComparison.CurrentCultureIgnoreCase)) 
             { destination = destination.Replace("mes documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringComparison.CurrentCultureIgnoreCase); }
             if (destination.StartsWith("my documents", StringComparison.CurrentCultureIgnoreCase)) 
@@ -87,9 +87,16 @@ namespace PridaRen.Appli
                 if (source.Contains('*') && !Path.EndsInDirectorySeparator(destination)) { destination += Path.DirectorySeparatorChar; }
                 General.TestDirectory(Path.GetDirectoryName(destination)!);
             }
+            IsDestDir = Directory.Exists(destination);
             if (source.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase) && source.Contains('*'))
             {
                 fichiers = Web.Ftp.GetFiles(source, ftpUser, ftpPwd) ?? "";
+                if (fichiers == "") { return; }
+            }
+            else if (source.Contains('*'))
+            {
+                string dir = Path.GetDirectoryName(Path.GetFullPath(source))!;
+                fichiers = Directory.Exists(dir) ? string.Join("\n", Directory.GetFiles(dir, Path.GetFileName(source))) : "";
                 if (fichiers == "") { return; }
             }
 
@@ -97,7 +104,7 @@ namespace PridaRen.Appli
             {
                 string fichier = ligne;
                 if (global) return;
-                if (fichier.StartsWith("ftp.", StringComparison.CurrentCultureIgnoreCase) || fichiers != source) { fichier = "ftp://" + fichier; }
+                if (fichier.StartsWith("ftp.", StringComparison.CurrentCultureIgnoreCase) || (fichiers != source && source.StartsWith("ftp://", StringComparison.CurrentCultureIgnoreCase))) { fichier = "ftp://" + fichier; }
                 if (fichier.StartsWith("mes documents", StringComparison.CurrentCultureIgnoreCase))
                 { fichier = fichier.Replace("mes documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringComparison.CurrentCultureIgnoreCase); }
                 if (fichier.StartsWith("my documents", StringComparison.CurrentCultureIgnoreCase))
@@ -215,7 +222,7 @@ namespace PridaRen.Appli
                                     else if (col.DataType == typeof(string)) { resul += "'" + (codeCol).Replace("'", "''") + "'"; }
                                     else if (col.DataType == typeof(DateTime)) { resul += $"'{dr[col.ColumnName]:yyyy-MM-dd HH:mm:ss}'"; }
                                     else if (col.DataType == typeof(bool)) { resul += codeCol == "True" ? "1" : "0"; }
-                                    else { resul += $"{dr[col.ColumnName]}"; }
+                                    else { resul += Convert.ToString(dr[col.ColumnName], CultureInfo.InvariantCulture); }
                                     resul += ", ";
                                 }
                                 resul = resul[..^2] + "\r\nUNION ALL\r\n";
@@ -271,7 +278,7 @@ namespace PridaRen.Appli
                         CreateNoWindow = true,
                         UseShellExecute = true,
                         FileName = "print",
-                        Arguments = fileName
+                        ArgumentList = { fileName }
                     });
                     if (p != null)
                     {
@@ -294,7 +301,7 @@ namespace PridaRen.Appli
             foreach (var FICHIER in fileNameOrContent.Split(fileNameOrContent.StartsWith('<') ? "Ð" : ";"))
             {
                 string content;
-                if (FICHIER.StartsWith('<')) { content = fileNameOrContent; }
+                if (FICHIER.StartsWith('<')) { content = FICHIER; }
                 else
                 {
                     if (!File.Exists(FICHIER)) { General.ShowMsg("Le fichier " + FICHIER + ", n'existe pas."); return; }
@@ -420,7 +427,7 @@ namespace PridaRen.Appli
                 { General.Pold.ExecuteQuery("DROP TABLE " + tableName); }
                 else { return; }
             }
-            General.Pold.CreateTableFromDatas(tableName, content, "\r\n", "\t");
+            General.Pold.CreateTableFromDatas(tableName, content, separator, "\t");
         }
 
         /// <summary>
@@ -442,7 +449,7 @@ namespace PridaRen.Appli
             foreach (var fichier in fileNameOrContent.Split(fileNameOrContent.StartsWith('{') || fileNameOrContent.StartsWith('[') ? "Ð" : ";"))
             {
                 string content;
-                if (fichier.StartsWith('{') || fichier.StartsWith('[')) { content = fileNameOrContent; }
+                if (fichier.StartsWith('{') || fichier.StartsWith('[')) { content = fichier; }
                 else
                 {
                     if (!File.Exists(fichier))

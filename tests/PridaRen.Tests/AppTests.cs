@@ -206,8 +206,12 @@ public class AppTests : IClassFixture<WebTests.Services>, IDisposable
         Base();
         Run(null, Query("SELECT SYS_PARAMETRE, VALEUR FROM SYS_PARAMETRE WHERE SYS_PARAMETRE LIKE 'C%' ORDER BY 1", F("p.csv")),
             ["requête", "", $"Xml¶SELECT SYS_PARAMETRE FROM SYS_PARAMETRE WHERE VALEUR = 'France'¶0¶fichier xml¶'{F("p.xml")}'¶¶¶¶¶racine¶ligne"],
-            Report((0, "Liste des paramètres"), (13, $"'{F("liste")}'"), (20, $"'{F("copie/liste.pdf")}'")));
+            Report((0, "Liste des paramètres"), (13, $"'{F("liste")}'"), (20, $"'{F("copie/liste.pdf")}'")),
+            Report((0, "Liste des paramètres"), (4, "envoi par mail"), (10, "test@pridaren.test"), (13, $"'{F("envoi")}'"), (20, $"'{F("copie/envoi.pdf")}'")),
+            Report((0, "Liste des paramètres"), (13, "'x'")));
         Assert.Equal("SYS_PARAMETRE;VALEUR\nCadence;12\nCouleur;Bleu\n", File.ReadAllText(F("p.csv")).Replace("\r", ""));
+        Assert.Equal(File.ReadAllBytes(F("envoi.pdf")), File.ReadAllBytes(F("copie/envoi.pdf")));
+        Assert.True(File.GetLastWriteTime(General.GetTmpFile("x.pdf")) > DateTime.Now.AddMinutes(-1));
         Assert.Equal("Pays", General.GetXmlElementFromString(File.ReadAllText(F("p.xml")))!.SelectSingleNode("ligne/SYS_PARAMETRE")!.InnerText);
         Assert.StartsWith("%PDF", File.ReadAllText(F("liste.pdf")));
         Assert.Equal(File.ReadAllBytes(F("liste.pdf")), File.ReadAllBytes(F("copie/liste.pdf")));
@@ -230,7 +234,7 @@ public class AppTests : IClassFixture<WebTests.Services>, IDisposable
         Export.XlsExport.InsertData(F("modele.xlsx"), new DataTable { Columns = { "T" }, Rows = { { "Modèle" } } }, null, "Feuil1", "A1", null, false);
         using (var word = WordprocessingDocument.Create(F("modele.docx"), DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
             word.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("{NOM} = {VALEUR}")))));
-        Run(null, ["fusion excel", "", $"'{F("modele.xlsx")}'¶'{F("sortie/fusion.xlsx")}'¶1¥Feuil1¶B3¶SELECT SYS_PARAMETRE, VALEUR FROM SYS_PARAMETRE ORDER BY 1¦Feuil1¶A10¶SELECT COUNT(*) AS NB FROM SYS_PARAMETRE¶1"],
+        Run(null, ["fusion excel", "", $"'{F("modele.xlsx")}'¶'{F("sortie/fusion.xlsx")}'¶1¥Feuil1¶B3¶SELECT SYS_PARAMETRE, VALEUR FROM SYS_PARAMETRE ORDER BY 1¦Feuil1¶D20¶SELECT 1 AS X WHERE 1 = 0¶1¦Feuil1¶A10¶SELECT COUNT(*) AS NB FROM SYS_PARAMETRE¶1"],
             ["publipostage", "", $"'{F("modele.docx")}'¥SELECT SYS_PARAMETRE AS NOM, VALEUR FROM SYS_PARAMETRE WHERE SYS_PARAMETRE LIKE 'C%' ORDER BY 1¥¥'{F("lettre.docx")}'¥Oui"]);
         using (var xls = SpreadsheetDocument.Open(F("sortie/fusion.xlsx"), false))
         {
@@ -269,9 +273,11 @@ public class AppTests : IClassFixture<WebTests.Services>, IDisposable
         {
             Run([row], ["api post", "", $"{url}¶cli¶faux¶¶{{JSON}}¶"]);
             Until(() => sw.ToString().Contains("nous ne recevons pas de token"));
+            Run(null, ["api get", "", $"{url}¶cli¶sec"]);
         }
         finally { Console.SetOut(console); }
         Assert.Contains("[Error] L'action API POST n'est pas correctement paramétrée, nous ne recevons pas de token.", sw.ToString());
+        Assert.Contains("[Error] Index was outside the bounds of the array.", sw.ToString());
     }
 
     [Fact]
@@ -286,6 +292,10 @@ public class AppTests : IClassFixture<WebTests.Services>, IDisposable
         Assert.Equal(["d Cadence.pdf", "d Couleur.pdf", "envoi.pdf"], Directory.GetFiles(dir).Select(Path.GetFileName).Order());
         Assert.Equal(File.ReadAllBytes(F("envoi.pdf")), File.ReadAllBytes(Path.Combine(sftp, "envoi.pdf")));
         Directory.Delete(sftp, true);
+        // A PDF per row without a PDF name: each under a name of its own
+        DataTable prm = Appli.TablesDefinition.GetPolyReportParams();
+        General.LoadDatatableWithStringValue(prm, Report((0, "Liste des paramètres"), (2, "SELECT SYS_PARAMETRE, '' FROM SYS_PARAMETRE WHERE SYS_PARAMETRE LIKE 'C%'"))[2]);
+        Assert.Equal(2, new Actions().PolyReport(new SmtpImapConnect(), prm.Rows[0], []).Split('\r', StringSplitOptions.RemoveEmptyEntries).Distinct().Count());
     }
 
     [Fact]

@@ -69,6 +69,18 @@ public class ImportTests(DbFixture db)
                 }
             }
         Assert.Equal("1", $"{pold.GetDataScalar("SELECT CMD_no FROM IMP1")}");
+        // Inline documents joined by "Ð", each read on its own; rows split on the separator given
+        foreach (var (xml, json, xls) in twins)
+        {
+            string table = $"IMP{++n}";
+            xml("<LIGNE><ART>A</ART></LIGNE>Ð<LIGNE><ART>B</ART></LIGNE>", table);
+            Assert.Equal(["A", "B"], pold.GetDataQuery($"SELECT ART FROM {table}")!.Rows.Cast<DataRow>().Select(r => $"{r[0]}").Order());
+            json("[{\"ART\":\"A\"}]Ð[{\"ART\":\"B\"}]", table = $"IMP{++n}");
+            Assert.Contains("B", pold.GetDataQuery($"SELECT ART FROM {table}")!.Rows.Cast<DataRow>().Select(r => $"{r[0]}"));
+            xls("CLIENT\tART\nDupont\tA\n", table = $"IMP{++n}", "\n");
+            Assert.Equal("Dupont|A", $"{pold.GetDataScalar($"SELECT CLIENT + '|' + ART FROM {table}")}");
+        }
+        Assert.Equal(["A", "B"], pold.GetDataQuery($"SELECT ART FROM IMP{n - 1}")!.Rows.Cast<DataRow>().Select(r => $"{r[0]}").Order());
         Assert.Contains("Données non valide", Output(() => StandardFunctions.XlsToTable("pas de colonnes", "IMP_VIDE", "\r\n")));
         Assert.Contains("Données non valide", Output(() => Appli.StandardFunctions.XlsToTable("pas de colonnes", "IMP_VIDE", "\r\n")));
     }
@@ -77,18 +89,24 @@ public class ImportTests(DbFixture db)
     public void GetFlashProcedure_writes_the_procedure_and_its_list()
     {
         var pold = db.Connect();
-        pold.ExecuteQuery("CREATE TABLE SYS_LISTE (SYS_LISTE nvarchar(100), CODE nvarchar(50), LIBELLE nvarchar(200), ORDRE int, ACTIF bit, DATE_MAJ datetime)");
-        pold.ExecuteQuery("INSERT SYS_LISTE (SYS_LISTE, CODE, LIBELLE, ORDRE, ACTIF, DATE_MAJ) VALUES ('PS_TEST', 'A', 'L''un', 1, 1, '2025-01-02 03:04:05'), ('PS_TEST', 'B', NULL, 2, 0, NULL)");
+        pold.ExecuteQuery("CREATE TABLE SYS_LISTE (SYS_LISTE nvarchar(100), CODE nvarchar(50), LIBELLE nvarchar(200), ORDRE int, ACTIF bit, DATE_MAJ datetime, TAUX decimal(5,2))");
+        pold.ExecuteQuery("INSERT SYS_LISTE (SYS_LISTE, CODE, LIBELLE, ORDRE, ACTIF, DATE_MAJ, TAUX) VALUES ('PS_TEST', 'A', 'L''un', 1, 1, '2025-01-02 03:04:05', 5.5), ('PS_TEST', 'B', NULL, 2, 0, NULL, NULL)");
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("fr-FR");
         pold.ExecuteQuery("CREATE PROCEDURE PS_TEST AS SELECT 1 AS UN");
         pold.ExecuteQuery("CREATE PROCEDURE PS_VIDE AS SELECT 2 AS DEUX");
-        foreach (var flash in new Func<PolyData, string[], string>[] { StandardFunctions.GetFlashProcedure, Appli.StandardFunctions.GetFlashProcedure })
+        try
         {
-            string script = flash(pold, ["PS_TEST", "", "PS_VIDE"]);
-            Assert.Contains("CREATE PROCEDURE PS_TEST AS SELECT 1 AS UN\r\nGO\r\nINSERT SYS_LISTE_ET(SYS_LISTE_ET) \r\nSELECT 'PS_TEST'\r\nGO\r\n", script);
-            Assert.Contains("INSERT SYS_LISTE([SYS_LISTE],[CODE],[LIBELLE],[ORDRE],[ACTIF],[DATE_MAJ])\r\n"
-                + "SELECT 'PS_TEST', 'A', 'L''un', 1, 1, '2025-01-02 03:04:05'\r\nUNION ALL\r\nSELECT 'PS_TEST', 'B', NULL, 2, 0, NULL\r\nGO\r\n", script);
-            Assert.EndsWith("CREATE PROCEDURE PS_VIDE AS SELECT 2 AS DEUX\r\nGO\r\nINSERT SYS_LISTE_ET(SYS_LISTE_ET) \r\nSELECT 'PS_VIDE'\r\nGO\r\n", script);
+            foreach (var flash in new Func<PolyData, string[], string>[] { StandardFunctions.GetFlashProcedure, Appli.StandardFunctions.GetFlashProcedure })
+            {
+                string script = flash(pold, ["PS_TEST", "", "PS_VIDE"]);
+                Assert.Contains("CREATE PROCEDURE PS_TEST AS SELECT 1 AS UN\r\nGO\r\nINSERT SYS_LISTE_ET(SYS_LISTE_ET) \r\nSELECT 'PS_TEST'\r\nGO\r\n", script);
+                Assert.Contains("INSERT SYS_LISTE([SYS_LISTE],[CODE],[LIBELLE],[ORDRE],[ACTIF],[DATE_MAJ],[TAUX])\r\n"
+                    + "SELECT 'PS_TEST', 'A', 'L''un', 1, 1, '2025-01-02 03:04:05', 5.50\r\nUNION ALL\r\nSELECT 'PS_TEST', 'B', NULL, 2, 0, NULL, NULL\r\nGO\r\n", script);
+                Assert.EndsWith("CREATE PROCEDURE PS_VIDE AS SELECT 2 AS DEUX\r\nGO\r\nINSERT SYS_LISTE_ET(SYS_LISTE_ET) \r\nSELECT 'PS_VIDE'\r\nGO\r\n", script);
+            }
         }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
 
     // Windows' print command, played by a script first on PATH that notes each file it is given
@@ -100,7 +118,7 @@ public class ImportTests(DbFixture db)
         File.WriteAllText(Path.Combine(dir, "print"), $"#!/bin/sh\necho \"$1\" >> '{log}'\n");
         File.SetUnixFileMode(Path.Combine(dir, "print"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
-        File.WriteAllText(Path.Combine(dir, "b.txt"), "b");
+        File.WriteAllText(Path.Combine(dir, "b c.txt"), "b");
         Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
         try
         {
@@ -111,7 +129,7 @@ public class ImportTests(DbFixture db)
                 for (int i = 0; i < 50 && (!File.Exists(log) || File.ReadAllLines(log).Length < 3); i++)
                     Thread.Sleep(100);
                 Thread.Sleep(500);
-                Assert.Equal([$"{dir}/a.txt", $"{dir}/a.txt", $"{dir}/b.txt"], File.ReadAllLines(log).Order());
+                Assert.Equal([$"{dir}/a.txt", $"{dir}/a.txt", $"{dir}/b c.txt"], File.ReadAllLines(log).Order());
             }
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }

@@ -191,6 +191,12 @@ public class MailTransferTests
         Appli.StandardFunctions.CopyFiles([], $"ftp://{Host}/{id}/*.txt", back, true, FtpUser, Pwd, true, true);
         Assert.Equal("commande", File.ReadAllText(Path.Combine(back, "commande 7.txt")));
         Assert.False(File.Exists($"{Srv}/ftp/{id}/commande 7.txt"));
+
+        // Local files: a mask as source, a folder written with a trailing "*.*" as destination
+        Appli.StandardFunctions.CopyFiles([], Path.Combine(back, "*.txt"), Path.Combine(tmp, "copie", "*.*"), true, "", "", true, false);
+        Assert.Equal("commande", File.ReadAllText(Path.Combine(tmp, "copie", "commande 7.txt")));
+        Appli.StandardFunctions.CopyFiles([], Path.Combine(back, "commande 7.txt"), Directory.CreateDirectory(Path.Combine(tmp, "copie2")).FullName + "/*.*", true, "", "", true, false);
+        Assert.Equal("commande", File.ReadAllText(Path.Combine(tmp, "copie2", "commande 7.txt")));
     }
 }
 
