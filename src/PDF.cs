@@ -67,7 +67,7 @@ namespace PridaRen
     <rdf:Description xmlns:dc=""http://purl.org/dc/elements/1.1/"" rdf:about="""">
       <dc:title>
         <rdf:Alt>
-          <rdf:li xml:lang=""x-default"">{SUBJECT}</rdf:li>
+          <rdf:li xml:lang=""x-default"">{TITLE}</rdf:li>
         </rdf:Alt>
       </dc:title>
       <dc:creator>
@@ -138,11 +138,13 @@ namespace PridaRen
 </x:xmpmeta>
 <?xpacket end=""w""?>";
 
-                xmpMetadata = xmpMetadata.Replace("{SUBJECT}", subject);
-                xmpMetadata = xmpMetadata.Replace("{AUTHOR}", author);
-                xmpMetadata = xmpMetadata.Replace("{CREATOR}", creator);
-                xmpMetadata = xmpMetadata.Replace("{CREATE_DATE}", DateTime.Now.ToString("yyyy - MM - ddT23: HH:mm + 00:00"));
-                xmpMetadata = xmpMetadata.Replace("{MODIFIED_DATE}", DateTime.Now.ToString("yyyy - MM - ddT23: HH:mm + 00:00"));
+                // Les textes sont échappés pour rester du XML valide (&, <, >)
+                xmpMetadata = xmpMetadata.Replace("{TITLE}", System.Security.SecurityElement.Escape(title));
+                xmpMetadata = xmpMetadata.Replace("{SUBJECT}", System.Security.SecurityElement.Escape(subject));
+                xmpMetadata = xmpMetadata.Replace("{AUTHOR}", System.Security.SecurityElement.Escape(author));
+                xmpMetadata = xmpMetadata.Replace("{CREATOR}", System.Security.SecurityElement.Escape(creator));
+                xmpMetadata = xmpMetadata.Replace("{CREATE_DATE}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture));
+                xmpMetadata = xmpMetadata.Replace("{MODIFIED_DATE}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture));
                 byte[] xmpBytes = System.Text.Encoding.UTF8.GetBytes(xmpMetadata);
 
                 XMPMeta xmpMeta = XMPMetaFactory.ParseFromBuffer(xmpBytes);
@@ -170,12 +172,13 @@ namespace PridaRen
         public static bool MergePDFsAndAttachFiles(string filename, bool pdfa, string title, string author, string subject,
             string keywords, string creator, string? [] mergeDocuments, string? [] attachFiles, int insertAt)
         {
+            PdfDocument? dest = null;
             try
             {
                 // The result is built in the temporary file, not in filename, because filename is
                 // still read as a source during the merge and is only overwritten once dest is
                 // closed.
-                var dest = GetNewPDF(tmpfile, pdfa, title, author, subject, keywords, creator);
+                dest = GetNewPDF(tmpfile, pdfa, title, author, subject, keywords, creator);
                 var merge = new PdfMerger(dest);
 
                 if (mergeDocuments is not null)
@@ -216,11 +219,11 @@ namespace PridaRen
                         pdfafter = new PdfDocument(new PdfReader(filename), new PdfWriter(tmpfileafter));
                         // The second copy removes the first n pages from the front, so with
                         // insertAt 2 on a 5-page file it keeps pages 3 to 5.
-                        for (var n = 1; n <= insertAt; n++) pdfafter.RemovePage(1);
+                        for (var n = 1; n <= insertAt && pdfafter.GetNumberOfPages() > 0; n++) pdfafter.RemovePage(1);
                         // When n is at least the page count nothing remains after the insertion
-                        // point, and the empty file is not merged back.
+                        // point, and the empty file is neither written nor merged back.
                         isempty = pdfafter.GetNumberOfPages() == 0;
-                        pdfafter.Close();
+                        if (!isempty) pdfafter.Close();
                     }
                     // This runs only for n > 0 and -1, so the documents land between the "before"
                     // and "after" parts, or after the whole file.
@@ -244,8 +247,10 @@ namespace PridaRen
             catch (Exception e)
             {
                 // Any failure is logged and reported as false; the destination is then left as it
-                // was, although the temporary files may stay behind.
+                // was, although the temporary files may stay behind. dest is closed so that the
+                // temporary file is no longer held open for the next call.
                 General.LogError(e, "Complete PDF");
+                try { dest?.Close(); } catch { }
                 return false;
             }
         }

@@ -28,8 +28,8 @@ namespace PridaRen
             Fonts = ExtractFonts(rtf);
             Colors = ExtractColors(rtf);
             // Only the text from the first \pard onward is scanned for elements; when the RTF has
-            // no \pard, IndexOf returns -1 and the range throws.
-            Elts = GetRTFElements(rtf[rtf.IndexOf("\\pard")..]);
+            // no \pard, the whole text is, less its font and colour tables.
+            Elts = GetRTFElements(rtf.Contains("\\pard") ? rtf[rtf.IndexOf("\\pard")..] : colortbl().Replace(fonttbl().Replace(rtf, ""), ""));
         }
 
         #region Boite à outils

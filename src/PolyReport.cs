@@ -175,7 +175,7 @@ namespace PridaRen
             // Single quotes in the id are doubled so the id stays inside the SQL string literal.
             string xml = (string)(pold.GetDataScalar("SELECT XML FROM POLYREPORT WHERE ID = '" + id.Replace("'", "''") + "'", false, false, 30000) ?? "");
             string orderBy = "";
-            if (xml == null) return;
+            if (xml == "") return;
             Parent = parent;
             EltParent = eltParent;
             XmlDoc.LoadXml(xml);
@@ -198,9 +198,12 @@ namespace PridaRen
             {
                 Elt = (System.Xml.XmlElement)XmlDoc.SelectSingleNode("descendant::details");
             }
-            // The report's own ORDER BY columns follow the group columns. The keyword is removed
-            // because it is added back once below.
-            if (pos > 0) orderBy += sql.Substring(pos, sql.Length - pos).ToUpper().Replace("ORDER BY", "");
+            // The report's own ORDER BY columns follow the group columns, except those a group
+            // already sorts by. The keyword is removed because it is added back once below.
+            if (pos > 0)
+                foreach (string col in sql.Substring(pos, sql.Length - pos).ToUpper().Replace("ORDER BY", "").Split(','))
+                    if (!orderBy.Contains("[" + col.Trim().Split(' ')[0].Trim('[', ']') + "]", StringComparison.InvariantCultureIgnoreCase))
+                        orderBy += col.Trim() + ", ";
             if (orderBy != "")
             {
                 // AddGroup leaves a trailing ", " after each entry, so the last one is trimmed

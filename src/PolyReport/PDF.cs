@@ -109,9 +109,10 @@ public static class PDF
     {
 
         // mergeDocuments === null on traite les document de base
+        iText.Kernel.Pdf.PdfDocument? pdf = null;
         try
         {
-            iText.Kernel.Pdf.PdfDocument pdf = GetNewPDF(tmpfile, pdfa, title, author, subject, keywords, creator);
+            pdf = GetNewPDF(tmpfile, pdfa, title, author, subject, keywords, creator);
             iText.Kernel.Utils.PdfMerger merge = new(pdf);
             if (mergeDocuments != null)
             {
@@ -150,7 +151,7 @@ public static class PDF
                     lastdoc = new iText.Kernel.Pdf.PdfDocument(new iText.Kernel.Pdf.PdfReader(filename), new iText.Kernel.Pdf.PdfWriter(tmpfileafter));
                     // With insertAt 0 nothing is removed, so tmpfileafter holds the whole file and
                     // ends up after the merged documents.
-                    for (int i = 1; i <= insertAt; i++)
+                    for (int i = 1; i <= insertAt && lastdoc.GetNumberOfPages() > 0; i++)
                     {
                         lastdoc.RemovePage(1);
                     }
@@ -187,6 +188,8 @@ public static class PDF
         catch (Exception ex)
         {
             General.ShowMsg(ex.Message);
+            // le document est fermé pour libérer le fichier temporaire avant de l'effacer
+            try { pdf?.Close(); } catch { }
             if (File.Exists(tmpfile))
                 File.Delete(tmpfile);
             return false;
@@ -283,12 +286,13 @@ public static class PDF
         if (range)
         {
             letps = General.ShowMsg("Plage de page à impirmer (Ex 1-2;5-6)", General.TypeMessage.Question).Result;
-            if (letps == "") return false;
+            if (letps == "") { pdfDoc.Close(); return false; }
         }
         else
         {
             letps = $"1-{pdfDoc.GetNumberOfPages()}";
         }
+        pdfDoc.Close();
         try
         {
             List<int> lp = new();
@@ -360,8 +364,8 @@ public static class PDF
                 // Margins are zeroed, and the image below is shifted by the hard margins so it
                 // starts at the physical paper edge.
                 pDoc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-                pDoc.PrinterSettings = pDoc.PrinterSettings.DefaultPageSettings.PrinterSettings;
-                e.PageSettings = pDoc.PrinterSettings.DefaultPageSettings;
+                pDoc.DefaultPageSettings.PrinterSettings = pDoc.PrinterSettings;
+                e.PageSettings = pDoc.DefaultPageSettings;
             };
             // L'image d'une page est libérée ici une fois la page sortie, et non par le finaliseur pendant l'impression
             Bitmap? pageImage = null;
@@ -397,8 +401,9 @@ public static class PDF
         MemoryStream image = new();
         // The renderer returns raw BGRA bytes, hence Bgra32 below. PageDimensions(4.0) sets the
         // render scale.
-        Docnet.Core.Readers.IPageReader pageReader = Docnet.Core.DocLib.Instance.GetDocReader(filename, new Docnet.Core.Models.PageDimensions(4.0)).GetPageReader(page);
-        SixLabors.ImageSharp.Image bitmapimage = SixLabors.ImageSharp.Image.LoadPixelData<SixLabors.ImageSharp.PixelFormats.Bgra32>(
+        using Docnet.Core.Readers.IDocReader docReader = Docnet.Core.DocLib.Instance.GetDocReader(filename, new Docnet.Core.Models.PageDimensions(4.0));
+        using Docnet.Core.Readers.IPageReader pageReader = docReader.GetPageReader(page);
+        using SixLabors.ImageSharp.Image bitmapimage = SixLabors.ImageSharp.Image.LoadPixelData<SixLabors.ImageSharp.PixelFormats.Bgra32>(
             pageReader.GetImage(), pageReader.GetPageWidth(), pageReader.GetPageHeight());
         bitmapimage.SaveAsPng(image);
         // Rewound so the caller reads the PNG from its first byte.

@@ -27,7 +27,8 @@ namespace PridaRen.PolyReport
             Rtf = rtf;
             Fonts = ExtractFonts(rtf);
             Colors = ExtractColors(rtf);
-            Elts = GetRTFElements(rtf[rtf.IndexOf(@"\pard")..]);
+            // From the first \pard on; without \pard, the whole text less its font and colour tables.
+            Elts = GetRTFElements(rtf.Contains(@"\pard") ? rtf[rtf.IndexOf(@"\pard")..] : RgFgColors().Replace(RgFgFonts().Replace(rtf, ""), ""));
         }
 
         public string GetHtml()

@@ -162,11 +162,12 @@ namespace PridaRen.PolyReport
                 {
                     string f = General.GetTmpFile("merge.pdf");
                     var pdffin = new PdfDocument(new PdfReader(Filename), new PdfWriter(f));
+                    // i.Page est devenu le numéro dans sa section : la page du document est sa place dans Pinf
                     for (int j = 1; j <= i.pdfTotalPageCount; j++)
-                        pdffin.RemovePage(i.Page);
+                        pdffin.RemovePage(Pinf.IndexOf(i) + 1);
                     pdffin.Close();
                     File.Copy(f, Filename, true);
-                    global::PridaRen.PolyReport.PDF.MergePDFsAndAttachFiles(Filename, false, "", "Sequoia PX", "", "", "Velbetor Informatique", [i.PdfName], null, i.Page - 1);
+                    global::PridaRen.PolyReport.PDF.MergePDFsAndAttachFiles(Filename, false, "", "Sequoia PX", "", "", "Velbetor Informatique", [i.PdfName], null, Pinf.IndexOf(i));
                 }
             }
             if (mergeDocs != null)
@@ -216,15 +217,13 @@ namespace PridaRen.PolyReport
                 var okparent = false;
                 while (pr?.Parent != null)
                 {
+                    okparent = false;
                     foreach (var g in pr.Parent.Groups.Where(o => o.RepeatOnEachPage))
                     {
                         ar.Add(g);
-                        if (pr?.Parent != null)
-                        {
-                            pr = pr.Parent;
-                            okparent = true;
-                        }
+                        okparent = true;
                     }
+                    pr = pr.Parent;
                     if (!okparent)
                         break;
                 }
@@ -1016,7 +1015,7 @@ namespace PridaRen.PolyReport
                                     first = false;
                                     continue;
                                 }
-                                b ??= File.ReadAllBytes(fic);
+                                b = File.ReadAllBytes(fic);
                                 if (b != null)
                                 {
                                     if (OnePageSection == 0 && !infileexist)
@@ -1054,7 +1053,7 @@ namespace PridaRen.PolyReport
             if (b != null)
             {
                 if (elt.GetAttribute("backcolor") != "")
-                    SetTransparentImage(b);
+                    b = SetTransparentImage(b);
                 PdfImageXObject? img = null;
                 foreach (PolyReportImage r1 in ImgDatas)
                 {
@@ -2189,18 +2188,24 @@ namespace PridaRen.PolyReport
             return i;
         }
 
-        private static void SetTransparentImage(byte[] bytes)
+        private static byte[] SetTransparentImage(byte[] bytes)
         {
-            byte r = bytes[0];
-            byte g = bytes[1];
-            byte b = bytes[2];
-            for (int i = 0; i < bytes.Length; i += 4)
-            {
-                if (bytes[i] == r && bytes[i + 1] == g && bytes[i + 2] == b)
+            // Les octets sont ceux d'un fichier image : ses pixels sont lus, puis réécrits en PNG
+            using var img = SixLabors.ImageSharp.Image.Load<SixLabors.ImageSharp.PixelFormats.Rgba32>(bytes);
+            byte r = img[0, 0].R;
+            byte g = img[0, 0].G;
+            byte b = img[0, 0].B;
+            for (int y = 0; y < img.Height; y++)
+                for (int x = 0; x < img.Width; x++)
                 {
-                    bytes[i + 3] = Convert.ToByte("100");
+                    if (img[x, y].R == r && img[x, y].G == g && img[x, y].B == b)
+                    {
+                        img[x, y] = new(r, g, b, Convert.ToByte("100"));
+                    }
                 }
-            }
+            using MemoryStream ms = new();
+            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(img, ms);
+            return ms.ToArray();
         }
 
         private static Paragraph GetNewParagraph(string? text, float width, string padding = "")

@@ -170,7 +170,8 @@ public static class PrinterSettingsSerializer
             {
                 foreach (PaperSource src in newPs.PaperSources)
                 {
-                    if (src.SourceName == data.PaperSourceName || (int)src.Kind == data.PaperSourceKind)
+                    // every user-defined tray has kind Custom: only its name tells them apart
+                    if (src.SourceName == data.PaperSourceName || (src.Kind != PaperSourceKind.Custom && (int)src.Kind == data.PaperSourceKind))
                     {
                         newPs.DefaultPageSettings.PaperSource = src;
                         break;

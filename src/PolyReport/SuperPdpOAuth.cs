@@ -69,9 +69,12 @@ public class SuperPdpOAuth
             if (token == null || string.IsNullOrEmpty(token.refresh_token))
                 return null;
             // Every call with a stored token refreshes it, whether or not it has expired, and the
-            // result replaces the stored JSON. If the response has no refresh_token, the null is
-            // omitted when saving, so the next call stops at the check above and returns null.
-            token = await RefreshTokenAsync(token.refresh_token, clientSecret);
+            // result replaces the stored JSON. If the response has no refresh_token, the previous
+            // one is kept, as it stays valid.
+            string refreshToken = token.refresh_token;
+            token = await RefreshTokenAsync(refreshToken, clientSecret);
+            if (token != null && string.IsNullOrEmpty(token.refresh_token))
+                token.refresh_token = refreshToken;
         }
 
         // A failed exchange or refresh leaves token null, which serializes to the text "null".

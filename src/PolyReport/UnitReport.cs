@@ -38,7 +38,7 @@ internal class UnitReport
                 "SELECT XML FROM POLYREPORT WHERE ID = '" + id.Replace("'", "''") + "'", false, false, 30_000) ?? "";
 
         var orderBy = "";
-        if (sql == null)
+        if (sql == "")
         {
             return;
         }
@@ -69,7 +69,10 @@ internal class UnitReport
 
         if (posOrder > 0)
         {
-            orderBy += sql[posOrder..].ToUpper().Replace("ORDER BY", "");
+            // a column already sorted for a group is not listed twice
+            foreach (var col in sql[posOrder..].ToUpper().Replace("ORDER BY", "").Split(','))
+                if (!orderBy.Contains("[" + General.GetSQLStringWithoutAlias(col.Trim()).Split(' ')[0].Trim('[', ']') + "]", StringComparison.InvariantCultureIgnoreCase))
+                    orderBy += col.Trim() + ", ";
         }
 
         //Remove alias on column because order by _xxx does not work in SQL

@@ -186,6 +186,7 @@ sealed class Translator
 
     string OrderBy(OrderByClause ob, NameScope sc, List<OutCol> cols)
     {
+        HashSet<string> seen = new(StringComparer.OrdinalIgnoreCase);
         return "ORDER BY " + string.Join(", ", ob.OrderByElements.Select(o =>
         {
             string e;
@@ -194,6 +195,8 @@ sealed class Translator
                 && TryColumn(cr.MultiPartIdentifier.Identifiers, sc, out _, false) == null)
                 e = Q(cr.MultiPartIdentifier[0].Value);
             else e = Expr(o.Expression, sc).Sql;
+            if (!seen.Add(e))
+                throw new SqlError(169, "A column has been specified more than once in the order by list. Columns in the order by list must be unique.");
             return e + (o.SortOrder == SortOrder.Descending ? " DESC" : "");
         }));
     }

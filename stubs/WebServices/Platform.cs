@@ -1,6 +1,7 @@
 // Stand-in for the e-invoicing platform (Super PDP, api.superpdp.tech) that PolyReport.SuperPdpOAuth and EFacture call, under /pa.
 // OAuth 2: /pa/oauth2/authorize (authorization code with PKCE S256, redirected to the redirect_uri with the state) and
-// /pa/oauth2/token (authorization_code checked against the code_verifier, refresh_token rotated), for the clients given at start
+// /pa/oauth2/token (authorization_code checked against the code_verifier, a refresh gives a new access_token
+// and no refresh_token, the one sent staying valid, as many platforms do), for the clients given at start
 // (--clients id:secret); each sign-in opens an account. With its bearer token, under /pa/v1.beta: validation_reports (the PDF
 // checked for real: PDF/A-3 XMP and output intent, embedded factur-x.xml, CII invoice fields and EN 16931 totals), invoices
 // (upload checked the same way; list ?direction=in; {id}/download gives the XML), invoice_events, e_reportings,
@@ -47,14 +48,16 @@ namespace WebServices
                     return h.Length == 2 && h[0] == "Bearer" && accessTokens.TryGetValue(h[1].Trim(), out var t) && t.Until > DateTime.UtcNow ? t.Account : null;
             }
             IResult Unauthorized() => Results.Json(new { error = "invalid_token", message = "missing, unknown or expired bearer token" }, statusCode: 401);
-            IResult Tokens(Account a, string client)
+            IResult Tokens(Account a, string client, bool refreshed = false)
             {
                 string access = Random(32), refresh = Random(32);
                 lock (gate)
                 {
                     accessTokens[access] = (a, DateTime.UtcNow.AddHours(1));
-                    refreshTokens[refresh] = (a, client);
+                    if (!refreshed) refreshTokens[refresh] = (a, client);
                 }
+                if (refreshed)
+                    return Results.Json(new { access_token = access, token_type = "Bearer", expires_in = 3600, scope = "invoices directory e_reporting" });
                 return Results.Json(new { access_token = access, token_type = "Bearer", expires_in = 3600, refresh_token = refresh, scope = "invoices directory e_reporting" });
             }
             bool Receives(Account a, Invoice i) => a.Entries.Any(e => $"{e["siren"]}" == i.BuyerSiren);
@@ -96,9 +99,9 @@ namespace WebServices
                             accounts.Add(new Account());
                             return Tokens(accounts[^1], client);
                         case "refresh_token":
-                            if (!refreshTokens.Remove(f["refresh_token"].ToString(), out var t) || t.Client != client)
-                                return Error(400, "invalid_grant", "unknown or already used refresh_token");
-                            return Tokens(t.Account, client);
+                            if (!refreshTokens.TryGetValue(f["refresh_token"].ToString(), out var t) || t.Client != client)
+                                return Error(400, "invalid_grant", "unknown refresh_token");
+                            return Tokens(t.Account, client, true);
                         default:
                             return Error(400, "unsupported_grant_type", "authorization_code or refresh_token");
                     }

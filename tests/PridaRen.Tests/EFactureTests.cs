@@ -144,8 +144,10 @@ public class EFactureTests : IClassFixture<EFactureTests.Platform>
         object[] r = Row($"SELECT PA_ID, PA_DEPOT FROM ET_GLOBAL WHERE ID = '{id}'");
         Assert.Equal("1", r[0]);
         Assert.IsType<DateTime>(r[1]);
-        // Each call to the platform refreshes the stored token
-        Assert.NotEqual(t.access_token, JsonSerializer.Deserialize<SuperPdpTokenResponse>(pold.GetParameter("PA_Token_SOC"))!.access_token);
+        // Each call to the platform refreshes the stored token; a refresh answered without refresh_token keeps the stored one
+        SuperPdpTokenResponse stored = JsonSerializer.Deserialize<SuperPdpTokenResponse>(pold.GetParameter("PA_Token_SOC"))!;
+        Assert.NotEqual(t.access_token, stored.access_token);
+        Assert.Equal(t.refresh_token, stored.refresh_token);
         Command("PA_CreateNewEntryInPPF", "CLI", "FACT");
         Assert.Contains("\"identifier\":\"404833048_FACT\"", $"{await Until(() => Received("CLI", "directory_entries"), v => $"{v}".Contains("FACT"))}");
 

@@ -59,6 +59,29 @@ public sealed class ReportDb : IDisposable
   <detail height=""60""><cell left=""0"" top=""0"" width=""190"">Dessin de {{ARTICLE}}</cell>
     <drawing left=""0"" top=""8"" width=""190"" height=""50"">SELECT TYPE, X, Y, X1, Y1, CONTENU, COULEUR_FOND FROM #TABLE#</drawing></detail>
   <detail height=""20""><cell left=""0"" top=""0"" width=""190"">Après le dessin</cell></detail></details></polyreport>",
+        // a sort of the query on the group's column; a subreport whose id has no row; images: a backcolor, a wildcard path
+        ["tri"] = $@"<polyreport><params><sql>SELECT * FROM ARTICLE WHERE ID IN (1, 2, 3) ORDER BY FAMILLE, ARTICLE DESC</sql>{Page}</params>
+  <group fieldname=""FAMILLE""><details><detail height=""12"">
+    <cell left=""0"" top=""0"" width=""90"">{{ARTICLE}}</cell>
+    <subreport left=""100"" top=""0"" width=""50"" height=""5"" reportname=""absente"" linkchild=""ID"" linkparent=""ID""/>
+    <image left=""150"" top=""0"" width=""12"" height=""9"" fixedsize=""true"" backcolor=""white"">{{PHOTO}}</image>
+  </detail></details></group></polyreport>",
+        ["images"] = $@"<polyreport><params><sql>SELECT TOP 1 * FROM ARTICLE</sql>{Page}</params><details><detail height=""60"">
+  <image left=""0"" top=""0"" width=""40"" height=""30"" fixedsize=""true"">#DIR#/img*.png</image></detail></details></polyreport>",
+        // a subreport whose group repeats on each page, and its own subreport long enough to break pages, in a report without groups
+        ["emboite"] = $@"<polyreport><params><sql>SELECT TOP 1 * FROM ARTICLE</sql>{Page}</params><details><detail height=""10"">
+  <subreport left=""0"" top=""0"" width=""190"" height=""5"" reportname=""parfamille"" linkchild=""ID"" linkparent=""ID""/></detail></details></polyreport>",
+        ["parfamille"] = @"<polyreport><params><sql>SELECT * FROM ARTICLE</sql></params><group fieldname=""FAMILLE"" repeatoneachpage=""true"">
+  <headers><header height=""8""><cell left=""0"" top=""0"" width=""100"">Famille {FAMILLE}</cell></header></headers>
+  <details><detail height=""5""><subreport left=""0"" top=""0"" width=""190"" height=""5"" reportname=""lignes"" linkchild=""FAMILLE"" linkparent=""FAMILLE""/></detail></details></group></polyreport>",
+        ["lignes"] = @"<polyreport><params><sql>SELECT * FROM ARTICLE</sql></params><details><detail height=""40"">
+  <cell left=""0"" top=""0"" width=""90"">{ARTICLE}</cell></detail></details></polyreport>",
+        // an embedded PDF in each group, the page count starting again with each group
+        ["joint"] = $@"<polyreport><params><sql>SELECT * FROM ARTICLE WHERE ID IN (1, 11)</sql>{Page}</params>
+  <group fieldname=""FAMILLE"" reinitpagenumber=""true"" linefeed=""after"">
+    <details><detail height=""10""><cell left=""0"" top=""0"" width=""90"">Famille {{FAMILLE}}</cell></detail></details>
+    <footers><footer height=""10""><image left=""0"" top=""0"" width=""190"" height=""10"">#DIR#/J.pdf</image></footer></footers>
+  </group></polyreport>",
         ["vide"] = @"<polyreport><params><sql>SELECT * FROM ARTICLE WHERE 1 = 0</sql></params><details><detail height=""5""><cell left=""0"" top=""0"" width=""50"">{ARTICLE}</cell></detail></details></polyreport>",
         ["saut"] = $@"<polyreport><params><sql>SELECT * FROM ARTICLE</sql>{Page}</params>
   <pagefooter height=""8""><cell left=""0"" top=""1"" width=""190"" height=""6"" text-align=""right"">Page {{pagenumber}} / {{totalpagecount}}</cell></pagefooter>
@@ -93,7 +116,7 @@ public sealed class ReportDb : IDisposable
         X("INSERT INTO DESSIN VALUES ('t', 65, 30, 60, 8, 'Texte du dessin', NULL)");
         X("INSERT INTO DESSIN VALUES ('c', 140, 20, 160, 40, '', 'green')");
         foreach (var (id, xml) in Reports)
-            X($"INSERT INTO POLYREPORT (ID, XML) VALUES ({Q(id)}, {Q(xml)})");
+            X($"INSERT INTO POLYREPORT (ID, XML) VALUES ({Q(id)}, {Q(xml.Replace("#DIR#", Dir))})");
         X($"INSERT INTO POLYREPORT (ID, XML) VALUES ('dessin_ko', {Q(Reports["dessin"].Replace("#TABLE#", "TABLE_ABSENTE"))})");
         X("UPDATE POLYREPORT SET XML = REPLACE(XML, '#TABLE#', 'DESSIN') WHERE ID = 'dessin'");
     }
@@ -183,6 +206,18 @@ public class ReportTests(ReportDb db) : IClassFixture<ReportDb>
         Assert.True(Find(kw, "Après").T < 100 * PolyReport.PolyReport.MmPt);
 
         Assert.Equal("NoData", db.Load("vide"));
+
+        // sorted by the group's column twice: each column once in ORDER BY; the absent subreport adds nothing
+        string tri = db.Load("tri");
+        Assert.Matches("Article 03.*Article 02.*Article 01", string.Join(" ", Read(tri).texts));
+        Assert.Contains("/SMask", Pdf(tri));
+        // each file of a wildcard path is an image of its own
+        foreach (var (n, c) in new[] { ("img1", 0), ("img2", 255) })
+        {
+            using var im = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(20, 20, new SixLabors.ImageSharp.PixelFormats.Rgba32((byte)c, 0, 255));
+            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(im, Path.Combine(db.Dir, n + ".png"));
+        }
+        Assert.Equal(2, Regex.Matches(Pdf(db.Load("images")), @"/Subtype\s*/Image").Count);
     }
 
     [Fact]
@@ -194,6 +229,18 @@ public class ReportTests(ReportDb db) : IClassFixture<ReportDb>
             Assert.Contains($"Article {i:00} bas", Assert.Single(texts, t => t.Contains($"Article {i:00} haut")));
         for (int i = 0; i < texts.Length; i++)
             Assert.Contains($"Page {i + 1} / {texts.Length}", texts[i]);
+
+        // a page break in a subreport of a subreport whose group repeats: the ancestors are walked once each
+        Task<string> nested = Task.Run(() => db.Load("emboite"));
+        Assert.True(nested.Wait(TimeSpan.FromSeconds(60)), "the page break in the nested subreport does not end");
+        var (nt, _) = Read(nested.Result);
+        Assert.True(nt.Length >= 2);
+        Assert.Contains("Article 10", nt[^1]);
+        Assert.Contains("Famille Bois", nt[^1]);
+
+        // an embedded PDF replaces its blank pages where they are, whatever the page numbering of its group
+        Make(db.Dir, "J", 2);
+        Assert.Equal("Famille Bois J1 J2 Famille Métal J1 J2", Order(db.Load("joint")));
     }
 
     static string Make(string dir, string name, int pages)
@@ -218,7 +265,7 @@ public class ReportTests(ReportDb db) : IClassFixture<ReportDb>
         string d = db.Dir;
         string b = Make(d, "B", 2), c = Make(d, "C", 1), xml = Path.Combine(d, "factur-x.xml");
         File.WriteAllText(xml, "<facture/>");
-        foreach (var (at, expected) in new[] { (-1, "M1 M2 M3 B1 B2 C1"), (0, "B1 B2 C1 M1 M2 M3"), (2, "M1 M2 B1 B2 C1 M3"), (3, "M1 M2 M3 B1 B2 C1") })
+        foreach (var (at, expected) in new[] { (-1, "M1 M2 M3 B1 B2 C1"), (0, "B1 B2 C1 M1 M2 M3"), (2, "M1 M2 B1 B2 C1 M3"), (3, "M1 M2 M3 B1 B2 C1"), (5, "M1 M2 M3 B1 B2 C1") })
         {
             string m = Make(d, "M", 3);
             Assert.True(PDF.MergePDFsAndAttachFiles(m, false, "t", "a", "s", "k", "c", [b, c, Path.Combine(d, "absent.pdf")], at == 2 ? [xml] : null, at));
@@ -288,5 +335,10 @@ public class ReportTests(ReportDb db) : IClassFixture<ReportDb>
         }
         string text = r.GetText().Replace("\u200B", "");
         Assert.Equal("Café     crème lien \n fin", text);
+
+        // without \pard, the text that follows the font table
+        const string sanspard = @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0\fs20 Bonjour\par}";
+        Assert.Equal("Bonjour", new PolyReport.PolyRTF(sanspard).GetText().Replace("\u200B", "").Trim());
+        Assert.Equal("Bonjour", string.Concat(new PridaRen.PolyRTF(sanspard).Elts.Select(e => e.Text)).Replace("\u200B", "").Trim());
     }
 }
