@@ -209,6 +209,7 @@ public class ReportTests(ReportDb db) : IClassFixture<ReportDb>
 
         // sorted by the group's column twice: each column once in ORDER BY; the absent subreport adds nothing
         string tri = db.Load("tri");
+        Assert.True(File.Exists(tri), tri);
         Assert.Matches("Article 03.*Article 02.*Article 01", string.Join(" ", Read(tri).texts));
         Assert.Contains("/SMask", Pdf(tri));
         // each file of a wildcard path is an image of its own
