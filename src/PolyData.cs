@@ -331,16 +331,18 @@ namespace PridaRen
                 if (!oneColChg)
                     return SaveResponse.Ok;
 
-                cmd.CommandText = query;
+                // L'identité est lue dans la même commande : celle d'une insertion d'une autre session n'est pas prise
+                bool readIdentity = AutoInc != "" && dr.RowState == DataRowState.Added && dr.Table.Columns.Contains(AutoInc);
+                cmd.CommandText = query + (readIdentity ? "; SELECT SCOPE_IDENTITY()" : "");
                 cnx.Open();
                 nbRetry = 0;
                 do
                 {
                     try
                     {
-                        cmd.ExecuteNonQuery();
+                        object? identity = cmd.ExecuteScalar();
                         cnx.Close();
-                        if (AutoInc != "" && dr.RowState == DataRowState.Added && dr.Table.Columns.Contains(AutoInc))
+                        if (readIdentity)
                         {
                             // Si pas de problème, on remet l'ID dans le datarow
                             DataColumn? dc = dr.Table.Columns[AutoInc];
@@ -348,7 +350,7 @@ namespace PridaRen
                             {
                                 dc.AutoIncrement = false;
                                 dc.ReadOnly = false;
-                                dr[dc.ColumnName] = GetDataScalar("SELECT IDENT_CURRENT('" + dr.Table.TableName + "')");
+                                dr[dc.ColumnName] = identity;
                                 dc.AutoIncrement = true;
                                 dc.ReadOnly = true;
                             }
@@ -381,7 +383,7 @@ namespace PridaRen
 
         //---------------------------------------------------
         // Execute une requête Sql
-        public int ExecuteQuery(string sql, bool warning = false, int timeOut = 0)
+        public int ExecuteQuery(string sql, bool warning = false, int timeOut = 0, params SqlParameter[] parameters)
         {
             if (sql == null)
                 return 0;
@@ -389,6 +391,7 @@ namespace PridaRen
             using (SqlConnection cnx = new(ConnectionString))
             using (SqlCommand cmd = new(sql, cnx) { CommandTimeout = timeOut })
             {
+                cmd.Parameters.AddRange(parameters);
                 execCd = cmd;
                 nbRetry = 0;
                 do
@@ -445,6 +448,8 @@ namespace PridaRen
                     ExecuteQuery(sql[..sql.IndexOf(sep)], warning, timeOut);
                     sql = sql[(sql.IndexOf(sep) + 4)..];
                 }
+                if (sql.Trim() != "")
+                    ExecuteQuery(sql, warning, timeOut);
             }
         }
 
@@ -561,7 +566,7 @@ namespace PridaRen
 
                 if (throwException)
                     throw new Exception();
-                return "";
+                return null;
             }
         }
 
@@ -589,6 +594,8 @@ namespace PridaRen
             }
             else
             {
+                // Compteur propre à cet appel : l'appel pour le mainTable ne le remet pas à zéro
+                int nbRetry = 0;
                 do
                 {
                     try
@@ -652,7 +659,6 @@ namespace PridaRen
                             if (structureOnly)
                                 return dt;
                         }
-                        nbRetry = 0;
 
                         da.Fill(dt);
 

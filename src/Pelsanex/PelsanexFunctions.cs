@@ -5,8 +5,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml;
+using Microsoft.Data.SqlClient;
 using PridaRen.Appli;
 using PridaRen.Interfaces;
 using static PridaRen.General;
@@ -211,6 +213,7 @@ namespace PridaRen.Pelsanex
 
 			if (newValue == null) newValue = DBNull.Value;
 			object oldValue = dr[field];
+			object rowsValue = newValue;  // valeur avant beforevalidation, reprise pour chaque ligne sélectionnée
 			if (newValue != DBNull.Value)
 			{
 				string format = elt.GetAttribute("format");
@@ -291,7 +294,7 @@ namespace PridaRen.Pelsanex
 									|| testValue.StartsWith("CONFIRM:", StringComparison.InvariantCultureIgnoreCase))
 								{
 									if (ShowMsg(App.Traduction("Alerte") + "\n" + testValue.Split(':')[1],
-											TypeMessage.YesNoCancel).Response == MessageResponse.No)
+											TypeMessage.YesNoCancel).Response != MessageResponse.Yes)
 										return ValueValidateResult.Ok;
 								}
 								else
@@ -309,6 +312,7 @@ namespace PridaRen.Pelsanex
 					}
 				}
 
+				rowsValue = newValue;
 				testValue = TestBeforeValidation(elt, rDatas, ref newValue);
 			}
 
@@ -385,10 +389,12 @@ namespace PridaRen.Pelsanex
 					rDatas.Add(drn);
 					oldValue = drn[field];
 					oldValues = drn.ItemArray;
-					drn[field] = newValue;
-					TestBeforeValidation(elt, rDatas, ref newValue);
+					object rowValue = rowsValue;
+					TestBeforeValidation(elt, rDatas, ref rowValue);
+					drn[field] = (ColumnIsNumeric(dc) || ColumnIsDate(dc)) && $"{rowValue}" == "" ? DBNull.Value : rowValue;
 					ComboListMap(drn, elt, drComboList, originalTable);
-					await SaveInDataBase(elt, pelsanexId, drn, field, newValue, oldValue, rDatas, oldValues);
+					if (!await SaveInDataBase(elt, pelsanexId, drn, field, rowValue, oldValue, rDatas, oldValues))
+						return ValueValidateResult.Error;
 				}
 				CurrentPelsanex?.RefreshDatas();
 			}
@@ -402,7 +408,7 @@ namespace PridaRen.Pelsanex
 				string article = $"{dr["ARTICLE_BASE"]}".Replace("'", "''");
 				if (drUnder != null)
 				{
-					int startOrdre = int.TryParse($"{drUnder["SOUS_ORDRE"]}", out int o) ? o : 1;
+					int startOrdre = int.TryParse($"{drUnder["SOUS_ORDRE"]}", out int o) ? (o + 1) : 1;
 					var updateQuery = "UPDATE N SET SOUS_ORDRE = " + startOrdre + " + NX.SO\r\n   " +
 							$"FROM NOMENCLATURE N \r\n" +
 							$"INNER JOIN (SELECT NOMENCLATURE, ROW_NUMBER() OVER(ORDER BY SOUS_ORDRE) SO\r\n" +
@@ -485,10 +491,12 @@ namespace PridaRen.Pelsanex
 
 				if (elt.GetAttribute("aftervalidation") != "")
 				{
-					string afterValidation = elt.GetAttribute("aftervalidation").Replace("{NEWVALUE}",
-							$"{newValue}", StringComparison.InvariantCultureIgnoreCase);
+					// La valeur saisie passe en paramètre @NEWVALUE, concaténé quand {NEWVALUE} est dans une chaîne 'x{NEWVALUE}'
+					string afterValidation = elt.GetAttribute("aftervalidation");
+					afterValidation = Regex.Replace(afterValidation, @"\{NEWVALUE\}", m => afterValidation[..m.Index].Count(c => c == '\'') % 2 == 1
+							? "' + @NEWVALUE + '" : "@NEWVALUE", RegexOptions.IgnoreCase);
 					afterValidation = ReplaceAcc(rDatas, afterValidation);
-					Pold.ExecuteQuery(afterValidation, true, 0);
+					Pold.ExecuteQuery(afterValidation, true, 0, new SqlParameter("@NEWVALUE", $"{newValue}"));
 				}
 				return true;
 			}
@@ -502,7 +510,8 @@ namespace PridaRen.Pelsanex
 				Array.Empty<XmlElement>())
 			{
 				string defaultValue = xe.GetAttribute("defaultvalue");
-				if (!defaultValue.Contains("{" + fieldValidated + "}") && !defaultValue.Contains("{" + dr.Table.TableName + "." + fieldValidated + "}"))
+				if ((!defaultValue.Contains("{" + fieldValidated + "}") && !defaultValue.Contains("{" + dr.Table.TableName + "." + fieldValidated + "}"))
+					|| !dr.Table.Columns.Contains(xe.GetAttribute("field").Replace("{", "").Replace("}", "")))
 					continue;
 				string oldDefaultValue = defaultValue;
 				defaultValue = $"{Pold.CompileFunction(ReplaceAcc(rDatas, defaultValue, false), false)}";
@@ -1087,7 +1096,7 @@ namespace PridaRen.Pelsanex
 			{
 				Pelsanex.PolyGridCopyCell cell = selectedCells[0];
 				DataColumn dc = cell.Dr.Table.Columns[cell.Field];
-				object value = cell.Dr[cell.Field];
+				object value = dc == null ? null : cell.Dr[dc];
 				if (value == null || dc == null || value == DBNull.Value)
 					return null;
 				if (cut && dc.AllowDBNull) cell.Dr[cell.Field] = DBNull.Value;
@@ -1609,7 +1618,7 @@ namespace PridaRen.Pelsanex
 							where += $" = '{dr[0]?.ToString()?.Replace("'", "''")}'";
 							break;
 						case "Decimal":
-							where += $" = {Isnull(dr[0], (object)0)}";
+							where += $" = {GetSqlNumber(dr[0]) ?? "0"}";
 							break;
 						case "DateTime":
 							where += $" = '{(dr[0].ToString() == "" ? "01/01/1900" : dr[0].ToString())}'";

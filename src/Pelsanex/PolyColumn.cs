@@ -168,10 +168,10 @@ namespace PridaRen.Pelsanex
             if (Field.StartsWith('{') && Field.EndsWith('}'))
             {
                 Field = Field.Replace("{", "").Replace("}", "");
-                if (dt.Columns.Contains(Field))
-                {
-                    Dc = dt.Columns[Field];
-                }
+            }
+            if (dt.Columns.Contains(Field))
+            {
+                Dc = dt.Columns[Field];
             }
                 
             Display = XmlUtilities.GetValidXml(elt.GetAttribute("display"));

@@ -112,8 +112,9 @@ namespace PridaRen.Pelsanex
             {
                 string test = root.GetAttribute("defaultvalue");
                 // Only defaults that reference the validated field, as {FIELD} or {TABLE.FIELD},
-                // are recomputed.
-                if (!test.Contains("{" + fieldValidated + "}") && !test.Contains($"{{{dr.Table.TableName}.{fieldValidated}}}"))
+                // and set a field of the row's table are recomputed.
+                if ((!test.Contains("{" + fieldValidated + "}") && !test.Contains($"{{{dr.Table.TableName}.{fieldValidated}}}"))
+                    || !dr.Table.Columns.Contains(root.GetAttribute("field").Replace("{", "").Replace("}", "")))
                     continue;
 
                 defaultValue = test;

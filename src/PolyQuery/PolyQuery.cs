@@ -1,4 +1,5 @@
 using System.Data;
+using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 
 namespace PridaRen.PolyQuery;
@@ -38,17 +39,17 @@ public static class PolyQuery
         List<string> func = ["SUM", "COUNT", "AVG", "MAX", "MIN", "STRING_AGG"];
         var firstPart = query[..startGroupBy];
         var lastPart = query[startGroupBy..];
-        var select = firstPart[firstPart.LastIndexOf("SELECT", StringComparison.Ordinal)..];
-        if (!func.Any(i => select.Contains(i, StringComparison.CurrentCultureIgnoreCase)))
+        var select = firstPart[firstPart.LastIndexOf("SELECT", StringComparison.OrdinalIgnoreCase)..];
+        if (!func.Any(i => Regex.IsMatch(select, $@"\b{i}\s*\(", RegexOptions.IgnoreCase)))
         {
             return Tuple.Create(query, startGroupBy);
         }
 
-        var colList = select.Split(new[] { "SELECT", "FROM" }, StringSplitOptions.None)[1]
+        var colList = Regex.Split(select, @"\b(?:SELECT|FROM)\b", RegexOptions.IgnoreCase)[1]
             .Trim().Split(',');
         var cols = colList.Select(c => c.Trim().Split(" ")[0].Trim())
             .ToList().Where(col => !func.Any(n =>
-                col.StartsWith(n, StringComparison.CurrentCultureIgnoreCase))).ToList();
+                Regex.IsMatch(col, $@"^{n}\s*(\(|$)", RegexOptions.IgnoreCase))).ToList();
         if (cols.Count == 0)
         {
             return Tuple.Create(query, startGroupBy);

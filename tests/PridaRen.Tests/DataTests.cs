@@ -49,6 +49,21 @@ public class DataTests(DbFixture db)
         dr.Delete();
         Assert.Equal(PolyData.SaveResponse.Ok, pold.SaveDataRow(dr));
         Assert.Equal(1, (int?)pold.GetDataScalar("SELECT COUNT(*) FROM ARTICLE"));
+        // Another user inserts at the same time: each saved row gets its own identity
+        var other = new PolyData(db.Host, pold.Database, "sa", DbFixture.Password);
+        using var stop = new CancellationTokenSource();
+        var inserts = Task.Run(() => { while (!stop.IsCancellationRequested) other.ExecuteQuery("INSERT ARTICLE (ARTICLE) VALUES ('autre')"); });
+        for (int i = 0; i < 20; i++)
+        {
+            dt = pold.GetDataQuery("SELECT * FROM ARTICLE WHERE ID = 0", "ARTICLE")!;
+            dr = dt.NewRow();
+            dr["ARTICLE"] = $"N{i}";
+            dt.Rows.Add(dr);
+            Assert.Equal(PolyData.SaveResponse.Ok, pold.SaveDataRow(dr));
+            Assert.Equal($"N{i}", pold.GetDataScalar($"SELECT ARTICLE FROM ARTICLE WHERE ID = {dr["ID"]}"));
+        }
+        stop.Cancel();
+        inserts.Wait();
     }
 
     [Fact]
@@ -59,6 +74,7 @@ public class DataTests(DbFixture db)
         pold.Warning += (s, w) => warning = w.Message;
         Assert.Equal(-2, pold.ExecuteQuery("SELECT * FROM TABLE_ABSENTE", true));
         Assert.Contains("TABLE_ABSENTE", warning);
+        Assert.Null((int?)pold.GetDataScalar("SELECT COUNT(*) FROM TABLE_ABSENTE"));
     }
 
     [Fact]
@@ -78,6 +94,8 @@ public class DataTests(DbFixture db)
         Assert.Equal(1, (int?)pold.GetDataScalar("SELECT COUNT(*) FROM T1"));
         pold.ExecuteQueries(script.Replace("CREATE TABLE T1 (ID int)", "SELECT 1"), false, 0, "script1");
         Assert.Equal(2, (int?)pold.GetDataScalar("SELECT COUNT(*) FROM T1"));
+        pold.ExecuteQueries("INSERT T1 (ID) VALUES (3)\nGO\nINSERT T1 (ID) VALUES (4)", false, 0, "script2");
+        Assert.Equal(4, (int?)pold.GetDataScalar("SELECT COUNT(*) FROM T1"));
         Assert.Equal(true, pold.CompileFunction("1 = 1", true));
         Assert.Equal("6", pold.CompileFunction("IIF(2 > 1, 6, 7)"));
         Assert.Equal(false, pold.CompileFunction("'a' = 'b'", true));

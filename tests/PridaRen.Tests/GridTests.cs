@@ -102,6 +102,25 @@ public class GridTests(DbFixture db) : IDisposable
         Assert.Equal(PelsanexFunctions.ValueValidateResult.Error, r);
         Assert.Contains("Quantité négative", msg);
         Assert.Equal(6m, pold.GetDataScalar($"SELECT QUANTITE FROM LG_GLOBALE WHERE ID = '{dr["ID"]}'"));
+        // aftervalidation receives the typed text as it is, alone or inside a string
+        XmlElement after = Xml("<column field=\"{DESIGNATION}\" aftervalidation=\"UPDATE ET_GLOBAL SET REF_EXTERNE = '{NEWVALUE}', E_MAIL = 'à {NEWVALUE}' WHERE ID = '{ID_ET}'\" />").DocumentElement!;
+        Assert.Equal(PelsanexFunctions.ValueValidateResult.Ok, await PelsanexFunctions.ValueValidate("L'Isle", "Lignes", dr, "DESIGNATION", after, rDatas));
+        Assert.Equal("L'Isle|à L'Isle", pold.GetDataScalar($"SELECT REF_EXTERNE + '|' + E_MAIL FROM ET_GLOBAL WHERE ID = '{et}'"));
+        // Several rows selected: beforevalidation reads each row and its result is saved in each
+        pold.ExecuteQuery($"INSERT LG_GLOBALE (ID_ET, LIGNE, ARTICLE) VALUES ('{et}', 2, 'B2')");
+        DataTable two = pold.GetDataQuery("SELECT * FROM LG_GLOBALE ORDER BY ARTICLE", "LG_GLOBALE")!;
+        XmlElement before = Xml("<column field=\"{DESIGNATION}\" beforevalidation=\"'{NEWVALUE} ' + '{ARTICLE}'\" />").DocumentElement!;
+        Assert.Equal(PelsanexFunctions.ValueValidateResult.Ok, await PelsanexFunctions.ValueValidate("x", "Lignes", two.Rows[0], "DESIGNATION", before, [dte.Rows[0], two.Rows[0]], null, Rows(two)));
+        Assert.Equal(["x A1", "x B2"], Rows(pold.GetDataQuery("SELECT DESIGNATION FROM LG_GLOBALE ORDER BY ARTICLE")!).Select(r => r[0]));
+        pold.ExecuteQuery("DELETE LG_GLOBALE WHERE ARTICLE = 'B2'");
+        // A component inserted under the first one takes the next position; the first one keeps its own
+        pold.ExecuteQuery("INSERT NOMENCLATURE (ARTICLE, COMPOSANT, SOUS_ORDRE) VALUES ('P', 'C1', 1), ('P', 'C2', 2)");
+        DataTable nm = pold.GetDataQuery("SELECT *, '001' __ArboView, ARTICLE ARTICLE_BASE FROM NOMENCLATURE ORDER BY SOUS_ORDRE", "NOMENCLATURE")!;
+        DataRow nr = PelsanexFunctions.GetNewDataRow(nm, null, null, null, null, null);
+        nr["NOMENCLATURE"] = Guid.NewGuid();
+        nr["ARTICLE_BASE"] = "P";
+        Assert.Equal(PelsanexFunctions.ValueValidateResult.Ok, await PelsanexFunctions.ValueValidate("C9", "Arbo", nr, "COMPOSANT", Xml("<column field=\"{COMPOSANT}\" />").DocumentElement!, [nr], null, null, nm.Rows[0]));
+        Assert.Equal(["C1:1", "C9:2", "C2:3"], Rows(pold.GetDataQuery("SELECT COMPOSANT, SOUS_ORDRE FROM NOMENCLATURE ORDER BY SOUS_ORDRE, COMPOSANT")!).Select(r => $"{r[0]}:{r[1]}"));
         // A required column (ET_GLOBAL.TYPE is NOT NULL) left empty: the new row is neither added nor saved
         DataRow doc = PelsanexFunctions.GetNewDataRow(dte, null, null, null, null, null);
         Assert.Equal(PelsanexFunctions.ValueValidateResult.RequiredValue, await PelsanexFunctions.ValueValidate("D2", "Docs", doc, "REF_INTERNE", Xml("<column field='{REF_INTERNE}'/>").DocumentElement!, [doc]));
@@ -132,6 +151,14 @@ public class GridTests(DbFixture db) : IDisposable
         PolyGridFunctions.ControlDefaultValueAfterValidate(xd, dr, "ARTICLE", [dr]);
         Assert.Equal("Ligne C8", dr["DESIGNATION"]);
         Assert.Equal(1m, dr["QUANTITE"]);
+        // A default of a field of another table (the document's cell) is left to that table's rows
+        xd = Xml(Grid.Replace("</columns>", "</columns><polyrows><row><cell field=\"{REF_INTERNE}\" defaultvalue=\"'D-' + '{ARTICLE}'\" /></row></polyrows>"));
+        dr["ARTICLE"] = "D9";
+        PelsanexFunctions.ControlDefaultValueAfterValidate(xd, dr, "ARTICLE", [dr]);
+        Assert.Equal("Ligne D9", dr["DESIGNATION"]);
+        dr["ARTICLE"] = "E1";
+        PolyGridFunctions.ControlDefaultValueAfterValidate(xd, dr, "ARTICLE", [dr]);
+        Assert.Equal("Ligne E1", dr["DESIGNATION"]);
     }
 
     [Fact]
@@ -200,6 +227,7 @@ public class GridTests(DbFixture db) : IDisposable
         Assert.Equal("A1", PelsanexFunctions.CopyDatas([cells[0]], false, false, true));
         Assert.Equal(DBNull.Value, dt.Rows[0]["ARTICLE"]);
         Assert.Null(General.DtCopy);
+        Assert.Null(PelsanexFunctions.CopyDatas([new Pelsanex.PolyGridCopyCell(true, dt.Rows[1], "TITRE", "Titre")]));
         PelsanexFunctions.CopyDatas(cells, false, true);
         Guid et2 = Guid.NewGuid();
         pold.ExecuteQuery($"INSERT ET_GLOBAL (ID, TYPE, REF_INTERNE) VALUES ('{et2}', 'Devis', 'D2')");
@@ -227,6 +255,10 @@ public class GridTests(DbFixture db) : IDisposable
         Assert.Equal("F'20", Refs(new() { ["MONTANT_HT"] = ">=10,5" }));
         Assert.Equal("F'20", Refs(new() { ["DATE_PIECE"] = "31/01/2026" }));
         Assert.Equal("D20", Refs(new() { ["DATE_PIECE"] = ">=01/02/2026" }));
+        DataTable split = new("SPLIT_FILTER") { Columns = { { "VALEUR", typeof(decimal) }, { "SELECTED", typeof(bool) } } };
+        split.Rows.Add(10.5m, true);
+        split.Rows.Add(8m, false);
+        Assert.Equal("F'20", Refs(new() { ["MONTANT_HT"] = split }));
         Assert.Equal("REF_INTERNE = 'D1'", PelsanexFunctions.GetFilter(new(), dt, ["REF_INTERNE = 'D1'"]));
         Assert.Equal("[F] LIKE 'a%' AND [F] LIKE '%b''c%'", PelsanexFunctions.GetStringFilter("a%b'c", "F"));
         Assert.Equal("", PelsanexFunctions.GetStringFilter("", "F"));
@@ -346,6 +378,7 @@ public class GridTests(DbFixture db) : IDisposable
         Assert.Equal(("FF00FF00", "FFFF0000"), (pc.BackColor(r1)?.Value, pc.BackColor(r2)?.Value));
         Assert.Equal(General.BackColorReadOnly.Value, new PolyColumn("ARTICLE", dt).BackColor(r2)?.Value);
         Assert.Null(new PolyColumn("ARTICLE", dt).BackColor(r1));
+        Assert.Equal("right", new PolyColumn(Xml("<column field=\"QUANTITE\" />").DocumentElement!, dt).HorizontalAlign);
         var cf = new PolyCellFormat(r1, "QUANTITE", elt);
         Assert.Equal(("Courier", 9d, true, "n0", "1,0000", "FF00FF00"), (cf.FontName, cf.FontSize, cf.FontItalic, cf.Format, cf.Value, cf.BackColor?.Value));
         elt.SetAttribute("font", "1");

@@ -47,6 +47,8 @@ public class ToolsTests
         Assert.Equal(q + "GROUP BY CLIENT", r.Item1);
         string noAggregate = "SELECT TIERS, VILLE FROM TIERS GROUP BY  ORDER BY VILLE";
         Assert.Equal(noAggregate, PolyQuery.PolyQuery.AddGroupBy(noAggregate, 40).Item1);
+        string lower = "select client, min_stock, sum(montant) from vente group by ";
+        Assert.Equal(lower + "client, min_stock", PolyQuery.PolyQuery.AddGroupBy(lower, lower.Length).Item1);
         var aliases = PolyData.ExtractTableAliases("SELECT * FROM BASE_CLASSE AS B INNER JOIN TIERS T ON T.ID = B.ID");
         Assert.Equal("BASE_CLASSE", aliases["B"]);
         Assert.Equal("TIERS", aliases["T"]);
