@@ -264,8 +264,9 @@ public sealed partial class Session
         ColumnDef ident = t.Columns.Find(c => c.Identity);
         if (ident != null && n > 0)
         {
+            // The identity of this session's last inserted row, not the table's current one (another session may have inserted since)
+            ScopeIdentity = Scalar($"SELECT {Translator.Q(ident.Name)} FROM {target} WHERE rowid = last_insert_rowid()", new()) ?? DBNull.Value;
             Sql($"INSERT OR REPLACE INTO __ident(tbl, cur) VALUES (@t, max(coalesce((SELECT cur FROM __ident WHERE tbl = @t), {ident.Seed - ident.Increment}), (SELECT max({Translator.Q(ident.Name)}) FROM {target})))", new() { ["@t"] = t.Name });
-            ScopeIdentity = Scalar("SELECT cur FROM __ident WHERE tbl = @t", new() { ["@t"] = t.Name }) ?? DBNull.Value;
         }
         Done(w, inProc, TdsWriter.CmdInsert, n);
     }
