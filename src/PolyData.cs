@@ -350,8 +350,9 @@ namespace PridaRen
                             {
                                 dc.AutoIncrement = false;
                                 dc.ReadOnly = false;
-                                dr[dc.ColumnName] = identity;
+                                // AutoIncrement remis avant : le compteur de la table passe l'ID reçu, une nouvelle ligne ne le reprend pas
                                 dc.AutoIncrement = true;
+                                dr[dc.ColumnName] = identity;
                                 dc.ReadOnly = true;
                             }
                         }

@@ -49,13 +49,12 @@ public class DataTests(DbFixture db)
         dr.Delete();
         Assert.Equal(PolyData.SaveResponse.Ok, pold.SaveDataRow(dr));
         Assert.Equal(1, (int?)pold.GetDataScalar("SELECT COUNT(*) FROM ARTICLE"));
-        // Another user inserts at the same time: each saved row gets its own identity
+        // Another user inserts at the same time: each row saved from the grid gets its own identity, which no new row takes again
         var other = new PolyData(db.Host, pold.Database, "sa", DbFixture.Password);
         using var stop = new CancellationTokenSource();
         var inserts = Task.Run(() => { while (!stop.IsCancellationRequested) other.ExecuteQuery("INSERT ARTICLE (ARTICLE) VALUES ('autre')"); });
         for (int i = 0; i < 20; i++)
         {
-            dt = pold.GetDataQuery("SELECT * FROM ARTICLE WHERE ID = 0", "ARTICLE")!;
             dr = dt.NewRow();
             dr["ARTICLE"] = $"N{i}";
             dt.Rows.Add(dr);
