@@ -275,7 +275,7 @@ namespace PridaRen.Pelsanex
 				string testValue = elt.GetAttribute("testvalue");
 				if (testValue != "")
 				{
-					testValue = testValue.Replace("{NEWVALUE}", $"{newValue}", StringComparison.InvariantCultureIgnoreCase);
+					testValue = testValue.Replace("{NEWVALUE}", $"{newValue}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase);
 					testValue = ReplaceAcc(rDatas, testValue);
 					string oldTestValue = testValue;
 					testValue = $"{Pold.CompileFunction(testValue)}";
@@ -440,7 +440,7 @@ namespace PridaRen.Pelsanex
 			string beforeValidation = elt.GetAttribute("beforevalidation");
 			if (beforeValidation != "")
 			{
-				beforeValidation = beforeValidation.Replace("{NEWVALUE}", $"{value}", StringComparison.InvariantCultureIgnoreCase);
+				beforeValidation = beforeValidation.Replace("{NEWVALUE}", $"{value}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase);
 				beforeValidation = ReplaceAcc(rDatas, beforeValidation);
 				string oldBeforeValidation = beforeValidation;
 				beforeValidation = $"{Pold.CompileFunction(beforeValidation)}";

@@ -110,8 +110,8 @@ public class GridTests(DbFixture db) : IDisposable
         pold.ExecuteQuery($"INSERT LG_GLOBALE (ID_ET, LIGNE, ARTICLE) VALUES ('{et}', 2, 'B2')");
         DataTable two = pold.GetDataQuery("SELECT * FROM LG_GLOBALE ORDER BY ARTICLE", "LG_GLOBALE")!;
         XmlElement before = Xml("<column field=\"{DESIGNATION}\" beforevalidation=\"'{NEWVALUE} ' + '{ARTICLE}'\" />").DocumentElement!;
-        Assert.Equal(PelsanexFunctions.ValueValidateResult.Ok, await PelsanexFunctions.ValueValidate("x", "Lignes", two.Rows[0], "DESIGNATION", before, [dte.Rows[0], two.Rows[0]], null, Rows(two)));
-        Assert.Equal(["x A1", "x B2"], Rows(pold.GetDataQuery("SELECT DESIGNATION FROM LG_GLOBALE ORDER BY ARTICLE")!).Select(r => r[0]));
+        Assert.Equal(PelsanexFunctions.ValueValidateResult.Ok, await PelsanexFunctions.ValueValidate("l'x", "Lignes", two.Rows[0], "DESIGNATION", before, [dte.Rows[0], two.Rows[0]], null, Rows(two)));
+        Assert.Equal(["l'x A1", "l'x B2"], Rows(pold.GetDataQuery("SELECT DESIGNATION FROM LG_GLOBALE ORDER BY ARTICLE")!).Select(r => r[0]));
         // A component inserted under the first one takes the next position; the first one keeps its own
         pold.ExecuteQuery("INSERT NOMENCLATURE (ARTICLE, COMPOSANT, SOUS_ORDRE) VALUES ('P', 'C1', 1), ('P', 'C2', 2)");
         DataTable nm = pold.GetDataQuery("SELECT *, '001' __ArboView, ARTICLE ARTICLE_BASE FROM NOMENCLATURE ORDER BY SOUS_ORDRE", "NOMENCLATURE")!;
