@@ -202,7 +202,7 @@ namespace PridaRen
             // already sorts by. The keyword is removed because it is added back once below.
             if (pos > 0)
                 foreach (string col in sql.Substring(pos, sql.Length - pos).ToUpper().Replace("ORDER BY", "").Split(','))
-                    if (!orderBy.Contains("[" + col.Trim().Split(' ')[0].Trim('[', ']') + "]", StringComparison.InvariantCultureIgnoreCase))
+                    if (!orderBy.Contains("[" + General.GetSQLStringWithoutAlias(col.Trim()).Split(' ')[0].Trim('[', ']') + "]", StringComparison.InvariantCultureIgnoreCase))
                         orderBy += col.Trim() + ", ";
             if (orderBy != "")
             {
