@@ -441,7 +441,7 @@ namespace PridaRen.Appli {
 				string ps1File = dirApi + "\\InstallService.ps1";
 				string cfg1 = "";
 				if (File.Exists(ini)) cfg1 = File.ReadAllText(ini);
-				string newCfg = stopServiceOnly ? "" : $"{pold.Server}{"Ð"}{pold.Database}{"Ð"}sa{"Ð"}{Crypt(pold.PassWord(), "")}{"Ð"}{pold.WinCnx}\r\n";
+				string newCfg = stopServiceOnly ? "" : $"{pold.Server}Ð{pold.Database}ÐsaÐ{Crypt(pold.PassWord(), "")}Ð{pold.WinCnx}\r\n";
 
 				//Supprime cette connexion du fichier
 				foreach (var rg in cfg1.Split("\r\n")) {

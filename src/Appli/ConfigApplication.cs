@@ -395,7 +395,7 @@ namespace PridaRen.Appli
                 string ps1File = path + @"\InstallService.ps1";
                 string ss = File.Exists(configFile) ? File.ReadAllText(configFile) : "";
                 string newConfig = stopServiceOnly ? "" :
-                    $"{pold.Server}{"Ð"}{pold.Database}{"Ð"}sa{"Ð"}{General.Crypt(pold.PassWord(), "")}{"Ð"}{pold.WinCnx}\r\n";
+                    $"{pold.Server}Ð{pold.Database}ÐsaÐ{General.Crypt(pold.PassWord(), "")}Ð{pold.WinCnx}\r\n";
                 foreach (string line in ss.Split("\r\n"))
                 {
                     if (!line.StartsWith(pold.Server + "Ð" + pold.Database) && line != "")
@@ -756,23 +756,23 @@ namespace PridaRen.Appli
                 {
                     try
                     {
-                        sbegin = $"{dr[0]}{"Ð"}";
+                        sbegin = $"{dr[0]}Ð";
                         sWhere = $"{dr[0]}".Replace("'", "''");
-                        DataTable dt2 = General.Pold.GetDataQuery($"SELECT CONCAT_WS('{"Ð"}', E.SOCIETE, E.REF_INTERNE, E.TIERS, T.DESIGNATION, T.ADRESSE, T.CP, T.VILLE) " +
+                        DataTable dt2 = General.Pold.GetDataQuery($"SELECT CONCAT_WS('Ð', E.SOCIETE, E.REF_INTERNE, E.TIERS, T.DESIGNATION, T.ADRESSE, T.CP, T.VILLE) " +
                             $"FROM ET_GLOBAL E INNER JOIN TIERS T ON E.TIERS = T.TIERS WHERE E.ID = '{sWhere}'");
                         if (dt2?.Rows.Count == 1)
                         {
-                            sInfoEntreprise = $"{"Ð"}{dt2.Rows[0][0]}";
+                            sInfoEntreprise = $"Ð{dt2.Rows[0][0]}";
                             dtf = General.Pold.GetDataQuery("SELECT * FROM Facture_X_Ligne_Adresse_Fact WHERE ID = '" + sWhere + "'");
                             if (dtf?.Rows.Count > 0)
                             {
                                 DataRow dr2 = dtf.Rows[0];
                                 if (!IsValidVatNumber($"{dr2["NO_TVA_SOCIETE"]}").Item1)
-                                    Updatedt(dt, $"{sbegin}{ntvasoc}{"Ð"}{dr2["NO_TVA_SOCIETE"]}{sInfoEntreprise}");
+                                    Updatedt(dt, $"{sbegin}{ntvasoc}Ð{dr2["NO_TVA_SOCIETE"]}{sInfoEntreprise}");
                                 if (!IsValidVatNumber($"{dr2["NO_TVA_INTRA"]}").Item1)
-                                    Updatedt(dt, $"{sbegin}{ntvatiers}{"Ð"}{dr2["NO_TVA_INTRA"]}{sInfoEntreprise}");
+                                    Updatedt(dt, $"{sbegin}{ntvatiers}Ð{dr2["NO_TVA_INTRA"]}{sInfoEntreprise}");
                                 if (!IsValidSiret($"{dr2["NO_SIRET_SOCIETE"]}"))
-                                    Updatedt(dt, $"{sbegin}{nsiretsoc}{"Ð"}{dr2["NO_SIRET_SOCIETE"]}{sInfoEntreprise}");
+                                    Updatedt(dt, $"{sbegin}{nsiretsoc}Ð{dr2["NO_SIRET_SOCIETE"]}{sInfoEntreprise}");
                             }
                         }
                     }
