@@ -140,14 +140,14 @@ namespace PridaRen.Appli
         {
             if ((General.Pold.Username ?? "").Equals("dbo", StringComparison.CurrentCultureIgnoreCase) && General.Pold.Database != "SQPX_BASE")
             {
-                string ss = "PX";
+                string suffix = "PX";
                 if ((General.Pold.Database ?? "").StartsWith("SQPR")) // SQPR
                 {
                     General.Pold.ExecuteQueries(General.GetStringOfResource("SQPR_Init.SQL"), false, 0, "SQPR_Init.SQL");
-                    ss = "PR";
+                    suffix = "PR";
                 }
                 General.Pold.ExecuteQueries(General.GetStringOfResource("Update_DataBase.SQL"), false, 0, "Update_DataBase.SQL");
-                General.Pold.ExecuteQueries(General.GetStringOfResource("Factur_x_" + ss + ".SQL"), false, 0, "Factur_x_" + ss + ".SQL");
+                General.Pold.ExecuteQueries(General.GetStringOfResource("Factur_x_" + suffix + ".SQL"), false, 0, "Factur_x_" + suffix + ".SQL");
                 General.Pold.ExecuteQuery("EXEC Sys_Security", false);
 
                 UpdatePolys();
@@ -177,7 +177,7 @@ namespace PridaRen.Appli
             catch { return; }
             DataSet ds = new DataSet();
             ds.ReadXml(filename, XmlReadMode.Auto);
-            string ff;
+            string primaryKey;
             string sWhere;
             string sResult;
             foreach (DataTable dt in ds.Tables)
@@ -189,13 +189,13 @@ namespace PridaRen.Appli
                 if (dt.TableName == "SYS_COULEUR") General.Pold.ExecuteQuery("DELETE SYS_COULEUR WHERE LEFT(UTILISATEUR,10) = '__MODELE__'");
                 foreach (DataRow dr in dt.Rows)
                 {
-                    ff = "";
-                    foreach (DataColumn dc in dtx.PrimaryKey) ff += dr[dc.ColumnName] + ";";
+                    primaryKey = "";
+                    foreach (DataColumn dc in dtx.PrimaryKey) primaryKey += dr[dc.ColumnName] + ";";
                     sWhere = General.Pold.GetPrimaryWhere(dr, false);
-                    sResult = (string)(General.Pold.GetDataScalar($"SELECT '{ff.Replace("'", "''")}' FROM {dtx.TableName}{sWhere}") ?? "");
-                    if (sResult.Equals(ff, StringComparison.CurrentCultureIgnoreCase))
+                    sResult = (string)(General.Pold.GetDataScalar($"SELECT '{primaryKey.Replace("'", "''")}' FROM {dtx.TableName}{sWhere}") ?? "");
+                    if (sResult.Equals(primaryKey, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        if (!ff.StartsWith("flash", StringComparison.CurrentCultureIgnoreCase))
+                        if (!primaryKey.StartsWith("flash", StringComparison.CurrentCultureIgnoreCase))
                         {
                             dr.AcceptChanges();
                             General.Pold.SaveDataRow(dr, false, "*");
@@ -717,10 +717,10 @@ namespace PridaRen.Appli
             if (General.IsFalse(General.Pold.GetParameter("Contrôle FactureX", "false") ?? ""))
                 return null;
             bool controlBool = false;
-            string ss1 = $"{drParam[1]}";
-            if (!ss1.Contains("dispatch", StringComparison.InvariantCultureIgnoreCase))
+            string filter = $"{drParam[1]}";
+            if (!filter.Contains("dispatch", StringComparison.InvariantCultureIgnoreCase))
             {
-                ss1 = (General.ReplaceAcc(rDatas, ss1 ?? "", ref controlBool) ?? "") + " AND TYPE = 'Facture Client'";
+                filter = (General.ReplaceAcc(rDatas, filter ?? "", ref controlBool) ?? "") + " AND TYPE = 'Facture Client'";
             }
 
             string sSelect = $"{drParam[2]}";
@@ -733,16 +733,16 @@ namespace PridaRen.Appli
                     return null;
                 foreach (DataRow d in dtx.Rows)
                 {
-                    bool bx = ControlFactureX(dt, ss1.Replace("{dispatch}", $"{d[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase));
+                    bool bx = ControlFactureX(dt, filter.Replace("{dispatch}", $"{d[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase));
                     bOk |= bx;
                 }
             }
             else
             {
-                bOk = ControlFactureX(dt, ss1);
+                bOk = ControlFactureX(dt, filter);
             }
             if (bOk)
-                drParam[1] = ss1;
+                drParam[1] = filter;
             if (dt.Rows.Count == 0) return null;
             return dt;
         }
@@ -751,19 +751,19 @@ namespace PridaRen.Appli
             DataTable dtx = General.Pold.GetDataQuery("SELECT ID FROM Factur_X_Entete WHERE  " + filter, "", true, false, true);
             if (dtx != null)
             {
-                string sbegin, sWhere, sInfoEntreprise; DataTable? dtf;
+                string sbegin, id, sInfoEntreprise; DataTable? dtf;
                 foreach (DataRow dr in dtx.Rows)
                 {
                     try
                     {
                         sbegin = $"{dr[0]}Ð";
-                        sWhere = $"{dr[0]}".Replace("'", "''");
+                        id = $"{dr[0]}".Replace("'", "''");
                         DataTable dt2 = General.Pold.GetDataQuery($"SELECT CONCAT_WS('Ð', E.SOCIETE, E.REF_INTERNE, E.TIERS, T.DESIGNATION, T.ADRESSE, T.CP, T.VILLE) " +
-                            $"FROM ET_GLOBAL E INNER JOIN TIERS T ON E.TIERS = T.TIERS WHERE E.ID = '{sWhere}'");
+                            $"FROM ET_GLOBAL E INNER JOIN TIERS T ON E.TIERS = T.TIERS WHERE E.ID = '{id}'");
                         if (dt2?.Rows.Count == 1)
                         {
                             sInfoEntreprise = $"Ð{dt2.Rows[0][0]}";
-                            dtf = General.Pold.GetDataQuery("SELECT * FROM Facture_X_Ligne_Adresse_Fact WHERE ID = '" + sWhere + "'");
+                            dtf = General.Pold.GetDataQuery("SELECT * FROM Facture_X_Ligne_Adresse_Fact WHERE ID = '" + id + "'");
                             if (dtf?.Rows.Count > 0)
                             {
                                 DataRow dr2 = dtf.Rows[0];
@@ -776,9 +776,9 @@ namespace PridaRen.Appli
                             }
                         }
                     }
-                    catch (Exception errr)
+                    catch (Exception error)
                     {
-                        General.MessageView("Erreur dans le traitement des contrôles des factures.\r" + errr.Message, "ContrôlFactureX", type: General.TypeMessage.Error);
+                        General.MessageView("Erreur dans le traitement des contrôles des factures.\r" + error.Message, "ContrôlFactureX", type: General.TypeMessage.Error);
                     }
 
                 }
@@ -1003,9 +1003,9 @@ namespace PridaRen.Appli
                     }
                     break;
                 case "E_MAIL":
-                    var xx = General.Pold.Database != null && General.Pold.Database.StartsWith("SQPR", StringComparison.CurrentCultureIgnoreCase) ? "EMAIL_AD1" : "E_MAIL";
-                    var yy = ($"{dr["PAYEUR"]}" != "") ? "PAYEUR" : "TIERS";
-                    General.Pold.ExecuteQuery($"UPDATE ET_GLOBAL SET {xx} = '{newValue?.Replace("'", "''")}' WHERE {yy} = '{tiersID}' " +
+                    var mailColumn = General.Pold.Database != null && General.Pold.Database.StartsWith("SQPR", StringComparison.CurrentCultureIgnoreCase) ? "EMAIL_AD1" : "E_MAIL";
+                    var tiersColumn = ($"{dr["PAYEUR"]}" != "") ? "PAYEUR" : "TIERS";
+                    General.Pold.ExecuteQuery($"UPDATE ET_GLOBAL SET {mailColumn} = '{newValue?.Replace("'", "''")}' WHERE {tiersColumn} = '{tiersID}' " +
                         $"AND TYPE LIKE 'Facture%' AND PA_DEPOT IS NULL");
                     break;
             }
