@@ -733,8 +733,7 @@ namespace PridaRen.Appli
                     return null;
                 foreach (DataRow d in dtx.Rows)
                 {
-                    bool bx = ControlFactureX(dt, filter.Replace("{dispatch}", $"{d[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase));
-                    bOk |= bx;
+                    bOk |= ControlFactureX(dt, filter.Replace("{dispatch}", $"{d[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase));
                 }
             }
             else
