@@ -302,7 +302,7 @@ namespace PridaRen.Appli {
 		/// <param name="xml">fragment xml</param>
 		/// <return>l'ID du poly </return>
 		public static string UpdatePolys(string type, string xml, bool WithoutInteraction) {
-			string? Id = null;
+			string? firstId = null;
 			//Synchro XML like
 			if (string.IsNullOrEmpty(xml)) return "";
 			if (!(xml.StartsWith("<sequoia_copypelsanexs") || xml.StartsWith("<sequoia_copypolyreports"))) {
@@ -316,19 +316,19 @@ namespace PridaRen.Appli {
 				string id = x.Attribute(type + "id")?.Value ?? "";
 				XElement? xel = x.Element(type);
 				if (xel != null) {
-					XElement? xml2 = xel.Element("polymenus");
+					XElement? menus = xel.Element("polymenus");
 					if (!WithoutInteraction) {
 						do {
 							id = ShowMsg("Nom de votre " + type, TypeMessage.Question, id, "Duplication de " + type)?.Result ?? "";
 							if (id == "") return "";
 						} while ((int)(Pold.GetDataScalar($"SELECT COUNT(*) FROM {type.Replace("pelsanex", "pelsanex3")} WHERE ID = '{id.Replace("'", "''")}'") ?? 0) > 0 && ShowMsg("Attention, ce " + type + " existe déjà, voulez-vous le remplacer", TypeMessage.YesNo).Response == MessageResponse.No);
 					}
-					Id ??= id;
-					xml2?.Remove(); UpdatePolyInDb(type, id, xel);
-					if (xml2 != null) UpdatePolyInDb("menu", id, xml2);
+					firstId ??= id;
+					menus?.Remove(); UpdatePolyInDb(type, id, xel);
+					if (menus != null) UpdatePolyInDb("menu", id, menus);
 				}
 			}
-			return Id ?? "";
+			return firstId ?? "";
 		}
 
 		public static void UpdatePolyInDb(string type, string id, XElement e) {

@@ -209,12 +209,12 @@ namespace PridaRen.Appli
         public static void UpdatePolys()
         {
             string sid, tabname;
-            string ss = General.GetStringOfResource("Update_Polys.txt");
-            if (General.Pold.GetConfig("Update_Polys") != ss)
+            string polyRepos = General.GetStringOfResource("Update_Polys.txt");
+            if (General.Pold.GetConfig("Update_Polys") != polyRepos)
             {
-                General.Pold.SetConfig("Update_Polys", ss);
+                General.Pold.SetConfig("Update_Polys", polyRepos);
                 XmlDocument xdoc = new XmlDocument();
-                xdoc.LoadXml(ss);
+                xdoc.LoadXml(polyRepos);
                 if (xdoc.ChildNodes[0] is XmlElement x0)
                 {
                     foreach (XmlElement x1 in x0)
@@ -241,16 +241,16 @@ namespace PridaRen.Appli
                             }
                             else
                             {
-                                string idx = "Nouveautés";
-                                General.Pold.ExecuteQuery($"INSERT POLYMENU3(ID, XML) SELECT '{idx}', '<polymenus/>'");
-                                string ss2 = $"{General.Pold.GetDataScalar($"SELECT XML FROM POLYMENU3 WHERE ID = '{idx}'")}";
+                                string dest = "Nouveautés";
+                                General.Pold.ExecuteQuery($"INSERT POLYMENU3(ID, XML) SELECT '{dest}', '<polymenus/>'");
+                                string ss2 = $"{General.Pold.GetDataScalar($"SELECT XML FROM POLYMENU3 WHERE ID = '{dest}'")}";
                                 XmlDocument xd2 = new XmlDocument();
                                 xd2.LoadXml(ss2);
                                 XmlElement x4 = xd2.CreateElement("actions");
                                 x4.InnerXml = x2.InnerXml;
                                 if (xd2.ChildNodes[0] is XmlElement x3)
                                     x3.AppendChild(x4);
-                                General.Pold.ExecuteQuery($"UPDATE POLYMENU3 SET XML = '{xd2.OuterXml.Replace("'", "''")}' WHERE ID = '{idx}'");
+                                General.Pold.ExecuteQuery($"UPDATE POLYMENU3 SET XML = '{xd2.OuterXml.Replace("'", "''")}' WHERE ID = '{dest}'");
                             }
                         }
                     }
