@@ -140,14 +140,14 @@ namespace PridaRen.Appli
         {
             if ((General.Pold.Username ?? "").Equals("dbo", StringComparison.CurrentCultureIgnoreCase) && General.Pold.Database != "SQPX_BASE")
             {
-                string ss = "PX";
+                string suffix = "PX";
                 if ((General.Pold.Database ?? "").StartsWith("SQPR")) // SQPR
                 {
                     General.Pold.ExecuteQueries(General.GetStringOfResource("SQPR_Init.SQL"), false, 0, "SQPR_Init.SQL");
-                    ss = "PR";
+                    suffix = "PR";
                 }
                 General.Pold.ExecuteQueries(General.GetStringOfResource("Update_DataBase.SQL"), false, 0, "Update_DataBase.SQL");
-                General.Pold.ExecuteQueries(General.GetStringOfResource("Factur_x_" + ss + ".SQL"), false, 0, "Factur_x_" + ss + ".SQL");
+                General.Pold.ExecuteQueries(General.GetStringOfResource("Factur_x_" + suffix + ".SQL"), false, 0, "Factur_x_" + suffix + ".SQL");
                 General.Pold.ExecuteQuery("EXEC Sys_Security", false);
 
                 UpdatePolys();
@@ -177,7 +177,7 @@ namespace PridaRen.Appli
             catch { return; }
             DataSet ds = new DataSet();
             ds.ReadXml(filename, XmlReadMode.Auto);
-            string ff;
+            string primaryKey;
             string sWhere;
             string sResult;
             foreach (DataTable dt in ds.Tables)
@@ -189,13 +189,13 @@ namespace PridaRen.Appli
                 if (dt.TableName == "SYS_COULEUR") General.Pold.ExecuteQuery("DELETE SYS_COULEUR WHERE LEFT(UTILISATEUR,10) = '__MODELE__'");
                 foreach (DataRow dr in dt.Rows)
                 {
-                    ff = "";
-                    foreach (DataColumn dc in dtx.PrimaryKey) ff += dr[dc.ColumnName] + ";";
+                    primaryKey = "";
+                    foreach (DataColumn dc in dtx.PrimaryKey) primaryKey += dr[dc.ColumnName] + ";";
                     sWhere = General.Pold.GetPrimaryWhere(dr, false);
-                    sResult = (string)(General.Pold.GetDataScalar($"SELECT '{ff.Replace("'", "''")}' FROM {dtx.TableName}{sWhere}") ?? "");
-                    if (sResult.Equals(ff, StringComparison.CurrentCultureIgnoreCase))
+                    sResult = (string)(General.Pold.GetDataScalar($"SELECT '{primaryKey.Replace("'", "''")}' FROM {dtx.TableName}{sWhere}") ?? "");
+                    if (sResult.Equals(primaryKey, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        if (!ff.StartsWith("flash", StringComparison.CurrentCultureIgnoreCase))
+                        if (!primaryKey.StartsWith("flash", StringComparison.CurrentCultureIgnoreCase))
                         {
                             dr.AcceptChanges();
                             General.Pold.SaveDataRow(dr, false, "*");
@@ -209,12 +209,12 @@ namespace PridaRen.Appli
         public static void UpdatePolys()
         {
             string sid, tabname;
-            string ss = General.GetStringOfResource("Update_Polys.txt");
-            if (General.Pold.GetConfig("Update_Polys") != ss)
+            string polyRepos = General.GetStringOfResource("Update_Polys.txt");
+            if (General.Pold.GetConfig("Update_Polys") != polyRepos)
             {
-                General.Pold.SetConfig("Update_Polys", ss);
+                General.Pold.SetConfig("Update_Polys", polyRepos);
                 XmlDocument xdoc = new XmlDocument();
-                xdoc.LoadXml(ss);
+                xdoc.LoadXml(polyRepos);
                 if (xdoc.ChildNodes[0] is XmlElement x0)
                 {
                     foreach (XmlElement x1 in x0)
@@ -241,16 +241,16 @@ namespace PridaRen.Appli
                             }
                             else
                             {
-                                string idx = "Nouveautés";
-                                General.Pold.ExecuteQuery($"INSERT POLYMENU3(ID, XML) SELECT '{idx}', '<polymenus/>'");
-                                string ss2 = $"{General.Pold.GetDataScalar($"SELECT XML FROM POLYMENU3 WHERE ID = '{idx}'")}";
+                                string dest = "Nouveautés";
+                                General.Pold.ExecuteQuery($"INSERT POLYMENU3(ID, XML) SELECT '{dest}', '<polymenus/>'");
+                                string ss2 = $"{General.Pold.GetDataScalar($"SELECT XML FROM POLYMENU3 WHERE ID = '{dest}'")}";
                                 XmlDocument xd2 = new XmlDocument();
                                 xd2.LoadXml(ss2);
                                 XmlElement x4 = xd2.CreateElement("actions");
                                 x4.InnerXml = x2.InnerXml;
                                 if (xd2.ChildNodes[0] is XmlElement x3)
                                     x3.AppendChild(x4);
-                                General.Pold.ExecuteQuery($"UPDATE POLYMENU3 SET XML = '{xd2.OuterXml.Replace("'", "''")}' WHERE ID = '{idx}'");
+                                General.Pold.ExecuteQuery($"UPDATE POLYMENU3 SET XML = '{xd2.OuterXml.Replace("'", "''")}' WHERE ID = '{dest}'");
                             }
                         }
                     }
@@ -395,7 +395,7 @@ namespace PridaRen.Appli
                 string ps1File = path + @"\InstallService.ps1";
                 string ss = File.Exists(configFile) ? File.ReadAllText(configFile) : "";
                 string newConfig = stopServiceOnly ? "" :
-                    $"{pold.Server}{"Ð"}{pold.Database}{"Ð"}sa{"Ð"}{General.Crypt(pold.PassWord(), "")}{"Ð"}{pold.WinCnx}\r\n";
+                    $"{pold.Server}Ð{pold.Database}ÐsaÐ{General.Crypt(pold.PassWord(), "")}Ð{pold.WinCnx}\r\n";
                 foreach (string line in ss.Split("\r\n"))
                 {
                     if (!line.StartsWith(pold.Server + "Ð" + pold.Database) && line != "")
@@ -717,10 +717,10 @@ namespace PridaRen.Appli
             if (General.IsFalse(General.Pold.GetParameter("Contrôle FactureX", "false") ?? ""))
                 return null;
             bool controlBool = false;
-            string ss1 = $"{drParam[1]}";
-            if (!ss1.Contains("dispatch", StringComparison.InvariantCultureIgnoreCase))
+            string filter = $"{drParam[1]}";
+            if (!filter.Contains("dispatch", StringComparison.InvariantCultureIgnoreCase))
             {
-                ss1 = (General.ReplaceAcc(rDatas, ss1 ?? "", ref controlBool) ?? "") + " AND TYPE = 'Facture Client'";
+                filter = (General.ReplaceAcc(rDatas, filter ?? "", ref controlBool) ?? "") + " AND TYPE = 'Facture Client'";
             }
 
             string sSelect = $"{drParam[2]}";
@@ -733,16 +733,15 @@ namespace PridaRen.Appli
                     return null;
                 foreach (DataRow d in dtx.Rows)
                 {
-                    bool bx = ControlFactureX(dt, ss1.Replace("{dispatch}", $"{d[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase));
-                    bOk |= bx;
+                    bOk |= ControlFactureX(dt, filter.Replace("{dispatch}", $"{d[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase));
                 }
             }
             else
             {
-                bOk = ControlFactureX(dt, ss1);
+                bOk = ControlFactureX(dt, filter);
             }
             if (bOk)
-                drParam[1] = ss1;
+                drParam[1] = filter;
             if (dt.Rows.Count == 0) return null;
             return dt;
         }
@@ -751,34 +750,34 @@ namespace PridaRen.Appli
             DataTable dtx = General.Pold.GetDataQuery("SELECT ID FROM Factur_X_Entete WHERE  " + filter, "", true, false, true);
             if (dtx != null)
             {
-                string sbegin, sWhere, sInfoEntreprise; DataTable? dtf;
+                string sbegin, id, sInfoEntreprise; DataTable? dtf;
                 foreach (DataRow dr in dtx.Rows)
                 {
                     try
                     {
-                        sbegin = $"{dr[0]}{"Ð"}";
-                        sWhere = $"{dr[0]}".Replace("'", "''");
-                        DataTable dt2 = General.Pold.GetDataQuery($"SELECT CONCAT_WS('{"Ð"}', E.SOCIETE, E.REF_INTERNE, E.TIERS, T.DESIGNATION, T.ADRESSE, T.CP, T.VILLE) " +
-                            $"FROM ET_GLOBAL E INNER JOIN TIERS T ON E.TIERS = T.TIERS WHERE E.ID = '{sWhere}'");
+                        sbegin = $"{dr[0]}Ð";
+                        id = $"{dr[0]}".Replace("'", "''");
+                        DataTable dt2 = General.Pold.GetDataQuery($"SELECT CONCAT_WS('Ð', E.SOCIETE, E.REF_INTERNE, E.TIERS, T.DESIGNATION, T.ADRESSE, T.CP, T.VILLE) " +
+                            $"FROM ET_GLOBAL E INNER JOIN TIERS T ON E.TIERS = T.TIERS WHERE E.ID = '{id}'");
                         if (dt2?.Rows.Count == 1)
                         {
-                            sInfoEntreprise = $"{"Ð"}{dt2.Rows[0][0]}";
-                            dtf = General.Pold.GetDataQuery("SELECT * FROM Facture_X_Ligne_Adresse_Fact WHERE ID = '" + sWhere + "'");
+                            sInfoEntreprise = $"Ð{dt2.Rows[0][0]}";
+                            dtf = General.Pold.GetDataQuery("SELECT * FROM Facture_X_Ligne_Adresse_Fact WHERE ID = '" + id + "'");
                             if (dtf?.Rows.Count > 0)
                             {
                                 DataRow dr2 = dtf.Rows[0];
                                 if (!IsValidVatNumber($"{dr2["NO_TVA_SOCIETE"]}").Item1)
-                                    Updatedt(dt, $"{sbegin}{ntvasoc}{"Ð"}{dr2["NO_TVA_SOCIETE"]}{sInfoEntreprise}");
+                                    Updatedt(dt, $"{sbegin}{ntvasoc}Ð{dr2["NO_TVA_SOCIETE"]}{sInfoEntreprise}");
                                 if (!IsValidVatNumber($"{dr2["NO_TVA_INTRA"]}").Item1)
-                                    Updatedt(dt, $"{sbegin}{ntvatiers}{"Ð"}{dr2["NO_TVA_INTRA"]}{sInfoEntreprise}");
+                                    Updatedt(dt, $"{sbegin}{ntvatiers}Ð{dr2["NO_TVA_INTRA"]}{sInfoEntreprise}");
                                 if (!IsValidSiret($"{dr2["NO_SIRET_SOCIETE"]}"))
-                                    Updatedt(dt, $"{sbegin}{nsiretsoc}{"Ð"}{dr2["NO_SIRET_SOCIETE"]}{sInfoEntreprise}");
+                                    Updatedt(dt, $"{sbegin}{nsiretsoc}Ð{dr2["NO_SIRET_SOCIETE"]}{sInfoEntreprise}");
                             }
                         }
                     }
-                    catch (Exception errr)
+                    catch (Exception error)
                     {
-                        General.MessageView("Erreur dans le traitement des contrôles des factures.\r" + errr.Message, "ContrôlFactureX", type: General.TypeMessage.Error);
+                        General.MessageView("Erreur dans le traitement des contrôles des factures.\r" + error.Message, "ContrôlFactureX", type: General.TypeMessage.Error);
                     }
 
                 }
@@ -1003,9 +1002,9 @@ namespace PridaRen.Appli
                     }
                     break;
                 case "E_MAIL":
-                    var xx = General.Pold.Database != null && General.Pold.Database.StartsWith("SQPR", StringComparison.CurrentCultureIgnoreCase) ? "EMAIL_AD1" : "E_MAIL";
-                    var yy = ($"{dr["PAYEUR"]}" != "") ? "PAYEUR" : "TIERS";
-                    General.Pold.ExecuteQuery($"UPDATE ET_GLOBAL SET {xx} = '{newValue?.Replace("'", "''")}' WHERE {yy} = '{tiersID}' " +
+                    var mailColumn = General.Pold.Database != null && General.Pold.Database.StartsWith("SQPR", StringComparison.CurrentCultureIgnoreCase) ? "EMAIL_AD1" : "E_MAIL";
+                    var tiersColumn = ($"{dr["PAYEUR"]}" != "") ? "PAYEUR" : "TIERS";
+                    General.Pold.ExecuteQuery($"UPDATE ET_GLOBAL SET {mailColumn} = '{newValue?.Replace("'", "''")}' WHERE {tiersColumn} = '{tiersID}' " +
                         $"AND TYPE LIKE 'Facture%' AND PA_DEPOT IS NULL");
                     break;
             }
