@@ -71,7 +71,7 @@ namespace PridaRen
                 server = GetIpServer(server);
             }
 
-            System.Data.Common.DbConnectionStringBuilder cnx = new SqlConnectionStringBuilder
+            SqlConnectionStringBuilder cnx = new()
             {
                 DataSource = server,
                 InitialCatalog = database,
@@ -85,12 +85,12 @@ namespace PridaRen
             };
 
             if (windowsConnexion)
-                ((SqlConnectionStringBuilder)cnx).IntegratedSecurity = true;
+                cnx.IntegratedSecurity = true;
             else
             {
-                ((SqlConnectionStringBuilder)cnx).UserID = userName;
+                cnx.UserID = userName;
                 if (!string.IsNullOrEmpty(password))
-                    ((SqlConnectionStringBuilder)cnx).Password = password;
+                    cnx.Password = password;
             }
             return cnx.ConnectionString;
         }
@@ -652,9 +652,9 @@ namespace PridaRen
                             {
                                 dt.PrimaryKey = null;
                                 dt.Constraints.Clear();
-                                foreach (var dr in dt.Columns)
+                                foreach (DataColumn dc in dt.Columns)
                                 {
-                                    ((DataColumn)dr).AllowDBNull = true;
+                                    dc.AllowDBNull = true;
                                 }
                             }
                             if (structureOnly)

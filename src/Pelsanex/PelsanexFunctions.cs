@@ -1126,7 +1126,7 @@ namespace PridaRen.Pelsanex
 					}
 				}
 
-				sb.Append($"{GetValidValue($"{(dt.Columns.Contains(cell.Field) ? (object)cell.Dr[cell.Field] : cell.TitleColumn ?? "")}")}\t");
+				sb.Append($"{GetValidValue($"{(dt.Columns.Contains(cell.Field) ? cell.Dr[cell.Field] : cell.TitleColumn ?? "")}")}\t");
 			}
 			sb.Length--;
 
