@@ -557,18 +557,18 @@ namespace PridaRen.Pelsanex
 			}
 
 			if (maxDelete > 0) selectedDatarows = selectedDatarows.Take(maxDelete).ToList();
-			int aviable = selectedDatarows.Count;
+			int available = selectedDatarows.Count;
 
 			if (soldeDontRemove) addmessage += "Attention les lignes soldées ne seront pas supprimées.\r\n";
 			if (maxDelete > 0 && selectionCount > maxDelete) addmessage += $"Le maximum d'enregistrement autorisé à supprimer est de {maxDelete}.\r\n";
 
-			string message = addmessage + "Etes-vous certain de vouloir supprimer " + (aviable == 1 ? "cet enregistrement" : $"ces {aviable} enregistrements") + " ?";
+			string message = addmessage + "Etes-vous certain de vouloir supprimer " + (available == 1 ? "cet enregistrement" : $"ces {available} enregistrements") + " ?";
 			if (ShowMsg(message, TypeMessage.YesNo, tableTitle: "Suppression d'enregistrement de la table " + tableName).Response == MessageResponse.Yes)
 			{
 				int index = 1;
 				foreach (var dr in selectedDatarows)
 				{
-					ShowMsg($"Suppression de l'enregistrement {index}/{aviable}", TypeMessage.Normal);
+					ShowMsg($"Suppression de l'enregistrement {index}/{available}", TypeMessage.Normal);
 					StringBuilder val = new StringBuilder();
 					foreach (DataColumn dc in dt.Columns) val.Append($"{dr[dc.ColumnName]};");
 					if (tableMain != null)
@@ -1526,7 +1526,7 @@ namespace PridaRen.Pelsanex
 							DateTime startMonth = today.AddDays(-today.Day + 1);
 							DateTime endMonth = startMonth.AddMonths(1).AddDays(-1);
 							DateTime startYear = new DateTime(today.Year, 1, 1);
-							string createor = $"[{field}]";
+							string quotedField = $"[{field}]";
 							DateTime dteval = GetValidSequoiaDate($"{dr[2]}") ?? DateTime.MinValue;
 							switch ($"{dr[1]}".ToLower())
 							{
@@ -1546,31 +1546,31 @@ namespace PridaRen.Pelsanex
 									where += $" <= '{dteval:g}'";
 									break;
 								case "aujourd'hui":
-									where += $" >= '{today:g}' AND {createor} < '{today.AddDays(1):g}'";
+									where += $" >= '{today:g}' AND {quotedField} < '{today.AddDays(1):g}'";
 									break;
 								case "cette semaine":
-									where += $" >= '{startWeek:g}' AND {createor} < '{endWeek.AddDays(1):g}'";
+									where += $" >= '{startWeek:g}' AND {quotedField} < '{endWeek.AddDays(1):g}'";
 									break;
 								case "la semaine dernière":
-									where += $" >= '{startWeek.AddDays(-7):g}' AND {createor} < '{endWeek.AddDays(-6):g}'";
+									where += $" >= '{startWeek.AddDays(-7):g}' AND {quotedField} < '{endWeek.AddDays(-6):g}'";
 									break;
 								case "la semaine prochaine":
-									where += $" >= '{startWeek.AddDays(7):g}' AND {createor} < '{endWeek.AddDays(8):g}'";
+									where += $" >= '{startWeek.AddDays(7):g}' AND {quotedField} < '{endWeek.AddDays(8):g}'";
 									break;
 								case "ce mois-ci":
-									where += $" >= '{startMonth:g}' AND {createor} < '{endMonth.AddDays(1):g}'";
+									where += $" >= '{startMonth:g}' AND {quotedField} < '{endMonth.AddDays(1):g}'";
 									break;
 								case "le mois dernier":
-									where += $" >= '{startMonth.AddMonths(-1):g}' AND {createor} < '{startMonth:g}'";
+									where += $" >= '{startMonth.AddMonths(-1):g}' AND {quotedField} < '{startMonth:g}'";
 									break;
 								case "le mois prochain":
-									where += $" >= '{startMonth.AddMonths(1):g}' AND {createor} < '{startMonth.AddMonths(2):g}'";
+									where += $" >= '{startMonth.AddMonths(1):g}' AND {quotedField} < '{startMonth.AddMonths(2):g}'";
 									break;
 								case "cette année":
-									where += $" >= '{startYear:g}' AND {createor} < '{startYear.AddYears(1).AddDays(-1):g}'";
+									where += $" >= '{startYear:g}' AND {quotedField} < '{startYear.AddYears(1).AddDays(-1):g}'";
 									break;
 								case "l'année dernière":
-									where += $" >= '{startYear.AddYears(-1):g}' AND {createor} < '{startYear:g}'";
+									where += $" >= '{startYear.AddYears(-1):g}' AND {quotedField} < '{startYear:g}'";
 									break;
 								case "est nul":
 									where += $" = '01/01/1900'";

@@ -185,10 +185,10 @@ namespace PridaRen.Pelsanex
             TitleRow = XmlUtilities.GetValidXml(elt.GetAttribute("titlerow"));
             if (TitleRow == "") { TitleRow = Title; }
 
-            string colBackColor = elt.GetAttribute("backcolor") ?? "";
-            if (colBackColor != "") { backColor = General.GetHexBinaryRgbColor(colBackColor, null); }
-            colBackColor = elt.GetAttribute("forecolor") ?? "";
-            if (colBackColor != "") { foreColor = General.GetHexBinaryRgbColor(colBackColor, null); }
+            string color = elt.GetAttribute("backcolor") ?? "";
+            if (color != "") { backColor = General.GetHexBinaryRgbColor(color, null); }
+            color = elt.GetAttribute("forecolor") ?? "";
+            if (color != "") { foreColor = General.GetHexBinaryRgbColor(color, null); }
             string fontFamily = elt.GetAttribute("font-family");
             if (fontFamily == "") { fontFamily = "Arial"; }
             double fontSize = (double)General.GetDecimalAtt(elt, "font-size");

@@ -64,16 +64,16 @@ namespace PridaRen.Pelsanex
             {
                 // Layout defaults run after the copy and override copied values; any expression
                 // that fails to compile or assign is ignored for that field only.
-                foreach (XmlElement root in xml.SelectNodes("descendant::cell[@defaultvalue] | descendant::column[@defaultvalue]")?.OfType<XmlElement>() ?? [])
+                foreach (XmlElement xe in xml.SelectNodes("descendant::cell[@defaultvalue] | descendant::column[@defaultvalue]")?.OfType<XmlElement>() ?? [])
                 {
                     try
                     {
                         // The field attribute is stored as "{NAME}", so the braces are stripped to
                         // find the column.
-                        DataColumn? editDc = newDr.Table.Columns[root.GetAttribute("field").Replace("{", "").Replace("}", "")];
+                        DataColumn? editDc = newDr.Table.Columns[xe.GetAttribute("field").Replace("{", "").Replace("}", "")];
                         if (editDc == null) continue;
 
-                        newDr[editDc.ColumnName] = General.Pold.CompileFunction(General.ReplaceAcc(rDatas, root.GetAttribute("defaultvalue")), editDc.DataType == typeof(bool));
+                        newDr[editDc.ColumnName] = General.Pold.CompileFunction(General.ReplaceAcc(rDatas, xe.GetAttribute("defaultvalue")), editDc.DataType == typeof(bool));
                     }
                     catch
                     {
@@ -87,11 +87,11 @@ namespace PridaRen.Pelsanex
                 // Links come as "parentCol¶childCol" pairs joined by "¦", for example
                 // "ID¶ID_PARENT" copies the parent's ID into ID_PARENT. A malformed pair or
                 // unknown column is skipped.
-                foreach (string test in links.Split("¦"))
+                foreach (string link in links.Split("¦"))
                 {
                     try
                     {
-                        string[] values = test.Split("¶");
+                        string[] values = link.Split("¶");
                         newDr[values[1]] = parentDr[values[0]];
                     }
                     catch
@@ -107,23 +107,23 @@ namespace PridaRen.Pelsanex
         {
             if (xml == null) return;
 
-            string defaultValue;
-            foreach (XmlElement root in xml.SelectNodes("descendant::cell[@defaultvalue] | descendant::column[@defaultvalue]")?.OfType<XmlElement>() ?? [])
+            string oldDefaultValue;
+            foreach (XmlElement xe in xml.SelectNodes("descendant::cell[@defaultvalue] | descendant::column[@defaultvalue]")?.OfType<XmlElement>() ?? [])
             {
-                string test = root.GetAttribute("defaultvalue");
+                string defaultValue = xe.GetAttribute("defaultvalue");
                 // Only defaults that reference the validated field, as {FIELD} or {TABLE.FIELD},
                 // and set a field of the row's table are recomputed.
-                if ((!test.Contains("{" + fieldValidated + "}") && !test.Contains($"{{{dr.Table.TableName}.{fieldValidated}}}"))
-                    || !dr.Table.Columns.Contains(root.GetAttribute("field").Replace("{", "").Replace("}", "")))
+                if ((!defaultValue.Contains("{" + fieldValidated + "}") && !defaultValue.Contains($"{{{dr.Table.TableName}.{fieldValidated}}}"))
+                    || !dr.Table.Columns.Contains(xe.GetAttribute("field").Replace("{", "").Replace("}", "")))
                     continue;
 
-                defaultValue = test;
-                test = $"{General.Pold.CompileFunction(General.ReplaceAcc(rDatas, test, false), false)}";
+                oldDefaultValue = defaultValue;
+                defaultValue = $"{General.Pold.CompileFunction(General.ReplaceAcc(rDatas, defaultValue, false), false)}";
                 // An empty result, or one identical to the raw expression (nothing was
                 // substituted), leaves the field unchanged.
-                if (test != "" && defaultValue != test)
+                if (defaultValue != "" && oldDefaultValue != defaultValue)
                 {
-                    dr[root.GetAttribute("field").Replace("{", "").Replace("}", "")] = test;
+                    dr[xe.GetAttribute("field").Replace("{", "").Replace("}", "")] = defaultValue;
                 }
             }
         }

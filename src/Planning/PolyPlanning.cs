@@ -39,7 +39,7 @@ public static class PolyPlanning
                 // on the base lane.
                 var res = tasks.Where( t2 => t2.Debut <= t.Debut && t2.Fin > t.Debut && t2.id != t.id ).ToList();
                 if ( res.Count < 1 ) continue;
-                bool doesintoothres = true;
+                bool noFreeLane = true;
                 // Lane -1 is the base resource and is only checked, never chosen; a task that
                 // overlaps always moves to a sub-lane.
                 for ( int sres = -1; sres < maxres; sres++ )
@@ -52,14 +52,14 @@ public static class PolyPlanning
                                              && $"{t2.Row["__RESSOURCE"]}".EndsWith( whres ) ).ToList().Count == 0 && sres > -1 )
                     {
                         t.Row["__RESSOURCE"] = $"{t.Row["RESSOURCE"]}____{sres:000}";
-                        doesintoothres = false;
+                        noFreeLane = false;
                         break;
                     }
                 }
 
                 // No free sub-lane, so a new one is opened; with three tasks overlapping at once
                 // this yields ____000 and ____001, and maxres ends at 2.
-                if ( doesintoothres )
+                if ( noFreeLane )
                 {
                     t.Row["__RESSOURCE"] = $"{t.Row["RESSOURCE"]}____{maxres:000}";
                     maxres++;
