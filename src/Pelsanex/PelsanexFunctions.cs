@@ -44,7 +44,7 @@ namespace PridaRen.Pelsanex
 			if (dt == null) return null;
 			DataRow dr = dt.NewRow();
 
-			// ClÃ© primaire guid
+			// Clé primaire guid
 			foreach (DataColumn c in dt.Columns)
 			{
 				if (dr[c.ColumnName] == DBNull.Value && c.DataType == typeof(Guid))
@@ -112,17 +112,17 @@ namespace PridaRen.Pelsanex
 		}
 
 		/// <summary>
-		/// Valide la celle modifiÃ©
+		/// Valide la celle modifié
 		/// </summary>
 		/// <param name="newValue">NouvelleValeur de la cellule</param>
 		/// <param name="pelsanexId">Calcul de l'identifiant pour la gestion des undo/redo</param>
-		/// <param name="dr">Ligne en mettant Ã  jour</param>
+		/// <param name="dr">Ligne en mettant à jour</param>
 		/// <param name="field">Champ de la ligne</param>
-		/// <param name="elt">ElÃ©ment xml de la cellule</param>
+		/// <param name="elt">Elément xml de la cellule</param>
 		/// <param name="rDatas">Lignes faisant partie de l'enregistrement</param>
 		/// <param name="drComboList">Ligne de la comboliste</param>
-		/// <param name="selectedDatarows">RÃ©cupÃ¨re les lignes correspondant Ã  la selection actuelle</param>
-		/// <param name="drUnder">RÃ©cupÃ¨re la ligne servant Ã  calculÃ© le sous ordre</param>
+		/// <param name="selectedDatarows">Récupère les lignes correspondant à la selection actuelle</param>
+		/// <param name="drUnder">Récupère la ligne servant à calculé le sous ordre</param>
 		/// <returns></returns>
 		public static async Task<ValueValidateResult> ValueValidate(object newValue, string pelsanexId, DataRow dr, string field, XmlElement elt, List<DataRow> rDatas, DataRow drComboList = null, List<DataRow> selectedDatarows = null, DataRow drUnder = null)
 		{
