@@ -30,7 +30,7 @@ public static partial class CompanyInfoProvider
             if (string.IsNullOrWhiteSpace(vatNumber)) return null;
             // \W+ strips spaces, dots, dashes and any other non-word characters, so "fr 12.345"
             // becomes "FR12345"; underscores and letters stay.
-            var cleanVAT = Rg_SirenFromVat().Replace(vatNumber.ToUpperInvariant(), "");
+            var cleanVAT = Rg_NonWordChars().Replace(vatNumber.ToUpperInvariant(), "");
             // At least two country letters plus one character are needed before the split below.
             if (cleanVAT.Length < 3) return null;
             var countryCode = cleanVAT[..2];
@@ -87,7 +87,7 @@ public static partial class CompanyInfoProvider
         {
             // Unlike the REST variant there is no whitespace guard, so a null input throws inside
             // the try and returns null.
-            var cleanVAT = Rg_SirenFromVat().Replace(vatNumber.ToUpperInvariant(), "");
+            var cleanVAT = Rg_NonWordChars().Replace(vatNumber.ToUpperInvariant(), "");
             if (cleanVAT.Length < 3) return null;
 
             var countryCode = cleanVAT[..2];
@@ -162,7 +162,7 @@ public static partial class CompanyInfoProvider
         if (string.IsNullOrWhiteSpace(vatNumber))
             return null;
 
-        var clean = Rg_SirenFromVat().Replace(vatNumber.ToUpperInvariant(), "");
+        var clean = Rg_NonWordChars().Replace(vatNumber.ToUpperInvariant(), "");
 
         if (!clean.StartsWith("FR"))
             return null;
@@ -313,7 +313,7 @@ public static partial class CompanyInfoProvider
 
         // Non-word characters are stripped, so "123 456 789" and "123.456.789" both become
         // "123456789".
-        var cleanSiren = Rg_SirenFromVat().Replace(siren, "");
+        var cleanSiren = Rg_NonWordChars().Replace(siren, "");
 
         if (cleanSiren.Length != 9 || !Regex.IsMatch(cleanSiren, @"^\d{9}$"))
             throw new ArgumentException($"SIREN invalide : {siren}. Attendu : 9 chiffres.", nameof(siren));
@@ -415,6 +415,6 @@ public static partial class CompanyInfoProvider
     #region Regex
 
     [GeneratedRegex(@"\W+")]
-    private static partial Regex Rg_SirenFromVat();
+    private static partial Regex Rg_NonWordChars();
     #endregion
 }
