@@ -89,8 +89,7 @@ public static class CompanyInfoProvider
 				using (var stream = await resp.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
 				{
 					// The caller owns the returned document and must dispose it.
-					var doc = await System.Text.Json.JsonDocument.ParseAsync(stream, default, cancellationToken).ConfigureAwait(false);
-					return doc;
+					return await System.Text.Json.JsonDocument.ParseAsync(stream, default, cancellationToken).ConfigureAwait(false);
 				}
 			}
 		}

@@ -14,10 +14,9 @@ public static class Http
     /// </returns>
     public static byte[] GetByteFromAPI(string url)
     {
-        var S = HttpGetBytes(url);
         // .Result blocks the caller. HttpGetBytes catches its own errors, so a failure gives null
         // here instead of an exception.
-        return S.Result;
+        return HttpGetBytes(url).Result;
     }
 
     /// <summary>
@@ -29,9 +28,8 @@ public static class Http
     /// </returns>
     public static string GetStringFromAPI(string url, string AccessToken)
     {
-        var S = HttpGetString(url, AccessToken);
         // Blocks until done. The result is null when the URL is empty or the request fails.
-        return S.Result;
+        return HttpGetString(url, AccessToken).Result;
     }
 
     /// <summary>
@@ -43,10 +41,9 @@ public static class Http
     /// <returns>The api reply</returns>
     public static string HttpPost(string url, string data, string AccessToken)
     {
-        var S = HttpPostString(url, data, AccessToken);
         // Blocks until done. On a network or HTTP exception the result is the exception message,
         // not a server reply.
-        return S.Result;
+        return HttpPostString(url, data, AccessToken).Result;
     }
 
     /// <summary>
@@ -73,8 +70,7 @@ public static class Http
             var client = new HttpClient();
             // The scheme name "Sq" is sent as given, followed by the token.
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Sq", AccessToken);
-            var result = await client.GetStringAsync(url).ConfigureAwait(false);
-            return result;
+            return await client.GetStringAsync(url).ConfigureAwait(false);
         }
         catch
         {
@@ -344,8 +340,7 @@ public static class Http
             HttpResponseMessage rp = await client.PostAsync(apiUrl + "/post", content).ConfigureAwait(false);
             if (rp.IsSuccessStatusCode)
             {
-                var responseBody = await rp.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return responseBody;
+                return await rp.Content.ReadAsStringAsync().ConfigureAwait(false);
             }
             else
             {

@@ -215,8 +215,7 @@ public static partial class CompanyInfoProvider
             resp.EnsureSuccessStatusCode();
 
             using var stream = await resp.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-            var doc = await JsonDocument.ParseAsync(stream, default, cancellationToken).ConfigureAwait(false);
-            return doc;
+            return await JsonDocument.ParseAsync(stream, default, cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -329,9 +328,7 @@ public static partial class CompanyInfoProvider
         string keyStr = key.ToString("D2");
 
         // Construction du numéro TVA : "FR" + clé + SIREN
-        string vatNumber = "FR" + keyStr + cleanSiren;
-
-        return vatNumber;
+        return "FR" + keyStr + cleanSiren;
     }
 
     #endregion

@@ -47,8 +47,7 @@ namespace PridaRen.Web
                 DataRow dr = dt.Rows[0];
                 // Blocks on the async call with .Result; GetOAuthToken uses ConfigureAwait(false)
                 // on the POST, so that await does not need to return to the calling context.
-                string token = GetOAuthToken($"{dr[0]}", $"{dr[1]}", $"{dr[2]}").Result;
-                return token;
+                return GetOAuthToken($"{dr[0]}", $"{dr[1]}", $"{dr[2]}").Result;
             }
             return "";
         }
