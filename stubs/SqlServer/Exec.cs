@@ -360,8 +360,7 @@ public sealed partial class Session
             where = spec.WhereClause?.SearchCondition != null ? " WHERE " + tr.Bool(spec.WhereClause.SearchCondition, sc) : "";
             sql = spec.TopRowFilter != null
                 ? $"DELETE FROM {target} WHERE rowid IN (SELECT rowid FROM {target} AS {Translator.Q(t.Name)}{where} LIMIT {tr.Expr(spec.TopRowFilter.Expression, sc).Sql})"
-                : $"DELETE FROM {target} AS {Translator.Q(t.Name)}{where}";
-            if (spec.TopRowFilter == null) sql = $"DELETE FROM {target}{where}";
+                : $"DELETE FROM {target}{where}";
         }
         if (t == null || t.Kind != "U") throw new SqlError(4405, $"View or function '{targetName}' is not updatable.");
         FillSystemViews(tr);

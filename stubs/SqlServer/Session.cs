@@ -246,10 +246,7 @@ public sealed partial class Session : IDisposable
         if (msg.StartsWith("no such function: ")) return new SqlError(195, $"'{msg[18..]}' is not a recognized built-in function name.");
         if (msg.Contains("syntax error")) return new SqlError(102, "Incorrect syntax: " + msg, 15);
         if (msg.Contains("database is locked") || msg.Contains("busy")) return new SqlError(1205, "Transaction was deadlocked on lock resources with another process and has been chosen as the deadlock victim. Rerun the transaction.", 13);
-        int n = pendingError?.Number ?? 50000;
-        SqlError inner = pendingError;
-        pendingError = null;
-        return inner ?? new SqlError(n, "SQLite: " + msg);
+        return new SqlError(50000, "SQLite: " + msg);
     }
     internal SqlError pendingError;
 

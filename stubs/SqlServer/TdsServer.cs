@@ -230,7 +230,7 @@ sealed class TdsConnection
             return len == 0 ? "" : Encoding.Unicode.GetString(d, off, len * 2);
         }
         int requested = BitConverter.ToInt32(d, 8);
-        string user = Str(40), database = Str(68), language = Str(64), app = Str(48), host = Str(36);
+        string user = Str(40), database = Str(68), app = Str(48), host = Str(36);
         int pwOff = BitConverter.ToUInt16(d, 44), pwLen = BitConverter.ToUInt16(d, 46);
         byte[] pw = new byte[pwLen * 2];
         for (int i = 0; i < pw.Length; i++)
@@ -260,7 +260,6 @@ sealed class TdsConnection
             return false;
         }
         if (requested >= 512 && requested <= 32767) packetSize = requested;
-        w.ServerName = "STANDIN";
         w.EnvChange(1, session.DatabaseName, "master");
         w.Message(false, 5701, 2, 0, $"Changed database context to '{session.DatabaseName}'.");
         w.EnvCollation();

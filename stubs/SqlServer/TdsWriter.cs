@@ -22,16 +22,14 @@ public sealed class TdsWriter
 {
     public const byte DoneToken = 0xFD, DoneProcToken = 0xFE, DoneInProcToken = 0xFF;
     public const ushort DoneMore = 0x1, DoneError = 0x2, DoneCount = 0x10, DoneAttn = 0x20;
-    public const ushort CmdSelect = 0xC1, CmdInsert = 0xC3, CmdDelete = 0xC4, CmdUpdate = 0xC5, CmdOther = 0;
+    public const ushort CmdSelect = 0xC1, CmdInsert = 0xC3, CmdDelete = 0xC4, CmdUpdate = 0xC5;
     /// <summary>Latin1_General_CI_AS-like collation: LCID 0x0409, case-insensitive, sort id 52.</summary>
     public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
     readonly MemoryStream ms = new();
     public string ServerName = "STANDIN";
-    public long Length => ms.Length;
 
     public byte[] ToArray() => ms.ToArray();
-    public void Clear() => ms.SetLength(0);
     public void Raw(byte[] b) => Bytes(b);
 
     void B(byte b) => ms.WriteByte(b);

@@ -639,7 +639,6 @@ sealed class Translator
                         };
                     string sql = $"{name.ToLowerInvariant()}({distinct}{a.Sql}){over}";
                     if (name == "AVG" && t != null && t.IsInteger) sql = $"CAST({sql} AS INTEGER)";
-                    if (name == "SUM" && t != null && t.Kind == TypeKind.Int) t = SqlType.Int;
                     return new E(sql, t);
                 }
             case "STRING_AGG": { var a = args(); return new E($"group_concat({a[0].Sql}, {a[1].Sql})", SqlType.NVarCharMax); }
