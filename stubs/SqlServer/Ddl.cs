@@ -9,9 +9,9 @@ public sealed partial class Session
 {
     // ---------------------------------------------------------------- tables
 
-    ColumnDef ColumnOf(ColumnDefinition cd, TableDef t, bool defaultNullable = true)
+    ColumnDef ColumnOf(ColumnDefinition cd, TableDef t)
     {
-        ColumnDef c = new() { Name = cd.ColumnIdentifier.Value, Nullable = defaultNullable };
+        ColumnDef c = new() { Name = cd.ColumnIdentifier.Value };
         if (cd.ComputedColumnExpression != null)
         {
             c.Computed = Text(cd.ComputedColumnExpression);
@@ -81,7 +81,7 @@ UPDATE {q} SET {col} = (SELECT cur FROM {ident} WHERE tbl = {lit}) WHERE rowid =
 END");
     }
 
-    void CreateTable(CreateTableStatement ct, Frame f)
+    void CreateTable(CreateTableStatement ct)
     {
         string name = ct.SchemaObjectName.BaseIdentifier.Value;
         bool isTemp = name.StartsWith('#');
@@ -275,7 +275,7 @@ END");
     int RunProc(ProcDef proc, List<(string name, object value, SqlType type)> args, TdsWriter w, Action<Frame> outputs)
     {
         ProcedureStatementBody body = ParseProc(proc);
-        Frame f = new() { Depth = 1 };
+        Frame f = new();
         IList<ProcedureParameter> prms = body.Parameters;
         int pos = 0;
         HashSet<string> given = new(StringComparer.OrdinalIgnoreCase);
@@ -317,7 +317,7 @@ END");
         if (spec.ExecutableEntity is ExecutableStringList sl)
         {
             string text = string.Concat(sl.Strings.Select(x => Convert.ToString(Eval(x, f, out _), CultureInfo.InvariantCulture)));
-            Run(text, new Frame { Depth = f.Depth + 1 }, w, true);
+            Run(text, new Frame(), w, true);
             return;
         }
         if (spec.ExecutableEntity is not ExecutableProcedureReference pr || pr.ProcedureReference?.ProcedureReference == null)
@@ -338,13 +338,13 @@ END");
         {
             case "sp_executesql":
                 {
-                    Frame inner = new() { Depth = f.Depth + 1 };
+                    Frame inner = new();
                     List<(string n, SqlType t)> decl = ParseParamDecl(S(1) ?? "");
                     int pos = 0;
                     foreach (var a in args.Skip(2))
                     {
                         var d = a.name != "" ? decl.Find(x => x.n.Equals(a.name, StringComparison.OrdinalIgnoreCase)) : (pos < decl.Count ? decl[pos++] : default);
-                        if (d.n == null) throw new SqlError(8178, $"The parameterized query expects a parameter which was not supplied.");
+                        if (d.n == null) throw new SqlError(8178, "The parameterized query expects a parameter which was not supplied.");
                         inner.Declare(d.n, d.t, Functions.ConvertTo(d.t.ToString(), a.value is DBNull ? null : a.value, -1, a.type?.ToString()));
                     }
                     Run(S(0) ?? "", inner, w, true);

@@ -82,7 +82,7 @@ public sealed partial class Session
                 if (ar.Action is AddMemberAlterRoleAction add) RoleMember(ar.Name.Value, add.Member.Value, true);
                 else if (ar.Action is DropMemberAlterRoleAction drop) RoleMember(ar.Name.Value, drop.Member.Value, false);
                 return;
-            case CreateTableStatement ct: CreateTable(ct, f); return;
+            case CreateTableStatement ct: CreateTable(ct); return;
             case AlterTableAddTableElementStatement at: AlterAdd(at, f); return;
             case AlterTableDropTableElementStatement ad: AlterDrop(ad); return;
             case AlterTableAlterColumnStatement ac: AlterColumn(ac); return;
@@ -282,7 +282,7 @@ public sealed partial class Session
         TableDef t;
         if (spec.FromClause != null)
         {
-            from = string.Join(", ", spec.FromClause.TableReferences.Select(r => TableRefText(tr, r, sc)));
+            from = string.Join(", ", spec.FromClause.TableReferences.Select(r => tr.TableRef(r, sc)));
             targetSrc = sc.Sources.Find(x => x.Alias.Equals(targetName, StringComparison.OrdinalIgnoreCase))
                 ?? sc.Sources.Find(x => x.Table != null && x.Table.Name.Equals(targetName, StringComparison.OrdinalIgnoreCase));
             if (targetSrc == null)
@@ -331,8 +331,6 @@ public sealed partial class Session
         Done(w, inProc, TdsWriter.CmdUpdate, n);
     }
 
-    static string TableRefText(Translator tr, TableReference r, NameScope sc) => tr.TableRef(r, sc);
-
     void Delete(DeleteStatement s, Frame f, TdsWriter w, bool inProc)
     {
         DeleteSpecification spec = s.DeleteSpecification;
@@ -344,7 +342,7 @@ public sealed partial class Session
         string where;
         if (spec.FromClause != null)
         {
-            string from = string.Join(", ", spec.FromClause.TableReferences.Select(r => TableRefText(tr, r, sc)));
+            string from = string.Join(", ", spec.FromClause.TableReferences.Select(r => tr.TableRef(r, sc)));
             Source src = sc.Sources.Find(x => x.Alias.Equals(targetName, StringComparison.OrdinalIgnoreCase))
                 ?? sc.Sources.Find(x => x.Table != null && x.Table.Name.Equals(targetName, StringComparison.OrdinalIgnoreCase))
                 ?? throw new SqlError(208, $"Invalid object name '{targetName}'.");

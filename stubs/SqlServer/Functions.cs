@@ -165,7 +165,7 @@ static class Functions
             int max = t.Length == 1 && !typeText.Contains('(') ? 30 : t.Length;
             if (t.Kind is TypeKind.NVarChar or TypeKind.VarChar or TypeKind.NChar or TypeKind.Char && max > 0 && s.Length > max)
             {
-                if (src != null && src.IsNumeric && !src.IsInteger == false) throw new SqlError(8115, $"Arithmetic overflow error converting {src.Name} to data type {t.Name}.");
+                if (src != null && src.IsNumeric && src.IsInteger) throw new SqlError(8115, $"Arithmetic overflow error converting {src.Name} to data type {t.Name}.");
                 s = s[..max];
             }
             return s;

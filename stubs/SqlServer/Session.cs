@@ -16,7 +16,6 @@ public sealed class Variable
 public sealed class Frame
 {
     readonly Dictionary<string, Variable> vars = new(StringComparer.OrdinalIgnoreCase);
-    public int Depth;
     public Variable Get(string name) => vars.TryGetValue(name, out Variable v) ? v : throw new SqlError(137, $"Must declare the scalar variable \"{name}\".", 15, 2);
     public void Declare(string name, SqlType type, object value = null)
     {
@@ -100,7 +99,7 @@ public sealed partial class Session : IDisposable
         string name = rpc.ProcName.Split('.').Last().Trim('[', ']');
         if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
         {
-            Frame f = new() { Depth = 1 };
+            Frame f = new();
             foreach (RpcParameter p in rpc.Parameters.Skip(2))
                 f.Declare(p.Name.StartsWith('@') ? p.Name : "@" + p.Name, p.Type, p.Type.ToStorage(p.Value));
             Run(rpc.Parameters.Count > 0 ? (string)rpc.Parameters[0].Value ?? "" : "", f, w, true);

@@ -171,7 +171,7 @@ public sealed class SqlType
             case long or int or double or decimal: return new System.DateTime(1900, 1, 1).AddDays(Convert.ToDouble(v, CultureInfo.InvariantCulture));
             case string s when TryParseDate(s, out var d2): return d2;
         }
-        throw new SqlError(241, $"Conversion failed when converting date and/or time from character string.");
+        throw new SqlError(241, "Conversion failed when converting date and/or time from character string.");
     }
 
     public static bool ToBool(object v) => v switch

@@ -60,7 +60,7 @@ public sealed class TdsWriter
             B(1);
             B(0x74); B(0x00); B(0x00); B(0x04); // TDS 7.4
             BVarChar(progName);
-            B(16); B(0); U16(0x0FA0 >> 0); // 16.0.4000
+            B(16); B(0); U16(0x0FA0); // 16.0.4000
         });
     }
 
