@@ -67,7 +67,6 @@ namespace iText.Kernel.Pdf
         public static readonly PdfName Data = new("Data");
         internal readonly string Value;
         public PdfName(string value) => Value = value;
-        public string GetValue() => Value;
         // PDFsharp writes delimiters and non-regular characters of a name as #xx itself.
         internal string Escaped() => "/" + Value;
         internal override Sharp.PdfItem ToSharp(Sharp.PdfDocument doc) => new Sharp.PdfName(Escaped());
@@ -78,7 +77,6 @@ namespace iText.Kernel.Pdf
     {
         internal readonly string Value;
         public PdfString(string value) => Value = value;
-        public string GetValue() => Value;
         internal override Sharp.PdfItem ToSharp(Sharp.PdfDocument doc) => Stub.Sharps.Str(Value);
         public override string ToString() => Value;
     }
@@ -104,8 +102,6 @@ namespace iText.Kernel.Pdf
         public PdfArray() { }
         public PdfArray(float[] values) { foreach (var v in values) _items.Add(new PdfNumber(v)); }
         public void Add(PdfObject? item) { if (item != null) _items.Add(item); }
-        public int Size() => _items.Count;
-        public PdfObject Get(int index) => _items[index];
         internal float[] ToFloats() => _items.OfType<PdfNumber>().Select(n => (float)n.Value).ToArray();
         public IEnumerator<PdfObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -132,8 +128,6 @@ namespace iText.Kernel.Pdf
             if (Bound != null && Bound.Owner != null) Bound.Elements[key.Escaped()] = value.ToSharp(Bound.Owner);
             return value;
         }
-        public PdfObject? Get(PdfName key) => _entries.FirstOrDefault(e => e.key.Value == key.Value).value;
-        internal IEnumerable<(PdfName key, PdfObject value)> Entries => _entries;
         internal void CopyTo(Sharp.PdfDictionary target)
         {
             foreach (var (k, v) in _entries) target.Elements[k.Escaped()] = v.ToSharp(target.Owner);

@@ -20,7 +20,7 @@ namespace iText.Layout.Properties
 
     public static class Property
     {
-        public const int TEXT_ALIGNMENT = 70, VERTICAL_ALIGNMENT = 75, FONT_SIZE = 24, WIDTH = 77, HEIGHT = 27;
+        public const int TEXT_ALIGNMENT = 70;
     }
 }
 
@@ -57,10 +57,6 @@ namespace iText.Layout.Element
             object? v = property switch
             {
                 Property.TEXT_ALIGNMENT => Alignment,
-                Property.VERTICAL_ALIGNMENT => VAlign,
-                Property.FONT_SIZE => FontSize,
-                Property.WIDTH => Width,
-                Property.HEIGHT => Height,
                 _ => null,
             };
             return v is T1 t ? t : default!;
@@ -150,10 +146,8 @@ namespace iText.Layout.Layout
 
     public class LayoutResult
     {
-        public const int FULL = 1;
         private readonly LayoutArea _occupied;
         internal LayoutResult(LayoutArea occupied) => _occupied = occupied;
-        public int GetStatus() => FULL;
         public LayoutArea GetOccupiedArea() => _occupied;
     }
 }

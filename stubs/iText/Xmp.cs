@@ -11,7 +11,6 @@ namespace iText.Kernel.XMP.Options
     {
         public const int ARRAY_ORDERED = 0x400;
         internal readonly int Options;
-        public PropertyOptions() { }
         public PropertyOptions(int options) => Options = options;
     }
 }
