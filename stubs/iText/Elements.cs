@@ -92,7 +92,7 @@ namespace iText.Layout.Element
     public class Paragraph : BlockElement<Paragraph>
     {
         private readonly List<IElement> _children = [];
-        public Paragraph() { Leading = null; }
+        public Paragraph() { }
         public Paragraph(string text) : this() => Add(text);
 
         public Paragraph Add(string text) => Add(new Text(text));
