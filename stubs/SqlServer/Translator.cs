@@ -447,29 +447,29 @@ sealed class Translator
                     E t = Expr(iif.ThenExpression, sc), f = Expr(iif.ElseExpression, sc);
                     return new E($"(CASE WHEN {Bool(iif.Predicate, sc)} THEN {t.Sql} ELSE {f.Sql} END)", SqlType.Higher(t.Type, f.Type));
                 }
-            case SearchedCaseExpression sc2:
+            case SearchedCaseExpression searchedCase:
                 {
                     StringBuilder sb = new("(CASE");
                     SqlType type = null;
-                    foreach (SearchedWhenClause w in sc2.WhenClauses)
+                    foreach (SearchedWhenClause w in searchedCase.WhenClauses)
                     {
                         E t = Expr(w.ThenExpression, sc); type = SqlType.Higher(type, t.Type);
                         sb.Append(" WHEN ").Append(Bool(w.WhenExpression, sc)).Append(" THEN ").Append(t.Sql);
                     }
-                    if (sc2.ElseExpression != null) { E el = Expr(sc2.ElseExpression, sc); type = SqlType.Higher(type, el.Type); sb.Append(" ELSE ").Append(el.Sql); }
+                    if (searchedCase.ElseExpression != null) { E el = Expr(searchedCase.ElseExpression, sc); type = SqlType.Higher(type, el.Type); sb.Append(" ELSE ").Append(el.Sql); }
                     return new E(sb.Append(" END)").ToString(), type);
                 }
-            case SimpleCaseExpression sc3:
+            case SimpleCaseExpression simpleCase:
                 {
-                    E input = Expr(sc3.InputExpression, sc);
+                    E input = Expr(simpleCase.InputExpression, sc);
                     StringBuilder sb = new("(CASE " + input.Sql);
                     SqlType type = null;
-                    foreach (SimpleWhenClause w in sc3.WhenClauses)
+                    foreach (SimpleWhenClause w in simpleCase.WhenClauses)
                     {
                         E t = Expr(w.ThenExpression, sc); type = SqlType.Higher(type, t.Type);
                         sb.Append(" WHEN ").Append(Expr(w.WhenExpression, sc).Sql).Append(" THEN ").Append(t.Sql);
                     }
-                    if (sc3.ElseExpression != null) { E el = Expr(sc3.ElseExpression, sc); type = SqlType.Higher(type, el.Type); sb.Append(" ELSE ").Append(el.Sql); }
+                    if (simpleCase.ElseExpression != null) { E el = Expr(simpleCase.ElseExpression, sc); type = SqlType.Higher(type, el.Type); sb.Append(" ELSE ").Append(el.Sql); }
                     return new E(sb.Append(" END)").ToString(), type);
                 }
             case CoalesceExpression co:
