@@ -23,7 +23,7 @@ public static class WordExport
         body.RemoveAllChildren();
         foreach( var dr in drs )
         {
-            foreach( var bodyClone in backup ) body.Append( bodyClone.CloneNode( true ) );
+            foreach( var element in backup ) body.Append( element.CloneNode( true ) );
             // This scans the whole body, so placeholders from earlier rows are already replaced;
             // only the new copy still holds any.
             foreach( var text in body.Descendants<Text>() )

@@ -114,7 +114,7 @@ public static class XlsExport
             List<string> xpNumberingFormat = [];
             // The position in this list is the position in numberingFormats, whose element gives
             // the NumberFormatId, so it must stay in step with numberingFormats.
-            foreach (NumberingFormat formatId in numberingFormats!.Cast<NumberingFormat>()) xpNumberingFormat.Add((string)formatId.FormatCode!);
+            foreach (NumberingFormat numberingFormat in numberingFormats!.Cast<NumberingFormat>()) xpNumberingFormat.Add((string)numberingFormat.FormatCode!);
 
             List<string> xpCellFormat = [];
             // Existing cell formats are keyed differently from those created below (which add wrap
@@ -133,7 +133,7 @@ public static class XlsExport
             if (ws != null && ws.Worksheet != null && stylesheet != null)
             {
                 var sheetData = ws.Worksheet.GetFirstChild<SheetData>();
-                Dictionary<int, double> maxColumnWith = [];
+                Dictionary<int, double> maxColumnWidth = [];
 
                 Row? rowOriOrNull;
 
@@ -415,9 +415,9 @@ public static class XlsExport
                                         // The key order must match the one used for template fonts
                                         // above, so that reuse works.
                                         string xpFont = $"{font.Name};{font.Size};{foreColorCel};{font.Bold};{font.Italic};{font.Underline}";
-                                        int addColorAt = xpFonts.IndexOf(xpFont);
+                                        int addFontAt = xpFonts.IndexOf(xpFont);
 
-                                        if (addColorAt == -1)
+                                        if (addFontAt == -1)
                                         {
                                             Font f = new() { FontName = new FontName() { Val = font.Name }, FontSize = new FontSize() { Val = font.Size } };
                                             if (foreColorCel != null) f.Color = new Color() { Rgb = foreColorCel };       // Couleur du font
@@ -430,7 +430,7 @@ public static class XlsExport
 
                                             xpFonts.Add(xpFont);
                                         }
-                                        else fontId = (uint)addColorAt;
+                                        else fontId = (uint)addFontAt;
                                     }
 
                                     // Gestion du format de données
@@ -536,14 +536,14 @@ public static class XlsExport
 
                                     if (!withoutFormat)
                                     {
-                                        double nLarg = maxColumnWith.TryGetValue(colIndex, out double size) ? size : 0;
+                                        double nLarg = maxColumnWidth.TryGetValue(colIndex, out double size) ? size : 0;
                                         // Width estimate: characters × font size × 0.08. For
                                         // example, 10 characters at size 11 give 8.8. The stored
                                         // width is capped at 50.
                                         double actualSize = valueFor.Length * (((DocumentFormat.OpenXml.Spreadsheet.Font)fonts.ElementAt((int)fontId)).FontSize?.Val ?? 11) * 0.08;
 
                                         if (nLarg < actualSize)
-                                            maxColumnWith[colIndex] = Math.Min(actualSize, 50);
+                                            maxColumnWidth[colIndex] = Math.Min(actualSize, 50);
                                     }
                                 }
 
@@ -571,7 +571,7 @@ public static class XlsExport
                         Columns newColumns = new();
                         // Each measured column gets 3 extra width units. A Columns element is
                         // inserted just before the sheet data, where the schema wants it.
-                        foreach (var (key, value) in maxColumnWith) newColumns.Append(new Column { Min = (UInt32)key, Max = (UInt32)key, Width = value + 3, BestFit = true });
+                        foreach (var (key, value) in maxColumnWidth) newColumns.Append(new Column { Min = (UInt32)key, Max = (UInt32)key, Width = value + 3, BestFit = true });
                         if (newColumns.ChildElements.Count > 0) ws.Worksheet.InsertBefore(newColumns, sheetData);
                     }
 
@@ -802,7 +802,7 @@ public static class XlsExport
             string columnPartLetter = new string(cellReference.Where(c => char.IsLetter(c)).ToArray());
 
             // Extraire la ligne en chiffres
-            string columnPartNumber = new string(cellReference.Where(c => char.IsDigit(c)).ToArray());
+            string rowPartNumber = new string(cellReference.Where(c => char.IsDigit(c)).ToArray());
 
             // Convertir la colonne en numéro
             int columnNumber = 0;
@@ -817,7 +817,7 @@ public static class XlsExport
             }
 
             // Retourner le résultat sous forme de tuple (ligne, colonne)
-            return (int.Parse(columnPartNumber), columnNumber);
+            return (int.Parse(rowPartNumber), columnNumber);
         }
         catch { return (1, 1); }
     }
