@@ -39,9 +39,6 @@ namespace PridaRen
 
                     if (sts != null)
                     {
-                        Fills fills = (sts.Fills != null) ? sts.Fills : new Fills();
-                        Fonts fonts = (sts.Fonts != null) ? sts.Fonts : new Fonts();
-                        CellFormats cellFormats = (sts.CellFormats != null) ? sts.CellFormats : new CellFormats();
                         var (sri, sci) = GetRowColumnFromCell(startCell);
 
                         // Endzelle nicht angegeben, ermitteln
@@ -61,7 +58,7 @@ namespace PridaRen
                         if (wksp != null && sts != null)
                         {
                             SheetData? shd = wksp.Worksheet.GetFirstChild<SheetData>();
-                            Dictionary<string, UInt32> cidc = new Dictionary<string, uint>();
+                            Dictionary<string, UInt32> savedStyles = new Dictionary<string, uint>();
                             int offs = 0;
                             if (shd != null)
                             {
@@ -83,7 +80,7 @@ namespace PridaRen
                                             // Add throws on a duplicate key; this relies on each
                                             // cell reference inside the range being visited once
                                             // and found at most once.
-                                            cidc.Add(cellReference, (er.StyleIndex != null) ? er.StyleIndex : 0);
+                                            savedStyles.Add(cellReference, (er.StyleIndex != null) ? er.StyleIndex : 0);
                                             ers.RemoveChild(er);
                                         }
                                     }
@@ -133,7 +130,7 @@ namespace PridaRen
                                                 CellReference = cellReference,
                                                 DataType = GetXlsDataType(dt.Columns[ci]),
                                                 CellValue = drw[ci] switch { DBNull => null, bool b => new CellValue(b ? "1" : "0"), DateTime d => new CellValue(d), decimal m => new CellValue(m), double d => new CellValue(d), int i => new CellValue(i), _ => new CellValue(Export.XlsExport.SanitizeXmlString(pcf.Value)) },
-                                                StyleIndex = (UInt32)(cidc.TryGetValue(cellReference, out UInt32 v) ? v : 0)
+                                                StyleIndex = savedStyles.TryGetValue(cellReference, out UInt32 v) ? v : 0
                                             };
 
                                             // vorhandenen StyleIndex (SP267 Fehler wegfärben) holen und in den Zellen-Poly-Format zurückschreiben
@@ -210,8 +207,8 @@ namespace PridaRen
                                             // Zero doubles as "no match", so a style equal to
                                             // format 0 is never reused and a new fill, font and
                                             // format are appended instead.
-                                            UInt32 ndict = FindExistingCellFormat(sts, pcf);
-                                            if (ndict == 0 && sts.Fills != null && sts.Fonts != null && sts.CellFormats != null)
+                                            UInt32 styleIndex = FindExistingCellFormat(sts, pcf);
+                                            if (styleIndex == 0 && sts.Fills != null && sts.Fonts != null && sts.CellFormats != null)
                                             {
                                                 Fill fill = new Fill(
                                                     new PatternFill() { PatternType = PatternValues.Solid }
@@ -273,12 +270,12 @@ namespace PridaRen
                                                     ApplyFill = true,
                                                     ApplyFont = true
                                                 });
-                                                ndict = (uint)sts.CellFormats.ChildElements.Count - 1;
+                                                styleIndex = (uint)sts.CellFormats.ChildElements.Count - 1;
                                                 // Saving here keeps the part consistent before the
                                                 // next row searches the same Stylesheet.
                                                 sts.Save();
                                             }
-                                            c.StyleIndex = ndict;
+                                            c.StyleIndex = styleIndex;
                                             // Cells go before the first cell to their right, so
                                             // the row stays in column order.
                                             r.InsertBefore(c, r.Elements<Cell>().FirstOrDefault(x => x.CellReference != null && GetRowColumnFromCell($"{x.CellReference}").Item2 > ci + sci - offs));
