@@ -105,15 +105,15 @@ namespace PridaRen.Appli
                 if (proc != "")
                 {
                     // Contacter notre API pour obtenir un Json
-                    HttpResponseMessage resultaat = await Api.GetAsync(url, token);
-                    if (!resultaat.IsSuccessStatusCode)
+                    HttpResponseMessage response = await Api.GetAsync(url, token);
+                    if (!response.IsSuccessStatusCode)
                     {
                         ShowMsg($"Erreur de récupération de contnu depuis API GET\r\n" +
-                            $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                            $"{response.StatusCode} : {response.ReasonPhrase}", TypeMessage.Error);
                     }
                     else
                     {
-                        string jsonResult = await resultaat.Content.ReadAsStringAsync();
+                        string jsonResult = await response.Content.ReadAsStringAsync();
                         string msg = $"{Pold.GetDataScalar($"EXEC {proc} '{jsonResult.Replace("'", "''")}'")}";
                         if (msg != "")
                             ShowMsg(msg, TypeMessage.Ok);
@@ -166,11 +166,11 @@ namespace PridaRen.Appli
                 if (content != "")
                 {
                     // Contacter notre API pour envoi du jons
-                    HttpResponseMessage resultaat = await Api.PostJsonAsync(url, token, content);
-                    if (!resultaat.IsSuccessStatusCode)
+                    HttpResponseMessage response = await Api.PostJsonAsync(url, token, content);
+                    if (!response.IsSuccessStatusCode)
                     {
                         ShowMsg($"Erreur d'envoi de contnu vers API POST\r\n" +
-                            $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                            $"{response.StatusCode} : {response.ReasonPhrase}", TypeMessage.Error);
                     }
                 }
                 if (contentFile != "")
@@ -185,11 +185,11 @@ namespace PridaRen.Appli
                             {
                                 foreach (string fileSend in Directory.EnumerateFiles(Path.GetDirectoryName(file)!, Path.GetFileName(file)))
                                 {
-                                    HttpResponseMessage resultaat = await Api.PostFileAsync(url, token, fileSend);
-                                    if (!resultaat.IsSuccessStatusCode)
+                                    HttpResponseMessage response = await Api.PostFileAsync(url, token, fileSend);
+                                    if (!response.IsSuccessStatusCode)
                                     {
                                         ShowMsg($"Erreur d'envoi de fichier vers API POST\r\n" +
-                                            $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                                            $"{response.StatusCode} : {response.ReasonPhrase}", TypeMessage.Error);
                                         return;
                                     }
                                 }
@@ -203,11 +203,11 @@ namespace PridaRen.Appli
                         {
                             if (File.Exists(file))
                             {
-                                HttpResponseMessage resultaat = await Api.PostFileAsync(url, token, file);
-                                if (!resultaat.IsSuccessStatusCode)
+                                HttpResponseMessage response = await Api.PostFileAsync(url, token, file);
+                                if (!response.IsSuccessStatusCode)
                                 {
                                     ShowMsg($"Erreur d'envoi de fichier vers API POST\r" +
-                                        $"{resultaat.StatusCode} : {resultaat.ReasonPhrase}", TypeMessage.Error);
+                                        $"{response.StatusCode} : {response.ReasonPhrase}", TypeMessage.Error);
                                 }
                             }
                         }
