@@ -298,14 +298,14 @@ namespace PridaRen.Appli
             if (tableName == "") { General.ShowMsg("Vous devez donner un nom de table de destination à votre import", General.TypeMessage.Error); return; }
             var dt = new DataTable(tableName);
             var cl = dt.Columns.Add("ID__" + tableName, typeof(int)); cl.AutoIncrement = true; cl.AutoIncrementSeed = 1;
-            foreach (var FICHIER in fileNameOrContent.Split(fileNameOrContent.StartsWith('<') ? "Ð" : ";"))
+            foreach (var fichier in fileNameOrContent.Split(fileNameOrContent.StartsWith('<') ? "Ð" : ";"))
             {
                 string content;
-                if (FICHIER.StartsWith('<')) { content = FICHIER; }
+                if (fichier.StartsWith('<')) { content = fichier; }
                 else
                 {
-                    if (!File.Exists(FICHIER)) { General.ShowMsg("Le fichier " + FICHIER + ", n'existe pas."); return; }
-                    content = File.ReadAllText(FICHIER);
+                    if (!File.Exists(fichier)) { General.ShowMsg("Le fichier " + fichier + ", n'existe pas."); return; }
+                    content = File.ReadAllText(fichier);
                 }
                 XmlDocument xml = new();
                 try { xml.LoadXml(content); }
