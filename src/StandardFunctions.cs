@@ -21,8 +21,7 @@ public class StandardFunctions
 			// removed to get the folder path. Subfolders are left alone.
 			if (source.EndsWith("*.*"))
 			{
-				string sDir = source;
-				foreach (string f in Directory.GetFiles(sDir.Substring(0, sDir.Length - 4), "*.*"))
+				foreach (string f in Directory.GetFiles(source.Substring(0, source.Length - 4), "*.*"))
 				{
 					try
 					{
