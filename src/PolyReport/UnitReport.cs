@@ -110,9 +110,9 @@ internal class UnitReport
                   "polyreport/params/printersetting/page");
             if (ps != null)
             {
-                prs.Width = General.GetFloatAtt(ps, "width") * 2.8346457f;
+                prs.Width = General.GetFloatAtt(ps, "width") * MmPt;
                 Width = prs.Width;
-                prs.Height = General.GetFloatAtt(ps, "height") * 2.8346457f;
+                prs.Height = General.GetFloatAtt(ps, "height") * MmPt;
                 prs.PDF.SetDefaultPageSize(new iText.Kernel.Geom.PageSize(prs.Width, prs.Height));
             }
             else
@@ -126,10 +126,10 @@ internal class UnitReport
                 "polyreport/params/printersetting/marge");
             if (ps != null)
             {
-                prs.Doc.SetLeftMargin(General.GetFloatAtt(ps, "left") * 2.8346457f);
-                prs.Doc.SetTopMargin(General.GetFloatAtt(ps, "top") * 2.8346457f);
-                prs.Doc.SetRightMargin(General.GetFloatAtt(ps, "right") * 2.8346457f);
-                prs.Doc.SetBottomMargin(General.GetFloatAtt(ps, "bottom") * 2.8346457f);
+                prs.Doc.SetLeftMargin(General.GetFloatAtt(ps, "left") * MmPt);
+                prs.Doc.SetTopMargin(General.GetFloatAtt(ps, "top") * MmPt);
+                prs.Doc.SetRightMargin(General.GetFloatAtt(ps, "right") * MmPt);
+                prs.Doc.SetBottomMargin(General.GetFloatAtt(ps, "bottom") * MmPt);
             }
         }
 
