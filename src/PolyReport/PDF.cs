@@ -282,15 +282,15 @@ public static class PDF
         }
 
 
-        string letps = "";
+        string pageRanges = "";
         if (range)
         {
-            letps = General.ShowMsg("Plage de page à impirmer (Ex 1-2;5-6)", General.TypeMessage.Question).Result;
-            if (letps == "") { pdfDoc.Close(); return false; }
+            pageRanges = General.ShowMsg("Plage de page à impirmer (Ex 1-2;5-6)", General.TypeMessage.Question).Result;
+            if (pageRanges == "") { pdfDoc.Close(); return false; }
         }
         else
         {
-            letps = $"1-{pdfDoc.GetNumberOfPages()}";
+            pageRanges = $"1-{pdfDoc.GetNumberOfPages()}";
         }
         pdfDoc.Close();
         try
@@ -298,7 +298,7 @@ public static class PDF
             List<int> lp = new();
             // "1-2;5-6" gives pages 1, 2, 5, 6. A reversed range such as "5-2" adds nothing,
             // unreadable parts are skipped, and repeated pages print again.
-            string[] spt = letps.Split(';');
+            string[] spt = pageRanges.Split(';');
             foreach (string p in spt)
             {
                 if (p.Contains('-'))
@@ -316,7 +316,7 @@ public static class PDF
             }
             int pageWidth = (int)Math.Round(pageSize.GetWidth() * dpiCorrection);
             int pageHeight = (int)Math.Round(pageSize.GetHeight() * dpiCorrection);
-            bool knownpaper = false;
+            bool customPaper = false;
             bool landscape = pageWidth > pageHeight;
             // Swapped to portrait so it can be compared with the printer's paper sizes, which are
             // listed portrait.
@@ -324,22 +324,22 @@ public static class PDF
             {
                 (pageHeight, pageWidth) = (pageWidth, pageHeight);
             }
-            // knownpaper stays true only when no paper size is within 1 unit. In that case the
+            // customPaper stays true only when no paper size is within 1 unit. In that case the
             // swap is undone and landscape cleared, so the custom size keeps the page's own width
             // and height.
-            knownpaper = true;
+            customPaper = true;
             foreach (PaperSize ps in printerSettings.PaperSizes)
             {
                 // tolérance de 1 px
                 if (Math.Abs(ps.Width - pageWidth) <= 1 && Math.Abs(ps.Height - pageHeight) <= 1)
                 {
-                    knownpaper = false;
+                    customPaper = false;
                     pageWidth = ps.Width;
                     pageHeight = ps.Height;
                     break;
                 }
             }
-            if (knownpaper)
+            if (customPaper)
             {
                 if (landscape)
                 {
