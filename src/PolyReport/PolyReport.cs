@@ -55,8 +55,8 @@ namespace PridaRen.PolyReport
         private XmlElement? SubReportSection;
         private float startyMulticolumn;
 
-        private readonly string[] lfb = ["before", "before and after", "avant", "avant et après"];
-        private readonly string[] lfa = ["after", "before and after", "après", "avant et après"];
+        private readonly string[] lineFeedBefore = ["before", "before and after", "avant", "avant et après"];
+        private readonly string[] lineFeedAfter = ["after", "before and after", "après", "avant et après"];
 
         public PolyReport(string connectionString, string filename, string param)
         {
@@ -701,7 +701,7 @@ namespace PridaRen.PolyReport
                 Paragraph? paraRTF = null;
                 var prtf = new PolyRTF(rtf);
                 int rtfAddIndent = 0;
-                string dbg;
+                string quotedWord;
                 string hyper = "";
                 float rhp;
                 float ypSave = y;
@@ -788,12 +788,12 @@ namespace PridaRen.PolyReport
                         var er = carRtf[i];
                         if (er != "")
                         {
-                            dbg = "'" + er;
-                            if (Rg_fs().IsMatch(dbg))
+                            quotedWord = "'" + er;
+                            if (Rg_fs().IsMatch(quotedWord))
                                 font[^1].FontSize = GetNumValue(er[2..]);
-                            else if (Rg_f().IsMatch(dbg))
+                            else if (Rg_f().IsMatch(quotedWord))
                                 font[^1].Font = prtf.Fonts[GetNumValue(er[1..])];
-                            else if (Rg_cf().IsMatch(dbg))
+                            else if (Rg_cf().IsMatch(quotedWord))
                                 font[^1].Color = prtf.Colors[GetNumValue(er[2..])].Split(",");
                             else if (er == "b0")
                                 font[^1].Bold = false;
@@ -1859,7 +1859,7 @@ namespace PridaRen.PolyReport
                 return;
             if (PrMain.DrPrint == PrMain.Datas.Rows[^1] && (elt.NextSibling == null && elt.ParentNode?.NextSibling == null))
                 return;
-            if ((pb == PageBreakType.Before && lfb.Contains(value.ToLower())) || (pb == PageBreakType.After && lfa.Contains(value.ToLower())))
+            if ((pb == PageBreakType.Before && lineFeedBefore.Contains(value.ToLower())) || (pb == PageBreakType.After && lineFeedAfter.Contains(value.ToLower())))
                 NewPage(pr,elt);
         }
 
@@ -2184,7 +2184,7 @@ namespace PridaRen.PolyReport
 
         private static int GetNumValue(string input)
         {
-            int.TryParse(Rg_05().Match(input).Value, out var i);
+            int.TryParse(RgLeadingDigits().Match(input).Value, out var i);
             return i;
         }
 
@@ -2578,7 +2578,7 @@ namespace PridaRen.PolyReport
         [System.Text.RegularExpressions.GeneratedRegex("'cf\\d")]
         private static partial System.Text.RegularExpressions.Regex Rg_cf();
         [System.Text.RegularExpressions.GeneratedRegex("^\\d+")]
-        private static partial System.Text.RegularExpressions.Regex Rg_05();
+        private static partial System.Text.RegularExpressions.Regex RgLeadingDigits();
         [System.Text.RegularExpressions.GeneratedRegex("^0+(\\.0+)?$")]
         private static partial System.Text.RegularExpressions.Regex RgTestIsZero();
     }
