@@ -323,7 +323,7 @@ namespace PridaRen.PolyReport
                 for (int i = 0, max = pr.Datas.Rows.Count; i < max; i++)
                 {
                     if (pr == PrMain)
-                        General.ShowMsg("Progression constitution report", General.TypeMessage.Normal, null, "Séquoia Px-Pz", (int)(((float)(i + 1) / (float)max) * 100f));
+                        General.ShowMsg("Progression constitution report", General.TypeMessage.Normal, null, "Séquoia Px-Pz", (int)(((float)(i + 1) / max) * 100f));
                     pr.DrPrint = pr.Datas.Rows[i];
                     if (PDF.GetNumberOfPages() == 0)
                         NewPage(pr, null);
@@ -2375,10 +2375,9 @@ namespace PridaRen.PolyReport
                         break;
                     default:
                         ffont = General.InstallFonts.TryGetValue(fontName, out var file) ? file : "";
-                        var ffr = ffont;
-                        if (File.Exists(ffr))
+                        if (File.Exists(ffont))
                         {
-                            res = PdfFontFactory.CreateFont(ffr, PdfFontFactory.EmbeddingStrategy.PREFER_EMBEDDED);
+                            res = PdfFontFactory.CreateFont(ffont, PdfFontFactory.EmbeddingStrategy.PREFER_EMBEDDED);
                             Fonts.Add(k, res);
                         }
                         break;
