@@ -90,7 +90,7 @@ namespace PridaRen
             var ff = fonttbl().Match(rtf);
             if (ff.Success)
             {
-                foreach (Match match in Rg_01().Matches(ff.Groups[0].Value).Cast<Match>())
+                foreach (Match match in fontEntry().Matches(ff.Groups[0].Value).Cast<Match>())
                 {
                     var fontname = match.Value;
                     // The font name is what follows the last control word's first space, with the
@@ -226,9 +226,9 @@ namespace PridaRen
             }
             // Blank placeholder elements are removed before the elements are grouped.
             lstRTF.RemoveAll(o => o.Config == "" && o.Text == "");
-            var row = -1;
-            RtfElement? row2 = null;
-            var is2 = false;
+            var depth = -1;
+            RtfElement? picture = null;
+            var inPict = false;
             foreach (var rtfElt in lstRTF)
             {
                 if (rtfElt.Text.StartsWith("HYPERLINK "))
@@ -242,26 +242,26 @@ namespace PridaRen
 
                 if (rtfElt.Config == "\\pict")
                 {
-                    row2 = rtfElt;
-                    row = 1;
-                    is2 = false;
+                    picture = rtfElt;
+                    depth = 1;
+                    inPict = false;
                     // The element just before the picture command is cleared; it is removed by the
                     // clean-up at the end.
                     lstRTF[lstRTF.IndexOf(rtfElt) - 1].Config = "";
                     lstRTF[lstRTF.IndexOf(rtfElt) - 1].Text = "";
                 }
-                else if (row2 != null)
+                else if (picture != null)
                 {
-                    row2.Config += rtfElt.Config == "return" ? "" : rtfElt.Config;
-                    if (is2) row2.Text += rtfElt.Text;
-                    if (rtfElt.Config == "{") row++;
-                    if (rtfElt.Config == "}") row--;
-                    if (row == 0)
+                    picture.Config += rtfElt.Config == "return" ? "" : rtfElt.Config;
+                    if (inPict) picture.Text += rtfElt.Text;
+                    if (rtfElt.Config == "{") depth++;
+                    if (rtfElt.Config == "}") depth--;
+                    if (depth == 0)
                     {
-                        row2 = null;
-                        is2 = false;
+                        picture = null;
+                        inPict = false;
                     }
-                    if (!is2 && rtfElt.Config.Contains("pichgoal")) is2 = true;
+                    if (!inPict && rtfElt.Config.Contains("pichgoal")) inPict = true;
                     rtfElt.Text = "";
                     rtfElt.Config = "";
                 }
@@ -276,7 +276,7 @@ namespace PridaRen
         /// <param name="line"></param>
         private static string GetvalidRTfLine(string line)
         {
-            Regex lineRegex = regex();
+            Regex lineRegex = hexEscape();
 
             foreach (Match match in lineRegex.Matches(line).Cast<Match>())
             {
@@ -300,12 +300,12 @@ namespace PridaRen
         #endregion
 
         [GeneratedRegex(@"\{([^{}]+)\}")]
-        private static partial Regex Rg_01();
+        private static partial Regex fontEntry();
         [GeneratedRegex(@"\{\\fonttbl(?:[^{}]|(?<Open>\{)|(?<-Open>\}))+\}")]
         private static partial Regex fonttbl();
         [GeneratedRegex(@"\{\\colortbl(?:[^{}]|(?<Open>\{)|(?<-Open>\}))+\}")]
         private static partial Regex colortbl();
         [GeneratedRegex("ж.{2}")]
-        private static partial Regex regex();
+        private static partial Regex hexEscape();
     }
 }

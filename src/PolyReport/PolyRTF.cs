@@ -287,11 +287,11 @@ namespace PridaRen.PolyReport
             // Drops the empty placeholder elements that are added after every separator and brace.
             oRtfElements.RemoveAll(o => o.Config == "" && o.Text == "");
 
-            var i2 = -1;
+            var depth = -1;
             RtfElement? picture = null;
             var inPict = false;
             // Second pass: elements that follow a \pict element are folded into it until the brace
-            // depth i2 returns to 0. i2 starts at 1 because the picture sits inside one open
+            // depth returns to 0. It starts at 1 because the picture sits inside one open
             // group.
             foreach (var o in oRtfElements)
             {
@@ -307,7 +307,7 @@ namespace PridaRen.PolyReport
                 if (o.Config == @"\pict")
                 {
                     picture = o;
-                    i2 = 1;
+                    depth = 1;
                     inPict = false;
                     // The element just before the picture, the "{" that opens its group, is
                     // blanked so it is removed later.
@@ -322,10 +322,10 @@ namespace PridaRen.PolyReport
                     if (inPict)
                         picture.Text += o.Text;
                     if (o.Config == "{")
-                        i2++;
+                        depth++;
                     if (o.Config == "}")
-                        i2--;
-                    if (i2 == 0)
+                        depth--;
+                    if (depth == 0)
                     {
                         picture = null;
                         inPict = false;
