@@ -122,7 +122,6 @@ public static class PrinterSettingsSerializer
         }
         catch (Exception ex)
         {
-            var e = ex;
         }
 
         return data;
@@ -331,14 +330,14 @@ public static class PrinterSettingsSerializer
 
     public static PrinterSettings GetMyPrinterSettings(string id)
     {
-        var dt = App.GetConfigElement(PDF.GetStringIdPrint(id), "");
-        if (dt == "")
+        var base64 = App.GetConfigElement(PDF.GetStringIdPrint(id), "");
+        if (base64 == "")
         {
             return new PrinterSettings();
         }
         try
         {
-            var ps = FromBase64(dt);
+            var ps = FromBase64(base64);
             if (ps != null)
             {
                 var doc = new System.Drawing.Printing.PrintDocument();
