@@ -163,11 +163,12 @@ namespace PridaRen.PolyReport
                     string f = General.GetTmpFile("merge.pdf");
                     var pdffin = new PdfDocument(new PdfReader(Filename), new PdfWriter(f));
                     // i.Page est devenu le numéro dans sa section : la page du document est sa place dans Pinf
+                    int index = Pinf.IndexOf(i);
                     for (int j = 1; j <= i.pdfTotalPageCount; j++)
-                        pdffin.RemovePage(Pinf.IndexOf(i) + 1);
+                        pdffin.RemovePage(index + 1);
                     pdffin.Close();
                     File.Copy(f, Filename, true);
-                    global::PridaRen.PolyReport.PDF.MergePDFsAndAttachFiles(Filename, false, "", "Sequoia PX", "", "", "Velbetor Informatique", [i.PdfName], null, Pinf.IndexOf(i));
+                    global::PridaRen.PolyReport.PDF.MergePDFsAndAttachFiles(Filename, false, "", "Sequoia PX", "", "", "Velbetor Informatique", [i.PdfName], null, index);
                 }
             }
             if (mergeDocs != null)
